@@ -458,12 +458,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         var finalAttributes = new global::System.Collections.Generic.List<object>();
                                         foreach (var ma in variantAttributes) finalAttributes.Add(ma);
 
-                                        foreach (var m in mappingAttributes)
+                                        foreach (dynamic m in mappingAttributes)
                                         {
                                             string mapKeyId = m.attributeId as string;
                                             bool replaced = false;
 
-                                            foreach (var v in variantAttributes)
+                                            foreach (dynamic v in variantAttributes)
                                             {
                                                 string varKeyId = v.attributeId as string;
                                                 if (mapKeyId == varKeyId)
@@ -776,22 +776,22 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             swAll.Stop();
             UIThreadHelper.AppendTextSafe(
                 richTextBox1,
-                $"[ÖZET][TY] {magazaAdi}/{tedarikci}{global::System.Environment.NewLine}" +
-                $"  İşlenen batch sayısı: {counters.Batches}{global::System.Environment.NewLine}" +
-                $"  Buffer’a eklenen toplam item: {counters.ItemsBuffered}{global::System.Environment.NewLine}" +
-                $"  Gönderilen chunk sayısı: {counters.ChunksSent}{global::System.Environment.NewLine}" +
-                $"  Toplam gönderilen item: {counters.ItemsSent}{global::System.Environment.NewLine}" +
-                $"  Skip (resim yok): {counters.SkipNoImages}{global::System.Environment.NewLine}" +
-                $"  Skip (resim https değil): {counters.SkipImageNotHttps}{global::System.Environment.NewLine}" +
-                $"  Skip (marka yok): {counters.SkipNoBrand}{global::System.Environment.NewLine}" +
-                $"  Skip (kategori yok): {counters.SkipNoCategory}{global::System.Environment.NewLine}" +
-                $"  Skip (productMainId>40): {counters.SkipLenProductMainId40}{global::System.Environment.NewLine}" +
-                $"  Skip (barcode>40): {counters.SkipLenBarcode40}{global::System.Environment.NewLine}" +
-                $"  Skip (stockCode>100): {counters.SkipLenStockCode100}{global::System.Environment.NewLine}" +
-                $"  Skip (title>100): {counters.SkipLenTitle100}{global::System.Environment.NewLine}" +
-                $"  Skip (desc>30000): {counters.SkipLenDesc30000}{global::System.Environment.NewLine}" +
-                $"  Skip (varyant margin yok): {counters.SkipVariantNoMargin}{global::System.Environment.NewLine}" +
-                $"  Toplam süre: {swAll.Elapsed}{global::System.Environment.NewLine}"
+                $"[ÖZET][TY] {magazaAdi}/{tedarikci}{(global::System.Environment.NewLine)}" +
+                $"  İşlenen batch sayısı: {counters.Batches}{(global::System.Environment.NewLine)}" +
+                $"  Buffer’a eklenen toplam item: {counters.ItemsBuffered}{(global::System.Environment.NewLine)}" +
+                $"  Gönderilen chunk sayısı: {counters.ChunksSent}{(global::System.Environment.NewLine)}" +
+                $"  Toplam gönderilen item: {counters.ItemsSent}{(global::System.Environment.NewLine)}" +
+                $"  Skip (resim yok): {counters.SkipNoImages}{(global::System.Environment.NewLine)}" +
+                $"  Skip (resim https değil): {counters.SkipImageNotHttps}{(global::System.Environment.NewLine)}" +
+                $"  Skip (marka yok): {counters.SkipNoBrand}{(global::System.Environment.NewLine)}" +
+                $"  Skip (kategori yok): {counters.SkipNoCategory}{(global::System.Environment.NewLine)}" +
+                $"  Skip (productMainId>40): {counters.SkipLenProductMainId40}{(global::System.Environment.NewLine)}" +
+                $"  Skip (barcode>40): {counters.SkipLenBarcode40}{(global::System.Environment.NewLine)}" +
+                $"  Skip (stockCode>100): {counters.SkipLenStockCode100}{(global::System.Environment.NewLine)}" +
+                $"  Skip (title>100): {counters.SkipLenTitle100}{(global::System.Environment.NewLine)}" +
+                $"  Skip (desc>30000): {counters.SkipLenDesc30000}{(global::System.Environment.NewLine)}" +
+                $"  Skip (varyant margin yok): {counters.SkipVariantNoMargin}{(global::System.Environment.NewLine)}" +
+                $"  Toplam süre: {swAll.Elapsed}{(global::System.Environment.NewLine)}"
             );
 
             return resultJson;

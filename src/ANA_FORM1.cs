@@ -25,6 +25,25 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private CancellationTokenSource _cts = new CancellationTokenSource();
 
+        // ==== Ana pencerenin zamanlayıcıları, servisleri ve açtığı pencereler ====
+        private const string TyMagazaListesiUrl = "https://panel.example/opencart_pazaryeri_entegrasyonu/trendyol_aboneligi_bitmemis_magazalar.php";
+        private Timer_islemleri timerIslemleri;
+        private bool timerCalisiyor;
+        private bool _isClosing;
+        private bool _tamStokGuncellemeParalelCalisiyor;
+        private int _soruZinciriCalisiyor;
+        private GorevKuyruguYoneticisi gorevKuyrugu;
+        private KayanYaziControl kayanYaziControl;
+        private System.Timers.Timer _stockPriceTimer;
+        private System.Timers.Timer _mobilCevapTimer;
+        private OtoStokFiyat _otoStokFiyat;
+        private HepsiburadaMagazaManager _magazaManager;
+        private Baglanti Baglanti;
+        private Log_kayitlari Log_kayitlari;
+        private Musteriler Musteriler;
+        private GoogleDriveYedeklemeHizmeti GoogleDriveYedeklemeHizmeti;
+        // Diğer bölümlerin türlerindeki alanlar Ana_form.Pencereler.cs'tedir.
+
         // ==== HEPSİBURADA ÖZET PANELİ — ilerleme + ele çalışanlar ====
         private volatile string _hbIlerleme = "";
         private readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _hbElleCalisanlar =
@@ -436,7 +455,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (Urunler_formu == null || Urunler_formu.IsDisposed)
             {
-                Urunler_formu = new Urunler_formu();
+                Urunler_formu = new Urun_listesi();
                 Urunler_formu.Show();
             }
             else
@@ -450,7 +469,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (Kategori_islemleri == null || Kategori_islemleri.IsDisposed)
             {
-                Kategori_islemleri = new Kategori_islemleri();
+                Kategori_islemleri = new Urun_bazli_kategori_eslestirme();
                 Kategori_islemleri.Show();
             }
             else
@@ -464,7 +483,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (Markalar == null || Markalar.IsDisposed)
             {
-                Markalar = new Markalar();
+                Markalar = new Marka_eslestirme();
                 Markalar.Show();
             }
             else
@@ -546,7 +565,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             ekledik = true;
                             string tedarikciAdi = line.Substring(5).Trim();
                             var tedarikciItem = new ToolStripMenuItem("Tedarikçi: " + tedarikciAdi);
-                            tedarikciItem.Tag = new { magazaAdi, magazaId, tedarikciAdi, apiKey, apiSecretKey };
+                            tedarikciItem.Tag = new { MagazaAdi = magazaAdi, MagazaId = magazaId, Tedarikci = tedarikciAdi, ApiKey = apiKey, ApiSecretKey = apiSecretKey };
                             tedarikciItem.Click += TedarikciItem_Click;
                             magazaItem.DropDownItems.Add(tedarikciItem);
                         }

@@ -607,7 +607,7 @@ LIMIT 1;";
             {
                 try
                 {
-                    var json = await api.ListingYamaAsync(sku, govde).ConfigureAwait(false);
+                    var json = await api.ListingYamaAsync(sku, govde, CancellationToken.None).ConfigureAwait(false);
 
                     string durum = json?["status"]?.ToString() ?? "";
 

@@ -59,6 +59,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private async void Amazon_eslestirme_inceleme_Load(object sender, EventArgs e)
         {
+            // Kararlar Amazon yerel veritabanında; ilk açılışta tablolar henüz yoksa kurulur.
+            await AmazonYerelDb.EnsureDatabaseAsync();
             cmbDurum.Items.AddRange(new object[] { "Kararsız (onay bekleyen)", "Eşleşti", "Bulunamadı", "Tümü" });
             cmbDurum.SelectedIndex = 0;
             try

@@ -2,12 +2,6 @@ using Google.Apis.Drive.v3;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.BaseInterface;
-using Opencart_Pazaryeri_Entegrasyonu.Desi_Duzenleme;
-using Opencart_Pazaryeri_Entegrasyonu.DesiUygulama;
-using Opencart_Pazaryeri_Entegrasyonu.Entegrasyon;
-using Opencart_Pazaryeri_Entegrasyonu.Kategori_Eslestirme;
-using Opencart_Pazaryeri_Entegrasyonu.Pazaryerleri_Genel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,6 +20,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Ana_form : Form
     {
+        private bool _birlesikMenuKuruldu;
+
         // Birleşik pazaryeri menüsü bir kez kurulur
         private void EnsureBirlesikPazaryeriMenu()
         {
@@ -145,6 +141,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
             catch { }
         }
+
+        private Pazarama_magaza_ekle Pazarama_magaza_ekle;
 
         // Pazarama mağaza ekleme formunu açar ya da öne getirir
         private void toolStripMenuItem24_Click(object sender, EventArgs e)

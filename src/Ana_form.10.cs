@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
 using Microsoft.Web.WebView2.WinForms;
@@ -16,21 +15,10 @@ using Microsoft.Web.WebView2.Core;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PazarApi.PazarApiAction.Models;
-using Renci.SshNet;
-using Renci.SshNet.Sftp;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using static Opencart_Pazaryeri_Entegrasyonu.XmlServer;
-using Opencart_Pazaryeri_Entegrasyonu.Entegrasyon_DosyaAc;
-using ClosedXML.Excel;
 using System.Security.Cryptography;
-using static Opencart_Pazaryeri_Entegrasyonu.BaseApiService;
 using static Opencart_Pazaryeri_Entegrasyonu.Ana_form;
-using static Opencart_Pazaryeri_Entegrasyonu.TrendyolForm;
-using Opencart_Pazaryeri_Entegrasyonu.Forms;
-using Java.Lang;
 using Exception = System.Exception;
-using Opencart_Pazaryeri_Entegrasyonu.OpenCart_Entegrasyon;
 using System.IO.Compression;
 using System.Threading;
 
@@ -140,10 +128,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // timer2_Tick.
                 dynamic tag = taskItem.Tag;
 
-                string magazaAdi = tag.MagazaAdi;
-                string magazaId = tag.MagazaId;
-                string apiKey = tag.ApiKey;
-                string apiSecretKey = tag.ApiSecretKey;
+                string magazaAdi = tag.magazaAdi;
+                string magazaId = tag.magazaId;
+                string apiKey = tag.apiKey;
+                string apiSecretKey = tag.apiSecretKey;
 
                 // This is reset for each store, so a failed login stops only that store's
                 // suppliers.
@@ -159,7 +147,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             break;
 
                         dynamic tag2 = supItem.Tag;
-                        string tedarikci = tag2.Tedarikci;
+                        string tedarikci = tag2.tedarikciAdi;
 
                         try
                         {

@@ -413,8 +413,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     string kategoriYolu = (rdr["kategori_yolu"]?.ToString() ?? "").Trim();
                                     if (!string.IsNullOrWhiteSpace(urunKodu))
                                     {
-                                        decimal sale = ParseDec(rdr["fiyat"]);
-                                        decimal list = ParseDec(rdr["piyasa_fiyati"]);
+                                        decimal sale = PzKOndalikOku(rdr["fiyat"]);
+                                        decimal list = PzKOndalikOku(rdr["piyasa_fiyati"]);
 
                                         // Marka bilgisini urun_tablosu'ndan ara
                                         string urunMarka = await GetProductBrandFromUrunTablosuAsync(conn, tedarikci, urunKodu);
@@ -431,7 +431,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                 // and the parent's fiyat and piyasa_fiyati are not
                                                 // used for them. A variant price of 0 or less skips
                                                 // that variant.
-                                                decimal vSale = ParseDec(v.VarPrice);
+                                                decimal vSale = PzKOndalikOku(v.VarPrice);
 
                                                 if (vSale <= 0m)
                                                 {
@@ -912,7 +912,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         ToolStripMenuItem tedarikciItem =
                             new ToolStripMenuItem("Tedarikçi: " + tedarikci)
                             {
-                                Tag = ("Pazarama", magazaAdi, magazaId, tedarikci, apiKey, apiSecretKey)
+                                Tag = new { Platform = "Pazarama", MagazaAdi = magazaAdi, MagazaId = magazaId, Tedarikci = tedarikci, ApiKey = apiKey, ApiSecretKey = apiSecretKey }
                             };
                         tedarikciItem.Click += PazaramaTedarikciItem_Click;
 
@@ -934,13 +934,15 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             return itemsToAdd;
         }
 
+        private Trendyol_Arsivle_Sil Trendyol_Arsivle_Sil;
+
         // Trendyol arşivle/sil penceresini aç
         private void pictureBox16_Click(object sender, EventArgs e)
         {
             // Eğer pencere null ise veya zaten kapatılmışsa => yeni instance
             if (Trendyol_Arsivle_Sil == null || Trendyol_Arsivle_Sil.IsDisposed)
             {
-                Trendyol_Arsivle_Sil = new Trendyol_Arsivle_Sil();
+                Trendyol_Arsivle_Sil = new Trendyol_Arsivle_Sil { ArsivleVeSil = TrendyolArsivleVeSilAsync };
                 Trendyol_Arsivle_Sil.Show();
             }
             else

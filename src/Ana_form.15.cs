@@ -46,11 +46,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                         // Awaited one at a time, so this store's suppliers never update
                         // concurrently.
-                        await hepsiburada_manuel_stok_guncelleme(
+                        await HbElleKarsilastirmaliGuncelleAsync(
                             merchantId,
                             servisAnahtari,
                             magazaAdi,
-                            tedarikci);
+                            tedarikci,
+                            true);
 
                         UIThreadHelper.AppendTextSafe(richTextBox1,
                             $"[HB][PAR] {magazaAdi} → {tedarikci}: ✓ Tamamlandı.\r\n");

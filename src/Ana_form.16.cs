@@ -17,7 +17,6 @@ using System.Net.Http.Headers;
 using System.Security.Policy;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media.Effects;
 using Control = System.Windows.Forms.Control;

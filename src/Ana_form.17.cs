@@ -20,7 +20,6 @@ using System.Text.Json.Nodes;
 using OfficeOpenXml;
 using System.Runtime.CompilerServices;
 using System.Reflection;
-using EnumerableExtensions;
 
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -50,7 +49,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     try
                     {
                         UIThreadHelper.AppendTextSafe(richTextBox1, $"[HB][PAR] {magazaAdi} → {tedarikci}: Fiyat güncelleme başlıyor...\r\n");
-                        await hepsiburada_manuel_fiyat_guncelleme(merchantId, servisAnahtari, magazaAdi, tedarikci);
+                        await HbElleKarsilastirmaliGuncelleAsync(merchantId, servisAnahtari, magazaAdi, tedarikci, false);
                         UIThreadHelper.AppendTextSafe(richTextBox1, $"[HB][PAR] {magazaAdi} → {tedarikci}: ✓ Fiyat güncelleme tamamlandı.\r\n");
                     }
                     catch (Exception ex)
@@ -236,7 +235,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             {
                                 foreach (var v in variants)
                                 {
-                                    string variantBarcode = v.Barcode ?? "";
+                                    string variantBarcode = v.barcode ?? "";
 
                                     // Varyant barkod değiştirme seçeneği varsa aynı mantık
                                     if (kodAyar != null)

@@ -552,6 +552,9 @@ WHERE platform='Hepsiburada' AND magaza=@magaza AND tedarikci=@tedarikci AND uru
             catch { }
         }
 
+        private Idefix_magaza_ekle Idefix_magaza_ekle;
+        private Ciceksepeti_magaza_ekle Ciceksepeti_magaza_ekle;
+
         private void idefixMagazaEkleToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // A form opened with Show is disposed when it closes. So a closed window is created

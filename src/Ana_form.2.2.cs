@@ -4,7 +4,6 @@ using Microsoft.Web.WebView2.WinForms;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.views.Genel;
 using System;
 using System.IO;
 using System.Net.Http;

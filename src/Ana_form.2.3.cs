@@ -9,10 +9,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Media.TextFormatting;
 using static Opencart_Pazaryeri_Entegrasyonu.Ana_form;
-using static Opencart_Pazaryeri_Entegrasyonu.HepsiburadaYeniApi;
-using Ideasoft = Opencart_Pazaryeri_Entegrasyonu.Ana_form.Ideasoft;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

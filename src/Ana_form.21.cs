@@ -315,7 +315,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                                     var filteredVariants = new List<object>();
                                     for (int vi = 0; vi < variantDetails.Count; vi++)
                                     {
-                                        string vBc = GetVariantBarcode(variantDetails[vi]);
+                                        string vBc = KayittanBarkod(variantDetails[vi]);
                                         if (!string.IsNullOrWhiteSpace(vBc) && mappedBarcodes.Contains(vBc))
                                             filteredVariants.Add(variantDetails[vi]);
                                     }
@@ -328,16 +328,16 @@ LIMIT " + batchSize + " OFFSET " + offset;
 
                                     for (int v = 0; v < filteredVariants.Count; v++)
                                     {
-                                        string originalVariantBarcode = GetVariantBarcode(filteredVariants[v]);
+                                        string originalVariantBarcode = KayittanBarkod(filteredVariants[v]);
                                         // The blacklist and the mapping filter both use the
                                         // supplier's original variant barcode, never the rewritten
                                         // one.
                                         if (yasakliKodlar.Contains(originalVariantBarcode)) { tekNeden("Varyant bu mağazada kara listede: " + originalVariantBarcode); continue; }
                                         if (string.IsNullOrWhiteSpace(originalVariantBarcode)) { tekNeden("Varyant barkodu boş, atlandı."); continue; }
-                                        int vStock = GetVariantStock(filteredVariants[v]);
+                                        int vStock = KayittanStok(filteredVariants[v]);
                                         if (kritikStok > 0 && vStock <= kritikStok) { tekNeden("Varyant stoğu kritik eşiğin altında (stok=" + vStock + ", eşik=" + kritikStok + "): " + originalVariantBarcode); continue; }
                                         if (vStock <= 0) { tekNeden("Varyant stoğu 0: " + originalVariantBarcode); continue; }
-                                        decimal vBase = GetVariantPrice(filteredVariants[v]);
+                                        decimal vBase = KayittanFiyat(filteredVariants[v]);
                                         if (vBase <= 0) { tekNeden("Varyant fiyatı 0: " + originalVariantBarcode); continue; }
 
                                         decimal? vAdj = await GetAdjustedPriceAsync(connLocal, "Pazarama", magazaForDb, tedarikci, "kategori", kategoriYolu, vBase);

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
@@ -490,6 +489,8 @@ WHERE platform = @platform
             return result;
         }
 
+        private Urun_listesi Urun_listesi;
+
         private void pictureBox17_Click(object sender, EventArgs e)
         {
 
@@ -636,8 +637,8 @@ WHERE platform = @platform
                                 MagazaAdi = magazaAdi,
                                 MagazaId = magazaId,
                                 Tedarikci = tedarikciAdi,
-                                ApiKey = appKey,
-                                ApiSecretKey = appSecret
+                                AppKey = appKey,
+                                AppSecret = appSecret
                             };
 
                             tedarikciItem.Click += N11PriceStockTedarikciItem_Click;

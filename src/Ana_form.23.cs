@@ -378,7 +378,7 @@ LIMIT 1", klConn2))
                                     continue;
                                 }
 
-                                var productAttributes = await GetAttributesAsync(conn, eslesmeId);
+                                List<dynamic> productAttributes = await GetAttributesAsync(conn, eslesmeId);
 
                                 foreach (var variant in matchedVariants)
                                 {

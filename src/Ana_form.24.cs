@@ -8,14 +8,10 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 using System.Windows.Forms;
-using System.Windows.Forms.Integration;
 using FuzzySharp;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
-using GUI_PazarYeri_ENTEGRASYON;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -24,7 +20,6 @@ using OpenAI.Chat;
 
 
 using Color = System.Drawing.Color;
-using PazarEntegrasyon.Kategoriler.Model;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
@@ -504,6 +499,8 @@ LIMIT 1", conn))
 
 		return itemsToAdd;
 	}
+
+	private Urun_bazli_kategori_eslestirme Urun_bazli_kategori_eslestirme;
 
 	private void yapayZekaİleÜrünBazlıEşleştirmeToolStripMenuItem_Click(object sender, EventArgs e)
 	{

@@ -10,14 +10,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static Opencart_Pazaryeri_Entegrasyonu.CiceksepetiUrunler;
-using static Opencart_Pazaryeri_Entegrasyonu.HepsiburadaUrunler;
-using static Opencart_Pazaryeri_Entegrasyonu.MagazaService;
-using static Opencart_Pazaryeri_Entegrasyonu.N11Urunler;
-using static Opencart_Pazaryeri_Entegrasyonu.PazaramaUrunler;
-using static Opencart_Pazaryeri_Entegrasyonu.PazaramaUrunler.PazaramaCategoryResponse;
-using static Opencart_Pazaryeri_Entegrasyonu.PttAvmUrunler;
-using static Opencart_Pazaryeri_Entegrasyonu.TrendyolOzet;
 using Timer = System.Windows.Forms.Timer;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

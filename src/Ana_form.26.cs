@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Threading;
 
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
@@ -24,9 +23,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
 	public partial class Ana_form : System.Windows.Forms.Form
 	{
-		public System.Windows.Forms.RichTextBox richTextBox1;
+		// Amazon istekleri arası bekleme ve 429 sonrası tek beklemenin üst sınırı (ms).
+		private const int AmazonIstekArasiMs = 350;
 
-		private System.Windows.Forms.ContextMenuStrip contextMenuStripPazaryerleri;
+		private const int Amazon429TavanMs = 300000;
 
 		private const string AmazonAboneliksizUrl = "https://marketplace-api.example/amazon/amazon_aboneligi_bitmemis_magazalar.php";
 
@@ -48,7 +48,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
 		private Amazon_ayarlar Amazon_ayarlar;
 
-		private Amazon_tip_ozellikleri Amazon_tip_ozellikleri;
+		// Tip özellikleri penceresi: tamamlanamayan kartların özellik düzenleme ekranı.
+		private Amazon_urun_ozellik_duzenle Amazon_tip_ozellikleri;
 
 		private Amazon_urun_bazli_eslestirme Amazon_urun_bazli_eslestirme;
 
@@ -62,7 +63,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 		{
 			if (this.Amazon_tip_ozellikleri == null || this.Amazon_tip_ozellikleri.IsDisposed)
 			{
-				this.Amazon_tip_ozellikleri = new Amazon_tip_ozellikleri();
+				this.Amazon_tip_ozellikleri = new Amazon_urun_ozellik_duzenle();
 				this.Amazon_tip_ozellikleri.Show();
 			}
 			else
@@ -148,12 +149,14 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 				Amazon_surec_paneli p = new Amazon_surec_paneli(this);
 				p.Show();
 			};
+			pzAmazonMenuItem.DropDownItems.Add(ts);
 			pzAmazonMenuItem.DropDownItems.Add(amazonMagazaEkleToolStripMenuItem);
 			pzAmazonMenuItem.DropDownItems.Add(amazonUrunBazliToolStripMenuItem);
 			pzAmazonMenuItem.DropDownItems.Add(amazonUrunGonderToolStripMenuItem);
 			pzAmazonMenuItem.DropDownItems.Add(amazonStokFiyatToolStripMenuItem);
 			pzAmazonMenuItem.DropDownItems.Add(amazonTamStokFiyatToolStripMenuItem);
 			pzAmazonMenuItem.DropDownItems.Add(amazonTemizlikToolStripMenuItem);
+			pzAmazonMenuItem.DropDownItems.Add(amazonAyarlarToolStripMenuItem);
 			// Each opening clears and refills all three submenus, so stores or suppliers added
 			// meanwhile appear without a restart. This costs one store fetch per submenu.
 			pzAmazonMenuItem.DropDownOpening += new System.EventHandler(async delegate (object s, System.EventArgs e)
@@ -348,7 +351,32 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 			string tds = (string)info.Tedarikci?.ToString();
 			// updateStokBased: true selects the stock update, while the price item uses a separate
 			// handler.
-			await Task.Run(() => amazon_manuel_stok_fiyat_guncelleme(mAd, mId, tds, updateStokBased: true));
+			await Task.Run(() => amazon_manuel_stok_fiyat_guncelleme(mAd, mId, tds, stokMu: true));
+		}
+
+		private async void AmazonManuelFiyat_Click(object sender, System.EventArgs e)
+		{
+			System.Windows.Forms.ToolStripMenuItem item = sender as System.Windows.Forms.ToolStripMenuItem;
+			if (item?.Tag == null)
+			{
+				return;
+			}
+			dynamic info = item.Tag;
+			string mAd = (string)info.MagazaAdi?.ToString();
+			string mId = (string)info.MagazaId?.ToString();
+			string tds = (string)info.Tedarikci?.ToString();
+			await Task.Run(() => amazon_manuel_stok_fiyat_guncelleme(mAd, mId, tds, stokMu: false));
+		}
+
+		private async void AmazonTemizlikTedarikci_Click(object sender, System.EventArgs e)
+		{
+			System.Windows.Forms.ToolStripMenuItem item = sender as System.Windows.Forms.ToolStripMenuItem;
+			if (item?.Tag == null)
+			{
+				return;
+			}
+			dynamic info = item.Tag;
+			await AmazonTedarikciTumunuSilAsync((string)info.MagazaAdi?.ToString(), (string)info.MagazaId?.ToString(), (string)info.Tedarikci?.ToString());
 		}
 	}
 }

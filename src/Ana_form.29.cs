@@ -137,7 +137,7 @@ LIMIT " + CsFarkPaketBoyutu + " OFFSET " + offset;
 
                                     // Varyantı olan ürünlerde her varyant ayrı ürün olarak stok/fiyat/SKU eşlemesiyle
                                     // işlenir; varyantı olmayan ürünler urun_kodu üzerinden gönderilir.
-                                    var varyantlar = await GetVariantDetailsAsync(rConn, tedarikci, urunKodu);
+                                    List<(string VarUrunKodu, int Stok, string Fiyat)> varyantlar = await GetVariantDetailsAsync(rConn, tedarikci, urunKodu);
                                     if (varyantlar != null && varyantlar.Count > 0)
                                     {
                                         foreach (var v in varyantlar)
@@ -304,7 +304,7 @@ LIMIT " + CsFarkPaketBoyutu + " OFFSET " + offset;
 
                 // All collected messages go out in one feed call. Its three counts are reported as
                 // accepted, invalid and feed errors.
-                var (kabul, gecersiz, hata) = await AmazonFeedIleGonderAsync(api, etiket, feedMesajlari);
+                var (kabul, gecersiz, hata) = await AmazonListingFeedGonderAsync(api, feedMesajlari, etiket);
 
                 UIThreadHelper.AppendTextSafe(richTextBox1, etiket + " Tamamlandı. Kabul edilen: " + kabul + " | Geçersiz: " + gecersiz + " | Feed hatası: " + hata + " | Atlanan (Amazon'a hiç gönderilmemiş): " + atlanan + "\n");
             }

@@ -4,7 +4,6 @@ using Microsoft.Web.WebView2.WinForms;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.views.Genel;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -37,10 +36,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             List<string> trackingIdToplayici, RichTextBox logKutusu)
         {
             // The single code is wrapped in a case-insensitive set to reuse the bulk sender. The
-            // Excel report is switched off.
+            // inventory gate is switched off.
             await HepsiburadaUrunGonder(merchantId, servisAnahtari, magazaAdi, tedarikci,
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase) { urunKodu },
-                trackingIdToplayici, logKutusu, excelRaporuEkle: false);
+                trackingIdToplayici, logKutusu, envanterKapisi: false);
         }
 
         public async Task<string> CokluUrunKategoriBazliTrendyolaGonderAsync(
@@ -74,7 +73,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             if (tekilListe.Count == 0) return;
 
             await HepsiburadaUrunGonder(merchantId, servisAnahtari, magazaAdi, tedarikci,
-                tekilListe, trackingIdToplayici, logKutusu, excelRaporuEkle: false,
+                tekilListe, trackingIdToplayici, logKutusu, envanterKapisi: false,
                 nedenToplayici: nedenToplayici, barkodToplayici: skuToplayici);
         }
         #endregion

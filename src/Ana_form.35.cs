@@ -18,8 +18,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
-using static Opencart_Pazaryeri_Entegrasyonu.AppSettings;
-using static Opencart_Pazaryeri_Entegrasyonu.LogManager;
 using Opencart_Pazaryeri_Entegrasyonu;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -37,9 +35,22 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// </summary>
         private const int TopluKodParcasi = 400;
 
-        public RichTextBox richTextBox1;
+        /// <summary>Trendyol'a gönderilen azami stok.</summary>
+        private const int TyAzamiStok = 20000;
 
-        static readonly HttpClient client;
+        /// <summary>Hepsiburada'ya tek istekte gönderilen azami kayıt.</summary>
+        private const int HbPartiBoyutu = 3000;
+
+        /// <summary>Kapat-sil turları arasında beklenen saniye.</summary>
+        private const int HbKapatSilBeklemeSn = 20;
+
+        /// <summary>Trendyol ürün listesi ({0}: satıcı kimliği).</summary>
+        private const string TyEnvanterUcu = "https://apigw.trendyol.com/integration/product/sellers/{0}/products/approved";
+
+        /// <summary>Trendyol stok ve fiyat güncelleme ({0}: satıcı kimliği).</summary>
+        private const string TyStokFiyatUcu = "https://apigw.trendyol.com/integration/inventory/sellers/{0}/products/price-and-inventory";
+
+
         /// <summary>En son hangi HB aşamasında olunduğu.</summary>
         private static string _hbDuzenlenecekAsama;
 

@@ -1,7 +1,6 @@
 using FuzzySharp;
 using FuzzySharp.PreProcess;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -21,12 +20,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Forms;
-using System.Windows.Forms.Integration;
-using System.Windows.Media;
-using DrawingColor = System.Drawing.Color;
-using WinForms = System.Windows.Forms;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -1,13 +1,9 @@
 using FuzzySharp;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.BusinessLogics;
-using Opencart_Pazaryeri_Entegrasyonu.Models;
-using Opencart_Pazaryeri_Entegrasyonu.PazarYeriAyarları.DBAyarları;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -144,6 +140,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             UIThreadHelper.AppendTextSafe(richTextBox1, satir + "\n");
         }
+
+        private const string CsKarsilastirmaDosyasi = "ciceksepeti_karsilastirma.sqlite";
+        private static int _csKarsilastirmaAktif;
+        private const string CsKarsilastirmaDb =
+            "Data Source=" + CsKarsilastirmaDosyasi + ";Version=3;Journal Mode=WAL;Synchronous=Off;BusyTimeout=120000;";
+        // ÇiçekSepeti ilan listesinin sayfa boyutu.
+        private const int CsIlanSayfaBoyutu = 60;
 
         private static bool CsKarsilastirmaDosyasiniSil()
         {

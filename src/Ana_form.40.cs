@@ -22,10 +22,8 @@ using System.Security.Cryptography;
 using System.Drawing.Drawing2D;
 using System.Net.WebSockets;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
-using DriveFile = Google.Apis.Drive.v3.Data.File;
 
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -278,7 +276,7 @@ ORDER BY rowid", klConn))
                                             sayac.OrnekKodlar.Add(anaKod);
 
                                         // Varyantlar (kod, stok, fiyat)
-                                        var vlar = KVaryantlariOku(klCmd, urunKodu);
+                                        List<(string Kod, int Stok, string Fiyat)> vlar = KVaryantlariOku(klCmd, urunKodu);
 
                                         // A product without variants is matched on its own
                                         // rewritten code.

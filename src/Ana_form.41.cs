@@ -18,9 +18,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public partial class Ana_form : Form
     {
         // --- İdefix süreci: ilan karşılaştırma ---
-        private const string IdxKarsilastirmaDb = "Data Source=idefix_karsilastirma.sqlite;Version=3;Journal Mode=WAL;Synchronous=Off;BusyTimeout=120000;";
+        private const string IdxKarsilastirmaDosyasi = "idefix_karsilastirma.sqlite";
+        private static int _idxKarsilastirmaAktif;
+        private const string IdxKarsilastirmaDb = "Data Source=" + IdxKarsilastirmaDosyasi + ";Version=3;Journal Mode=WAL;Synchronous=Off;BusyTimeout=120000;";
         private const int IdxPaketAraligiMs = 3000;
-        private const int TopluKodParcasi = 400;
 
         // Hedef (ürün × varyant) seti: ürün-kaynak ve pazaryeri-ilan (websitesi SQLite) bilgilerinden kurulur;
         // sağlayıcı API'sine GİTMEZ. Kodlar (varyant/rastgele barkod/ana-ürün) dönüştürülür, hedefler idx_hedef tablosuna yazılır. Döner: (taranan, ilanı-olan, kâr-oranı-yok).
@@ -213,7 +214,7 @@ ORDER BY rowid", klConn))
                                         string anaKod = kodUret(urunKodu, false);
                                         if (sonuc.OrnekKodlar.Count < 3 && !string.IsNullOrWhiteSpace(anaKod)) sonuc.OrnekKodlar.Add(anaKod);
 
-                                        var varyantlar = KVaryantlariOku(klCmd, urunKodu);
+                                        List<(string kod, int stok, string taban)> varyantlar = KVaryantlariOku(klCmd, urunKodu);
 
                                         if (varyantlar.Count == 0)
                                         {

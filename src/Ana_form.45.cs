@@ -380,6 +380,27 @@ SELECT COUNT(*) FROM (SELECT anahtar FROM ty_hedef WHERE magaza = @m GROUP BY an
             // The category price cache lives for one supplier only and uses ordinal
             // (case-sensitive) keys.
             var fiyatOnbellek = new Dictionary<string, decimal?>(StringComparer.Ordinal);
+            // Kâr oranı zinciri (kategori → marka → aralıklı → sabit); sonuç bu tedarikçi boyunca önbellekte tutulur.
+            async Task<decimal?> TyKategoriFiyatiAsync(Dictionary<string, decimal?> onbellek, string kategori, string marka, decimal ham)
+            {
+                string anahtar = kategori + "|" + marka + "|" + ham.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                if (onbellek.TryGetValue(anahtar, out decimal? f)) return f;
+                f = await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "kategori", kategori, ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "marka", marka, ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "tip", "Aralıklı", ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "tip", "Sabit", ham).ConfigureAwait(false);
+                onbellek[anahtar] = f;
+                return f;
+            }
+            // Kod değiştirme ayarı: rastgele kod varsa kayıtlı yeni kod, yoksa ön/arka ek; varyant
+            // barkodu yalnız "evet" ayarında değişir.
+            string TyTekBarkod(string kod, bool varyant)
+            {
+                kod = (kod ?? "").Trim();
+                if (kod.Length == 0 || (varyant && !varyantDegistir)) return kod;
+                if (rastgele) { string y = db.YeniKod(kod); return string.IsNullOrWhiteSpace(y) ? kod : y.Trim(); }
+                return (onKodVar ? kodAyar.OnKod : "") + kod + (arkaKodVar ? kodAyar.ArkaKod : "");
+            }
             int uretilen = 0;
             int urunSayisi = 0;
             int gecerliFiyatli = 0;

@@ -388,6 +388,27 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                       : new Dictionary<string, string>(StringComparer.Ordinal);
             var varyantlar = TyVaryantlariOku(conn, tedarikci);
             var fiyatOnbellek = new Dictionary<string, decimal?>(StringComparer.Ordinal);
+            // Kâr oranı zinciri (kategori → marka → aralıklı → sabit); sonuç bu tedarikçi boyunca önbellekte tutulur.
+            async Task<decimal?> TyListeFiyat(string kategori, string marka, decimal ham)
+            {
+                string anahtar = kategori + "|" + marka + "|" + ham.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                if (fiyatOnbellek.TryGetValue(anahtar, out decimal? f)) return f;
+                f = await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "kategori", kategori, ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "marka", marka, ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "tip", "Aralıklı", ham).ConfigureAwait(false)
+                    ?? await GetAdjustedPriceAsync(conn, "Trendyol", magazaForDb, tedarikci, "tip", "Sabit", ham).ConfigureAwait(false);
+                fiyatOnbellek[anahtar] = f;
+                return f;
+            }
+            // Kod değiştirme ayarı: rastgele kod varsa kayıtlı yeni kod, yoksa ön/arka ek; varyant
+            // barkodu yalnız "evet" ayarında değişir.
+            string TyKodUret(string kod, bool varyant)
+            {
+                kod = (kod ?? "").Trim();
+                if (kod.Length == 0 || (varyant && !varyantDegistir)) return kod;
+                if (rastgele) { string y = yeniKodlar.TryGetValue(kod, out var yk) ? yk : null; return string.IsNullOrWhiteSpace(y) ? kod : y.Trim(); }
+                return (onKodVar ? kodAyar.OnKod : "") + kod + (arkaKodVar ? kodAyar.ArkaKod : "");
+            }
 
             // All rows are read first, so the reader is closed before the per-row awaits below.
             var rows = new List<object[]>();

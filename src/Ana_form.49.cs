@@ -17,7 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static System.Net.Mime.MediaTypeNames;
-using Opencart_Pazaryeri_Entegrasyonu.Services.AI;
 using System.Reflection.Emit;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -6,7 +6,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using OfficeOpenXml.Drawing.Slicer.Style;
 using OpenAI;
 using OpenAI.Batch;
 using OpenAI.Chat;
@@ -109,7 +108,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (Pazaryeri_urunler == null || Pazaryeri_urunler.IsDisposed)
             {
-                Pazaryeri_urunler = new Pazaryeri_urunler();
+                Pazaryeri_urunler = new UrunListesiPazaryeri();
                 Pazaryeri_urunler.Show();
             }
             else
@@ -204,14 +203,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     if (grandParentMenuItem == ürünGüncelleToolStripMenuItem)
                     {
                         UIThreadHelper.AppendTextSafe(richTextBox1, "Ürün bilgisi güncelleme (fiyat/stok gönderilmeyecek) başlatıldı.");
-                        await Task.Run(async () =>
-                        {
-                            UIThreadHelper.AppendTextSafe(richTextBox1, $"Ürün Güncelle...");
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "[Hepsiburada] Ürün güncelleme işlemleri başlatıldı.");
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "[Hepsiburada] Ürünler çekiliyor...");
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "[Hepsiburada] Toplam 0 adet ürün bulundu. Gönderilebilecek ürün yok.");
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "[Hepsiburada] Ürün güncelleme işlemleri tamamlandı.");
-                        });
+                        await Task.Run(new TrendyolGorevKapsami { form1 = this, magazaAdi = magazaAdi, magazaId = magazaId, tedarikciName = tedarikciName, apiKey = apiKey, apiSecretKey = apiSecretKey }.UrunGuncelleAsync);
                         return;
                     }
 
@@ -257,10 +249,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             }
                         }
 
-                        await Task.Run(async () =>
-                        {
-                            await Task.Delay(250);
-                        });
+                        await Task.Run(new TrendyolGorevKapsami { form1 = this, magazaAdi = magazaAdi, magazaId = magazaId, tedarikciName = tedarikciName, apiKey = apiKey, apiSecretKey = apiSecretKey }.JsonOlusturAsync);
 
                         return;
                     }
@@ -268,11 +257,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     if (grandParentMenuItem == arşivleSilToolStripMenuItem)
                     {
                         UIThreadHelper.AppendTextSafe(richTextBox1, "Arşivleme / Silme işlemi başlatıldı.");
-                        await Task.Run(async () =>
-                        {
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "Ürünler aranıyor...");
-                            UIThreadHelper.AppendTextSafe(richTextBox1, "Aradığınız ürün bulunamadı.");
-                        });
+                        await Task.Run(new TrendyolGorevKapsami { form1 = this, magazaAdi = magazaAdi, magazaId = magazaId, tedarikciName = tedarikciName, apiKey = apiKey, apiSecretKey = apiSecretKey }.ArsivleVeSilAsync);
                         return;
                     }
 
@@ -380,7 +365,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (Kategori_eslestirme == null || Kategori_eslestirme.IsDisposed)
             {
-                Kategori_eslestirme = new Kategori_eslestirme();
+                Kategori_eslestirme = new Urun_bazli_kategori_eslestirme();
                 Kategori_eslestirme.Show();
             }
             else

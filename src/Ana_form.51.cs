@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceModel;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -30,12 +29,9 @@ using OpenAI.Chat;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
 using Google.Apis.Services;
-using TrendyolKategoriNitelik;
 using TextBox = System.Windows.Forms.TextBox;
 using CheckBox = System.Windows.Forms.CheckBox;
 using RichTextBox = System.Windows.Forms.RichTextBox;
-using Onizleme = Opencart_Pazaryeri_Entegrasyonu.Services.TrendyolOnizleme.Onizleme;
-using Eslesme = Opencart_Pazaryeri_Entegrasyonu.Services.NitelikKategoriEslesmeKayit.Eslesme;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -302,7 +302,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             return sonuc;
         }
 
-        private static TopluGonderimSonucu TopluGonderilmedi(string urunKodu, IEnumerable<string> sebepler, string varsayilan)
+        private static TopluGonderimSonucu TopluGonderilmedi(string urunKodu, IEnumerable<string> sebepler, string varsayilan = null)
         {
             // Blank reasons are dropped and duplicates are removed case sensitively. At most 4 are
             // kept, and varsayilan is used when none remain.

@@ -3,9 +3,6 @@ using Microsoft.Web.WebView2.Core;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_API;
-using Opencart_Pazaryeri_Entegrasyonu.FormSatışDestek;
-using Opencart_Pazaryeri_Entegrasyonu.My_Custom_Control;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using System;
 using System.Collections.Generic;
@@ -286,9 +283,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu {
                         string tedarikciAdi = line.Substring(5).Trim();
 
                         var t = new ToolStripMenuItem($"Tedarikçi: {tedarikciAdi}");
-                        // The tuple order is platform, store name, store id, supplier, key,
-                        // secret. The click handler receives these values only through this Tag.
-                        t.Tag = Tuple.Create("İdefix", magazaAdi, magazaId, tedarikciAdi, apiKey, apiSecretKey);
+                        // The click handler receives these values only through this Tag.
+                        t.Tag = new { Platform = "İdefix", MagazaAdi = magazaAdi, MagazaId = magazaId, Tedarikci = tedarikciAdi, ApiKey = apiKey, ApiSecretKey = apiSecretKey };
                         t.Click += IdefixTedarikciItem_Click;
 
                         magazaItem.DropDownItems.Add(t);
@@ -343,8 +339,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu {
                         string tedarikciAdi = line.Substring(5).Trim();
 
                         var t = new ToolStripMenuItem($"Tedarikçi: {tedarikciAdi}");
-                        // Both manual items share this one tuple instance as their Tag.
-                        var tedarikciTag = Tuple.Create("İdefix", magazaAdi, magazaId, tedarikciAdi, apiKey, apiSecretKey);
+                        // Both manual items share this one object as their Tag.
+                        var tedarikciTag = new { Platform = "İdefix", MagazaAdi = magazaAdi, MagazaId = magazaId, Tedarikci = tedarikciAdi, ApiKey = apiKey, ApiSecretKey = apiSecretKey };
                         var manualStok = new ToolStripMenuItem("Stok Güncelle (Manuel)");
                         manualStok.Tag = tedarikciTag;
                         manualStok.Click += IdefixManuelStok_Click;

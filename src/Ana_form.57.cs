@@ -472,7 +472,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                     hizliListe.RemoveRange(0, take);
                     try
                     {
-                        var hizliYanit = await api.HizliUrunEkleAsync(hizliPayload);
+                        var hizliYanit = await api.HizliUrunEkleAsync(hizliPayload, System.Threading.CancellationToken.None);
                         // The batch id is accepted either at the top level or under data.
                         var _hizliBatchId = hizliYanit?["batchRequestId"]?.ToString()
                             ?? ((JToken?)hizliYanit)?.SelectToken("data.batchRequestId")?.ToString();
@@ -527,7 +527,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                                 UIThreadHelper.AppendTextSafe(rtbIdxLog,
                                     $"[HAM İSTEK] products (create):\n{products.ToString(Formatting.Indented)}\n[HAM-SON]\n");
                             }
-                            var resp = await api.UrunOlusturAsync(products);
+                            var resp = await api.UrunOlusturAsync(products, System.Threading.CancellationToken.None);
                             if (tekMod)
                             {
                                 // HAM YANIT — Idefix'in cevabı birebir JSON.
@@ -583,6 +583,47 @@ LIMIT " + batchSize + " OFFSET " + offset;
                 $"  Toplam gönderilen ürün: {sentCount}{Environment.NewLine}" +
                 $"  Fast-listing işleme alınan: {hizliKabul}" + (hizliHata > 0 ? $" | fast-listing hatalı: {hizliHata}" : "") + Environment.NewLine +
                 $"  Toplam süre: {swAll.Elapsed}" + Environment.NewLine);
+        }
+
+        // İdefix ürün havuzu (pool/create) için bir ürün kaydı.
+        private static JObject BuildIdefixProductObject(string barkod, int stok, decimal satisFiyati, decimal listeFiyati,
+            JArray ozellikler, string urunAdi, string aciklama, int desi, int kdv, string anaUrunKodu,
+            JArray gorseller, long markaId, long kategoriId, long? kargoFirmaId)
+        {
+            var urun = new JObject
+            {
+                ["barcode"] = barkod,
+                ["title"] = urunAdi,
+                ["productMainId"] = anaUrunKodu,
+                ["brandId"] = markaId,
+                ["categoryId"] = kategoriId,
+                ["inventoryQuantity"] = stok,
+                ["vendorStockCode"] = barkod,
+                ["desi"] = desi,
+                ["price"] = satisFiyati,
+                ["comparePrice"] = listeFiyati,
+                ["vatRate"] = kdv,
+                ["description"] = aciklama,
+                ["images"] = gorseller,
+                ["attributes"] = ozellikler
+            };
+            if (kargoFirmaId.HasValue) urun["cargoCompanyId"] = kargoFirmaId.Value;
+            return urun;
+        }
+
+        // GetAttributesAsync / GetVariantAttributesAsync satırlarını İdefix özellik dizisine çevirir.
+        private static JArray BuildIdefixAttributesArray(IEnumerable<object> ozellikler)
+        {
+            var dizi = new JArray();
+            foreach (var o in ozellikler ?? new List<object>())
+            {
+                var j = JObject.FromObject(o);
+                var oz = new JObject { ["attributeId"] = j["attributeId"] };
+                if (!string.IsNullOrWhiteSpace(j["attributeValueId"]?.ToString())) oz["attributeValueId"] = j["attributeValueId"];
+                else oz["customAttributeValue"] = j["customValue"];
+                dizi.Add(oz);
+            }
+            return dizi;
         }
     }
 }

@@ -147,11 +147,11 @@ LIMIT " + 100 + " OFFSET " + offset;
                                         foreach (var (vUrunKodu, vStok, vFiyat) in variants)
                                         {
                                             // Codes that resolve to an empty barcode are skipped,
-                                            // so nothing is sent for them. allowInsert is false
+                                            // so nothing is sent for them. eksikseUret is false
                                             // here.
                                             string barkod = await ResolveIdefixProductCodeAsync(
                                                 conn, magazaForDb, tedarikci, vUrunKodu,
-                                                isVariant: true, allowInsert: false);
+                                                isVariant: true, eksikseUret: false);
                                             if (string.IsNullOrWhiteSpace(barkod)) continue;
 
                                             int vStokFinal = vStok;
@@ -173,7 +173,7 @@ LIMIT " + 100 + " OFFSET " + offset;
                                     {
                                         string barkod = await ResolveIdefixProductCodeAsync(
                                             conn, magazaForDb, tedarikci, urunKodu,
-                                            isVariant: false, allowInsert: false);
+                                            isVariant: false, eksikseUret: false);
                                         if (string.IsNullOrWhiteSpace(barkod)) continue;
 
                                         items.Add(new JObject
@@ -340,7 +340,7 @@ LIMIT " + 100 + " OFFSET " + offset;
 
                                             string barkod = await ResolveIdefixProductCodeAsync(
                                                 conn, magazaForDb, tedarikci, vUrunKodu,
-                                                isVariant: true, allowInsert: false);
+                                                isVariant: true, eksikseUret: false);
                                             if (string.IsNullOrWhiteSpace(barkod)) continue;
 
                                             // price and comparePrice always carry the same
@@ -374,7 +374,7 @@ LIMIT " + 100 + " OFFSET " + offset;
 
                                         string barkod = await ResolveIdefixProductCodeAsync(
                                             conn, magazaForDb, tedarikci, urunKodu,
-                                            isVariant: false, allowInsert: false);
+                                            isVariant: false, eksikseUret: false);
                                         if (string.IsNullOrWhiteSpace(barkod)) continue;
 
                                         items.Add(new JObject

@@ -140,8 +140,8 @@ LIMIT 100 OFFSET " + offset.ToString();
                                                 magazaForDb,
                                                 tedarikci,
                                                 v.OptionCode,
-                                                preferVariantCode: true,
-                                                allowAnyMatch: false);
+                                                isVariant: true,
+                                                eksikseUret: false);
 
                                             // A variant with no matching marketplace code is
                                             // skipped without a log line.
@@ -179,8 +179,8 @@ LIMIT 100 OFFSET " + offset.ToString();
                                             magazaForDb,
                                             tedarikci,
                                             urunKodu,
-                                            preferVariantCode: false,
-                                            allowAnyMatch: false);
+                                            isVariant: false,
+                                            eksikseUret: false);
 
                                         // A product whose marketplace code cannot be resolved is
                                         // left out silently.
@@ -219,7 +219,7 @@ LIMIT 100 OFFSET " + offset.ToString();
                         }
                         try
                         {
-                            await csApi.StokFiyatGuncelleAsync(ciceksepetiChunk);
+                            await csApi.StokFiyatGuncelleAsync(ciceksepetiChunk, System.Threading.CancellationToken.None);
                             toplam += chunk.Count;
                             richTextBox1.AppendTextSafe($"[CS-STOK] {magazaAdi}/{tedarikci} → {chunk.Count} kayıt gönderildi.\n");
                         }
@@ -334,8 +334,8 @@ LIMIT 100 OFFSET " + offset.ToString();
                                                 magazaForDb,
                                                 tedarikci,
                                                 v.OptionCode,
-                                                preferVariantCode: true,
-                                                allowAnyMatch: false);
+                                                isVariant: true,
+                                                eksikseUret: false);
 
                                             if (string.IsNullOrWhiteSpace(varyantPazarUrunKodu))
                                             {
@@ -373,8 +373,8 @@ LIMIT 100 OFFSET " + offset.ToString();
                                         magazaForDb,
                                         tedarikci,
                                         urunKodu,
-                                        preferVariantCode: false,
-                                        allowAnyMatch: false);
+                                        isVariant: false,
+                                        eksikseUret: false);
 
                                     if (!string.IsNullOrWhiteSpace(urunPazarUrunKodu))
                                     {
@@ -404,7 +404,7 @@ LIMIT 100 OFFSET " + offset.ToString();
                     }
                     try
                     {
-                        await csApi.StokFiyatGuncelleAsync(ciceksepetiChunk);
+                        await csApi.StokFiyatGuncelleAsync(ciceksepetiChunk, System.Threading.CancellationToken.None);
                         toplam += chunk.Count;
                         richTextBox1.AppendTextSafe($"[CS-FIYAT] {magazaAdi}/{tedarikci} → {chunk.Count} kayıt gönderildi.\n");
                     }

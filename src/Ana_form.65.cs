@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Interop;
 using Newtonsoft.Json.Linq;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -664,6 +663,126 @@ LIMIT {batchSize} OFFSET {offset}";
                     $"  Kâr oranı olmadığı için atlanan: {sayac.KarYok} (Kâr Oranları) | kategori eşleştirmesi olmadığı için: {sayac.KategoriYok} (Kategori Eşleştir) | marka eşleştirmesi olmadığı için: {sayac.MarkaYok} (Marka Eşleştir)" + Environment.NewLine +
                 (yetkiDurdu ? "  Gönderim yetki/güvenlik hatası nedeniyle yarıda durduruldu." + Environment.NewLine : "") +
                 $"  Toplam süre: {swAll.Elapsed}" + Environment.NewLine);
+        }
+    
+
+        /// <summary>
+        /// The variant mapping of a category path must point at the Trendruum category the product
+        /// is mapped to now. Rows without a stored category id are not counted against it.
+        /// </summary>
+        private static async Task<bool> TrendruumVaryantKategorisiUyumluMuAsync(SQLiteConnection conn, string magazaForDb, string tedarikci, string kategoriYolu, string categoryId)
+        {
+            using (var cmd = new SQLiteCommand(@"
+SELECT COUNT(*) FROM varyant_eslestirme
+WHERE platform = 'Trendruum' AND magaza = @m AND tedarikci = @t AND kategori_yolu = @k
+  AND TRIM(COALESCE(platform_kategori_id, '')) <> '' AND TRIM(platform_kategori_id) <> @c;", conn))
+            {
+                cmd.Parameters.AddWithValue("@m", magazaForDb);
+                cmd.Parameters.AddWithValue("@t", tedarikci ?? "");
+                cmd.Parameters.AddWithValue("@k", kategoriYolu ?? "");
+                cmd.Parameters.AddWithValue("@c", (categoryId ?? "").Trim());
+                return Convert.ToInt64(await cmd.ExecuteScalarAsync()) == 0;
+            }
+        }
+
+        /// <summary>
+        /// Posts one package (≤100 products) to products/bulk. Products refused in the request are
+        /// logged and counted; the batch id of an accepted package is kept for result tracking.
+        /// Returns false only on an authorization/security failure, which stops the whole send.
+        /// </summary>
+        private async Task<bool> TrendruumParcaGonderAsync(Services.TrendruumApiClient api, JArray parca, List<string> etiketler, string magazaAdi, string tedarikci,
+            RichTextBox log, bool tekMod, TrendruumGonderimSayaci sayac, List<string> izlenecekBatchler, HashSet<string> raporlananRedler, List<string> batchIdToplayici)
+        {
+            JObject y;
+            try
+            {
+                y = await api.TopluUrunOlusturAsync(parca);
+            }
+            catch (Exception ex)
+            {
+                sayac.ParcaHatali++;
+                UIThreadHelper.AppendTextSafe(log, $"[TRR][ERR] {magazaAdi}/{tedarikci} paket gönderilemedi: {Services.GunlukMaskesi.Maskele(ex.Message)}\n");
+                return !TrendruumYetkiHatasiMi((ex as Services.TrendruumApiException)?.HttpKodu ?? 0, ex.Message);
+            }
+            int http = TrendruumHttpKodu(y);
+            if (!TrendruumYanitBasariliMi(y, http))
+            {
+                sayac.ParcaHatali++;
+                string hata = Services.TrendruumApiClient.HataMesaji(y);
+                UIThreadHelper.AppendTextSafe(log, $"[TRR][ERR] {magazaAdi}/{tedarikci} paket reddedildi ({string.Join(", ", etiketler.Take(3))}{(etiketler.Count > 3 ? "..." : "")}): {hata}\n");
+                return !TrendruumYetkiHatasiMi(http, hata);
+            }
+            sayac.ParcaGonderilen++;
+            int reddedilen = 0;
+            foreach (JToken r in (y["rejected"] as JArray) ?? new JArray())
+            {
+                reddedilen++;
+                int idx = TrendruumSayi(r["index"], -1);
+                string ad = idx >= 0 && idx < etiketler.Count ? etiketler[idx] : (TrendruumMetin(r["model_code"]) ?? "?");
+                string neden = TrendruumMetin(r["message"]) ?? TrendruumDiziMetni(r["errors"], " | ");
+                raporlananRedler.Add((TrendruumMetin(r["model_code"]) ?? ad) + "|" + neden);
+                UIThreadHelper.AppendTextSafe(log, $"[TRR][RED] {ad} → {TrendruumKisalt(Services.GunlukMaskesi.Maskele(neden), 500)}\n");
+            }
+            sayac.IstekteReddedilen += reddedilen;
+            sayac.KuyrugaAlinan += parca.Count - reddedilen;
+            string batchId = TrendruumMetin(y["batch_request_id"]);
+            if (batchId != null)
+            {
+                izlenecekBatchler.Add(batchId);
+                batchIdToplayici?.Add(batchId);
+            }
+            TrendruumUyarilariYaz(y["meta"] as JObject, log, "[TRR][UYARI] ");
+            if (tekMod)
+                UIThreadHelper.AppendTextSafe(log, $"[TRR] Paket kuyruğa alındı (batch: {batchId ?? "-"}).\n");
+            return true;
+        }
+
+        /// <summary>
+        /// Follows each batch id until Trendruum reports a final state, waiting along
+        /// TopluSorguMerdiveni for at most TopluAzamiBekleme, and counts the SKU results.
+        /// </summary>
+        private async Task TrendruumTopluSonuclariIzleAsync(Services.TrendruumApiClient api, List<string> batchler, Dictionary<string, string> modelAdlari,
+            HashSet<string> raporlananRedler, TrendruumGonderimSayaci sayac, string magazaAdi, string tedarikci, RichTextBox log, bool tekMod)
+        {
+            foreach (string batchId in batchler)
+            {
+                DateTime bitis = DateTime.Now + TopluAzamiBekleme;
+                JObject sonuc = null;
+                for (int adim = 0; DateTime.Now < bitis; adim++)
+                {
+                    await Task.Delay(TopluSorguMerdiveni[Math.Min(adim, TopluSorguMerdiveni.Length - 1)] * 1000);
+                    try
+                    {
+                        JObject y = await api.TopluIstekSonucuAsync(batchId);
+                        string durum = (TrendruumMetin(y["status"]) ?? "").ToLowerInvariant();
+                        if (durum == "completed" || durum == "failed") { sonuc = y; break; }
+                    }
+                    catch (Exception ex) when (TrendruumHizKoduKalibi.IsMatch(ex.Message)) { }
+                    catch (Exception ex)
+                    {
+                        UIThreadHelper.AppendTextSafe(log, $"[TRR][ERR] Toplu işlem {batchId} sorgulanamadı: {Services.GunlukMaskesi.Maskele(ex.Message)}\n");
+                        break;
+                    }
+                }
+                if (sonuc == null)
+                {
+                    sayac.SonucuBekleyen++;
+                    continue;
+                }
+                foreach (JToken it in (sonuc["items"] as JArray) ?? new JArray())
+                {
+                    string durum = (TrendruumMetin(it["status"]) ?? "").ToLowerInvariant();
+                    string model = TrendruumMetin(it["model_code"]) ?? "";
+                    string neden = TrendruumMetin(it["message"]) ?? TrendruumDiziMetni(it["errors"], " | ");
+                    if (durum == "success") { sayac.Basarili++; continue; }
+                    if (durum == "price_review") sayac.FiyatKontrolu++;
+                    else if (durum == "failed") sayac.Basarisiz++;
+                    else { sayac.Belirsiz++; continue; }
+                    if (!raporlananRedler.Add(model + "|" + neden)) continue;
+                    string ad = modelAdlari.TryGetValue(model, out string a) ? a : model;
+                    UIThreadHelper.AppendTextSafe(log, $"[TRR][{(durum == "failed" ? "RED" : "FİYAT KONTROLÜ")}] {ad} / {TrendruumMetin(it["barcode"]) ?? "?"} → {TrendruumKisalt(Services.GunlukMaskesi.Maskele(neden), 500)}\n");
+                }
+            }
         }
     }
 }

@@ -113,12 +113,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         stok = 0;
                                     }
 
-                                    var variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
+                                    List<(string Barcode, int Stock, string Price)> variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
                                     if (variants != null && variants.Count > 0)
                                     {
                                         foreach (var v in variants)
                                         {
-                                            string vBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, skipApiVerification: false);
+                                            string vBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, eksikseUret: false);
                                             // Variants whose marketplace code cannot be resolved
                                             // are dropped without a log entry.
                                             if (string.IsNullOrWhiteSpace(vBarcode)) continue;
@@ -142,7 +142,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     }
                                     else
                                     {
-                                        string barcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, skipApiVerification: false);
+                                        string barcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, eksikseUret: false);
                                         if (!string.IsNullOrWhiteSpace(barcode))
                                         {
                                             TrendruumSatirEkle(satirlar, sira, new JObject { ["barcode"] = barcode, ["stock"] = stok });
@@ -250,7 +250,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     decimal.TryParse(rdr["fiyat"]?.ToString() ?? "0", NumberStyles.Any, CultureInfo.InvariantCulture, out fiyat);
                                     string urunMarka = await GetProductBrandFromUrunTablosuAsync(conn, tedarikci, urunKodu);
 
-                                    var variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
+                                    List<(string Barcode, int Stock, string Price)> variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
                                     if (variants != null && variants.Count > 0)
                                     {
                                         foreach (var v in variants)
@@ -276,7 +276,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                 // variant, so no zero price is ever queued.
                                                 if (vAdj.HasValue && vAdj.Value > 0m)
                                                 {
-                                                    string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, skipApiVerification: false);
+                                                    string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, eksikseUret: false);
                                                     if (!string.IsNullOrWhiteSpace(priceBarcode))
                                                     {
                                                         TrendruumSatirEkle(satirlar, sira, new JObject { ["barcode"] = priceBarcode, ["price"] = vAdj.Value });
@@ -293,7 +293,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         if (!adj.HasValue) adj = await GetAdjustedPriceAsync(conn, "Trendruum", magazaForDb, tedarikci, "tip", "Sabit", fiyat);
                                         if (adj.HasValue && adj.Value > 0m)
                                         {
-                                            string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, skipApiVerification: false);
+                                            string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, eksikseUret: false);
                                             if (!string.IsNullOrWhiteSpace(priceBarcode))
                                             {
                                                 TrendruumSatirEkle(satirlar, sira, new JObject { ["barcode"] = priceBarcode, ["price"] = adj.Value });
@@ -432,12 +432,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                             stok = 0;
                                         }
 
-                                        var variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
+                                        List<(string Barcode, int Stock, string Price)> variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
                                         if (variants != null && variants.Count > 0)
                                         {
                                             foreach (var v in variants)
                                             {
-                                                string vBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, skipApiVerification: false);
+                                                string vBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, eksikseUret: false);
                                                 if (string.IsNullOrWhiteSpace(vBarcode)) continue;
                                                 int vStok = v.Stock;
 
@@ -458,7 +458,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         }
                                         else
                                         {
-                                            string barcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, skipApiVerification: false);
+                                            string barcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, eksikseUret: false);
                                             if (!string.IsNullOrWhiteSpace(barcode))
                                             {
                                                 hedef.Ekle(barcode, stok, null);
@@ -529,7 +529,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         decimal.TryParse(rdr["fiyat"]?.ToString() ?? "0", NumberStyles.Any, CultureInfo.InvariantCulture, out fiyat);
                                         string urunMarka = await GetProductBrandFromUrunTablosuAsync(conn, tedarikci, urunKodu);
 
-                                        var variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
+                                        List<(string Barcode, int Stock, string Price)> variants = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
                                         if (variants != null && variants.Count > 0)
                                         {
                                             foreach (var v in variants)
@@ -543,7 +543,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                     if (!vAdj.HasValue) vAdj = await GetAdjustedPriceAsync(conn, "Trendruum", magazaForDb, tedarikci, "tip", "Sabit", vBase);
                                                     if (vAdj.HasValue && vAdj.Value > 0m)
                                                     {
-                                                        string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, skipApiVerification: false);
+                                                        string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, v.Barcode, isVariant: true, eksikseUret: false);
                                                         if (!string.IsNullOrWhiteSpace(priceBarcode))
                                                         {
                                                             // The price pass stores 0 in the stock slot, and
@@ -562,7 +562,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                             if (!adj.HasValue) adj = await GetAdjustedPriceAsync(conn, "Trendruum", magazaForDb, tedarikci, "tip", "Sabit", fiyat);
                                             if (adj.HasValue && adj.Value > 0m)
                                             {
-                                                string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, skipApiVerification: false);
+                                                string priceBarcode = await ResolveTrendruumProductCodeAsync(conn, magazaForDb, tedarikci, urunKodu, isVariant: false, eksikseUret: false);
                                                 if (!string.IsNullOrWhiteSpace(priceBarcode))
                                                 {
                                                     hedef.Ekle(priceBarcode, 0, adj.Value);
@@ -592,6 +592,110 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 });
             }
             return farkli;
+        }
+    
+
+        /// <summary>
+        /// Stock counterpart of trendruum_manuel_fiyat_guncelleme: every stock row of the store and
+        /// supplier is sent (compared against ilanlar when a snapshot is given).
+        /// </summary>
+        private async Task trendruum_manuel_stok_guncelleme(string magazaAdi, string magazaId, string tedarikci, string apiKey, string apiSecretKey, TrrIlanSorgu ilanlar = null)
+        {
+            await _trendruumUpdateLock.WaitAsync();
+            try
+            {
+                var api = new Services.TrendruumApiClient(apiKey, apiSecretKey);
+                TrrKarsilastirmaSayaci ks = new TrrKarsilastirmaSayaci();
+                List<JObject> satirlar = await TrrStokSatirlariHazirlaAsync(magazaAdi, magazaId, tedarikci, ilanlar, ks);
+                var sayac = new TrendruumGuncellemeSayaci();
+                if (satirlar.Count > 0)
+                {
+                    await TrendruumTopluGuncellemeyiGonderAsync(api, satirlar, "[TRR-STOK]", magazaAdi, tedarikci, sayac);
+                }
+                if (ilanlar != null)
+                {
+                    foreach (JObject row in satirlar)
+                    {
+                        ilanlar.StokYaz(TrendruumMetin(row["barcode"]), TrendruumSayi(row["stock"], 0));
+                    }
+                }
+                UIThreadHelper.AppendTextSafe(this.richTextBox1, $"[TRR-STOK] {magazaAdi}/{tedarikci} tamamlandı.{TrrKarsilastirmaOzeti(ilanlar, ks, "stoğu")} Gönderilen kayıt: {sayac.Gonderilen} | uygulanan: {sayac.Uygulanan} | Trendruum'da bulunamayan: {sayac.Bulunamayan} | hatalı: {sayac.Hatali}\n");
+            }
+            catch (Exception ex)
+            {
+                UIThreadHelper.AppendTextSafe(this.richTextBox1, $"[TRR-STOK][ERR] {GunlukMaskesi.Maskele(ex.Message)}\n");
+            }
+            finally
+            {
+                _trendruumUpdateLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Adds a row once per barcode (ignoring case). A later row for the same barcode replaces
+        /// the earlier one in its original position.
+        /// </summary>
+        private static void TrendruumSatirEkle(List<JObject> satirlar, Dictionary<string, int> sira, JObject satir)
+        {
+            string barkod = TrendruumMetin(satir["barcode"]);
+            if (barkod == null) return;
+            if (sira.TryGetValue(barkod, out int i))
+            {
+                satirlar[i] = satir;
+                return;
+            }
+            sira[barkod] = satirlar.Count;
+            satirlar.Add(satir);
+        }
+
+        /// <summary>
+        /// Sends stock rows ({barcode, stock}) or price rows ({barcode, price}) in packages of
+        /// TopluGuncellemeSiniri. Per-row errors are counted as not found, in price review (held)
+        /// or failed; the first 20 are written to the log. An authorization failure stops the send.
+        /// </summary>
+        private async Task TrendruumTopluGuncellemeyiGonderAsync(TrendruumApiClient api, List<JObject> satirlar, string etiket, string magazaAdi, string tedarikci, TrendruumGuncellemeSayaci sayac)
+        {
+            bool stokMu = satirlar.Count > 0 && satirlar[0]["stock"] != null;
+            for (int bas = 0; bas < satirlar.Count; bas += TrendruumApiClient.TopluGuncellemeSiniri)
+            {
+                var paket = new JArray(satirlar.Skip(bas).Take(TrendruumApiClient.TopluGuncellemeSiniri));
+                JObject y;
+                try
+                {
+                    y = stokMu ? await api.StokGuncelleAsync(paket) : await api.FiyatGuncelleAsync(paket);
+                }
+                catch (Exception ex)
+                {
+                    sayac.Hatali += paket.Count;
+                    UIThreadHelper.AppendTextSafe(richTextBox1, etiket + "[ERR] " + magazaAdi + "/" + tedarikci + " → " + GunlukMaskesi.Maskele(ex.Message) + "\n");
+                    if (TrendruumYetkiHatasiMi((ex as TrendruumApiException)?.HttpKodu ?? 0, ex.Message)) return;
+                    continue;
+                }
+                int http = TrendruumHttpKodu(y);
+                if (!TrendruumYanitBasariliMi(y, http))
+                {
+                    sayac.Hatali += paket.Count;
+                    string hata = TrendruumApiClient.HataMesaji(y);
+                    UIThreadHelper.AppendTextSafe(richTextBox1, etiket + "[ERR] " + magazaAdi + "/" + tedarikci + " → " + hata + "\n");
+                    if (TrendruumYetkiHatasiMi(http, hata)) return;
+                    continue;
+                }
+                sayac.Gonderilen += paket.Count;
+                var hatalar = (y["errors"] as JArray) ?? new JArray();
+                foreach (JToken e in hatalar)
+                {
+                    string kodlar = TrendruumDiziMetni(e["codes"], ",");
+                    if (e["held"]?.Type == JTokenType.Boolean && e.Value<bool>("held")) sayac.Inceleme++;
+                    else if (kodlar.IndexOf("NOT_FOUND", StringComparison.OrdinalIgnoreCase) >= 0) sayac.Bulunamayan++;
+                    else sayac.Hatali++;
+                    if (sayac.YazilanHata++ < 20)
+                        UIThreadHelper.AppendTextSafe(richTextBox1, etiket + "[SATIR] " + (TrendruumMetin(e["barcode"]) ?? "?") + " → "
+                            + TrendruumKisalt(GunlukMaskesi.Maskele(TrendruumMetin(e["message"]) ?? kodlar), 300) + "\n");
+                }
+                sayac.Uygulanan += paket.Count - hatalar.Count;
+                TrendruumUyarilariYaz(y["meta"] as JObject, richTextBox1, etiket + "[UYARI] ");
+                if (bas + TrendruumApiClient.TopluGuncellemeSiniri < satirlar.Count) await Task.Delay(1000);
+            }
         }
     }
 }

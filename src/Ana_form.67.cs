@@ -21,7 +21,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Ana_form : Form
     {
-        private static readonly HttpClient client = new HttpClient();
 
         private static readonly string[] _soruCevapIcOnekleri = new[]
         {
@@ -44,7 +43,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private static readonly Dictionary<string, HashSet<string>> _hbEnvanterKumeOnbellek = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _hbEnvanterCekimKilitleri = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _hbKarsilastirmaKilitleri = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.Ordinal);
-        private static string _hbDuzenlenecekAsama = "";
         private static readonly CultureInfo _tr = new CultureInfo("tr-TR");
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _n11KarsilastirmaKilitleri = new ConcurrentDictionary<string, SemaphoreSlim>();
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _n11SaticiKilitleri = new ConcurrentDictionary<string, SemaphoreSlim>();
@@ -93,6 +91,25 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// </summary>
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _trrKarsilastirmaKilitleri = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);
         private static readonly object _trrKarsilastirmaSayacKilidi = new object();
+        // Karşılaştırma sürerken sayılan çalışan mağaza sayısı; sıfıra inince geçici dosya silinir.
+        private static int _trrKarsilastirmaAktif;
+        private const string TrrKarsilastirmaDb =
+            "Data Source=trendruum_karsilastirma.sqlite;Version=3;Journal Mode=WAL;Synchronous=Off;BusyTimeout=120000;";
+        private const string TrrHedefSemasi = @"
+CREATE TABLE IF NOT EXISTS trr_hedef (
+    magaza  TEXT NOT NULL,
+    anahtar TEXT NOT NULL,
+    sira    INTEGER NOT NULL,
+    barkod  TEXT NOT NULL,
+    stok    INTEGER,
+    fiyat   TEXT,
+    PRIMARY KEY (magaza, anahtar)
+);
+CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
+        // Trendruum rastgele ürün kodlarının (yeni_urun_kodlari) tutulduğu yerel veritabanı.
+        private const string TrendruumKodBaglantisi = "Data Source=trendruum.sqlite;Version=3;Journal Mode=WAL;BusyTimeout=15000;";
+        // Trendruum'a ürün başına gönderilen en fazla görsel sayısı.
+        private const int TrendruumGorselSiniri = 12;
 
         internal static decimal fbv(object val)
         {
@@ -389,17 +406,7 @@ CREATE TABLE IF NOT EXISTS trr_ilan (
     stok INTEGER NOT NULL,
     fiyat REAL NOT NULL,
     PRIMARY KEY (magaza, barkod)
-);
-CREATE TABLE IF NOT EXISTS trr_hedef (
-    magaza  TEXT NOT NULL,
-    anahtar TEXT NOT NULL,
-    sira    INTEGER NOT NULL,
-    barkod  TEXT NOT NULL,
-    stok    INTEGER,
-    fiyat   TEXT,
-    PRIMARY KEY (magaza, anahtar)
-);
-CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
+);" + TrrHedefSemasi;
                     komut.ExecuteNonQuery();
                 }
             }

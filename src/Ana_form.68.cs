@@ -10,7 +10,6 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Linq;
-using System.Windows.Markup;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Globalization;
@@ -115,6 +114,16 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 ["images"] = veri.imageArr,
                 ["Attributes"] = ozellikler
             };
+        }
+
+        // UrunJsonuOlustur'un okuduğu ürün bilgileri (Çiçeksepeti ürün gövdesindeki alanlar).
+        private sealed class xh
+        {
+            public string urunAdi;
+            public string mainProductCode;
+            public long categoryId;
+            public string aciklamaSon;
+            public JArray imageArr;
         }
 
     public class XmlAlanEslestirme

@@ -20,9 +20,6 @@ using OfficeOpenXml.Style;
 using OpenAI.Chat;
 using Opencart_Pazaryeri_Entegrasyonu.Properties;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
-using DriveFile = Google.Apis.Drive.v3.Data.File;
-using DriveFileList = Google.Apis.Drive.v3.Data.FileList;
-using DriveHttpMessage = Google.Apis.Drive.v3.DriveService.Scope;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
@@ -369,6 +366,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             public int Gonderilmeyen;
             public List<HbGonderimSonucu> Sonuclar = new List<HbGonderimSonucu>();
         }
+
+        /// <summary>Kapatılıp silinecek ilanın türü.</summary>
+        private enum HbKapatSilTur { Varyantsiz, Varyant, AnaKod }
 
         private sealed class HbKapatSilAday
         {

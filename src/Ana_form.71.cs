@@ -18,7 +18,6 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
-using Opencart_Pazaryeri_Entegrasyonu.ui;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

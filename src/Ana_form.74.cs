@@ -15,7 +15,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private sealed partial class aaq
         {
             // (ok, gövde, hata) — başarısız / sonu olmadan bitti → ok=false
-            private async Task<Tuple<bool, string, string>> SayfaCek(int off)
+            internal async Task<Tuple<bool, string, string>> SayfaCek(int off)
             {
                 // Each page holds at most 1000 listings. The caller advances the offset.
                 string url = "https://listing-external.hepsiburada.com/listings/merchantid/" + merchantId +
@@ -216,9 +216,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
         }
 
-        private sealed partial class adh
+        private sealed partial class ParcaGonderimKapsami
         {
-            public Ana_form mex;
+            public Ana_form form1;
             public string endpointUrl;
             public string apiKey;
             public string apiSecretKey;

@@ -11,7 +11,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// failed. Returns false when it is refused, the user declines, or the call only asked to
         /// stop a running sync.
         /// </summary>
-        private async Task<bool> TrendyolTamGuncellemeBaslatAsync(bool sadeceKontrol = false, bool topluCalisma = false)
+        private async Task<bool> TyTamGuncellemeBaslatAsync(bool sadeceKontrol = false, bool topluCalisma = false)
         {
             if (topluCalisma)
             {
@@ -68,7 +68,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 // Runs off the UI thread so the form stays responsive and can accept a stop
                 // request.
-                await System.Threading.Tasks.Task.Run(() => TrendyolStokFiyatCalistirAsync(sadeceKontrol, ct));
+                await System.Threading.Tasks.Task.Run(() => TyTumMagazalariEsitleAsync(sadeceKontrol, ct));
             }
             catch (OperationCanceledException)
             {

@@ -777,6 +777,8 @@ LIMIT 1", conn))
             return variant;
         }
 
+        private PttAVM_Magaza_Ekle PttAVM_Magaza_Ekle;
+
         private void toolStripMenuItem17_Click(object sender, EventArgs e)
         {
             // Keeps one store-add window. A closed window is disposed, so a fresh one is created
@@ -1042,6 +1044,17 @@ LIMIT 1", conn))
             }
 
             return itemsToAdd;
+        }
+
+        // Mağazanın API şifresi, üyenin mağaza listesinden ("[kullanıcı, mağaza]" anahtarıyla).
+        private string GetMagazaPassword(string platform, string magazaKey)
+        {
+            string json = System.Threading.Tasks.Task.Run(() =>
+                new PttavmMagazaManager(new HttpClient()).FetchRawPttavmMagazaDetailsAsync()).Result;
+            foreach (JToken m in JObject.Parse(json)["magazalar"] as JArray ?? new JArray())
+                if ("[" + m["kullanici_adi"] + ", " + m["magaza_adi"] + "]" == magazaKey)
+                    return m["sifre"]?.ToString() ?? "";
+            return "";
         }
     }
 }

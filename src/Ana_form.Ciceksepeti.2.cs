@@ -460,7 +460,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                         {
                             // Raw requests and responses are logged only in single-product mode.
                             if (tekMod) UIThreadHelper.AppendTextSafe(rtbCsLog, "[HAM İSTEK] products (create):\n" + products.ToString(Newtonsoft.Json.Formatting.Indented) + "\n[HAM-SON]\n");
-                            var response = await api.UrunYukleAsync(products);
+                            var response = await api.UrunYukleAsync(products, System.Threading.CancellationToken.None);
                             if (tekMod) UIThreadHelper.AppendTextSafe(rtbCsLog, "[HAM YANIT] " + (response == null ? "(boş)" : response.ToString(Newtonsoft.Json.Formatting.Indented)) + "\n[HAM-SON]\n");
                             // Success means the call returned without throwing. The response body
                             // is not inspected, so sentCount counts accepted requests, not
@@ -544,6 +544,20 @@ LIMIT " + batchSize + " OFFSET " + offset;
                 tekUrunKodu: urunKodu,
                 batchIdToplayici: batchIdToplayici,
                 logKutusu: logKutusu);
+        }
+
+        // GetAttributesAsync / GetVariantAttributesAsync satırlarını ÇiçekSepeti özellik dizisine çevirir.
+        private static JArray BuildCiceksepetiAttributesArray(IEnumerable<object> ozellikler)
+        {
+            var dizi = new JArray();
+            foreach (var o in ozellikler ?? new List<object>())
+            {
+                var j = JObject.FromObject(o);
+                long.TryParse(j["attributeId"]?.ToString(), out long id);
+                long.TryParse(j["attributeValueId"]?.ToString(), out long degerId);
+                dizi.Add(new JObject { ["id"] = id, ["ValueId"] = degerId, ["TextLength"] = 0 });
+            }
+            return dizi;
         }
 
         #endregion

@@ -22,6 +22,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         // kalsın diye).
         // ========================================================
 
+        // Bir pakette gönderilen en fazla ürün.
+        private const int CsFarkPaketBoyutu = 200;
+        // Paketler arasında beklenen süre; 429 geri çekilmesinin de tabanı.
+        private const int CsPaketAraligiMs = 2000;
+
         /// <summary>Farklı ürünleri paketler hâlinde ÇiçekSepeti'ne gönderir.</summary>
         private async Task<int> CsFarklariGonderAsync(
             CiceksepetiApiClient api, string apiKey, string magaza, string magazaAdi,
@@ -87,7 +92,7 @@ LIMIT @n;";
                     {
                         try
                         {
-                            JObject cevap = await api.StokFiyatGuncelleAsync(paket).ConfigureAwait(false);
+                            JObject cevap = await api.StokFiyatGuncelleAsync(paket, CancellationToken.None).ConfigureAwait(false);
                             // Only packets that were accepted are counted, so the caller can
                             // compare this with farkSayisi.
                             gonderilen += paket.Count;
@@ -455,7 +460,7 @@ CREATE INDEX IF NOT EXISTS ix_idx_fark ON idx_fark (magaza);";
                     {
                         try
                         {
-                            yanit = await api.EnvanterListesiAsync(sayfa, 100).ConfigureAwait(false);
+                            yanit = await api.EnvanterListesiAsync(sayfa, 100, CancellationToken.None).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {

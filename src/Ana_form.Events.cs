@@ -188,15 +188,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     magazaId: magazaId,
                                     tedarikci: tdk,
                                     apiKey: apiKey,
-                                    apiSecretKey: apiSecretKey,
-
-                                    // filtreler
-                                    stok2: null,
-                                    bm_kodu: null,
-                                    barkodSingle: null,
-                                    tarih1: null,
-                                    tarih2: null,
-                                    supplierIdCsv: null);
+                                    apiSecretKey: apiSecretKey);
 
                                 UIThreadHelper.AppendTextSafe(
                                     richTextBox1,

@@ -15,13 +15,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using Opencart_Pazaryeri_Entegrasyonu.Models.HepsiBurada;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Ana_form : Form
     {
+        /// <summary>Karşılaştırmalı güncellemede neyin güncelleneceği.</summary>
+        internal enum KarsilastirmaTuru { Stok, Fiyat, Hepsi }
+
         /// <summary>
         /// Karşılaştırma başarısız olduğunda mağazayı elle seçilen tedarikçilerle eski yöntemle günceller.
         /// </summary>

@@ -27,9 +27,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         // Paketler arasında beklenen süre.
         const int PzPaketAraligiMs = 12000;
 
-        // Hata gövdesinin loga yazılan en fazla uzunluğu.
-        const int TopluKodParcasi = 400;
-
         // ---------- SAYIM ----------
         static N11FarkOzeti PzFarklariHesapla(string magaza, bool stokTuru)
         {
@@ -291,7 +288,7 @@ LIMIT @n;", oku))
 
                     // A successful HTTP status with "success": false in the body still counts as
                     // rejected. A body that cannot be parsed leaves it counted as accepted.
-                    bool okey = sonuc.Ok;
+                    bool okey = sonuc.Success;
                     if (okey)
                     {
                         try

@@ -165,10 +165,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     decimal? adjustedPrice = await GetAdjustedPriceAsync(
                                         conn,
                                         platform: "Trendyol",
-                                        magaza: magazaForDb,
+                                        magazaForDb: magazaForDb,
                                         tedarikci: tedarikci,
-                                        tur: "kategori",
-                                        deger: kategoriYolu,
+                                        filterColumn: "kategori",
+                                        filterValue: kategoriYolu,
                                         basePrice: basePrice
                                     );
 
@@ -178,10 +178,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         adjustedPrice = await GetAdjustedPriceAsync(
                                             conn,
                                             platform: "Trendyol",
-                                            magaza: magazaForDb,
+                                            magazaForDb: magazaForDb,
                                             tedarikci: tedarikci,
-                                            tur: "marka",
-                                            deger: urunMarka,
+                                            filterColumn: "marka",
+                                            filterValue: urunMarka,
                                             basePrice: basePrice
                                         );
                                     }
@@ -192,10 +192,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         adjustedPrice = await GetAdjustedPriceAsync(
                                             conn,
                                             platform: "Trendyol",
-                                            magaza: magazaForDb,
+                                            magazaForDb: magazaForDb,
                                             tedarikci: tedarikci,
-                                            tur: "tip",
-                                            deger: "Aralıklı",
+                                            filterColumn: "tip",
+                                            filterValue: "Aralıklı",
                                             basePrice: basePrice
                                         );
                                     }
@@ -206,10 +206,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         adjustedPrice = await GetAdjustedPriceAsync(
                                             conn,
                                             platform: "Trendyol",
-                                            magaza: magazaForDb,
+                                            magazaForDb: magazaForDb,
                                             tedarikci: tedarikci,
-                                            tur: "tip",
-                                            deger: "Sabit",
+                                            filterColumn: "tip",
+                                            filterValue: "Sabit",
                                             basePrice: basePrice
                                         );
                                     }
@@ -334,10 +334,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                             decimal? adjustedVariantPrice = await GetAdjustedPriceAsync(
                                                 conn,
                                                 platform: "Trendyol",
-                                                magaza: magazaForDb,
+                                                magazaForDb: magazaForDb,
                                                 tedarikci: tedarikci,
-                                                tur: "kategori",
-                                                deger: kategoriYolu,
+                                                filterColumn: "kategori",
+                                                filterValue: kategoriYolu,
                                                 basePrice: variantBasePrice
                                             );
 
@@ -347,10 +347,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                 adjustedVariantPrice = await GetAdjustedPriceAsync(
                                                     conn,
                                                     platform: "Trendyol",
-                                                    magaza: magazaForDb,
+                                                    magazaForDb: magazaForDb,
                                                     tedarikci: tedarikci,
-                                                    tur: "marka",
-                                                    deger: urunMarka,
+                                                    filterColumn: "marka",
+                                                    filterValue: urunMarka,
                                                     basePrice: variantBasePrice
                                                 );
                                             }
@@ -361,10 +361,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                 adjustedVariantPrice = await GetAdjustedPriceAsync(
                                                     conn,
                                                     platform: "Trendyol",
-                                                    magaza: magazaForDb,
+                                                    magazaForDb: magazaForDb,
                                                     tedarikci: tedarikci,
-                                                    tur: "tip",
-                                                    deger: "Aralıklı",
+                                                    filterColumn: "tip",
+                                                    filterValue: "Aralıklı",
                                                     basePrice: variantBasePrice
                                                 );
                                             }
@@ -375,10 +375,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                                 adjustedVariantPrice = await GetAdjustedPriceAsync(
                                                     conn,
                                                     platform: "Trendyol",
-                                                    magaza: magazaForDb,
+                                                    magazaForDb: magazaForDb,
                                                     tedarikci: tedarikci,
-                                                    tur: "tip",
-                                                    deger: "Sabit",
+                                                    filterColumn: "tip",
+                                                    filterValue: "Sabit",
                                                     basePrice: variantBasePrice
                                                 );
                                             }
@@ -403,7 +403,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         // An unparseable variant quantity is sent as 0. Larger
                                         // values are capped at TyAzamiStok.
                                         int variantQuantity = 0;
-                                        if (int.TryParse(variant.quantity.ToString(), out variantQuantity))
+                                        if (int.TryParse(variant.stock.ToString(), out variantQuantity))
                                         {
                                             if (variantQuantity > TyAzamiStok)
                                                 variantQuantity = TyAzamiStok;

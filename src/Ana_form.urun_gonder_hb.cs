@@ -125,7 +125,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             string mainDbConnectionString = "Data Source=opencartdb.sqlite;Version=3;Journal Mode=WAL;BusyTimeout=15000";
             string hepsiburadaConnStr = "Data Source=hepsiburada.sqlite;Version=3;Journal Mode=WAL;BusyTimeout=60000;";
 
-            var allProductsList = new List<Dictionary<string, object>>();
+            var allProductsList = arg.allProductsList;
 
             /* ============== ÜRÜN ÇEKME ============== */
             using (var conn = new SQLiteConnection(mainDbConnectionString))
@@ -1235,6 +1235,108 @@ LIMIT 1";
                 + "  Zaten Hepsiburada'da açık olduğu için gönderilmeyen: " + arg.counters.AlreadyOnHb + Environment.NewLine
                 + "  Toplam süre: " + arg.swAll.Elapsed + Environment.NewLine
             );
+        }
+
+        /// <summary>urun_gonderHbAsync'in bir mağaza/tedarikçi gönderimi boyunca taşıdığı değerler.</summary>
+        private sealed class arg_hbGonder
+        {
+            public string merchantId, servisAnahtari, magazaAdi, tedarikci, compositeMagaza;
+            public string nedenKoduHb, onKod, arkaKod, rastgeleTip;
+            public bool envanterKapisi;
+            public RichTextBox logKutusu;
+            public ICollection<string> sadeceAnaUrunKodlari;
+            public Dictionary<string, Dictionary<string, object>> ekOzellikler;
+            public HbCounters counters = new HbCounters();
+            public System.Diagnostics.Stopwatch swAll = System.Diagnostics.Stopwatch.StartNew();
+            public List<Dictionary<string, object>> allProductsList = new List<Dictionary<string, object>>();
+            public Action<string> Log, tekNeden, sebepBildir;
+            public Action<string, string> skuToplayici;
+            public Func<string, string> HbKodDonustur;
+            public Func<bool, string, string, string, Task> HbTopluGonderAsync;
+        }
+
+        /// <summary>
+        /// Tedarikçinin ürünlerini (ya da yalnız verilen ana ürün kodlarını) Hepsiburada'ya gönderir.
+        /// envanterKapisi açıkken mağazada zaten açık olan ürünler atlanır. Her partinin takip
+        /// numarası trackingIdToplayici'ya eklenir.
+        /// </summary>
+        private async Task HepsiburadaUrunGonder(string merchantId, string servisAnahtari, string magazaAdi, string tedarikci,
+            ICollection<string> sadeceAnaUrunKodlari = null, List<string> trackingIdToplayici = null, RichTextBox logKutusu = null,
+            bool envanterKapisi = false, Action<string, string> nedenToplayici = null, Action<string, string> barkodToplayici = null,
+            Dictionary<string, Dictionary<string, object>> ekOzellikler = null)
+        {
+            var arg = new arg_hbGonder
+            {
+                merchantId = merchantId, servisAnahtari = servisAnahtari, magazaAdi = magazaAdi, tedarikci = tedarikci,
+                sadeceAnaUrunKodlari = sadeceAnaUrunKodlari, logKutusu = logKutusu, envanterKapisi = envanterKapisi,
+                ekOzellikler = ekOzellikler, skuToplayici = barkodToplayici
+            };
+            arg.Log = m => UIThreadHelper.AppendTextSafe(logKutusu ?? richTextBox1, m);
+            arg.tekNeden = neden =>
+            {
+                if (nedenToplayici != null && !string.IsNullOrEmpty(arg.nedenKoduHb)) nedenToplayici(arg.nedenKoduHb, neden);
+            };
+            arg.sebepBildir = neden =>
+            {
+                arg.Log("[NEDEN][HB][" + arg.nedenKoduHb + "] " + neden + "\n");
+                arg.tekNeden(neden);
+            };
+            // Rastgele barkod ayarı ön/arka koddan önce gelir; kod üretilemezse kaynak kod gider.
+            arg.HbKodDonustur = kod =>
+            {
+                if (string.IsNullOrWhiteSpace(kod)) return kod;
+                kod = kod.Trim();
+                if (RastgeleBarkodServisi.RastgeleTipMi(arg.rastgeleTip))
+                    return RastgeleBarkodServisi.EksikseUret("Hepsiburada", arg.compositeMagaza, (arg.tedarikci ?? "").Trim(), kod, false) ?? kod;
+                return (arg.onKod ?? "") + kod + (arg.arkaKod ?? "");
+            };
+            arg.HbTopluGonderAsync = async (force, mid, ad, ted) =>
+            {
+                while (arg.allProductsList.Count > 0 && (force || arg.allProductsList.Count >= HbPartiBoyutu))
+                {
+                    var parti = arg.allProductsList.Take(HbPartiBoyutu).ToList();
+                    arg.allProductsList.RemoveRange(0, parti.Count);
+                    string trackingId = await HbUrunPartisiGonderAsync(mid, arg.servisAnahtari, parti, arg.Log).ConfigureAwait(false);
+                    if (string.IsNullOrWhiteSpace(trackingId)) continue;
+                    arg.counters.ChunksSent++;
+                    arg.counters.ItemsSent += parti.Count;
+                    trackingIdToplayici?.Add(trackingId);
+                    arg.Log("[HB] " + ad + "/" + ted + ": " + parti.Count + " ürün gönderildi. TrackingId=" + trackingId + "\n");
+                }
+            };
+            await urun_gonderHbAsync(arg).ConfigureAwait(false);
+        }
+
+        /// <summary>Ürün partisini Hepsiburada'nın ürün yükleme ucuna dosya olarak gönderir; takip numarasını döndürür.</summary>
+        private static async Task<string> HbUrunPartisiGonderAsync(string merchantId, string servisAnahtari, List<Dictionary<string, object>> parti, Action<string> log)
+        {
+            using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) })
+            using (var form = new MultipartFormDataContent())
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(merchantId.Trim() + ":" + servisAnahtari.Trim())));
+                http.DefaultRequestHeaders.Add("User-Agent", "normerex_dev");
+                var dosya = new ByteArrayContent(Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(parti)));
+                dosya.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                form.Add(dosya, "file", "products.json");
+                try
+                {
+                    using (var yanit = await http.PostAsync("https://mpop.hepsiburada.com/product/api/products/import", form).ConfigureAwait(false))
+                    {
+                        string govde = await yanit.Content.ReadAsStringAsync().ConfigureAwait(false);
+                        string id = yanit.IsSuccessStatusCode
+                            ? (Newtonsoft.Json.Linq.JObject.Parse(govde).SelectToken("data.trackingId") ?? Newtonsoft.Json.Linq.JObject.Parse(govde).SelectToken("trackingId"))?.ToString()
+                            : null;
+                        if (string.IsNullOrWhiteSpace(id)) log("[HATA][HB] Ürün partisi kabul edilmedi (HTTP " + (int)yanit.StatusCode + "): " + govde + "\n");
+                        return id;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    log("[HATA][HB] Ürün partisi gönderilemedi: " + ex.Message + "\n");
+                    return null;
+                }
+            }
         }
     }
 }

@@ -12,13 +12,10 @@ using System.Diagnostics.Contracts;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using System.ServiceModel.Channels;
-using System.Windows.Documents;
 using FuzzySharp;
 using MySql.Data.MySqlClient;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Drive.v3;
 using Google.Apis.Services;
-using Google.Apis.Drive.v3.Data;
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -31,9 +28,6 @@ using System.ClientModel;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using static System.Net.WebRequestMethods;
 using System.Text.Encodings.Web;
-using SpecsProduct = Opencart_Pazaryeri_Entegrasyonu.Entities.SpecsProduct;
-using SpecsMapping = Opencart_Pazaryeri_Entegrasyonu.Entities.SpecsMapping;
-using SpecsMarketplaceOption = Opencart_Pazaryeri_Entegrasyonu.Entities.SpecsMarketplaceOption;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
@@ -296,7 +290,7 @@ ORDER BY rowid";
                     if (string.IsNullOrWhiteSpace(urunAdi) || urunAdi.Trim().Length < 3 || urunAdi.Length > 255) { counters.SkipLenTitle++; continue; }
                     if (!string.IsNullOrWhiteSpace(aciklama) && aciklama.Length > 30000) { counters.SkipLenDescription++; continue; }
 
-                    var variantDetails = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
+                    List<(string barkod, int miktar, string fiyat)> variantDetails = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
 
                     // A product with any variant rows is counted as a variant product before
                     // matching. VariantProducts and TotalVariants therefore include products that

@@ -26,6 +26,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         //      ise varyant barkodlarına da uygulanır.
         // =====================================================================
 
+        private const string N11KarsilastirmaDb =
+            "Data Source=n11_karsilastirma.sqlite;Version=3;Journal Mode=WAL;Synchronous=Off;BusyTimeout=120000;";
+        // N11 saatlik limiti (TASK_ERR_010) dolduğunda beklenen süre: 10 dakika.
+        private const int N11LimitBeklemeMs = 600000;
+
         private async Task<Tuple<bool, int, long>> N11IlanlariCekAsync(string magaza, string magazaAdi,
                                                                        string appKey, string appSecret)
         {

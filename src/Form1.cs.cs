@@ -4,11 +4,7 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using OpenAI.Chat;
 using OpenAI.Moderations;
-using Opencart_Pazaryeri_Entegrasyonu.API_Kontrolleri;
-using Opencart_Pazaryeri_Entegrasyonu.Gorevler;
-using Opencart_Pazaryeri_Entegrasyonu.SQL;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
-using Opencart_Pazaryeri_Entegrasyonu.XML;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -19,12 +15,7 @@ using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using System.Text.Json;
 using System.Windows.Forms;
-using System.Windows.Media.Media3D;
-using Trendyol.IslemFonksiyonlari;
-using WpfColor = System.Windows.Media.Color;
-using WpfMessageBox = System.Windows.MessageBox;
 using System.ClientModel;
-using System.Windows.Threading;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Data.SQLite;
 using Microsoft.Web.WebView2.Core;
-using Opencart_Pazaryeri_Entegrasyonu.N11;
 using Google.Apis.Drive.v3.Data;
-using Opencart_Pazaryeri_Entegrasyonu.Pazarama;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -15,7 +15,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// letters   => A..Z karakterlerini karıştır
         /// Eğer digits ve letters ikisi de false ise => boş string döner.
         /// </summary>
-        internal static string fdl(int length, bool digits, bool letters)
+        internal static string GenerateRandomCodeRange(int length, bool digits, bool letters)
         {
             // The pool is 10 characters with digits only, 26 with letters only and 36 with both.
             // With digits only, a length of 6 gives 10^6 possible codes.
@@ -60,7 +60,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// <summary>
         /// yeni_urun_kodlari tablosunda verilen platform/magaza/tedarikci/yeniUrunKodu var mı diye bakar.
         /// </summary>
-        internal static bool fdm(
+        internal static bool ProductCodeExists(
             SQLiteConnection cn,
             SQLiteTransaction tr,
             string platformX,

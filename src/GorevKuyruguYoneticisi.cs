@@ -438,9 +438,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     // döngü ilerler, görev Hata Olustu'ya düşer, kuyruk devam eder.
                                     var downloadTask = SafeXmlHelpers.DownloadXmlToTempFileWithVerificationAsync(
                                         url: kaynakLinki,
-                                        urunDugum: xmlAlanEslestirme.UrunDugum,
-                                        maxAttempts: 3,
-                                        innerTimeoutSec: 300
+                                        expectedRootElementName: xmlAlanEslestirme.UrunDugum,
+                                        maxRetries: 3,
+                                        timeoutSeconds: 300
                                     );
 
                                     // Hard limit of 320 s, 20 s above innerTimeoutSec. Only the

@@ -1234,4 +1234,219 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
         }
     }
+
+    internal sealed class HepsiburadaMagazaResponse
+    {
+        [JsonProperty("success")]
+        public bool Success { get; set; }
+
+        [JsonProperty("magazalar")]
+        public List<HepsiburadaMagazaItem> Magazalar { get; set; }
+    }
+
+    public sealed class HepsiburadaMagazaItem
+    {
+        [JsonProperty("magaza_adi")]
+        public string MagazaAdi { get; set; }
+
+        [JsonProperty("magaza_id")]
+        public string MerchantId { get; set; }
+
+        [JsonProperty("servis_anahtari")]
+        public string ApiSecret { get; set; }
+
+        public override string ToString()
+        {
+            return MagazaAdi ?? "Bilinmeyen Mağaza";
+        }
+    }
+
+    public sealed class HepsiburadaSiparisItem
+    {
+        public string Id { get; set; }
+        public string OrderNumber { get; set; }
+        public DateTime OrderDate { get; set; }
+        public DateTime? DueDate { get; set; }
+        public string Status { get; set; }
+        public string CargoCompany { get; set; }
+        public string PackageNumber { get; set; }
+        public string CargoBarcode { get; set; }
+        public string CargoTrackingNumber { get; set; }
+        public string CargoTrackingUrlTemplate { get; set; }
+        public string CargoTrackingLink { get; set; }
+        public HepsiburadaAdres DeliveryAddress { get; set; }
+        public HepsiburadaAdres InvoiceAddress { get; set; }
+        public bool Micro { get; set; }
+        public bool Customized { get; set; }
+        public decimal TotalPrice { get; set; }
+        public List<HepsiburadaSiparisSatiri> Items { get; set; }
+
+        /// <summary>Satır indirimlerinin toplamı.</summary>
+        public decimal TotalDiscount
+        {
+            get { return Items == null ? 0m : Items.Sum(x => x.Discount); }
+        }
+    }
+
+    public sealed class HepsiburadaSiparisSatiri
+    {
+        public string LineItemId { get; set; }
+        public string ProductName { get; set; }
+        public int Quantity { get; set; }
+        public decimal Price { get; set; }
+        public decimal Discount { get; set; }
+        public string MerchantSku { get; set; }
+        public string PackageNumber { get; set; }
+        public string CargoBarcode { get; set; }
+        public string ProductBarcode { get; set; }
+        public string ProductImageUrlFormat { get; set; }
+        public string Status { get; set; }
+    }
+
+    public sealed class HepsiburadaAdres
+    {
+        public string Name { get; set; }
+        public string Address { get; set; }
+        public string AddressDetail { get; set; }
+        public string District { get; set; }
+        public string Town { get; set; }
+        public string City { get; set; }
+        public string PostalCode { get; set; }
+        public string Email { get; set; }
+        public string PhoneNumber { get; set; }
+    }
+
+    internal sealed class HepsiburadaTutarApi
+    {
+        public decimal Amount { get; set; }
+        public string Currency { get; set; }
+    }
+
+    internal sealed class HepsiburadaIndirimApi
+    {
+        public HepsiburadaTutarApi TotalPrice { get; set; }
+    }
+
+    internal sealed class HepsiburadaKargoFirmasiApi
+    {
+        public string Name { get; set; }
+        public string TrackingUrl { get; set; }
+    }
+
+    internal sealed class HepsiburadaFaturaApi
+    {
+        public HepsiburadaAdres Address { get; set; }
+    }
+
+    internal sealed class HepsiburadaMusteriApi
+    {
+        public string Name { get; set; }
+    }
+
+    internal sealed class HepsiburadaSiparisSatiriApi
+    {
+        public string Id { get; set; }
+        public string OrderNumber { get; set; }
+        public DateTime OrderDate { get; set; }
+        public DateTime? DueDate { get; set; }
+        public string Status { get; set; }
+        public string CustomerName { get; set; }
+        public HepsiburadaAdres ShippingAddress { get; set; }
+        public HepsiburadaFaturaApi Invoice { get; set; }
+        public string Barcode { get; set; }
+        public string PackageNumber { get; set; }
+        public string CargoCompany { get; set; }
+        public HepsiburadaKargoFirmasiApi CargoCompanyModel { get; set; }
+        public string TrackingInfoCode { get; set; }
+        public string TrackingInfoUrl { get; set; }
+        public bool IsMicroExport { get; set; }
+        public bool IsCustomized { get; set; }
+        public int Quantity { get; set; }
+        public HepsiburadaTutarApi UnitPrice { get; set; }
+        public HepsiburadaTutarApi TotalPrice { get; set; }
+        public HepsiburadaIndirimApi HbDiscount { get; set; }
+        public HepsiburadaIndirimApi MerchantDiscount { get; set; }
+        public string ProductName { get; set; }
+        public string AlternativeProductName { get; set; }
+        public string MerchantSku { get; set; }
+        public string ProductBarcode { get; set; }
+        public string ProductImageUrlFormat { get; set; }
+    }
+
+    internal sealed class HepsiburadaPaketSatiriApi
+    {
+        public string LineItemId { get; set; }
+        public string OrderNumber { get; set; }
+        public DateTime OrderDate { get; set; }
+        public bool IsMicroExport { get; set; }
+        public bool IsCustomized { get; set; }
+        public int Quantity { get; set; }
+        public HepsiburadaTutarApi Price { get; set; }
+        public HepsiburadaTutarApi TotalPrice { get; set; }
+        public HepsiburadaIndirimApi HbDiscount { get; set; }
+        public HepsiburadaIndirimApi MerchantDiscount { get; set; }
+        public string ProductName { get; set; }
+        public string MerchantSku { get; set; }
+        public string ProductBarcode { get; set; }
+        public string ProductImageUrlFormat { get; set; }
+    }
+
+    internal sealed class HepsiburadaPaketApi
+    {
+        public string Id { get; set; }
+        public string PackageNumber { get; set; }
+        public string Barcode { get; set; }
+        public DateTime OrderDate { get; set; }
+        public DateTime? DueDate { get; set; }
+        public string RecipientName { get; set; }
+        public string ShippingAddressDetail { get; set; }
+        public string ShippingDistrict { get; set; }
+        public string ShippingTown { get; set; }
+        public string ShippingCity { get; set; }
+        public string CargoCompany { get; set; }
+        public string TrackingInfoCode { get; set; }
+        public string TrackingInfoUrl { get; set; }
+        public string TrackingUrl { get; set; }
+        public string CargoTrackingLink { get; set; }
+        public List<HepsiburadaPaketSatiriApi> Items { get; set; }
+    }
+
+    internal sealed class HepsiburadaSiparisDurumOzetiApi
+    {
+        public string OrderNumber { get; set; }
+        public string PackageNumber { get; set; }
+        public string Barcode { get; set; }
+    }
+
+    internal sealed class HepsiburadaPaketKargoBilgisiApi
+    {
+        public string PackageNumber { get; set; }
+        public string Barcode { get; set; }
+        public string CargoCompany { get; set; }
+        public string TrackingInfoCode { get; set; }
+        public string TrackingInfoUrl { get; set; }
+    }
+
+    internal sealed class HepsiburadaSevkiyatApi
+    {
+        public string PackageNumber { get; set; }
+        public string Barcode { get; set; }
+        public string CargoCompany { get; set; }
+        public string TrackingInfoCode { get; set; }
+        public string TrackingInfoUrl { get; set; }
+        public string TrackingUrl { get; set; }
+        public string CargoTrackingLink { get; set; }
+    }
+
+    internal sealed class HepsiburadaSiparisDetayApi
+    {
+        public string OrderId { get; set; }
+        public string OrderNumber { get; set; }
+        public DateTime OrderDate { get; set; }
+        public HepsiburadaMusteriApi Customer { get; set; }
+        public HepsiburadaAdres DeliveryAddress { get; set; }
+        public HepsiburadaFaturaApi Invoice { get; set; }
+        public List<HepsiburadaSevkiyatApi> Shipments { get; set; }
+        public List<HepsiburadaSiparisSatiriApi> Items { get; set; }
+    }
 }

@@ -13,9 +13,6 @@ using System.Windows.Forms;
 using FuzzySharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.API_Entegrasyonlar;
-using Opencart_Pazaryeri_Entegrasyonu.Urun_Ayarlari;
-using static Opencart_Pazaryeri_Entegrasyonu.API_Entegrasyonlar.Hepsiburada;
 using static System.Collections.Specialized.BitVector32;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

@@ -33,6 +33,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // Kodun okuyup oluşturmadığı yerel tablolar eksikse oluşturulur.
+            VeritabaniSemasi.Olustur();
             Application.Run(new Uye_giris());
         }
     }

@@ -993,8 +993,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         // Excel'e Aktar
         private async void ExportOrderDetailsToExcelAsync()
         {
-            // EPPlus needs the license context set before the first ExcelPackage is created.
-            ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
             // Gather all order_ids from the DataGridView
             List<string> orderIds = new List<string>();

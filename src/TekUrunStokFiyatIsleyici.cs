@@ -169,7 +169,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             ilerleme?.Report("Otomatik güncelleme kurallarıyla bizdeki stok ve fiyat hesaplanıyor...");
             // This first run only collects Kalemler and Nedenler. It writes no keys because no
             // write set is given.
-            var kuru = new TekUrunKancasi(p.UrunKodu, sahteNet: true, yaz: null);
+            var kuru = new TekUrunKancasi(p.UrunKodu, kuru: true, izinli: null);
             try { await p.CalistirAsync(kuru, true, true, null).ConfigureAwait(false); }
             catch (Exception ex)
             {
@@ -366,7 +366,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // 4) Gönderim: yalnız seçilen anahtarlar (kod|alan) yazılır.
             if (!string.IsNullOrWhiteSpace(p.Notu)) Yaz(log, "[" + p.Ad + "] " + p.Notu);
             ilerleme?.Report(p.Ad + "'ya gönderiliyor...");
-            var kanca = new TekUrunKancasi(p.UrunKodu, sahteNet: false, yaz: yazilacak);
+            var kanca = new TekUrunKancasi(p.UrunKodu, kuru: false, izinli: yazilacak);
             // In grouped mode both fields are run so the whole group is built. Which code|field
             // keys are actually written is still limited by yazilacak.
             try { await p.CalistirAsync(kanca, stok || p.HepsiBirlikte, fiyat || p.HepsiBirlikte, log).ConfigureAwait(false); }

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static Opencart_Pazaryeri_Entegrasyonu.Class1;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

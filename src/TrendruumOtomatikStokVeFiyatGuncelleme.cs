@@ -123,6 +123,137 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             if (stok) await ProcessUpdateTypeForStoreAsync("Stok Güncelleme", apiKey, apiSecretKey, magazaForDb, tedarikci).ConfigureAwait(false);
         }
 
+        // ========================= CORE (Trendruum) =========================
+        // guncelleme_yap kayıtlarından stok ({barcode, stock}) ya da fiyat ({barcode, price})
+        // satırları kurulur ve ChunkSizeApi'lik paketlerle gönderilir. Varyantlı ürünün her
+        // varyantı ayrı satırdır; kara listedeki ürünün stoğu 0 gider, fiyatı gönderilmez.
+        private async Task ProcessUpdateTypeForStoreAsync(string updateType, string apiKey, string apiSecretKey, string magazaForDb, string tedarikci)
+        {
+            var records = await GetUpdateRecordsAsync(updateType, tedarikci).ConfigureAwait(false);
+            if (records.Count == 0)
+            {
+                Log($"[TRR] {magazaForDb}/{tedarikci} → {updateType}: güncellenecek kayıt yok.\n");
+                return;
+            }
+            Log($"[TRR] {magazaForDb}/{tedarikci} → {updateType} başladı (kayıt: {records.Count})...\n");
+            bool stokTuru = string.Equals(updateType, "Stok Güncelleme", StringComparison.OrdinalIgnoreCase);
+
+            var karaListe = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var karaConn = new SQLiteConnection("Data Source=kara_liste.sqlite;Version=3;"))
+            {
+                await karaConn.OpenAsync().ConfigureAwait(false);
+                using (var cmd = new SQLiteCommand("SELECT urun_kodu FROM kara_liste WHERE platform = 'Trendruum' AND magaza = @m AND tedarikci = @t", karaConn))
+                {
+                    cmd.Parameters.AddWithValue("@m", magazaForDb);
+                    cmd.Parameters.AddWithValue("@t", tedarikci ?? "");
+                    using (var rdr = await cmd.ExecuteReaderAsync().ConfigureAwait(false))
+                        while (await rdr.ReadAsync().ConfigureAwait(false))
+                        {
+                            string k = rdr["urun_kodu"]?.ToString();
+                            if (!string.IsNullOrWhiteSpace(k)) karaListe.Add(k.Trim());
+                        }
+                }
+            }
+
+            var satirlar = new List<JObject>();
+            int fiyatsizStokSifir = 0;
+            using (var conn = new SQLiteConnection(OpenCartConnStr))
+            {
+                await conn.OpenAsync().ConfigureAwait(false);
+                int kritikStok = await GetKritikStokMagazaTedarikciAsync(conn, Platform, magazaForDb, tedarikci ?? "").ConfigureAwait(false);
+                foreach (var rec in records)
+                {
+                    string kod = (rec.urun_kodu ?? "").Trim();
+                    if (kod.Length == 0) continue;
+                    bool varyantMi = await IsVariantBarcodeAsync(conn, tedarikci, kod).ConfigureAwait(false);
+                    ProductInfo urun = varyantMi ? null : await TryGetProductInfoAsync(conn, tedarikci, kod).ConfigureAwait(false);
+                    VariantInfo vinfo = varyantMi ? await TryGetVariantInfoAsync(conn, tedarikci, kod).ConfigureAwait(false) : null;
+                    // Varyantlı ana ürün kendisi gönderilmez; her varyantı kendi barkod/stok/fiyatıyla gider.
+                    var kalemler = new List<(string Kod, int Stok, decimal Fiyat, string KategoriYolu, string Marka, bool Yasakli)>();
+                    var varyantlar = urun != null && urun.Found ? await GetVariantRowsByParentAsync(conn, tedarikci, urun.UrunKodu).ConfigureAwait(false) : new List<VariantRow>();
+                    if (varyantlar.Count > 0)
+                    {
+                        foreach (var v in varyantlar)
+                            kalemler.Add((v.Barcode, v.Stock, v.Price, urun.KategoriYolu, urun.Marka, karaListe.Contains(v.Barcode) || karaListe.Contains(kod)));
+                    }
+                    else if (urun != null && urun.Found)
+                    {
+                        int.TryParse(rec.guncellenecek_deger, out int adet);
+                        kalemler.Add((kod, adet, urun.UrunFiyat, urun.KategoriYolu, urun.Marka, karaListe.Contains(kod)));
+                    }
+                    else if (vinfo != null && vinfo.Found)
+                    {
+                        int.TryParse(rec.guncellenecek_deger, out int adet);
+                        kalemler.Add((kod, adet, vinfo.Price, vinfo.KategoriYolu, vinfo.Marka, karaListe.Contains(kod) || karaListe.Contains(vinfo.UrunKodu ?? "")));
+                    }
+                    else
+                    {
+                        TekUrun?.Neden(kod, stokTuru ? "Stok" : "Fiyat", "Ürün yerel veritabanında bulunamadı.");
+                        continue;
+                    }
+
+                    foreach (var k in kalemler)
+                    {
+                        string barkod = await GetBarcodeForJsonAsync(conn, Platform, magazaForDb, tedarikci, k.Kod, varyantMi || varyantlar.Count > 0).ConfigureAwait(false);
+                        if (string.IsNullOrWhiteSpace(barkod))
+                        {
+                            TekUrun?.Neden(k.Kod, stokTuru ? "Stok" : "Fiyat", "Pazaryeri kodu oluşmadı (rastgele barkod eşlemesi yok); gönderilmez.");
+                            continue;
+                        }
+                        decimal? fiyat = k.Fiyat > 0 ? await GetAdjustedPrice4StepAsync(conn, Platform, magazaForDb, tedarikci, k.KategoriYolu ?? "", k.Marka ?? "", k.Fiyat).ConfigureAwait(false) : null;
+                        if (stokTuru || k.Yasakli)
+                        {
+                            int adet = k.Yasakli || k.Stok < 0 || (kritikStok > 0 && k.Stok <= kritikStok) ? 0 : k.Stok;
+                            // Fiyatsız ürün = satış yok: fiyatı geçerli değilse stoğu da sıfırla.
+                            if (adet > 0 && !(fiyat > 0)) { adet = 0; fiyatsizStokSifir++; }
+                            if (TekUrun == null || TekUrun.StokEkle(barkod, k.Kod, adet))
+                                satirlar.Add(new JObject { ["barcode"] = barkod, ["stock"] = adet });
+                            continue;
+                        }
+                        if (k.Fiyat <= 0) { TekUrun?.Neden(k.Kod, "Fiyat", "Tedarikçi fiyatı 0 ya da boş; fiyat gönderilmez."); continue; }
+                        if (!(fiyat > 0)) { TekUrun?.Neden(k.Kod, "Fiyat", "Kâr oranı bulunamadı (kategori, marka, aralıklı ve sabit kâr oranlarından hiçbiri bu fiyata uymuyor); fiyat gönderilmez."); continue; }
+                        if (TekUrun == null || TekUrun.FiyatEkle(barkod, k.Kod, fiyat.Value))
+                            satirlar.Add(new JObject { ["barcode"] = barkod, ["price"] = fiyat.Value });
+                    }
+                }
+            }
+            if (fiyatsizStokSifir > 0)
+                Log($"[TRR] {magazaForDb}/{tedarikci} → kâr oranı tanımlı olmayan ya da fiyatı 0 olan {fiyatsizStokSifir} ürünün stoğu 0 gönderilecek.\n");
+
+            // Kara listedeki ürünler fiyat güncellemesinde de stok 0 satırı olarak gider.
+            var stokSatirlari = satirlar.Where(x => x["stock"] != null).ToList();
+            var fiyatSatirlari = satirlar.Where(x => x["price"] != null).ToList();
+            if (satirlar.Count == 0)
+            {
+                Log($"[TRR] {magazaForDb}/{tedarikci} → {updateType}: gönderilecek kayıt yok.\n");
+                return;
+            }
+
+            var api = new TrendruumApiClient(apiKey, apiSecretKey);
+            foreach (var grup in new[] { ("[TRR-STOK]", stokSatirlari), ("[TRR-FIYAT]", fiyatSatirlari) })
+            {
+                var paketler = SplitList(grup.Item2, ChunkSizeApi);
+                for (int i = 0; i < paketler.Count; i++)
+                {
+                    JObject res = grup.Item1 == "[TRR-STOK]"
+                        ? await api.StokGuncelleAsync(new JArray(paketler[i])).ConfigureAwait(false)
+                        : await api.FiyatGuncelleAsync(new JArray(paketler[i])).ConfigureAwait(false);
+                    TekUrun?.Yanit(grup.Item1, HttpKodu(res), res.ToString(Formatting.None));
+                    if (!TrendruumApiClient.BasariliMi(res))
+                        Log($"{grup.Item1} {magazaForDb}/{tedarikci} → {TrendruumApiClient.HataMesaji(res)}\n");
+                    else
+                    {
+                        var hatalar = res["errors"] as JArray ?? new JArray();
+                        foreach (JToken e in hatalar) Log($"{grup.Item1}[SATIR] {HataMetni(e, paketler[i])}\n");
+                        Log($"{grup.Item1} {magazaForDb}/{tedarikci} → paket {i + 1}/{paketler.Count}: {paketler[i].Count - hatalar.Count}/{paketler[i].Count} kayıt uygulandı.\n");
+                    }
+                    if (TekUrun == null && i + 1 < paketler.Count)
+                        await Task.Delay(DelayBetweenChunksMs).ConfigureAwait(false);
+                }
+            }
+            Log($"[TRR] {magazaForDb}/{tedarikci} → {updateType} tamamlandı. (gönderilen kayıt: {satirlar.Count})\n");
+        }
+
         private async Task<int> GetKritikStokMagazaTedarikciAsync(SQLiteConnection conn, string platform, string magazaForDb, string tedarikci)
         {
             string sql = @"

@@ -159,7 +159,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 lblDurum.Text = "Mağaza sahibine gönderiliyor...";
                 var sonuc = await MobilKopruServisi.SorulariGonderAsync(new List<MobilKopruServisi.MobilSoru> { soru })
                     .ConfigureAwait(true);
-                var durumMetin = MobilKopruServisi.SoruSonucunuBul(sonuc, TY, magazaId, soruId);
+                var durumMetin = MobilKopruServisi.SoruSonucunuBul(sonuc, TY, magazaId, soruId, 1);
 
                 // A missing owner key is reported before the Basarili check. That way a store
                 // without a key gets its own instructions even if the overall call counts as

@@ -196,17 +196,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         #endregion
 
-        #region YEREL DOSYA OKUMA
-
-        private sealed class TyYerelKayit
-        {
-            public string Durum;
-            public string Cevap;
-            public bool Okunamadi;   // kayıt okunamadı
-        }
-
-        #endregion
-
     }
 
 }

@@ -75,9 +75,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private static string GonderimIzAnahtari(string pazaryeri, string magazaId, string soruId)
             => (pazaryeri ?? "").Trim() + "|" + (magazaId ?? "").Trim() + "|" + (soruId ?? "").Trim();
 
-        // Ayni soruya ikinci bir gonderim baslatmamak icin.
-        private static readonly HashSet<string> _yoldakiCevaplar = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
         /// <summary>
         /// Returns false when the same key is already in flight, so a second send of that question
         /// must not start. The set is static, so every open copy of this window shares it. Every
@@ -93,10 +90,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             lock (_yoldakiCevaplar) _yoldakiCevaplar.Remove(anahtar);
         }
-
-        // Bagin kopmasiyla sonucu bilinmeyen gonderimler (iz anahtari -> zaman).
-        private static readonly Dictionary<string, DateTime> _sonucuBilinmeyenler =
-            new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Re-adding a key only refreshes its time; a key stays until SonucuBilinmeyenKaldir is

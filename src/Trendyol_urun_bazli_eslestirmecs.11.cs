@@ -16,9 +16,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Forms.Integration;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using MySql.Data.MySqlClient;
@@ -253,7 +250,7 @@ WHERE magaza_id=@m AND tedarikci=@t AND urun_kodu=@u AND barkod=@b
             {
                 // An attribute rejection is recorded as CATEGORY when NeedsDifferentCategory says
                 // so. Any value not listed falls back to TECHNICAL.
-                case RejectTreatmentType.Attribute: return NeedsDifferentCategory(reason) ? "CATEGORY" : "ATTRIBUTE";
+                case RejectTreatmentType.CategoryOrAttribute: return NeedsDifferentCategory(reason) ? "CATEGORY" : "ATTRIBUTE";
                 case RejectTreatmentType.Origin: return "ORIGIN";
                 case RejectTreatmentType.Text: return "TEXT";
                 case RejectTreatmentType.ForbiddenWord: return "FORBIDDEN_WORD";

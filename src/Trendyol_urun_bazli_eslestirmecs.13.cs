@@ -431,7 +431,7 @@ WHERE id=@id AND durum='TEDAVI_HAZIR';", conn, tx))
         private static bool IsAiHealable(RejectTreatmentType type)
         {
             // Only these four reject types are treated as fixable by the AI step.
-            return type == RejectTreatmentType.Category ||
+            return type == RejectTreatmentType.CategoryOrAttribute ||
                 type == RejectTreatmentType.Origin ||
                 type == RejectTreatmentType.Text ||
                 type == RejectTreatmentType.ForbiddenWord;

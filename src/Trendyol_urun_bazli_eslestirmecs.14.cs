@@ -329,8 +329,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 for (int round = 1; round <= 3 && !_stopRequested; round++)
                 {
                     // Builds without reloading store products. The store-wide path uses
-                    // reloadStoreProducts: true instead.
-                    List<PendingSendItem> packageItems = await BuildPendingItemsForProductsStoreAsync(batch.Store, batch.Supplier, snapshot, products, reloadStoreProducts: false).ConfigureAwait(false);
+                    // loadStoreStateFromLocalDb: true instead.
+                    List<PendingSendItem> packageItems = await BuildPendingItemsForProductsStoreAsync(batch.Store, batch.Supplier, snapshot, products, loadStoreStateFromLocalDb: false).ConfigureAwait(false);
                     // No buildable rows ends the rounds early, including in later rounds once
                     // nothing is left to resend.
                     if (packageItems.Count == 0)
@@ -432,7 +432,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     StoreProductSnapshot workingSnapshot = new StoreProductSnapshot();
                     for (int round = 1; round <= 3 && !_stopRequested; round++)
                     {
-                        List<PendingSendItem> pending = await BuildPendingItemsForProductsStoreAsync(store, supplier, workingSnapshot, products, reloadStoreProducts: true);
+                        List<PendingSendItem> pending = await BuildPendingItemsForProductsStoreAsync(store, supplier, workingSnapshot, products, loadStoreStateFromLocalDb: true);
                         if (pending.Count == 0) break;
                         AppendLog("[MAĞAZA] " + store.MagazaAdi + " / ürün " + (offset + 1).ToString() + "-" + Math.Min(offset + codeBatch.Count, productCodes.Count).ToString() + " / tur " + round.ToString() + ": " + pending.Count.ToString() + " satır hazırlanmış.");
                         if (!await SendPendingItemsAsync(store, supplier, pending, workingSnapshot))

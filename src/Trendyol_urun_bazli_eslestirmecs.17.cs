@@ -310,7 +310,7 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
 
                 adimBasi = DateTime.UtcNow;
                 AppendLog("[HAZIRLIK] 3/4 kategori vektörleri kontrol ediliyor...");
-                await Task.Run(() => EnsureQwenCategoryVectorsWithinAiTurnAsync());
+                await Task.Run(() => PrepareQwenCategoryVectorsAsync());
                 AppendLog("[HAZIRLIK] 3/4 bitti (" + (DateTime.UtcNow - adimBasi).TotalSeconds.ToString("0.0") + " sn)");
 
                 adimBasi = DateTime.UtcNow;

@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using System.Data.SQLite;
 using FuzzySharp;
-using GarlaNiaApi.Helpers;
 using System.Drawing;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;

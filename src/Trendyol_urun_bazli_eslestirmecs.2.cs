@@ -24,21 +24,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     {
         private const int SourceCategoryEvidenceDescriptionLength = 300;
         private static List<RequiredAttributeRule> _requiredRuleCache;
-        private readonly string _targetDbPath;
 
-        private const int ProductFetchBatchSize = 500;
         private const int AiProductTurnMaximumQueueWaitSeconds = 600;
-        private const int ProductTechnicalLineMaxLength = 400;
-        private static readonly HashSet<string> _sourceCategoryStopWords;
-        // Işık rengine ait ifadeler ("Beyaz Işık" gibi). Metindeki bu ifadeler ürünün gövde
-        // rengi değil ışığın rengidir; renk sözlüğü tanımasın diye maskelenir.
-        private static readonly Regex _lightColorMentionPattern;
-        // "5400 K Gün Işığı", "2700K Sıcak Beyaz" gibi renk sıcaklığı dizileri.
-        private static readonly Regex _colorTemperatureValuePattern;
-        // "Renk : Beyaz" gibi alan-etiketli satırlardaki gövde rengi.
-        private static readonly Regex _bodyColorAfterLabelPattern;
-        private static readonly Regex _bodyColorBeforeLabelPattern;
-        private static readonly object _requiredRuleCacheLock;
 
         /// <summary>
         /// Seçilmiş kaynak kategori yolu ürünle örtüşüyor mu?

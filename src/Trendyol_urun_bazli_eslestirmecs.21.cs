@@ -11,8 +11,6 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Media;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;

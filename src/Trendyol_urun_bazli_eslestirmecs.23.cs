@@ -11,7 +11,6 @@ using WinF = System.Windows.Forms;
 using Drw = System.Drawing;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Google.Apis.Auth.OAuth2;
@@ -24,15 +23,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Trendyol_urun_bazli_eslestirmecs : Form
     {
-        private const int SourceCategoryEvidenceDescriptionLength = 300;
-        private const int ProductFetchBatchSize = 500;
         private const int SelectedStoreProductProcessBatchSize = 100;
         private const string AiChatModel = "qwen3.5:9b";
-        /// <summary>
-        /// In this file this value is also the minimum model confidence (60) for the normal,
-        /// non-repair pass.
-        /// </summary>
-        private const int ProductTechnicalLineBufferLimit = 60;
         /// <summary>
         /// Sends every unresolved attribute of one product in a single model request and keeps only
         /// the selections that pass the evidence checks below. If the answer has no selections

@@ -15,8 +15,6 @@ using System.Threading;
 using System.ServiceModel.Syndication;
 using System.Text.Json;
 using System.Globalization;
-using Opencart_Pazaryeri_Entegrasyonu.Importers;
-using Opencart_Pazaryeri_Entegrasyonu.Trendyol;
 using FuzzySharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -346,7 +344,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 { "ai_payload", aiPayload }
             };
             if (IsLongRunningQwenJobOperation(endpoint, operationType)) {
-                return await CallQwenJobViaServerAsync(buildRequestBody(), operationType, productCode, cancellationToken);
+                return await PostQwenRequestViaJobAsync(productCode, operationType, buildRequestBody(), cancellationToken);
             }
             for (int attempt = 1; attempt <= 3; attempt++) {
                 cancellationToken.ThrowIfCancellationRequested();

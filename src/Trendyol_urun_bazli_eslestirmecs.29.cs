@@ -253,7 +253,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // chunk are kept. Anything the model invents is dropped here.
                 foreach (var chunk in numbered.GroupBy(x => x.Index / CategoryDecisionMinimumConfidence).Select(g => new JArray(g.Select(x => x.Item))))
                 {
-                    var ranked = await AskCategoryBranchAsync(product, chunk, healingReason, depth, 2);
+                    var ranked = await AiPickBestCategoryOptionsAsync(product, depth, healingReason, chunk, 2, GetRunCancellationToken());
                     foreach (int id in ranked)
                     {
                         var option = chunk.Children<JObject>().FirstOrDefault(x => x["optionId"] != null && x["optionId"].Value<int>() == id);
@@ -275,9 +275,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // again on them alone.
                     return await SelectCategoryBranchOptionsAsync(product, finalists, healingReason, depth, take);
                 }
-                return await AskCategoryBranchAsync(product, finalists, healingReason, depth, take);
+                return await AiPickBestCategoryOptionsAsync(product, depth, healingReason, finalists, take, GetRunCancellationToken());
             }
-            return await AskCategoryBranchAsync(product, options, healingReason, depth, take);
+            return await AiPickBestCategoryOptionsAsync(product, depth, healingReason, options, take, GetRunCancellationToken());
         }
 
         private async Task<CategoryCandidate> SelectFinalCategoryFromCatalogAsync(ProductRecord product, List<CategoryCandidate> candidates, string healingReason)

@@ -19,7 +19,6 @@ using Google.Apis.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
-using Opencart_Pazaryeri_Entegrasyonu.Utils;
 using OpenAI;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

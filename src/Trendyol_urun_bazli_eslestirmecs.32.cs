@@ -16,7 +16,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 	{
         public const string ElleDuzeltmeDurumu = "ANA_ELLE";
         private System.ComponentModel.IContainer components;
-        private static readonly SemaphoreSlim _versionWriteGate = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Returns empty for a missing token or JSON null. Other non-string tokens are written
         /// compactly with quotes trimmed, so the number 12 becomes "12".

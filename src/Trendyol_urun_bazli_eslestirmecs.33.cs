@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks; // Async görevler için
 using System.Windows.Forms;
-using System.Windows;
 using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
@@ -839,7 +838,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             public TrendyolStoreInfo Store { get; set; }
             public string Supplier { get; set; }
-            public List<ProductRecord> Products { get; private set; }
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Trendyol_urun_bazli_eslestirmecs : Form
     {
-        private sealed class TrendyolPendingProductBatch
+        private sealed partial class TrendyolPendingProductBatch
         {
             public List<ProductRecord> Products { get; } = new List<ProductRecord>();
         }

@@ -13,10 +13,7 @@ using MySqlX.XDevAPI;
 using System.Runtime.ExceptionServices;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;
-using static Pazar_Kategori_Eslestirme.txcl;
 using System.Diagnostics.Contracts;
-using PazarApp.Services;
-using static Opencart_Pazaryeri_Entegrasyonu.Trendyol_ile_Opencart_Veri_Aktarimi_Modul.Sozlesme;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 
 

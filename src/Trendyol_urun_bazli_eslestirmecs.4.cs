@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.Models;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using FuzzySharp;
 using System.Data.SQLite;

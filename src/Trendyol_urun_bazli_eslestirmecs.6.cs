@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Opencart_Pazaryeri_Entegrasyonu;
-using Opencart_Pazaryeri_Entegrasyonu.Models;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using System;
 using System.Collections;

@@ -17,7 +17,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     using MySql.Data.MySqlClient;
     using OpenAI.Chat;
     using Opencart_Pazaryeri_Entegrasyonu.Properties;
-    using Models = Opencart_Pazaryeri_Entegrasyonu.Models;
     using Services = Opencart_Pazaryeri_Entegrasyonu.Services;
 
     public partial class Trendyol_urun_bazli_eslestirmecs : Form

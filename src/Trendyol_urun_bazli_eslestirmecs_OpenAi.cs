@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FuzzySharp;
-using Opencart_Pazaryeri_Entegrasyonu.Servers;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
@@ -105,7 +104,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // instead.
             try
             {
-                string content = await CallQwenViaServerAsync(
+                JObject content = await CallQwenViaServerAsync(
                     "chat/completions",
                     "TY_VARIANT_COLUMNS",
                     body,

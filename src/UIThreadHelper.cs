@@ -47,7 +47,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// <summary>
         /// RichTextBox'a güvenli şekilde metin ekler.
         /// </summary>
-        public static void AppendTextSafe(RichTextBox richTextBox, string text)
+        public static void AppendTextSafe(this RichTextBox richTextBox, string text)
         {
             if (richTextBox == null || richTextBox.IsDisposed)
                 return;

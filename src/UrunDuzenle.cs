@@ -48,7 +48,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 if (!korunacaklar.Contains(c)) c.Dispose();
             }
 
-            resimIzgarasi = new UrunResimIzgarasi(kutular, kilitler, yayindaGuncelle: true, yayinda: false) { Dock = DockStyle.Fill };
+            resimIzgarasi = new UrunResimIzgarasi(kutular, kilitler, hemenKaydedilir: true, tekSatir: false) { Dock = DockStyle.Fill };
             // The callback receives the confirmed slot number, but every slot's address and lock
             // flag is written, not just that one.
             resimIzgarasi.OnaylandiAsync = ResimleriKaydetAsync;
@@ -386,8 +386,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // The description is compared as plain text, and the approved text is turned back
                 // into HTML below.
                 string mevcut = ad ? kaynak.Ad : YapayZekaUrunServisi.DuzMetin(kaynak.Aciklama);
-                using (var pencere = new Yapay_zeka_metin_duzenle(kaynak, alan, mevcut, modalMi: false,
-                    urunTaslagindaMi: true))
+                using (var pencere = new Yapay_zeka_metin_duzenle(kaynak, alan, mevcut, markaCikar: false,
+                    hemenKaydedilir: true))
                 {
                     if (pencere.ShowDialog(this) != DialogResult.OK) return;
                     onaylanan = pencere.OnaylananMetin;

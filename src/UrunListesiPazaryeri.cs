@@ -137,6 +137,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         list = new List<TrendyolProductRow>(rows);
                     _viewRows = new BindingList<TrendyolProductRow>(list);
                     _gridSource.DataSource = _viewRows;
+                    // Mono's grid builds its columns and rows for a new list only on a fresh bind.
+                    dataGridView1.DataSource = null;
+                    dataGridView1.DataSource = _gridSource;
 
                     // 3) BindingContext refresh (zorunlu değil ama faydalı)
                     _gridSource.ResetBindings(false);
@@ -892,7 +895,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                 try
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
                     // Progress<T> posts back to the context it was created on, so the bar is
                     // updated on the UI thread.
                     var progress = new Progress<int>(p =>

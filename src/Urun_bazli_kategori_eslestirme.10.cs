@@ -19,28 +19,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Urun_bazli_kategori_eslestirme : Form
     {
-        private bool _stopRequested = false;
-
         /// <summary>
         /// Number of products, not SKUs, per upload batch; a product with variants adds several
         /// SKUs.
         /// </summary>
         private const int PbN11ProductBatchSize = 10;
-
-        private readonly string _openCartDbPath;
-        private readonly object _pbN11BatchLock = new object();
-        /// <summary>
-        /// Pending batch per store, keyed by GetPbN11StoreBatchKey, and accessed only under
-        /// _pbN11BatchLock.
-        /// </summary>
-        private readonly Dictionary<string, PbN11PendingBatch> _pbN11PendingBatches = new Dictionary<string, PbN11PendingBatch>();
-
-        // Mağaza + tedarikçi başına satış filtresi önbelleği (bir toplu çalışmada aynı mağaza/tedarikçi
-        // çiftinin filtreleri tekrar tekrar veritabanına sorulmasın diye).
-        private readonly object _satisFiltreCacheLock = new object();
-        private readonly Dictionary<string, Tuple<HashSet<string>, HashSet<string>>> _satisFiltreCache = new Dictionary<string, Tuple<HashSet<string>, HashSet<string>>>();
-
-        private List<N11StoreInfo> _storeCache;
 
         /// <summary>
         /// Backend-first akış:

@@ -4,7 +4,6 @@ using Google.Apis.Drive.v3.Data;
 using Google.Apis.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.Trendyol;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -19,7 +18,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using WindowsFormsApp1;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -439,42 +439,8 @@ LIMIT " + safeBatchSize.ToString(CultureInfo.InvariantCulture) + ";";
                 }
 
                 // API kontrolünü arka planda başlat (ayarlar formu gibi)
-                _ = CheckAllStoreApisAsync();
+                _ = CheckAllApis();
             }
-        }
-
-        /// <summary>
-        /// One task per store, all running at once. Each task sets its store's status and then
-        /// marshals the list refresh to the UI thread.
-        /// </summary>
-        private async Task CheckAllStoreApisAsync()
-        {
-            AppendLog("[SİSTEM] Arka planda mağaza API kontrolleri başlatıldı...");
-
-            var tasks = new List<Task>();
-            foreach (var store in _storeCache)
-            {
-                tasks.Add(Task.Run(async () =>
-                {
-                    var result = await VerifyN11ApiAsync(store.ApiKey, store.ApiSecret);
-                    if (result.Success)
-                    {
-                        store.ApiDurumu = "✅ Aktif";
-                        store.ApiDurumColor = Color.Green;
-                    }
-                    else
-                    {
-                        store.ApiDurumu = "❌ Yetkisiz";
-                        store.ApiDurumColor = Color.Red;
-                    }
-
-                    // UI güncelleme
-                    this.Invoke(new Action(() => UpdateStoreInList(store)));
-                }));
-            }
-
-            await Task.WhenAll(tasks);
-            AppendLog("[SİSTEM] Tüm mağaza API kontrolleri tamamlandı.");
         }
 
         /// <summary>

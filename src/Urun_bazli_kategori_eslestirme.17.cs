@@ -4,11 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OpenAI;
 using OpenAI.Chat;
-using OpenAI_cevir;
-using OpenAI_Excel_kodlarini_Doldur;
-using OpenCart.Opencart_Pazaryeri_Entegrasyonu.Models;
-using OpenCart_Pazaryeri_Entegrasyonu_Python.Models;
-using PazarApi.Helpers;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -31,23 +26,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using static MySql.Data.MySqlClient.MySqlDateTime;
 using static Newtonsoft.Json.Linq.JProperty;
-using static OpenAI_cevir.GeminiTranslator;
-using static Opencart_Pazaryeri_Entegrasyonu.AmazonApiService;
-using static Opencart_Pazaryeri_Entegrasyonu.AmazonApiService.VariationAmazonDataWrapper;
-using static Opencart_Pazaryeri_Entegrasyonu.HepsiburadaApiService;
-using static Opencart_Pazaryeri_Entegrasyonu.Models.Kategoriler;
-using static Opencart_Pazaryeri_Entegrasyonu.Trendyol_Urun_Guncelleme;
 
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using System.Windows.Forms.Integration;
-using Opencart_Pazaryeri_Entegrasyonu.Models;
 
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
-using static Opencart_Pazaryeri_Entegrasyonu.OzelKutuphaneVeKodlar;
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class Urun_bazli_kategori_eslestirme : Form
@@ -318,7 +303,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                             while (currentBatch.Count >= 100)
                                             {
                                                 var batchToSend = currentBatch.Take(100).ToList();
-                                                try { await GonderimiYapAsync(batchToSend, store, batchNo, maxSecondsWait: 600000, delayBetweenNotifications: 1000); }
+                                                try { await GonderimiYapAsync(batchToSend, store, batchNo, 600000, 1000); }
                                                 catch (UnauthorizedAccessException) { magazaIptal = true; break; }
                                                 catch (Exception exBatch) { AppendLog($"[AĞ-HATASI] Paket {batchNo} yüklenemedi ({exBatch.Message})."); }
                                                 finally { currentBatch.RemoveRange(0, batchToSend.Count); batchNo++; }
@@ -335,7 +320,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 // Leftovers are sent as one last batch under the next batch
                                 // number. For example, 7 SKUs left after batch 3 go out as batch
                                 // 4. Nothing is sent after a stop or an auth failure.
-                                try { await GonderimiYapAsync(currentBatch, store, batchNo, maxSecondsWait: 600000, delayBetweenNotifications: 1000); }
+                                try { await GonderimiYapAsync(currentBatch, store, batchNo, 600000, 1000); }
                                 catch (UnauthorizedAccessException) { magazaIptal = true; }
                                 catch (Exception exBatch) { AppendLog("[HATA] Son paket yüklenemedi (" + exBatch.Message + ")."); }
                                 currentBatch.Clear();
@@ -352,11 +337,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             AppendLog($"[HASAT] {store.MagazaAdi} gönderimlerinin N11'de onaylanması bekleniyor...");
                             // Results are collected after each store, also after an auth failure,
                             // unless a stop was requested.
-                            await ProcessPendingN11TasksAsync(
-                                maxSecondsWait: 600000,
-                                delayBetweenNotifications: 1000,
-                                currentSupplier: selectedSupplier,
-                                ct: CancellationToken.None);
+                            await ProcessPendingN11TasksAsync(600000, 1000, selectedSupplier);
                         }
                     } // END: for (each store)
 
@@ -372,11 +353,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         AppendLog("[OTOPİLOT-3] Kalan task'lar için son hasat kontrolü...");
                         // A final collection runs after the store loop unless a stop was
                         // requested.
-                        await ProcessPendingN11TasksAsync(
-                            maxSecondsWait: 600000,
-                            delayBetweenNotifications: 1000,
-                            currentSupplier: selectedSupplier,
-                            ct: CancellationToken.None);
+                        await ProcessPendingN11TasksAsync(600000, 1000, selectedSupplier);
                     }
                 });
 

@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using OfficeOpenXml;
-using static true_pasif.Class1;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

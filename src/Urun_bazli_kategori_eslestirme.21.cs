@@ -187,8 +187,6 @@ ORDER BY rowid DESC LIMIT 1;", conn))
 
         private sealed partial class AiTurnLease
         {
-            public readonly string ProductCode;
-            public QwenVektorServisi.UrunBiletKutusu VektorKutusu;
             public int ActiveCalls;
             public DateTime HeldSinceUtc;
             public double TotalHeldSeconds;

@@ -8,8 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
-using Opencart_Pazaryeri_Entegrasyonu.Services.LocalDataModels;
-using Opencart_Pazaryeri_Entegrasyonu.Services.SqliteModels;
 using OpenAI.Chat;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,7 +22,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// Ties a product code to a one-at-a-time gate and the current AI turn id. Setting the turn
         /// id also copies it into the vector box, if one is attached.
         /// </summary>
-        private sealed class AiTurnLease
+        private sealed partial class AiTurnLease
         {
             public readonly string ProductCode;
 
@@ -63,15 +61,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
 
        
-
-        private sealed class CachedN11MatchData
-        {
-            public long CategoryId;
-            public string CategoryPath;
-            public List<ProductAttributeSelection> Selections;
-            public List<ProductBasedVariantMatchRow> Variants;
-            public int UsageCount;
-        }
 
         private sealed class AnalysisSettings
         {

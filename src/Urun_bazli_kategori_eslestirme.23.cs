@@ -21,11 +21,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     {
         public async Task CheckAllApis()
         {
-            AppendStyledLog("API durumu kontrol ediliyor...");
+            AppendLog("API durumu kontrol ediliyor...");
             
             // Select is lazy, so the checks start only when WhenAll enumerates them, and then all
             // stores run concurrently with no limit.
-            var tasks = selectedStores.Select(async store =>
+            var tasks = _storeCache.Select(async store =>
             {
                 try
                 {

@@ -553,8 +553,8 @@ LIMIT 1;";
             // Marka ayarsız koşu atılmaz — önce N11 Marka Ayarları eksiksiz olacak
             try
             {
-                bool hasGeneral = Opencart_Pazaryeri_Entegrasyonu.Services.N11MarkaAyarDeposu.GenelOku() != null;
-                bool hasSupplier = Opencart_Pazaryeri_Entegrasyonu.Services.N11MarkaAyarDeposu.TumunuOku().Count > 0;
+                bool hasGeneral = Opencart_Pazaryeri_Entegrasyonu.N11MarkaAyarDeposu.GenelOku() != null;
+                bool hasSupplier = Opencart_Pazaryeri_Entegrasyonu.N11MarkaAyarDeposu.TumunuOku().Count > 0;
                 if (!hasGeneral && !hasSupplier)
                 {
                     if (MessageBox.Show(

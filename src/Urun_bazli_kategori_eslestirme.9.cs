@@ -6,10 +6,7 @@ using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using OpenAI;
 using OpenAI.Images;
-using Opencart_Pazaryeri_Entegrasyonu.BaseIntel;
-using Opencart_Pazaryeri_Entegrasyonu.Opencart;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
-using PazarApi;
 using System;
 using System.ClientModel;
 using System.Collections.Concurrent;
@@ -27,10 +24,7 @@ using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 using System.Windows.Forms;
-using static Opencart_Pazaryeri_Entegrasyonu.Opencart.AramaOzelAlanlari;
-using static Opencart_Pazaryeri_Entegrasyonu.Opencart.HtmlTransformService;
 #pragma warning disable CA1416
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -472,10 +466,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // The top 100 ranked categories are kept, so the banned-category filter and the AI
             // pick still have alternatives to choose from.
             List<CategoryCandidate> ranked = await GetRankedN11CategoriesAsync(
-                categoryQuery: cheapQuery,
+                queryText: cheapQuery,
                 product: product,
                 hint: null,
-                topN: 100
+                topK: 100
             ).ConfigureAwait(false);
 
             result.Candidates = ranked ?? new List<CategoryCandidate>();

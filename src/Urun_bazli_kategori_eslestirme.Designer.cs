@@ -111,7 +111,7 @@ Eski Açıklama: {product.Aciklama}";
             var inheritedLease = _currentAiTurnLease.Value;
             var lease = inheritedLease == null ? BeginAiTurnScope("TEDAVİ_" + (urunKodu ?? "GENEL")) : null;
             try {
-                string yeniAciklama = (await CallOpenAiViaServerAsync("chat/completions", "TEXT_ENHANCE", payload, contextCode: urunKodu, contextLabel: "N11 Açıklama Zenginleştirme"))["choices"]?[0]?["message"]?["content"]?.ToString();
+                string yeniAciklama = (await CallOpenAiViaServerAsync("chat/completions", "TEXT_ENHANCE", payload, urunKodu: urunKodu, aciklama: "N11 Açıklama Zenginleştirme"))["choices"]?[0]?["message"]?["content"]?.ToString();
 
                 if (!string.IsNullOrWhiteSpace(yeniAciklama)) {
                     using (var conn = new SQLiteConnection("Data Source=" + _openCartDbPath + ";Version=3;Journal Mode=WAL;")) {

@@ -57,7 +57,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private bool _isRunning;
         private bool _stopRequested;
-        private const int PbN11ProductBatchSize = 10;
         private const int PbN11DelayBetweenBatchSendMs = 1000;
         private const int MagazaBasinaAzamiDeneme = 5;
 

@@ -11,8 +11,6 @@ using Opencart_Pazaryeri_Entegrasyonu.Properties;
 using Newtonsoft.Json.Bson;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using Google.Apis.Drive.v3;
-using Google.Apis.Request;
 using System.Reflection.Emit;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using Opencart_Pazaryeri_Entegrasyonu.PazaryeriModul;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

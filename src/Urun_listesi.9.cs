@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using LicenseContext = OfficeOpenXml.LicenseContext;
 using ExcelPackage = OfficeOpenXml.ExcelPackage;
 using Newtonsoft.Json;
 using System.Runtime.ExceptionServices;

@@ -10,7 +10,6 @@ using Google.Apis.Util;
 using Newtonsoft.Json;
 using MySql.Data.MySqlClient;
 using System.Data.SQLite;
-using static Opencart_Pazaryeri_Entegrasyonu.Form1; // global ayarlar ve Google Drive yardımcıları için
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;
 using System.Data.SQLite.Generic;

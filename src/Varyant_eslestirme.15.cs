@@ -3,10 +3,6 @@ using Google.Apis.Drive.v3;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.Helpers;
-using OpenCart_Pazaryeri_Entegrasyonu;
-using PazarApi.Helpers;
-using PazarApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -17,7 +13,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.ListView;
-using static Opencart_Pazaryeri_Entegrasyonu.Helpers.GeminiTokenHelper;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

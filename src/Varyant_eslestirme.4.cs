@@ -1,7 +1,6 @@
 using FuzzySharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.Models;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 using System.Windows.Forms;
 using Application = System.Windows.Forms.Application;
 
@@ -419,7 +417,7 @@ ORDER BY varyant_barkod";
                 searchValue,
                 hedefHeader,
                 writeValue,
-                writeOnlyWhenTargetBlank: true
+                preserveExisting: true
             );
 
             // An update count of zero skips saving to smart memory.

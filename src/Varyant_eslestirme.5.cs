@@ -8,9 +8,6 @@ using System.Drawing.Drawing2D;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Forms.Integration;
-using static Opencart_Pazaryeri_Entegrasyonu.N11;
-using static Opencart_Pazaryeri_Entegrasyonu.Trendyol;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -519,7 +519,7 @@ ORDER BY varyant_barkod";
             }
 
             // Only empty target cells are written.
-            var count = MatchRowsByValue(dataGridView1, kaynakCol, eslesen, hedefCol, bosOlanaYaz, onlyIfEmpty: true);
+            var count = MatchRowsByValue(dataGridView1, kaynakCol, eslesen, hedefCol, bosOlanaYaz, preserveExisting: true);
 
             // Smart memory is saved only when at least one row was updated.
             if (count > 0)

@@ -8,8 +8,6 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
-using System.Windows.Input;
-using static Opencart_Pazaryeri_Entegrasyonu.N11;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -96,11 +96,11 @@ LIMIT 1";
                 string token = await AmazonMagazaManager.AccessTokenAlAsync(client, magazaId, false);
                 string mid = magazaId;
                 var api = new Services.AmazonApiClient(token, magazaId, async ct2 => await AmazonMagazaManager.AccessTokenAlAsync(client, mid, true));
-                var tip = await api.UrunTipiTanimAsync(tipAdi);
+                var tip = await api.UrunTipiTanimAsync(tipAdi, System.Threading.CancellationToken.None);
                 string semaUrl = tip?.SelectToken("schema.link.resource")?.ToString();
                 if (string.IsNullOrWhiteSpace(semaUrl))
                     throw new Exception("Tip tanımında şema bağlantısı yok.");
-                productTypeSchema = await Services.AmazonApiClient.SemaIndirAsync(semaUrl);
+                productTypeSchema = await Services.AmazonApiClient.SemaIndirAsync(semaUrl, System.Threading.CancellationToken.None);
             }
             catch (Exception ex)
             {

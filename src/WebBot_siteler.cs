@@ -1,4 +1,4 @@
-using KilavuzDugmesi = Opencart_Pazaryeri_Entegrasyonu.Services.KilavuzDugmesi;
+using KilavuzDugmesi = Opencart_Pazaryeri_Entegrasyonu.KilavuzDugmesi;
 using System;
 using System.Data;
 using System.Diagnostics;

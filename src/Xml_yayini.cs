@@ -537,7 +537,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             };
             var gelen = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1,
+                Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1,
             };
             var ad = new FlowLayoutPanel
             {
@@ -604,7 +604,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             };
             var table = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1,
+                Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1,
             };
             table.Controls.Add(lblLimit);
             table.Controls.Add(lblPaketler);
@@ -636,7 +636,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             };
             var table = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 2,
+                Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2,
             };
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40F));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60F));

@@ -24,12 +24,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Forms;
-using System.Windows.Media;
 using System.Xml.Linq;
-using Window = System.Windows.Window;
 using MessageBox = System.Windows.Forms.MessageBox;
 using DrawingImage = System.Drawing.Image;
 using DrawingPoint = System.Drawing.Point;
@@ -151,7 +147,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             try
             {
-                string rawAi = await CallQwenViaServerAsync("chat/completions", "TY_FINAL_AUDIT", payload, product.UrunKodu, "4B final kontrol");
+                JObject rawAi = await CallQwenViaServerAsync("chat/completions", "TY_FINAL_AUDIT", payload, product.UrunKodu, "4B final kontrol");
                 JObject result = ParseChatJson(rawAi);
 
                 JArray jCorrections = result["corrections"] as JArray;

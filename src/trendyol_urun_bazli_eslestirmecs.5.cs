@@ -58,17 +58,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private Button button4;
         private Button button1;
         private TextBox textBox1;
-        private readonly string _targetDbPath;
-        private readonly object _logLock = new object();
-        /// <summary>
-        /// This is AsyncLocal so that products processed in parallel each carry their own log
-        /// context across awaits.
-        /// </summary>
-        private readonly AsyncLocal<ProductLogContext> _currentProductLogContext = new AsyncLocal<ProductLogContext>();
-        private string _lastVisibleLogLine;
-        private DateTime _lastVisibleLogAt;
-        private readonly object _runCancellationLock = new object();
-        private CancellationTokenSource _runCancellationSource;
 
         private CancellationToken GetRunCancellationToken()
         {

@@ -58,7 +58,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
         /// </summary>
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
 
-        public static async Task<Cevap> GonderAsync(string merchantId, string servisAnahtari, string uc, byte[] govde, Action<string> log, CancellationToken ct)
+        public static async Task<Cevap> GonderAsync(string merchantId, string servisAnahtari, string uc, byte[] govde, Action<string> log, CancellationToken ct = default)
         {
             string mid = (merchantId ?? string.Empty).Trim();
             string auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(mid + ":" + (servisAnahtari ?? string.Empty).Trim()));

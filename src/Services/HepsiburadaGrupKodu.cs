@@ -38,7 +38,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
         public static string Norm(string s) => (s ?? "").Trim().ToUpperInvariant().Replace('İ', 'I');
 
         public static async Task<Sonuc> GrupKoduGetirAsync(
-            HttpClient http, string merchantId, string sku, CancellationToken ct,
+            HttpClient http, string merchantId, string sku, CancellationToken ct = default,
             IEnumerable<string> ekYazimlar = null)
         {
             // Rows are always matched against this trimmed input, never against the spelling

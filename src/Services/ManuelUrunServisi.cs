@@ -467,9 +467,6 @@ ORDER BY u.urun_id DESC;", conn);
 
         public static void OrnekExcelOlustur(string yol)
         {
-            // EPPlus needs a license context before a package is created, and each public Excel
-            // method sets it.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using var paket = new ExcelPackage();
             var ws = UrunSayfasiHazirla(paket);
             object[][] ornek =
@@ -504,7 +501,6 @@ ORDER BY u.urun_id DESC;", conn);
         /// <summary>Seçili tedarikçideki tüm ürünleri (varyantlarıyla) Excel'e yazar.</summary>
         public static int ExceleAktar(string tedarikci, string yol)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             // Codes are collected and the connection closed before writing. Each product is then
             // loaded through Getir on its own connection. One deleted in between is skipped but
             // still counted in the return value.
@@ -558,7 +554,6 @@ ORDER BY u.urun_id DESC;", conn);
         /// geçerliler tek işlemde yazılır.</summary>
         public static YuklemeSonucu ExceldenYukle(string tedarikci, string yol)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             var sonuc = new YuklemeSonucu();
             var urunler = new List<ManuelUrun>();
             var kaynakSatir = new Dictionary<ManuelUrun, int>();

@@ -20,7 +20,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
     /// </summary>
     public static class OturumServisi
     {
-        private const string LoginUrl = "https://www.pazar-giris.example/opencart_pazaryeri_entegrasyonu/login.php";
+        internal const string LoginUrl = "https://www.pazar-giris.example/opencart_pazaryeri_entegrasyonu/login.php";
         private const int SunucuUlasamamaKapatmaDakikasi = 30;
 
         /// <summary>

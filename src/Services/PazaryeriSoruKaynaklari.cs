@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Opencart_Pazaryeri_Entegrasyonu.Helpers;
 
 namespace Opencart_Pazaryeri_Entegrasyonu.Services
 {

@@ -885,7 +885,7 @@ FROM ty_esitleme_sonuc WHERE durum IN (@k, @g) ORDER BY magaza, id;", conn))
         /// çevirir; mesajı mevcut hata mesajına ekler, takip kimliği verildiyse arşiv kimliğini ve tarihini yazar.
         /// </summary>
         public static void ArsivDurumuYaz(ICollection<long> idler, string eskiDurum, string yeniDurum,
-            string mesaj, string arsivBatchId)
+            string mesaj, string arsivBatchId = null)
         {
             // When arsivBatchId is null, the archive id and date keep their stored values;
             // otherwise both are overwritten. The eskiDurum guard skips rows that another step has

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Opencart_Pazaryeri_Entegrasyonu.Services;
+using Xunit;
+
+[Collection("Calisma klasoru")]
+public class Part2_MagazaTests
+{
+    const string Merkez = "https://www.privafen.com/opencart_pazaryeri_entegrasyonu/";
+
+    static JToken Magaza(string id) =>
+        Part2_Yardim.Post(Merkez + "fetch_trendyol_magaza.php", new JObject())["magazalar"].FirstOrDefault(m => (string)m["magaza_id"] == id);
+
+    static long Say(string db, string sql)
+    {
+        using (var c = new SQLiteConnection("Data Source=" + db)) { c.Open(); return (long)new SQLiteCommand(sql, c).ExecuteScalar(); }
+    }
+
+    [Fact]
+    public async Task ApiAnahtariGuncellenirTedarikciBagiOkunurMagazaSilinir()
+    {
+        Part2_Yardim.GirisYap();
+        string id = "p2-" + DateTime.Now.Ticks, ad = "P2 Deneme";
+        Part2_Yardim.Post(Merkez + "add_trendyol_magaza.php", new JObject { ["magaza_id"] = id, ["magaza_adi"] = ad, ["api_key"] = "eski", ["api_secret_key"] = "gizli" });
+
+        // API key update: what the dialog saves once the marketplace accepted the keys
+        var kaydet = typeof(MagazaApiGuncelleServisi).GetMethod("MerkezeGuncelleAsync", BindingFlags.NonPublic | BindingFlags.Static);
+        var k = await (Task<Tuple<bool, string>>)kaydet.Invoke(null, new object[] { "Trendyol", ad, id, new Dictionary<string, string> { { "api_key", "yeni" } } });
+        Assert.True(k.Item1, k.Item2);
+        Assert.Equal("yeni", (string)Magaza(id)["api_key"]);
+
+        // store–supplier link: matched by id even after a rename, supplier without regard to case
+        string klasor = Part2_Yardim.VeriKlasoru(), db = Path.Combine(klasor, "opencartdb.sqlite");
+        using (var c = new SQLiteConnection("Data Source=" + db))
+        {
+            c.Open();
+            new SQLiteCommand("INSERT INTO magaza_tedarikci_secimi (platform, magaza, tedarikci) VALUES ('Trendyol', '[" + ad + ", " + id + "]', 'Tedarikçi A');" +
+                "INSERT INTO urun_tablosu (kaynak_adi, urun_kodu) VALUES ('Tedarikçi A', 'U1');", c).ExecuteNonQuery();
+        }
+        Assert.True(await MagazaTedarikciBagi.EkliMiAsync("Trendyol", "Yeni Ad", id, "tedarikçi a"));
+        Assert.False(await MagazaTedarikciBagi.EkliMiAsync("Trendyol", ad, id, "Tedarikçi B"));
+
+        // store delete: this computer's settings of the store go (the products stay), then the back end moves it
+        string yerel = Path.Combine(System.Windows.Forms.Application.StartupPath, "p2_" + id + ".sqlite");
+        File.Copy(db, yerel);
+        try
+        {
+            var temiz = MagazaSilmeServisi.YerelTemizle("Trendyol", ad, id);
+            Assert.Empty(temiz.Item2);
+            Assert.Equal(0, Say(yerel, "SELECT COUNT(*) FROM magaza_tedarikci_secimi"));
+            Assert.Equal(1, Say(yerel, "SELECT COUNT(*) FROM urun_tablosu"));
+        }
+        finally { SQLiteConnection.ClearAllPools(); File.Delete(yerel); }
+        var tasi = await MagazaSilmeServisi.MerkezeTasiAsync("Trendyol", id, ad);
+        Assert.True(tasi.Item1, tasi.Item2);
+        Assert.Null(Magaza(id));
+    }
+}

@@ -1,0 +1,16 @@
+#!/bin/bash
+# Builds the tests, then runs each test class in a test host of its own: Mono's WinForms keeps
+# state (windows, their threads, the X connection) between the tests of one process.
+cd "$(dirname "$0")/.."
+dotnet build tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj -nologo -v q -clp:ErrorsOnly || exit 1
+passed=0; failed=0
+for c in $(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/*.cs | awk '{print $NF}' | sort -u); do
+  grep -q "Compile Remove=\"$c.cs\"" tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj && continue
+  out=$(dotnet test tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj --no-build --filter "FullyQualifiedName~$c." --blame-hang-timeout 5m 2>&1)
+  echo "$out" | grep -E "^\s+(Passed|Failed) |Passed!|Failed!|Error Message|aborted" | sed "s/^/[$c] /"
+  p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1); f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
+  passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
+  echo "$out" | grep -qE "Passed!" || [ "${f:-0}" != 0 ] || failed=$((failed + 1))
+done
+echo "$passed passed, $failed failed"
+[ "$failed" = 0 ]
