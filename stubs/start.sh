@@ -53,7 +53,7 @@ fi
 cmp -s "$D/etc-hosts" /etc/hosts || cat "$D/etc-hosts" > /etc/hosts
 
 # The shop's MySQL database (site orders): MariaDB started if not running, schema loaded (idempotent).
-if ! mysqladmin ping --silent >/dev/null 2>&1; then service mariadb start >/dev/null 2>&1 || { mysqld_safe >/dev/null 2>&1 & }
+if ! mysqladmin ping --silent >/dev/null 2>&1; then service mariadb start >/dev/null 2>&1 9>&- || { mysqld_safe >/dev/null 2>&1 9>&- & }
   for _ in $(seq 1 50); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 0.2; done; fi
 mysql --default-character-set=utf8mb4 -uroot < "$ROOT/src/Sema/opencart_mysql.sql" || echo "opencart MySQL schema not loaded" >&2
 
