@@ -42,7 +42,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private Log_kayitlari Log_kayitlari;
         private Musteriler Musteriler;
         private GoogleDriveYedeklemeHizmeti GoogleDriveYedeklemeHizmeti;
-        // Diğer bölümlerin türlerindeki alanlar Ana_form.Pencereler.cs'tedir.
+        private HepsiburadaOtomatikStokVeFiyatGuncelleme _autoUpdater;
+        private Site_siparisleri Site_siparisleri;
+        private Urun_listesi Urunler_formu;
+        private Urun_bazli_kategori_eslestirme Kategori_islemleri;
+        private Marka_eslestirme Markalar;
+        private Trendyol_magaza_ekle Trendyol_magaza_ekle;
+        private Trendyol_urun_bazli_eslestirmecs Trendyol_urun_bazli_eslestirmecs;
 
         // ==== HEPSİBURADA ÖZET PANELİ — ilerleme + ele çalışanlar ====
         private volatile string _hbIlerleme = "";

@@ -207,7 +207,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             this.XmlKontrol_btn.Size = new System.Drawing.Size(90, 48);
             this.XmlKontrol_btn.Click += new System.EventHandler(this.XmlKontrol_btn_Click);
             this.ustPanel.Dock = System.Windows.Forms.DockStyle.Top;
-            this.ustPanel.Height = 56;
+            this.ustPanel.Height = 110;
             this.ustPanel.Controls.AddRange(new System.Windows.Forms.Control[] {
                 this.pictureBox1, this.pictureBox2, this.pictureBox10, this.pictureBox19,
                 this.btnPazaryerleri, this.button6, this.disk_yenile_btn, this.XmlKontrol_btn });

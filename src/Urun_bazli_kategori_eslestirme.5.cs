@@ -380,6 +380,10 @@ private void DevreKesiciyiTetikle()
                         cmd.ExecuteNonQuery();
                     }
                 }
+                // N11 marka ayarları (N11MarkaAyarDeposu) tabloyu önce kurduysa ayar kaydının yazdığı guncelleme_tarihi sütunu yoktur
+                if (!ColumnExists(connection, "urun_bazli_kategori_eslestirme_ayar", "guncelleme_tarihi"))
+                    using (SQLiteCommand cmd = new SQLiteCommand("ALTER TABLE urun_bazli_kategori_eslestirme_ayar ADD COLUMN guncelleme_tarihi TEXT;", connection))
+                        cmd.ExecuteNonQuery();
             }
         }
 

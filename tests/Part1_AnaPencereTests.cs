@@ -5,11 +5,10 @@ using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 using static Part1_GirisTests;
 
-[Collection("Part1_Pencereler")]
 public class Part1_AnaPencereTests
 {
     [Fact]
-    public void Ana_pencereden_log_penceresi_bekleme_penceresi_ve_kullanim_kilavuzu_acilir() => Part1_Ui.Calistir(() =>
+    public void Ana_pencereden_log_penceresi_bekleme_penceresi_ve_kullanim_kilavuzu_acilir()
     {
         VeritabaniSemasi.Olustur();
         Assert.Null(Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!").Result);
@@ -35,5 +34,5 @@ public class Part1_AnaPencereTests
         {
             foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         }
-    });
+    }
 }

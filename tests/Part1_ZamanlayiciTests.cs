@@ -9,11 +9,10 @@ using System.Windows.Forms;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
-[Collection("Part1_Pencereler")]
 public class Part1_ZamanlayiciTests
 {
     [Fact]
-    public void Zamanlayici_surumu_kontrol_eder_kayan_yaziyi_yeniler_xml_gorevlerini_bir_kez_kuyruga_alir() => Part1_Ui.Calistir(() =>
+    public void Zamanlayici_surumu_kontrol_eder_kayan_yaziyi_yeniler_xml_gorevlerini_bir_kez_kuyruga_alir()
     {
         string klasor = Path.Combine(Path.GetTempPath(), "p1zaman_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(klasor);
@@ -44,5 +43,5 @@ public class Part1_ZamanlayiciTests
             using (var r = cmd.ExecuteReader()) while (r.Read()) turler.Add(r.GetString(0));
             Assert.Equal(new[] { "XmlGuncelleme", "XmlKontrol", "StokFiyatGuncelleme" }, turler);
         }
-    });
+    }
 }

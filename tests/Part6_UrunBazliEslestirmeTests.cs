@@ -137,8 +137,9 @@ public class Part6_UrunBazliEslestirmeTests
     {
         string k = Path.Combine(Path.GetTempPath(), "p6_" + Kosu);
         Directory.CreateDirectory(k);
-        Hazirla(k, Urun("Tedarik61_" + Kosu, "CB-61-" + Kosu, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"),
-            Urun("Tedarik61_" + Kosu, "TS-61-" + Kosu, "Siyah Pamuk Tişört", "Giyim > Tişört", "Siyah", "Deneme Marka"));
+        // Adlar koşuya özgü: merkezi eşleştirme önbelleği (platform + ürün adı) AI yolunu atlatmasın.
+        Hazirla(k, Urun("Tedarik61_" + Kosu, "CB-61-" + Kosu, "Beyaz Cam Bardak 6 Adet " + Kosu, "Mutfak > Bardak", "Beyaz", "Paşabahçe"),
+            Urun("Tedarik61_" + Kosu, "TS-61-" + Kosu, "Siyah Pamuk Tişört " + Kosu, "Giyim > Tişört", "Siyah", "Deneme Marka"));
         Eslestir(k, "Tedarik61_" + Kosu).Dispose();
         string hedef = Path.Combine(k, Hedef);
 
@@ -214,8 +215,10 @@ public class Part6_UrunBazliEslestirmeTests
             Marka("Tedarik63_" + Kosu, "Paşabahçe", "1791"), Marka("Tedarik63_" + Kosu, "Deneme Oyuncak", "2033") }.Concat(MagazaAyari("Tedarik63_" + Kosu)).ToArray());
         var motor = Eslestir(Klasor, "Tedarik63_" + Kosu);
 
-        var fa = new Pazaryeri_filtre_ayarlari("Trendyol");
-        fa.Show();
+        // Filtre penceresi eşleştirme penceresindeki düğmeden açılır.
+        motor.Show();
+        ((Button)motor.Controls.Find("btnFiltreAyarlari", true).Single()).PerformClick();
+        var fa = Application.OpenForms.OfType<Pazaryeri_filtre_ayarlari>().Single();
         var cmbTedarikci = (ComboBox)Alan(fa, "cmbTedarikci");
         Bekle(() => cmbTedarikci.Items.Contains("Tedarik63_" + Kosu));
         // Mağaza listesi abonelik kontrolünden boş döner; mağazayı test verir.

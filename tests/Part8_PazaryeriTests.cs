@@ -69,21 +69,19 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, kategori_yolu, marka,
         Assert.Equal("Porselen Kupa", UrunAdiKelimeKurali.Uygula("Trendyol", magaza, "ABC Tedarik", "Seramik Kupa", "K-100"));
         Assert.Equal("Seramik Tabak", UrunAdiKelimeKurali.Uygula("Trendyol", magaza, "ABC Tedarik", "Seramik Tabak", "T-1"));
 
-        // Eşleştirilenler listesi: tedarikçinin Trendyol eşleştirmeleri tabloya çekilir.
-        P8.Sql(@"CREATE TABLE IF NOT EXISTS trendyol_urun_eslestirme (id INTEGER PRIMARY KEY, tedarikci TEXT, urun_kodu TEXT, versiyon INTEGER, urun_adi TEXT,
- sizin_kategoriniz TEXT, trendyol_kategori_yolu TEXT, trendyol_kategori_id INTEGER, aktif INTEGER, durum TEXT, tedavi_magaza_id TEXT, tedavi_nedeni TEXT, origin_code TEXT, guncelleme_tarihi TEXT);
-CREATE TABLE IF NOT EXISTS trendyol_urun_eslestirme_detay (id INTEGER PRIMARY KEY, eslestirme_id INTEGER);
-CREATE TABLE IF NOT EXISTS trendyol_urun_varyant_eslestirme (id INTEGER PRIMARY KEY, eslestirme_id INTEGER);
-DELETE FROM trendyol_urun_eslestirme;
-INSERT INTO trendyol_urun_eslestirme (tedarikci, urun_kodu, versiyon, urun_adi, aktif) VALUES ('ABC Tedarik', 'K-100', 1, 'Seramik Kupa', 1);",
-            Path.Combine(Application.StartupPath, "trendyol_urun_bazli_eslestirme.sqlite"));
+        // Eşleştirilenler listesi: tedarikçinin Trendyol eşleştirmeleri tabloya çekilir (dosya programın klasöründe, başka testlerle ortak: tedarikçi adı bu koşuya özgü).
+        string tedarikci = "ABC Tedarik " + Guid.NewGuid().ToString("N"), esDb = Path.Combine(Application.StartupPath, "trendyol_urun_bazli_eslestirme.sqlite");
+        using (var ty = new Trendyol_urun_bazli_eslestirmecs()) P8.Cagir(ty, "EnsureTargetDatabase"); // tabloları programın kendi şemasıyla kurar
+        P8.Sql(@"INSERT INTO trendyol_urun_eslestirme (tedarikci, urun_kodu, versiyon, urun_adi, trendyol_kategori_id, aktif) VALUES ('" + tedarikci + "', 'K-100', 1, 'Seramik Kupa', 411, 1);", esDb);
         var eslesen = new Eslestirilenler_listesi();
         eslesen.Show();
-        Assert.True(P8.Bekle(() => P8.Alan<ComboBox>(eslesen, "cmbTedarikci").Items.Count == 1));
+        Assert.True(P8.Bekle(() => P8.Alan<ComboBox>(eslesen, "cmbTedarikci").Items.Contains(tedarikci)));
+        P8.Alan<ComboBox>(eslesen, "cmbTedarikci").SelectedItem = tedarikci;
         P8.Cagir(eslesen, "btnCek_Click", null, EventArgs.Empty);
-        Assert.True(P8.Bekle(() => P8.Alan<DataGridView>(eslesen, "grd").Rows.Count >= 1));
+        Assert.True(P8.Bekle(() => P8.Alan<DataGridView>(eslesen, "grd").Rows.Count == 1));
         Assert.Contains("K-100", ToStrings(P8.Alan<DataGridView>(eslesen, "grd"), "urun_kodu"));
         eslesen.Close();
+        P8.Sql("DELETE FROM trendyol_urun_eslestirme WHERE tedarikci = '" + tedarikci + "'", esDb);
     }
 
     static List<string> ToStrings(DataGridView g, string sutun)

@@ -71,7 +71,7 @@ public class Part9_EslestirmeVeKuyrukTests
         kutu.SelectedIndex = kutu.Items.Cast<object>().ToList().FindIndex(i => kutu.GetItemText(i) == metin);
     }
 
-    [Fact(Skip = "Times out in the full run (1 min wait for the variant grid); passes alone: to be mended")]
+    [Fact]
     public void Varyantlar_Trendyol_ozellikleriyle_eslesip_kaydedilir()
     {
         Klasor("INSERT INTO urun_kaynaklari(kaynak_adi,kaynak_linki,aktif_pasif) VALUES('Tedarik9','http://x','Aktif')",

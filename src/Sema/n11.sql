@@ -14,3 +14,12 @@ CREATE TABLE IF NOT EXISTS n11_category_vectors (
     vector_json TEXT,
     updated_utc TEXT
 );
+-- The stores' N11 products (the send run's store sync fills it; the N11 matching centre reads it before any send).
+CREATE TABLE IF NOT EXISTS n11_magaza_urunleri (
+    magaza_id TEXT NOT NULL,
+    stock_code TEXT NOT NULL,
+    n11_product_id TEXT,
+    status TEXT,
+    guncelleme_tarihi TEXT,
+    PRIMARY KEY (magaza_id, stock_code)
+);

@@ -18,3 +18,6 @@ CREATE TABLE IF NOT EXISTS stok_fiyat_guncelleme_kontrol (
     batchRequestId TEXT,
     tarih TEXT DEFAULT (datetime('now'))
 );
+
+-- Trendyol colours that variant matching adds ("Renk Ekle", Varyant_eslestirme.14) and lists in the Renk column (Varyant_eslestirme.10).
+CREATE TABLE IF NOT EXISTS renkler (renkler TEXT UNIQUE);

@@ -76,6 +76,8 @@ public static class AiEslestirmeStub
 
     static string Urun(JsonObject g) => string.Join(" ", new[] { "productName", "urun_adi", "sourceCategory", "kaynak_kategori", "description", "aciklama" }.Select(k => Vendor.S(g[k])));
 
+    static long L(string s) => long.TryParse(s, out long n) ? n : 0;
+
     static string Yaprak(string yol) => yol.Split('>').Last().Trim();
 
     /// <summary>Options ranked by overlap of their path (leaf counted twice) with the product's name and description.</summary>
@@ -115,6 +117,16 @@ public static class AiEslestirmeStub
         switch (islem)
         {
             case "ATTRIBUTE": return MetinOzellikleri(metin);
+            case "CATEGORY_SELECT":
+            {
+                // "ID: 12 | Yol: A > B" lines against the "Ad:", "Kaynak Kategori:" and "Açıklama:" lines.
+                var satirlar = metin.Split('\n').Select(x => x.Trim()).ToList();
+                string urun = string.Join(" ", satirlar.Where(x => x.StartsWith("Ad:") || x.StartsWith("Kaynak Kategori:") || x.StartsWith("Açıklama:")));
+                var secim = satirlar.Where(x => x.StartsWith("ID:") && x.Contains("| Yol:"))
+                    .Select(x => (id: L(x[3..x.IndexOf('|')].Trim()), yol: x[(x.IndexOf("Yol:") + 4)..].Trim()))
+                    .Select(x => (x.id, x.yol, puan: Ortak(urun, x.yol) + Ortak(urun, Yaprak(x.yol)))).OrderByDescending(x => x.puan).FirstOrDefault();
+                return new JsonObject { ["CategoryId"] = secim.id, ["CategoryPath"] = secim.yol, ["Confidence"] = secim.puan > 0 ? 85 : 40, ["Reason"] = "Ürün adıyla ortak sözcükler" };
+            }
             case "TY_CATEGORY_FINAL":
             {
                 var s = Sirala(g, g["candidates"] as JsonArray).FirstOrDefault();
