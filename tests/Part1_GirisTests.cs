@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -10,6 +12,42 @@ using Opencart_Pazaryeri_Entegrasyonu;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
+/// <summary>
+/// Mono's WindowsFormsSynchronizationContext posts every await continuation of a WinForms handler to
+/// one static control, i.e. to one thread; the part-1 tests' windows all live on this one UI thread
+/// (a message loop) and that control is made on it.
+/// </summary>
+internal static class Part1_Ui
+{
+    private static readonly Control _kontrol = Baslat();
+
+    private static Control Baslat()
+    {
+        Control k = null;
+        var hazir = new ManualResetEventSlim();
+        var t = new Thread(() =>
+        {
+            k = new Control();
+            k.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, k);
+            hazir.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        hazir.Wait();
+        return k;
+    }
+
+    public static void Calistir(Action is_)
+    {
+        Exception hata = null;
+        _kontrol.Invoke(new Action(() => { try { is_(); } catch (Exception e) { hata = e; } }));
+        if (hata != null) ExceptionDispatchInfo.Capture(hata).Throw();
+    }
+}
+
+[Collection("Part1_Pencereler")]
 public class Part1_GirisTests
 {
     internal const string Duyurular = "https://www.privafen.com/opencart_pazaryeri_entegrasyonu/duyurular.php";
@@ -28,7 +66,7 @@ public class Part1_GirisTests
     internal static T Bul<T>(Control kap, string ad) where T : Control => (T)kap.Controls.Find(ad, true).Single();
 
     [Fact]
-    public void Giris_bos_alani_ve_yanlis_sifreyi_reddeder_standIn_uyesi_ana_pencereyi_acar()
+    public void Giris_bos_alani_ve_yanlis_sifreyi_reddeder_standIn_uyesi_ana_pencereyi_acar() => Part1_Ui.Calistir(() =>
     {
         VeritabaniSemasi.Olustur();
         var giris = new Uye_giris();
@@ -53,7 +91,7 @@ public class Part1_GirisTests
         Assert.False(string.IsNullOrEmpty(GlobalSettings.Token));
         Application.OpenForms.OfType<Ana_form>().Single().Dispose();
         giris.Dispose();
-    }
+    });
 
     [Fact]
     public async Task Tokenli_istek_standIne_tokenla_ulasir()

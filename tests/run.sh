@@ -6,7 +6,12 @@ dotnet build tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj -nologo -v q -cl
 passed=0; failed=0
 for c in $(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/*.cs | awk '{print $NF}' | sort -u); do
   grep -q "Compile Remove=\"$c.cs\"" tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj && continue
-  out=$(dotnet test tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj --no-build --filter "FullyQualifiedName~$c." --blame-hang-timeout 5m 2>&1)
+  # A test host that Mono leaves hung or crashed before any result (seen rarely at the start of a
+  # WinForms test host) is started once more; a failed test is not.
+  for try in 1 2; do
+    out=$(dotnet test tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj --no-build --filter "FullyQualifiedName~$c." --blame-hang-timeout 5m 2>&1)
+    echo "$out" | grep -qE "Passed!|Failed!" && break
+  done
   echo "$out" | grep -E "^\s+(Passed|Failed) |Passed!|Failed!|Error Message|aborted" | sed "s/^/[$c] /"
   p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1); f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
   passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
