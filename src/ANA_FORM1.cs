@@ -26,7 +26,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private CancellationTokenSource _cts = new CancellationTokenSource();
 
         // ==== Ana pencerenin zamanlayıcıları, servisleri ve açtığı pencereler ====
-        private const string TyMagazaListesiUrl = "https://panel.example/opencart_pazaryeri_entegrasyonu/trendyol_aboneligi_bitmemis_magazalar.php";
+        internal const string TyMagazaListesiUrl = "https://panel.example/opencart_pazaryeri_entegrasyonu/trendyol_aboneligi_bitmemis_magazalar.php";
         private Timer_islemleri timerIslemleri;
         private bool timerCalisiyor;
         private bool _isClosing;
@@ -541,6 +541,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             if (magazalarArray == null || magazalarArray.Count == 0)
                 return itemsToAdd;
 
+            return await MagazaOgeleriniKurAsync(magazalarArray);
+        }
+
+        // The menu items of the stores that passed the subscription check, each with its suppliers.
+        private async Task<List<ToolStripMenuItem>> MagazaOgeleriniKurAsync(JArray magazalarArray)
+        {
+            var itemsToAdd = new List<ToolStripMenuItem>();
             // 2) Arka planda: Tedarikçi ağacını oluştur
             await Task.Run(async () =>
             {

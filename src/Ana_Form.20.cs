@@ -70,6 +70,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 var f = new N11_marka_ayarlari();
                 f.Show();
             };
+            pzN11MenuItem.DropDownItems.Add(n11MarkaAyarItem);
 
             // Idefix: Tam Stok Fiyat Guncelleme
             var idefixTamItem = new ToolStripMenuItem("Tam Stok Fiyat Güncelleme (Manuel)");

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
 using Microsoft.Web.WebView2.WinForms;
@@ -113,10 +114,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             });
         }
 
-        private async Task ProcessAllStoresAndSuppliersUpdatesAsync()
+        private async Task ProcessAllStoresAndSuppliersUpdatesAsync(List<ToolStripMenuItem> tasks = null)
         {
             // Menüden veya DB'den gelen görevler
-            var tasks = await LoadMagazalarAndTedarikcilerAsync();
+            tasks = tasks ?? await LoadMagazalarAndTedarikcilerAsync();
 
             // Basitçe tasks'i sırayla dolaş
             foreach (var taskItem in tasks)
@@ -147,7 +148,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             break;
 
                         dynamic tag2 = supItem.Tag;
-                        string tedarikci = tag2.tedarikciAdi;
+                        string tedarikci = tag2.Tedarikci;
 
                         try
                         {

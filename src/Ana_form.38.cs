@@ -1,6 +1,7 @@
 using FuzzySharp;
 using FuzzySharp.PreProcess;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -21,6 +22,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using DrawingColor = System.Drawing.Color;
+using WinForms = System.Windows.Forms;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -1,5 +1,6 @@
 using FuzzySharp;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

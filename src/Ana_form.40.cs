@@ -22,8 +22,10 @@ using System.Security.Cryptography;
 using System.Drawing.Drawing2D;
 using System.Net.WebSockets;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
+using DriveFile = Google.Apis.Drive.v3.Data.File;
 
 
 namespace Opencart_Pazaryeri_Entegrasyonu

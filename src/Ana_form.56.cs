@@ -12,6 +12,8 @@ using OpenAI.Chat;
 using Opencart_Pazaryeri_Entegrasyonu.Properties;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Drive.v3;
+using Google.Apis.Drive.v3.Data;
 using Google.Apis.Services;
 using System.ClientModel;
 using System.Net.WebSockets;

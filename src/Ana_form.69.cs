@@ -20,6 +20,8 @@ using OfficeOpenXml.Style;
 using OpenAI.Chat;
 using Opencart_Pazaryeri_Entegrasyonu.Properties;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
+using DriveFile = Google.Apis.Drive.v3.Data.File;
+using DriveFileList = Google.Apis.Drive.v3.Data.FileList;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -1046,11 +1046,11 @@ LIMIT 1", conn))
             return itemsToAdd;
         }
 
-        // Mağazanın API şifresi, üyenin mağaza listesinden ("[kullanıcı, mağaza]" anahtarıyla).
+        // Mağazanın API şifresi, menüdeki gibi aboneliği bitmemiş mağazalardan ("[kullanıcı, mağaza]" anahtarıyla).
         private string GetMagazaPassword(string platform, string magazaKey)
         {
             string json = System.Threading.Tasks.Task.Run(() =>
-                new PttavmMagazaManager(new HttpClient()).FetchRawPttavmMagazaDetailsAsync()).Result;
+                new PttavmMagazaManager(new HttpClient()).FetchNonExpiredPttavmMagazaDetailsAsync()).Result;
             foreach (JToken m in JObject.Parse(json)["magazalar"] as JArray ?? new JArray())
                 if ("[" + m["kullanici_adi"] + ", " + m["magaza_adi"] + "]" == magazaKey)
                     return m["sifre"]?.ToString() ?? "";

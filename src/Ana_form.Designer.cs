@@ -337,7 +337,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             this.btnIdefix = new System.Windows.Forms.Button();
             this.btnCiceksepeti = new System.Windows.Forms.Button();
             this.contextMenuStrip5 = new System.Windows.Forms.ContextMenuStrip(this.components);
-            this.toolStripMenuItem18 = new System.Windows.Forms.ToolStripMenuItem("Ürün Gönder");
+            this.toolStripMenuItem18 = new System.Windows.Forms.ToolStripMenuItem("Mağazalar ve Tedarikçiler");
             this.toolStripMenuItem19 = new System.Windows.Forms.ToolStripMenuItem("Tüm Mağazalara Ürün Gönder (Kuyruklu)", null, this.toolStripMenuItem19_Click);
             this.tsPttStokFiyatGuncelle = new System.Windows.Forms.ToolStripMenuItem("Stok / Fiyat Güncelle");
             this.tsPttTumStokFiyatGuncelle = new System.Windows.Forms.ToolStripMenuItem("Tam Stok / Fiyat Güncelleme", null, this.tsPttTumStokFiyatGuncelle_Click);

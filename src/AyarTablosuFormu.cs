@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
@@ -46,7 +47,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             try
             {
                 dataGridView1.EndEdit();
-                int adet = _adaptor.Update(_veri);
+                // A row that the grid added and the user left empty (Enter in the last cell adds one) is not saved.
+                int adet = _adaptor.Update(_veri.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Added
+                    || r.ItemArray.Any(v => !string.IsNullOrWhiteSpace(Convert.ToString(v)))).ToArray());
                 MessageBox.Show(adet + " satır kaydedildi.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Yukle();
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -38,7 +39,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 using (var iptal = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
                 {
                     UserCredential kimlik = await GoogleWebAuthorizationBroker.AuthorizeAsync(
-                        sirlar, Kapsamlar, Kullanici, iptal.Token, new FileDataStore(TokenKlasoru, true));
+                        sirlar, Kapsamlar, Kullanici, iptal.Token, new FileDataStore(TokenKlasoru, true), new TarayiciAlicisi());
                     return new DriveService(new BaseClientService.Initializer
                     {
                         HttpClientInitializer = kimlik,
@@ -49,6 +50,20 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             catch
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Girişin yerel dönüş adresini dinler ve giriş sayfasını tarayıcıda açar. Mono, Process.Start(adres)
+        /// ile bir adresi açamaz (xdg-open'ı bulur ama çalıştırmaz); Linux'ta adres xdg-open ile açılır.
+        /// </summary>
+        private sealed class TarayiciAlicisi : LocalServerCodeReceiver
+        {
+            protected override bool OpenBrowser(string url)
+            {
+                if (Environment.OSVersion.Platform != PlatformID.Unix) return base.OpenBrowser(url);
+                using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false })) { }
+                return true;
             }
         }
 

@@ -19,7 +19,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     {
         private static readonly HttpClient _http = new HttpClient();
         private readonly Ana_form _anaForm;
-        private readonly ComboBox cmbMagaza = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+        private readonly ComboBox cmbMagaza = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, FormattingEnabled = true };
         private readonly NumericUpDown nudSinir = new NumericUpDown { Maximum = 1000000, DecimalPlaces = 2, Value = 500, Width = 90 };
         private readonly NumericUpDown nudAltGun = new NumericUpDown { Maximum = 30, Value = 1, Width = 50 };
         private readonly NumericUpDown nudUstGun = new NumericUpDown { Maximum = 30, Value = 2, Width = 50 };

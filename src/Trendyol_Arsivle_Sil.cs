@@ -8,13 +8,11 @@ using Newtonsoft.Json.Linq;
 namespace Opencart_Pazaryeri_Entegrasyonu
 {
     /// <summary>
-    /// Trendyol arşivle/sil penceresi: mağaza ve tedarikçi seçilir, seçilen tedarikçinin ürünleri
-    /// ana penceredeki arşivle/sil işiyle Trendyol'da arşivlenip silinir.
+    /// Trendyol arşivle/sil penceresi: mağaza (menüdeki gibi aboneliği bitmemiş mağazalardan) ve tedarikçi
+    /// seçilir, seçilen tedarikçinin ürünleri ana penceredeki arşivle/sil işiyle Trendyol'da arşivlenip silinir.
     /// </summary>
     public class Trendyol_Arsivle_Sil : Form
     {
-        private const string MagazaUrl = "https://panel.example/opencart_pazaryeri_entegrasyonu/fetch_trendyol_magaza.php";
-
         // (magazaAdi, magazaId, tedarikci, apiKey, apiSecret): Ana_form.TrendyolArsivleVeSilAsync.
         public Func<string, string, string, string, string, Task> ArsivleVeSil { get; set; }
 
@@ -50,7 +48,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             try
             {
-                JArray magazalar = JObject.Parse(await Services.OturumServisi.TokenluPostAsync(MagazaUrl))["magazalar"] as JArray ?? new JArray();
+                JArray magazalar = JObject.Parse(await Services.OturumServisi.TokenluPostAsync(Ana_form.TyMagazaListesiUrl))["magazalar"] as JArray ?? new JArray();
                 using (var conn = new SQLiteConnection("Data Source=opencartdb.sqlite;Version=3;"))
                 {
                     conn.Open();

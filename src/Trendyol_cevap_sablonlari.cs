@@ -10,7 +10,6 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public class Trendyol_cevap_sablonlari : Form
     {
         private DataGridView dgv;
-        private DataTable _tablo;
 
         public Trendyol_cevap_sablonlari()
         {
@@ -71,14 +70,14 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private void Yukle()
         {
-            _tablo = new DataTable();
-            _tablo.Columns.Add("Başlık", typeof(string));
-            _tablo.Columns.Add("Cevap Metni", typeof(string));
+            // The rows live in the grid itself: Mono's grid, bound to a DataTable, throws when a cell of its
+            // new row is left (Tab, Enter or a click), which ended the program while a template was typed.
+            dgv.Columns.Add("Başlık", "Başlık");
+            dgv.Columns.Add("Cevap Metni", "Cevap Metni");
 
             foreach (var r in TrendyolSorularDb.SablonlariOku())
-                _tablo.Rows.Add(r.Baslik, r.Metin);
+                dgv.Rows.Add(r.Baslik, r.Metin);
 
-            dgv.DataSource = _tablo;
             // A 60:200 weight gives the title column about 23% of the width.
             if (dgv.Columns.Contains("Başlık")) dgv.Columns["Başlık"].FillWeight = 60;
             if (dgv.Columns.Contains("Cevap Metni")) dgv.Columns["Cevap Metni"].FillWeight = 200;
@@ -88,17 +87,16 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             try
             {
-                // This commits the cell still being edited, so its text is in _tablo before the
+                // This commits the cell still being edited, so its text is in the grid before the
                 // rows are read.
                 dgv.EndEdit();
                 var liste = new System.Collections.Generic.List<TrendyolSorularDb.Sablon>();
-                foreach (DataRow r in _tablo.Rows)
+                foreach (DataGridViewRow r in dgv.Rows)
                 {
-                    // Reading a field of a deleted DataRow throws, so those rows must be skipped
-                    // first.
-                    if (r.RowState == DataRowState.Deleted) continue;
-                    string baslik = r["Başlık"]?.ToString();
-                    string metin = r["Cevap Metni"]?.ToString();
+                    // The grid's empty new row is not a template.
+                    if (r.IsNewRow) continue;
+                    string baslik = r.Cells["Başlık"].Value?.ToString();
+                    string metin = r.Cells["Cevap Metni"].Value?.ToString();
                     // Rows with a blank title or blank text are dropped without a message.
                     if (string.IsNullOrWhiteSpace(baslik) || string.IsNullOrWhiteSpace(metin)) continue;
                     // One short text stops the whole save. Nothing is written, and the window

@@ -616,6 +616,16 @@ LIMIT 1;";
 
             AppendLog("Seçili tedarikçi: " + selectedSupplier);
             AppendLog("İşlem başlatılmadan önce kategoriler kontrol ediliyor...");
+            EnsurePendingTasksTable();
+
+            // N11 kategori ağacı ilk koşuda ve 7 günde bir, penceredeki mağazanın anahtarlarıyla çekilir.
+            var kategoriMagazasi = _storeCache?.FirstOrDefault();
+            try
+            {
+                if (kategoriMagazasi != null && N11_kategori_cek.KategoriCekmeGerekliMi())
+                    await Task.Run(() => N11_kategori_cek.FetchAndSaveCategoriesAsync(kategoriMagazasi.AppKey, kategoriMagazasi.AppSecret));
+            }
+            catch (Exception ex) { AppendLog("[KATEGORİ HAZIRLIĞI HATA] " + ex.Message); }
 
             bool hasCategoryData = await CheckN11VectorPreparationBeforeStartAsync();
             if (!hasCategoryData)

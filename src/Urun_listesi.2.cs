@@ -8,8 +8,10 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Collections.Concurrent;
+using Google.Apis.Drive.v3;
 using Google.Apis.Auth.OAuth2;
 using File = System.IO.File;
+using GFile = Google.Apis.Drive.v3.Data.File;
 
 namespace Opencart_Pazaryeri_Entegrasyonu
 {

@@ -11,6 +11,7 @@ using Opencart_Pazaryeri_Entegrasyonu.Properties;
 using Newtonsoft.Json.Bson;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
+using Google.Apis.Drive.v3;
 using System.Reflection.Emit;
 
 namespace Opencart_Pazaryeri_Entegrasyonu

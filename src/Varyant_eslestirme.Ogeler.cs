@@ -67,15 +67,15 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         }
 
         /// <summary>
-        /// Fills comboBox2 with the Amazon stores whose durum is "bagli" and remembers their ids;
-        /// a reply after a platform change is dropped.
+        /// Fills comboBox2 with the Amazon stores (those the subscription check returns) whose durum is
+        /// "bagli" and remembers their ids; a reply after a platform change is dropped.
         /// </summary>
         private async Task LoadAmazonMagazaAdlariIntoComboBox2()
         {
             int surum = _platformSurumu;
             try
             {
-                string yanit = await new AmazonMagazaManager(client).FetchRawAmazonMagazaDetailsAsync();
+                string yanit = await new AmazonMagazaManager(client).FetchNonExpiredAmazonMagazaDetailsAsync();
                 if (surum != _platformSurumu || IsDisposed) return;
                 dynamic sonuc = JsonConvert.DeserializeObject(yanit);
                 if (sonuc.success != true)

@@ -5,6 +5,7 @@
 #    the CA (system store; Debian's Mono store follows through cert-sync);
 # 3. points those names at 127.0.0.1 in /etc/hosts (one marked block);
 # 4. builds stubs/Server and (re)starts it on 127.0.0.1:443 and :80; log in $STANDIN_DIR/server.log.
+# It also puts the URL-opener stand-in (stubs/xdg-open) in place where there is no xdg-open.
 set -euo pipefail
 ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 D="${STANDIN_DIR:-/tmp/standin}"
@@ -51,6 +52,11 @@ fi
 { sed -e '/^# standin-begin$/,/^# standin-end$/d' -e '$a\' /etc/hosts
   echo "# standin-begin"; sed 's/^/127.0.0.1 /' "$D/hosts.txt"; echo "# standin-end"; } > "$D/etc-hosts"
 cmp -s "$D/etc-hosts" /etc/hosts || cat "$D/etc-hosts" > /etc/hosts
+
+# The desktop's URL opener: where none is installed (or it is ours), the stand-in stubs/xdg-open
+# (the browser step of the Google sign-in).
+o="$(command -v xdg-open || true)"
+if [ -z "$o" ] || grep -qs '^# standin-opener' "$o"; then install -m 755 "$ROOT/stubs/xdg-open" /usr/local/bin/xdg-open; fi
 
 # The shop's MySQL database (site orders): MariaDB started if not running, schema loaded (idempotent).
 if ! mysqladmin ping --silent >/dev/null 2>&1; then service mariadb start >/dev/null 2>&1 9>&- || { mysqld_safe >/dev/null 2>&1 9>&- & }

@@ -31,7 +31,7 @@ public class Part10_SoruSiparisTests
     static void Bekle(Func<bool> kosul, int saniye = 60) => Part1_GirisTests.Bekle(kosul, saniye);
 
     /// <summary>Every message box that opens meanwhile is answered with its first (Yes / OK) button.</summary>
-    static System.Windows.Forms.Timer Onayla()
+    internal static System.Windows.Forms.Timer Onayla()
     {
         var t = new System.Windows.Forms.Timer { Interval = 150 };
         t.Tick += (s, e) =>
@@ -165,6 +165,29 @@ public class Part10_SoruSiparisTests
             Assert.Equal(taslak, (string)Koleksiyon("trendyol.sorular")["100201/" + id]["answer"]["text"]);
             Bekle(() => TrendyolSorularDb.CevapKaydiOku("100201", long.Parse(id))[0] == "CEVAP GÖNDERİLDİ");
         }
+    }
+
+    [Fact]
+    public void Cevap_sablonu_yeni_satira_yazilip_kaydedilir()
+    {
+        Klasor();
+        string baslik = "Teslimat " + Ek;
+        using (var onay = Onayla())
+        using (var f = new Trendyol_cevap_sablonlari())
+        {
+            f.Show();
+            var dgv = (DataGridView)Alan(f, "dgv");
+            int satir = dgv.NewRowIndex;
+            // Typed as a user does: the new row's title, then its text in the next cell.
+            foreach (var (sutun, deger) in new[] { (0, baslik), (1, "Siparişiniz aynı gün kargoya verilir.") })
+            {
+                dgv.CurrentCell = dgv.Rows[satir].Cells[sutun];
+                dgv.BeginEdit(true);
+                dgv.EditingControl.Text = deger;
+            }
+            f.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Kaydet").PerformClick();
+        }
+        Assert.Contains(TrendyolSorularDb.SablonlariOku(), x => x.Baslik == baslik && x.Metin == "Siparişiniz aynı gün kargoya verilir.");
     }
 
     [Fact]

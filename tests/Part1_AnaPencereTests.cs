@@ -11,15 +11,15 @@ public class Part1_AnaPencereTests
     [Fact]
     public void Ana_pencereden_log_penceresi_bekleme_penceresi_ve_kullanim_kilavuzu_acilir()
     {
-        VeritabaniSemasi.Olustur();
-        // Giriş arayüz iş parçacığının dışında beklenir: orada .Result, devamını o iş parçacığına
-        // gönderen await'i kilitler.
-        Assert.Null(Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!").Result);
+        // The program's own folder is the working folder (its schema, image/loading.gif); the sign-in
+        // is awaited off the UI thread: there .Result would block the await that resumes on it.
+        Part6_UrunBazliEslestirmeTests.Hazirla(Part6_UrunBazliEslestirmeTests.Klasor);
         Part1_Ui.Calistir(() =>
         {
             var ana = new Ana_form();
             ana.Show();
             T Alan<T>(string ad) => (T)typeof(Ana_form).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ana);
+            var onay = Part10_SoruSiparisTests.Onayla();
             try
             {
                 Alan<ToolStripMenuItem>("toolStripMenuItem6").PerformClick();
@@ -29,16 +29,17 @@ public class Part1_AnaPencereTests
                 Assert.Equal("Kılavuz", kilavuz.Text);
                 kilavuz.PerformClick();
                 Bekle(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "Kullanim_kilavuzu"));
+                // No WebView2 here: the guide says so (its message boxes are answered), offers the browser and closes.
+                Bekle(() => !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "Kullanim_kilavuzu"));
 
-                // Ürün bazlı eşleştirme penceresi hazırlanırken bekleme penceresi görünür. Kapanması beklenir:
-                // burada WebView2 yok, kılavuzun hata kutusu açılırken Mono tüm pencereleri kapatır
-                // (test sürecinde Program.Main'in ThreadException işleyicisi yok) ve arayüz döngüsü biter.
+                // Ürün bazlı eşleştirme penceresi hazırlanırken bekleme penceresi görünür ve kapanır.
                 Alan<ToolStripMenuItem>("ürünBazlıEşleştirmeToolStripMenuItem").PerformClick();
                 Bekle(() => Application.OpenForms.OfType<LoadingForm>().Any());
                 Bekle(() => !Application.OpenForms.OfType<LoadingForm>().Any());
             }
             finally
             {
+                onay.Dispose();
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
             }
         });

@@ -27,6 +27,9 @@ internal static class Part1_Ui
         var hazir = new ManualResetEventSlim();
         var t = new Thread(() =>
         {
+            // As Program.Main: an exception on the UI thread (such as WebView2's native paint, which
+            // Mono lacks) is swallowed and the message loop goes on.
+            Application.ThreadException += (s, e) => { };
             k = new Control();
             k.CreateControl();
             typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, k);

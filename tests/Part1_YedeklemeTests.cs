@@ -4,9 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Drive.v3;
-using Google.Apis.Util.Store;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
@@ -22,9 +20,10 @@ public class Part1_YedeklemeTests
         VeritabaniSemasi.Olustur(program);
         var hizmet = new YedeklemeHizmeti();
 
-        // Drive'a bağlanmış kullanıcı: saklı Google oturumu.
-        await new FileDataStore(GoogleDriveHelper.TokenKlasoru, true).StoreAsync("user",
-            new TokenResponse { AccessToken = "a", RefreshToken = "r", ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow });
+        // Kullanıcı Google hesabına bağlanır (Google girişi: stand-in; tarayıcı adımı: stubs/xdg-open).
+        if (Directory.Exists(GoogleDriveHelper.TokenKlasoru)) Directory.Delete(GoogleDriveHelper.TokenKlasoru, true);
+        Assert.False(await hizmet.GoogleDriveBagliMiAsync());
+        Assert.NotNull(await GoogleDriveHelper.AuthenticateUserAsync());
         Assert.True(await hizmet.GoogleDriveBagliMiAsync());
 
         string klasor = await hizmet.GetOrCreateBackupFolderAsync();

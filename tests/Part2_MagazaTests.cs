@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
@@ -60,5 +61,30 @@ public class Part2_MagazaTests
         var tasi = await MagazaSilmeServisi.MerkezeTasiAsync("Trendyol", id, ad);
         Assert.True(tasi.Item1, tasi.Item2);
         Assert.Null(Magaza(id));
+    }
+
+    [Fact]
+    public void Magaza_tedarikci_secimi_bos_yeni_satiri_kaydetmez()
+    {
+        string db = Path.Combine(Part2_Yardim.VeriKlasoru(), "opencartdb.sqlite");
+        using (var c = new SQLiteConnection("Data Source=" + db))
+        {
+            c.Open();
+            new SQLiteCommand("INSERT INTO magaza_tedarikci_secimi (platform, magaza, tedarikci) VALUES ('Trendyol', '[Deneme Trendyol, 100201]', 'ELLE')", c).ExecuteNonQuery();
+        }
+        using (var f = new Opencart_Pazaryeri_Entegrasyonu.Magaza_tedarikci_secimi())
+        {
+            f.Show();
+            T Alan<T>(string ad) => (T)typeof(Opencart_Pazaryeri_Entegrasyonu.AyarTablosuFormu).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            var g = Alan<DataGridView>("dataGridView1");
+            // The user sets the row's critical stock and presses Enter in that last cell, which moves into the grid's new row.
+            ((System.Data.DataRowView)g.Rows[0].DataBoundItem).Row["kritik_stok_magaza_tedarikci"] = "3";
+            g.CurrentCell = g.Rows[0].Cells["kritik_stok_magaza_tedarikci"];
+            typeof(DataGridView).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(g, new object[] { Keys.Enter });
+            Part6_UrunBazliEslestirmeTests.Onayla();
+            Alan<Button>("btnKaydet").PerformClick();
+        }
+        Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi"));
+        Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi WHERE kritik_stok_magaza_tedarikci = '3'"));
     }
 }

@@ -155,8 +155,31 @@ public class Part3_TrendyolTests
             P3.Cagir(zamanli, "ProcessSingleStoreAsync", "Deneme Trendyol", P3.TyId, P3.TyKey, P3.TySecret);
             Assert.Equal(7, (int)P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]["quantity"]);
 
+            // Tam güncelleme (timer2): the store menu (built after the subscription check; here the test's store) is sent supplier by supplier.
+            P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='9' WHERE urun_kodu='{kod}'");
+            var menu = P3.Cagir(form, "MagazaOgeleriniKurAsync", new JArray(new JObject { ["magaza_adi"] = "Deneme Trendyol", ["magaza_id"] = P3.TyId, ["api_key"] = P3.TyKey, ["api_secret_key"] = P3.TySecret }));
+            P3.Cagir(form, "ProcessAllStoresAndSuppliersUpdatesAsync", menu);
+            Assert.Equal(9, (int)P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]["quantity"]);
+
             P3.Cagir(form, "TrendyolArsivleVeSilAsync", "Deneme Trendyol", P3.TyId, ted, P3.TyKey, P3.TySecret);
             Assert.Null(P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]);
+        }
+    }
+
+    [Fact]
+    public void Arsivle_sil_penceresi_abonelik_denetiminin_reddettigi_magazayi_sunmaz()
+    {
+        // The member's plain store list holds this store, and it has a supplier here: only the check keeps it out.
+        P3.Klasor("Trendyol", P3.TyMagaza, "P3TYA", P3.Kod("TYA-"), 5, 100m);
+        Assert.Null(Task.Run(() => Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!")).Result);
+        using (var form = new Ana_form())
+        {
+            P3.Cagir(form, "pictureBox16_Click", form, EventArgs.Empty);
+            using (var pencere = P3.Alan<Trendyol_Arsivle_Sil>(form, "Trendyol_Arsivle_Sil"))
+            {
+                P3.Cagir(pencere, "ListeleAsync");
+                Assert.Empty(P3.Alan<ListBox>(pencere, "listBox1").Items);
+            }
         }
     }
 

@@ -180,9 +180,14 @@ public class Part4_N11Tests
     public void Marka_ayarlari_penceresi_genel_ve_magaza_tedarikci_ayarini_kaydeder()
     {
         P4.Klasor(P4.Urun("N11", Magaza, Ted, P4.Kod("N11M-"), 1, 1m));
-        using (var pencere = new N11_marka_ayarlari())
+        // Pazaryerleri menüsü › N11 › Marka Ayarları pencereyi açar.
+        using (var ana = new Ana_form())
         {
-            pencere.Show();
+            P4.Cagir(ana, "EnsureBirlesikPazaryeriMenu");
+            P4.Alan<ToolStripMenuItem>(ana, "pzN11MenuItem").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Marka Ayarları (Mağaza Bazlı)").PerformClick();
+        }
+        using (var pencere = Application.OpenForms.OfType<N11_marka_ayarlari>().Single())
+        {
             P4.Bekle(() => !P4.Alan<Label>(pencere, "lblDurum").Text.EndsWith("yükleniyor..."));
             var genel = P4.Alan<ComboBox>(pencere, "cmbGenelMod");
             genel.SelectedIndex = 1;   // Kendi Markamı Yazacağım

@@ -31,24 +31,32 @@ public class Part7_UrunBazliKategoriTests
     }
 
     /// <summary>
-    /// Pencere açılır, tedarikçi işaretlenip Başlat'a basılır: kategori vektörleri merkezle eşitlenir,
-    /// koşu mağaza listesinde (abonelik) durur. Sonra her ürün testin mağazasıyla işlenir.
+    /// Yeni kurulum (n11.sqlite'ta kategori, vektör, çekim damgası yok; bekleyen task tablosu yok). Pencere
+    /// açılır, mağaza listesine testin mağazası verilir, tedarikçi işaretlenip Başlat'a basılır: kategori
+    /// ağacı N11 stand-in'inden çekilir, vektörler merkezle eşitlenir, koşu mağaza listesinde (abonelik)
+    /// durur. Sonra her ürün testin mağazasıyla işlenir.
     /// </summary>
     static Urun_bazli_kategori_eslestirme N11Eslestir(string tedarikci)
     {
-        N11_kategori_cek.FetchAndSaveCategoriesAsync("n11App5Rt7", "n11Secret2Wq9").GetAwaiter().GetResult();
+        string n11 = System.IO.Path.Combine(Klasor, "n11.sqlite");
+        foreach (string s in new[] { "DELETE FROM categories", "DELETE FROM n11_category_vectors", "DROP TABLE IF EXISTS kategori_cek_kontrol" })
+            Sorgu(n11, s);
+        Sorgu(System.IO.Path.Combine(Klasor, N11Hedef), "DROP TABLE IF EXISTS n11_bekleyen_tasklar");
         var f = new Urun_bazli_kategori_eslestirme();
         f.Show();
         var chk = (CheckedListBox)f.Controls.Find("chkTedarikciler", true).Single();
         Bekle(() => chk.Items.Cast<object>().Any(x => x.ToString().StartsWith(tedarikci)));
+        var magazalar = N11Magazalar(f);
+        var storeCache = f.GetType().GetField("_storeCache", BindingFlags.Instance | BindingFlags.NonPublic);
+        storeCache.SetValue(f, magazalar);
         N11MarkaAyarDeposu.GenelYaz("Ürünün Orijinal Markası Gitsin", "");
         chk.SetItemChecked(chk.Items.Cast<object>().ToList().FindIndex(x => x.ToString().StartsWith(tedarikci)), true);
         var grdLog = (DataGridView)f.Controls.Find("grdLog", true).Single();
         ((Button)f.Controls.Find("button4", true).Single()).PerformClick();
         Bekle(() => grdLog.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells[2].Value).Contains("mağazası bulunamadı")), 120);
+        Assert.Equal("Bardak", Sorgu(n11, "SELECT name FROM categories WHERE category_id=1002 AND is_leaf=1"));
 
-        var magazalar = N11Magazalar(f);
-        f.GetType().GetField("_storeCache", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(f, magazalar);
+        storeCache.SetValue(f, magazalar);
         var urunler = (IEnumerable)Cagir(f, "LoadNextProductBatchAsync", tedarikci, 1000, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
         foreach (object u in urunler)
             Cagir(f, "ProcessSingleProductAsync", magazalar, u, false, true);
@@ -57,15 +65,27 @@ public class Part7_UrunBazliKategoriTests
 
     static string Kaynak(string t) => "INSERT INTO urun_kaynaklari(kaynak_adi,kaynak_linki,aktif_pasif) VALUES('" + t + "','https://www.ornek.com/xml','Aktif')";
 
+    /// <summary>Mağazaya gönderim için: tedarikçi N11 mağazasına bağlı, sabit kâr oranı, kargo.</summary>
+    static string[] N11MagazaAyari(string t) => new[]
+    {
+        "INSERT INTO magaza_tedarikci_secimi(platform,magaza,tedarikci) VALUES('N11','[Deneme N11, n11deneme]','" + t + "')",
+        "INSERT INTO karoranlari(platform,magaza,tedarikci,tip,artis_orani,ek_tutar) VALUES('N11','[Deneme N11, n11deneme]','" + t + "','Sabit','20','0')",
+        "INSERT INTO kargo_secim(platform,magaza,kargo_adi,kargo_id) VALUES('N11','[Deneme N11, n11deneme]','Aras Kargo','3')"
+    };
+
     [Fact]
     public void Urunler_N11_kategorisi_ve_ozellikleriyle_eslestirilip_kaydedilir()
     {
         string t = "Tedarik71_" + Kosu;
-        Hazirla(Klasor, Urun(t, "CB-71-" + Kosu, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"),
-            Urun(t, "TS-71-" + Kosu, "Siyah Pamuk Tişört", "Giyim > Tişört", "Siyah", "Deneme Marka"), Kaynak(t));
-        N11Eslestir(t).Dispose();
+        Hazirla(Klasor, new[] { Urun(t, "CB-71-" + Kosu, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"),
+            Urun(t, "TS-71-" + Kosu, "Siyah Pamuk Tişört", "Giyim > Tişört", "Siyah", "Deneme Marka"), Kaynak(t) }.Concat(N11MagazaAyari(t)).ToArray());
+        var f = N11Eslestir(t);
+        // Koşunun sonunda dolmamış paket de gönderilir; N11'in task'ı sonra sorgulanmak üzere saklanır.
+        Cagir(f, "FlushAllPendingPbN11BatchesAsync");
+        f.Dispose();
 
         string db = System.IO.Path.Combine(Klasor, N11Hedef);
+        Assert.Contains("CB-71-" + Kosu, (string)Sorgu(db, "SELECT json_payload FROM n11_bekleyen_tasklar WHERE magaza_id='n11deneme'"));
         Assert.Equal("1002", Sorgu(db, "SELECT pazaryeri_kategori_id FROM urun_bazli_kategori_eslestirme WHERE tedarikci='" + t + "' AND urun_kodu='CB-71-" + Kosu + "'"));
         Assert.Equal("3001", Sorgu(db, "SELECT pazaryeri_kategori_id FROM urun_bazli_kategori_eslestirme WHERE tedarikci='" + t + "' AND urun_kodu='TS-71-" + Kosu + "'"));
         Assert.Equal("Beyaz", Sorgu(db, "SELECT d.attribute_values_name FROM urun_bazli_kategori_eslestirme_detay d JOIN urun_bazli_kategori_eslestirme h ON h.id=d.eslestirme_id WHERE h.urun_kodu='CB-71-" + Kosu + "' AND d.attribute_name='Renk'"));
@@ -124,11 +144,8 @@ public class Part7_UrunBazliKategoriTests
     [Fact]
     public void Urun_gonderim_kartindan_N11_magazasina_gonderilir()
     {
-        string t = "Tedarik73_" + Kosu, kod = "CB-73-" + Kosu, magaza = "[Deneme N11, n11deneme]";
-        Hazirla(Klasor, Urun(t, kod, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"), Kaynak(t),
-            "INSERT INTO magaza_tedarikci_secimi(platform,magaza,tedarikci) VALUES('N11','" + magaza + "','" + t + "')",
-            "INSERT INTO karoranlari(platform,magaza,tedarikci,tip,artis_orani,ek_tutar) VALUES('N11','" + magaza + "','" + t + "','Sabit','20','0')",
-            "INSERT INTO kargo_secim(platform,magaza,kargo_adi,kargo_id) VALUES('N11','" + magaza + "','Aras Kargo','3')");
+        string t = "Tedarik73_" + Kosu, kod = "CB-73-" + Kosu;
+        Hazirla(Klasor, new[] { Urun(t, kod, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"), Kaynak(t) }.Concat(N11MagazaAyari(t)).ToArray());
         N11Eslestir(t).Dispose();
         var ana = new Ana_form();
         ana.Show();

@@ -12,7 +12,9 @@ for c in $(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/*.c
     out=$(dotnet test tests/Opencart_Pazaryeri_Entegrasyonu.Tests.csproj --no-build --filter "FullyQualifiedName~$c." --blame-hang-timeout 5m 2>&1)
     echo "$out" | grep -qE "Passed!|Failed!" && break
   done
-  echo "$out" | grep -E "^\s+(Passed|Failed) |Passed!|Failed!|Error Message|aborted" | sed "s/^/[$c] /"
+  # A failed test's message and the first lines of its stack follow its name.
+  echo "$out" | awk '/^[[:space:]]+(Passed|Failed) |Passed!|Failed!|aborted/ { n = 0; print; next }
+    /^[[:space:]]+Error Message:/ { n = 99 } /^[[:space:]]+Stack Trace:/ { n = 5 } n-- > 0' | sed "s/^/[$c] /"
   p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1); f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
   passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
   echo "$out" | grep -qE "Passed!" || [ "${f:-0}" != 0 ] || failed=$((failed + 1))

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using Opencart_Pazaryeri_Entegrasyonu.Data;
 
 namespace Opencart_Pazaryeri_Entegrasyonu.Services
 {

@@ -2,7 +2,8 @@
 // called by src/PttavmUrunGonder.cs): stock/price and product updates are kept per user (collection
 // "pttavm.urunler", key "<user>/<barcode>") and answered with a tracking id whose result (collection
 // "pttavm.takip") lists what was processed; barcode checks and the listing read what was kept.
-// The user comes by HTTP Basic, checked against stores "magazalar.pttavm".
+// The user comes by HTTP Basic, checked against PttAVM's own seller accounts ("pttavm.saticilar",
+// key = user name, seeded from stubs/data/pttavm_saticilar.json), apart from the vendor's store list.
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -18,7 +19,7 @@ public static class PttavmStub
     {
         var p = Encoding.UTF8.GetString(Convert.FromBase64String(c.Request.Headers.Authorization.ToString()[6..])).Split(':', 2);
         string ad = p[0], sifre = p.Length > 1 ? p[1] : "";
-        bool gecerli = Store.Of("magazalar.pttavm").Values.Any(m => m?["kullanici_adi"]?.ToString() == ad && m?["sifre"]?.ToString() == sifre);
+        bool gecerli = Store.Get("pttavm.saticilar", ad)?["sifre"]?.ToString() == sifre;
         return gecerli ? ad : null;
     }
 

@@ -11,6 +11,8 @@ namespace StandIn;
 public static class VendorMerkezStub
 {
     static decimal Bakiye(JsonObject u) => decimal.TryParse(Vendor.S(u["bakiye_tl"]), NumberStyles.Any, CultureInfo.InvariantCulture, out var b) ? b : 0m;
+    // The program reads bakiye_tl and sonraki_bakiye_tl as text with a dot ("24.71"), not as a JSON number.
+    static string Metin(decimal tl) => tl.ToString(CultureInfo.InvariantCulture);
     static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public static void Map(WebApplication app)
@@ -33,7 +35,7 @@ public static class VendorMerkezStub
                     case "bakiye":
                         return Vendor.Tamam(new JsonObject
                         {
-                            ["bakiye_tl"] = Bakiye(u), ["fiyatlar"] = new JsonObject(Store.Of("fiyatlar").Select(f => KeyValuePair.Create(f.Key, f.Value?.DeepClone()))),
+                            ["bakiye_tl"] = Metin(Bakiye(u)), ["fiyatlar"] = new JsonObject(Store.Of("fiyatlar").Select(f => KeyValuePair.Create(f.Key, f.Value?.DeepClone()))),
                             ["fiyat_metinleri"] = new JsonObject(Store.Of("fiyat_metinleri").Select(f => KeyValuePair.Create(f.Key, f.Value?.DeepClone())))
                         });
                     case "ucret":
@@ -48,7 +50,7 @@ public static class VendorMerkezStub
                             ["uye"] = email, ["islem_kodu"] = Vendor.S(g["islem_kodu"]), ["islem_adi"] = Vendor.S(g["islem_adi"]),
                             ["platform"] = platform, ["kod"] = Vendor.S(g["kod"]), ["tutar"] = tutar, ["tarih"] = Vendor.Simdi()
                         });
-                        return Vendor.Tamam(new JsonObject { ["ucret"] = new JsonObject { ["kesildi"] = true, ["tutar"] = tutar, ["sonraki_bakiye_tl"] = bakiye - tutar } });
+                        return Vendor.Tamam(new JsonObject { ["ucret"] = new JsonObject { ["kesildi"] = true, ["tutar"] = tutar, ["sonraki_bakiye_tl"] = Metin(bakiye - tutar) } });
                     }
                     case "durum":
                     {
@@ -101,7 +103,7 @@ public static class VendorMerkezStub
             string ad = Vendor.S(g["urun_adi"]).Trim().ToLowerInvariant();
             string anahtar = Vendor.S(g["platform"]) + "|" + (ad != "" ? ad : Vendor.S(g["urun_kodu"]));
             var kayit = Store.Get("eslestirme_onbellek", anahtar) as JsonObject;
-            var ucret = new JsonObject { ["kesildi"] = false, ["tutar"] = 0, ["sonraki_bakiye_tl"] = Bakiye(u) };
+            var ucret = new JsonObject { ["kesildi"] = false, ["tutar"] = 0, ["sonraki_bakiye_tl"] = Metin(Bakiye(u)) };
             switch (Vendor.S(g["action"]))
             {
                 case "sorgula":
