@@ -50,6 +50,8 @@ public class Part10_SoruSiparisTests
         VeritabaniSemasi.Olustur(k);
         Directory.SetCurrentDirectory(k);
         Part2_Yardim.GirisYap();
+        // As the customer-questions window does when it opens (its settings and template windows open from it).
+        TrendyolSorularDb.TablolariHazirla();
         return k;
     }
 

@@ -815,7 +815,6 @@ UPDATE ty_soru
       public static List<Sablon> SablonlariOku()
       {
          List<Sablon> liste = new List<Sablon>();
-         Hazirla();
          KilideDayanikliYap(delegate()
          {
             using (var conn = new SQLiteConnection(Baglanti))
@@ -846,7 +845,6 @@ UPDATE ty_soru
       /// </summary>
       public static void SablonlariYaz(IEnumerable<Sablon> sablonlar)
       {
-         Hazirla();
          KilideDayanikliYap(delegate()
          {
             using (var conn = new SQLiteConnection(Baglanti))
@@ -1567,7 +1565,6 @@ SELECT soru_id
 
       public static void GenelAyarYaz(string ad, bool deger)
       {
-         Hazirla();
          KilideDayanikliYap(delegate()
          {
             using (var conn = new SQLiteConnection(Baglanti))
@@ -1670,7 +1667,6 @@ SELECT soru_id
 
       public static void AyarYaz(MagazaAyar ayar)
       {
-         Hazirla();
          if (ayar == null || string.IsNullOrWhiteSpace(ayar.MagazaId))
          {
             return;
