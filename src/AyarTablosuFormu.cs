@@ -38,7 +38,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             new SQLiteCommandBuilder(_adaptor);
             _veri = new DataTable();
             _adaptor.Fill(_veri);
-            dataGridView1.DataSource = _veri;
+            // The rows live in the grid itself, each saved one with its DataRow in Tag: Mono's grid, bound to a
+            // DataTable, throws when a cell of its new row is left (Tab, Enter or a click), which ended the program.
+            dataGridView1.Rows.Clear();
+            dataGridView1.Columns.Clear();
+            foreach (DataColumn s in _veri.Columns) dataGridView1.Columns.Add(s.ColumnName, s.ColumnName);
+            foreach (DataRow r in _veri.Rows) dataGridView1.Rows[dataGridView1.Rows.Add(r.ItemArray)].Tag = r;
             if (dataGridView1.Columns.Contains("id")) dataGridView1.Columns["id"].ReadOnly = true;
         }
 
@@ -47,9 +52,21 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             try
             {
                 dataGridView1.EndEdit();
-                // A row that the grid added and the user left empty (Enter in the last cell adds one) is not saved.
-                int adet = _adaptor.Update(_veri.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Added
-                    || r.ItemArray.Any(v => !string.IsNullOrWhiteSpace(Convert.ToString(v)))).ToArray());
+                // The table is rebuilt from the grid on each save, also after a save that failed.
+                _veri.RejectChanges();
+                var kalan = new System.Collections.Generic.HashSet<DataRow>();
+                foreach (DataGridViewRow g in dataGridView1.Rows)
+                {
+                    if (g.IsNewRow) continue;
+                    object[] degerler = g.Cells.Cast<DataGridViewCell>().Select(h => string.IsNullOrWhiteSpace(Convert.ToString(h.Value)) ? DBNull.Value : h.Value).ToArray();
+                    // A row that the grid added and the user left empty (Enter in the last cell adds one) is not saved.
+                    if (!(g.Tag is DataRow r)) { if (degerler.Any(v => v != DBNull.Value)) _veri.Rows.Add(degerler); continue; }
+                    kalan.Add(r);
+                    for (int i = 0; i < degerler.Length; i++)
+                        if (Convert.ToString(r[i]) != Convert.ToString(degerler[i])) r[i] = degerler[i];
+                }
+                foreach (DataRow r in _veri.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Added && !kalan.Contains(r)).ToList()) r.Delete();
+                int adet = _adaptor.Update(_veri);
                 MessageBox.Show(adet + " satır kaydedildi.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Yukle();
             }

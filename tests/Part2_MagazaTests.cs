@@ -64,7 +64,7 @@ public class Part2_MagazaTests
     }
 
     [Fact]
-    public void Magaza_tedarikci_secimi_bos_yeni_satiri_kaydetmez()
+    public void Magaza_tedarikci_secimi_yazilan_satirlari_kaydeder()
     {
         string db = Path.Combine(Part2_Yardim.VeriKlasoru(), "opencartdb.sqlite");
         using (var c = new SQLiteConnection("Data Source=" + db))
@@ -77,14 +77,32 @@ public class Part2_MagazaTests
             f.Show();
             T Alan<T>(string ad) => (T)typeof(Opencart_Pazaryeri_Entegrasyonu.AyarTablosuFormu).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
             var g = Alan<DataGridView>("dataGridView1");
-            // The user sets the row's critical stock and presses Enter in that last cell, which moves into the grid's new row.
-            ((System.Data.DataRowView)g.Rows[0].DataBoundItem).Row["kritik_stok_magaza_tedarikci"] = "3";
+            // The user types into the current cell and leaves it with Tab, or with Enter in the last cell.
+            void Yaz(string metin, Keys tus)
+            {
+                g.BeginEdit(true);
+                g.EditingControl.Text = metin;
+                g.NotifyCurrentCellDirty(true);
+                typeof(DataGridView).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(g, new object[] { tus });
+            }
+            // The saved row's critical stock, then a new row; Enter in its last cell moves into the grid's empty new row.
             g.CurrentCell = g.Rows[0].Cells["kritik_stok_magaza_tedarikci"];
-            typeof(DataGridView).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(g, new object[] { Keys.Enter });
+            Yaz("3", Keys.Tab);
+            g.CurrentCell = g.Rows[g.Rows.Count - 1].Cells["platform"];
+            Yaz("Pazarama", Keys.Tab);
+            Yaz("[Deneme Pazarama, 7]", Keys.Tab);
+            Yaz("ELLE", Keys.Tab);
+            Yaz("5", Keys.Enter);
+            Part6_UrunBazliEslestirmeTests.Onayla();
+            Alan<Button>("btnKaydet").PerformClick();
+            Assert.Equal(2, g.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+            Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi WHERE platform = 'Trendyol' AND kritik_stok_magaza_tedarikci = '3'"));
+            // The first row deleted and saved.
+            g.Rows.RemoveAt(0);
             Part6_UrunBazliEslestirmeTests.Onayla();
             Alan<Button>("btnKaydet").PerformClick();
         }
         Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi"));
-        Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi WHERE kritik_stok_magaza_tedarikci = '3'"));
+        Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi WHERE platform = 'Pazarama' AND kritik_stok_magaza_tedarikci = '5'"));
     }
 }
