@@ -1215,7 +1215,7 @@ WHERE platform=@p AND magaza=@m;";
             decimal result;
             // Invariant culture is tried first, so a dot is always read as the decimal point.
             // Empty or unparseable values give 0, and callers treat 0 as no price.
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out result)) return result;
+            if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)) return result;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out result)) return result;
 
             s = s.Replace(",", ".");
