@@ -29,6 +29,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// </summary>
         private static readonly HttpClient client = new HttpClient();
         private bool _yukleniyor;
+        private bool _yenidenYukle;
 
         private ComboBox cmbHedefMagaza;
         private Button btnKopyala;
@@ -133,7 +134,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // The local database is ensured before any read. Stores load before suppliers, and
             // setting the first store already raises SelectedIndexChanged; that pass finds no
             // supplier yet and returns early. Either this call or the one raised by the supplier
-            // selection fills the lists, and the re-entry guard drops the other.
+            // selection fills the lists, and the re-entry guard runs the other once it finishes.
             await AmazonYerelDb.EnsureDatabaseAsync();
             await LoadMagazalarAsync();
             await LoadTedarikcilerAsync();
@@ -237,8 +238,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private async Task ListeleriYukleAsync()
         {
             // Guards against re-entry while an await is pending. A call that arrives during a load
-            // is dropped, not queued.
-            if (_yukleniyor) return;
+            // is queued, and one more load runs after the current one finishes.
+            if (_yukleniyor) { _yenidenYukle = true; return; }
             _yukleniyor = true;
             try
             {
@@ -380,6 +381,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             finally
             {
                 _yukleniyor = false;
+                if (_yenidenYukle)
+                {
+                    _yenidenYukle = false;
+                    await ListeleriYukleAsync();
+                }
             }
         }
 
