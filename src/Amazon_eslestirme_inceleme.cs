@@ -270,7 +270,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         // returns it.
                         var bill = jr["billed"];
                         if (bill != null && bill["sonraki_bakiye_tl"] != null)
-                            BakiyeGosterimi.Guncelle(bill["sonraki_bakiye_tl"].ToString());
+                            BakiyeGosterimi.Guncelle((bill["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         string content = jr.SelectToken("ai_response.choices[0].message.content")?.ToString();
                         if (string.IsNullOrWhiteSpace(content)) return null;
                         var skorJ = JObject.Parse(content)["skor"];
@@ -428,7 +428,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         if (tedarikciVar(k)) cmd.Parameters.AddWithValue("@t", k.Tedarikci);
                         using (DbDataReader rdr = await cmd.ExecuteReaderAsync())
                         {
-                            if (await rdr.ReadAsync())
+                            bool bulundu = await rdr.ReadAsync();
+                            if (lstKayitlar.SelectedItem != k) return;
+                            if (bulundu)
                             {
                                 lblUrunBilgi.Text = (rdr["urun_adi"]?.ToString())
                                     + (varyant != null ? "\r\n(varyant: " + varyant + ")" : "")
@@ -643,11 +645,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 btnOnayla.Enabled = btnYokSay.Enabled = btnAtla.Enabled = false;
                 lblSayac.Text = onayla ? "Gönderiliyor..." : "Yeni kart açılıyor...";
                 string sonuc = await _ana.ElleKararUygulaAsync(k.Tedarikci, k.Anahtar, onayla, k.Asin, k.Tip);
-                int i = lstKayitlar.SelectedIndex;
-                lstKayitlar.Items.RemoveAt(i);
+                bool seciliydi = lstKayitlar.SelectedItem == k;
+                int i = lstKayitlar.Items.IndexOf(k);
+                if (i >= 0) lstKayitlar.Items.RemoveAt(i);
                 // Keeps the cursor at the same position. Removing the last row selects the new
                 // last one.
-                if (lstKayitlar.Items.Count > 0) lstKayitlar.SelectedIndex = Math.Min(i, lstKayitlar.Items.Count - 1);
+                if (lstKayitlar.Items.Count > 0) { if (seciliydi) lstKayitlar.SelectedIndex = Math.Min(i, lstKayitlar.Items.Count - 1); }
                 else TemizlePanel();
                 lblSayac.Text = k.Anahtar + ": " + (sonuc ?? "?") + "  |  Kalan: " + lstKayitlar.Items.Count;
             }
@@ -667,7 +670,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             // Keys are ignored while a decision or scoring run is in progress. PerformClick does
             // nothing on a disabled button, so Y is harmless when YokSay is off.
-            if (_islemde) return;
+            if (_islemde || txtAra.Focused) return;
             if (e.KeyCode == Keys.Right) { Sonraki(); e.Handled = true; return; }
             if (e.KeyCode == Keys.O && btnOnayla.Enabled) { btnOnayla.PerformClick(); e.Handled = true; return; }
             if (e.KeyCode == Keys.Y) { btnYokSay.PerformClick(); e.Handled = true; }
