@@ -216,6 +216,7 @@ LIMIT 300;", conn))
 
         private async Task GorselYukleAsync(PictureBox kutu, string url)
         {
+            kutu.Tag = url;
             if (string.IsNullOrWhiteSpace(url)) { kutu.Image = null; return; }
             try
             {
@@ -233,10 +234,10 @@ LIMIT 300;", conn))
                     kaynak = (await Task.Run(() =>
                         AmazonGonderimYardimcisi.GorselleriAmazonaUygunlaAsync(
                             new List<string> { url }, null))).FirstOrDefault();
-                    if (string.IsNullOrWhiteSpace(kaynak)) { kutu.Image = null; return; }
+                    if (string.IsNullOrWhiteSpace(kaynak)) { if (object.Equals(kutu.Tag, url)) kutu.Image = null; return; }
                 }
                 // Any failure in conversion, download or decoding ends in the catch below, which
-                // clears the box and leaves lblDurum untouched.
+                // clears the box if this load is still the latest and leaves lblDurum untouched.
                 var baytlar = await _http.GetByteArrayAsync(kaynak);
                 using (var ms = new MemoryStream(baytlar))
                     img = Image.FromStream(ms);
@@ -246,9 +247,9 @@ LIMIT 300;", conn))
                     // and the later one keeps the slot.
                     _gorselOnbellek[url] = img;
                 }
-                kutu.Image = img;
+                if (object.Equals(kutu.Tag, url)) kutu.Image = img;
             }
-            catch { kutu.Image = null; }
+            catch { if (object.Equals(kutu.Tag, url)) kutu.Image = null; }
         }
 
         private async void lstUrunler_SelectedIndexChanged(object sender, EventArgs e)
@@ -262,6 +263,7 @@ LIMIT 300;", conn))
             // this one.
             grdAdaylar.Rows.Clear();
             picAmazon.Image = null;
+            picAmazon.Tag = null;
             cmbTip.Items.Clear();
             cmbTip.Text = "";
             await GorselYukleAsync(picBizim, u.Resim);
@@ -347,6 +349,7 @@ LIMIT 300;", conn))
                 }
                 // Cleared only after the call returned. On an exception, the previous candidates
                 // stay in the grid.
+                if (!ReferenceEquals(lstUrunler.SelectedItem, u)) { lblDurum.Text = "Ürün değişti — arama sonucu gösterilmedi."; return; }
                 grdAdaylar.Rows.Clear();
                 picAmazon.Image = null;
                 foreach (var item in (sonuc?["items"] as JArray) ?? new JArray())
