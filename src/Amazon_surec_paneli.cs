@@ -259,12 +259,16 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             var hedefler = new List<Magaza>();
             foreach (object it in clbMagazalar.CheckedItems) if (it is Magaza m) hedefler.Add(m);
             if (hedefler.Count == 0) { MessageBox.Show("Lütfen en az bir mağaza işaretleyin."); return; }
+            _mesgul = true; btnGonder.Enabled = false;
             var ekliOlmayanlar = new List<string>();
             // The loop runs over a copy because hedefler is changed inside it. Removing from the
             // list being enumerated would throw.
             foreach (Magaza m in hedefler.ToList())
             {
-                if (!await MagazaTedarikciBagi.EkliMiAsync("Amazon", m.Ad, m.Id, tedarikci))
+                bool ekli;
+                try { ekli = await MagazaTedarikciBagi.EkliMiAsync("Amazon", m.Ad, m.Id, tedarikci); }
+                catch { _mesgul = false; btnGonder.Enabled = true; throw; }
+                if (!ekli)
                 {
                     hedefler.Remove(m);
                     ekliOlmayanlar.Add(m.Ad);
@@ -276,13 +280,14 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 MessageBox.Show("'" + tedarikci + "' tedarikçisi işaretlediğiniz mağazaların hiçbirinde çalışılacak tedarikçiler arasında değil. Gönderim yapılmadı.",
                     "Amazon", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                _mesgul = false; btnGonder.Enabled = true;
                 return;
             }
             if (ekliOlmayanlar.Count > 0)
                 MessageBox.Show("'" + tedarikci + "' tedarikçisi şu mağazalarda çalışılacak tedarikçiler arasında olmadığı için bu mağazalara gönderilmeyecek:\n" + string.Join("\n", ekliOlmayanlar),
                     "Amazon", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            // The busy flag is set only after all validation and dialogs, so the early returns
-            // need no reset.
+            // The busy flag is set before the supplier-link checks, so the early return after
+            // them resets it.
             _mesgul = true; btnGonder.Enabled = false;
             try
             {
