@@ -97,6 +97,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// running. The pass is fire-and-forget, so its errors must be caught inside the lambda or
         /// nobody sees them.
         /// </summary>
+        private bool _timer2Durduruldu = true;
+
         private void timer2_Tick(object sender, EventArgs e)
         {
             timer2.Stop();
@@ -110,6 +112,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 catch (Exception ex)
                 {
                     UIThreadHelper.AppendTextSafe(richTextBox1, "Genel güncelleme hatası: " + ex.Message + Environment.NewLine);
+                }
+                finally
+                {
+                    if (!IsDisposed && IsHandleCreated)
+                        BeginInvoke((Action)(() => { if (!_timer2Durduruldu) timer2.Start(); }));
                 }
             });
         }
@@ -207,11 +214,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private void başlatToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            _timer2Durduruldu = false;
             timer2.Start();
         }
 
         private void durdurToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            _timer2Durduruldu = true;
             timer2.Stop();
         }
 
