@@ -357,6 +357,8 @@ WHERE platform='Hepsiburada' AND magaza=@magaza AND tedarikci=@tedarikci AND uru
                 // never reach the catch below.
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
+                    try
+                    {
                     // MAĞAZA BİLGİLERİNİ TEK BİR KEZ ÇEK (KULLANICI ADI, ŞİFRE, MAĞAZA ADI)
                     var pttManager = new Opencart_Pazaryeri_Entegrasyonu.PttavmMagazaManager(new System.Net.Http.HttpClient());
                     var verilerRaw = await pttManager.FetchNonExpiredPttavmMagazaDetailsAsync();
@@ -499,6 +501,11 @@ WHERE platform='Hepsiburada' AND magaza=@magaza AND tedarikci=@tedarikci AND uru
                     }
 
                     UIThreadHelper.AppendTextSafe(richTextBox1, "\n========================================\n[PTT][GENEL BİTİŞ] Kuyruktaki tüm PTT işlemleri başarıyla tamamlandı!\n========================================\n");
+                    }
+                    catch (Exception ex)
+                    {
+                        UIThreadHelper.AppendTextSafe(richTextBox1, "[PTT][HATA] " + ex.Message + "\n");
+                    }
                 });
             }
             catch (Exception)
