@@ -350,8 +350,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         decimal variantListPrice = listPrice;
                                         if (variantBasePrice == 0m)
                                         {
-                                            variantSalePrice = 0m;
-                                            variantListPrice = 0m;
+                                            nedenEkle("Varyantın fiyatı 0, atlandı: " + variant.Item1);
+                                            ctr.SkipPriceZero++;
+                                            continue;
                                         }
                                         else
                                         {
