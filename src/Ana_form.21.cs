@@ -183,7 +183,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                                 if (listPrice < salePrice) listPrice = salePrice;
 
                                 int vatRate = 20; // default KDV
-                                int.TryParse(rdr["kdv_orani"]?.ToString() ?? "20", out vatRate);
+                                if (!int.TryParse(rdr["kdv_orani"]?.ToString(), out vatRate)) vatRate = 20;
 
                                 // Marka bilgisini al
                                 string urunMarka = await GetProductBrandFromUrunTablosuAsync(connLocal, tedarikci, urunKodu);
