@@ -410,7 +410,7 @@ LIMIT 1", conn))
 			string appSecret = mg["app_secret"]?.ToString();
 
 			var toolItem = new ToolStripMenuItem("Mağaza: " + magazaAdi + " (ID=" + id + ")");
-			toolItem.Tag = new N11MagazaMenuTag
+			toolItem.Tag = new N11MagazaInfo
 			{
 				MagazaAdi = magazaAdi,
 				MagazaId = id,
