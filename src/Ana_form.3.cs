@@ -119,7 +119,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         ///    (POST, body'de code + boş name + size + page).
         /// 2) Bulunan katalog kartına /product/addProductsWithBarcodes hızlı ekleme çağrısıyla
         ///    kendi stok kodu/stok/fiyat bilgimizle bağlanılır.
-        /// Eşleşme: kodun büyük/küçük harf duyarsız tam eşleşmesi; tutmazsa ilk sonuç.
+        /// Eşleşme: kodun büyük/küçük harf duyarsız tam eşleşmesi; tutmazsa katalogda yok sayılır.
         /// Dönüş: 1 bağlandı, 0 katalogda yok, -1 hata/red.
         /// </summary>
         private async Task<Tuple<int, string>> PazaramaKatalogHizliEkleAsync(
@@ -149,12 +149,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 var aramaData = JObject.Parse(aramaSonuc.Item2);
                 var urunler = aramaData.SelectToken("data.products") as JArray;
                 JToken secilen = null;
-                // An exact case-insensitive code match is preferred. Otherwise the first search
-                // result is linked, so a product with a different code can be attached when the
-                // search returns only near matches.
+                // Only an exact case-insensitive code match is linked. Near matches with a
+                // different code are not selected.
                 if (urunler != null)
-                    secilen = urunler.FirstOrDefault(u => string.Equals(u["code"]?.ToString(), kod, StringComparison.OrdinalIgnoreCase))
-                              ?? (urunler.Count > 0 ? urunler[0] : null);
+                    secilen = urunler.FirstOrDefault(u => string.Equals(u["code"]?.ToString(), kod, StringComparison.OrdinalIgnoreCase));
                 string productId = secilen?["productId"]?.ToString();
                 // A missing products array, an empty one or a result without productId all return
                 // 0 (not in the catalogue), not an error.
