@@ -471,7 +471,7 @@ LIMIT 1;", conn))
                 UrunKodu = urunKodu,
                 Ad = rdr["urun_adi"]?.ToString()?.Trim() ?? "",
                 Stok = int.TryParse(rdr["stok"]?.ToString(), out stok) ? ((kritikStok > 0 && stok <= kritikStok) ? 0 : stok) : 0,
-                Fiyat = decimal.TryParse(rdr["fiyat"]?.ToString(), System.Globalization.NumberStyles.Any, inv, out var fiyat) ? fiyat : 0m,
+                Fiyat = decimal.TryParse(Convert.ToString(rdr["fiyat"], inv), System.Globalization.NumberStyles.Any, inv, out var fiyat) ? fiyat : 0m,
                 KategoriYolu = rdr["kategori_yolu"]?.ToString()?.Trim() ?? "",
                 Marka = rdr["marka"]?.ToString()?.Trim() ?? ""
             };
