@@ -11,7 +11,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// Veritabanındaki "Sonuç bekleniyor" satırları için Hepsiburada'nın asenkron
         /// yükleme sonuçlarını (stock-uploads / price-uploads) sorgular ve çözüldükçe DB'ye yazar.
         /// Sonuçtaki <c>errors</c> ve <c>priceValidations</c> dizileri merchantSku'ya göre
-        /// eşleştirilir; eşleşmeyen her SKU hatasız sayılır.
+        /// eşleştirilir; eşleşmeyen her SKU, yükleme tümüyle reddedilmediyse hatasız sayılır.
         ///
         /// Akış:
         ///  1) Bekleyen (magaza, upload_id, islem) gruplarını topla.
@@ -178,13 +178,15 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     // error entry for the same SKU.
                                     hatalar[m1] = aciklama;
                                 }
-                            // Her bekleyen sku için sonucu hazırla; eşleşme yoksa güncellendi sayılır
+                            // Her bekleyen sku için sonucu hazırla; eşleşme yoksa (yükleme tümüyle reddedilmediyse) güncellendi sayılır
+                            bool basarisiz = status.IndexOf("Failed", StringComparison.OrdinalIgnoreCase) >= 0 && (hataDizisi == null || hataDizisi.Count == 0);
                             var dizi = new List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.KeyValuePair<string, string>>>(skular.Count);
                             foreach (string sku in skular)
                             {
                                 string aciklama;
                                 // The match ignores case. A SKU absent from both arrays is
-                                // reported as updated.
+                                // reported as updated, or as an error if the upload failed with no
+                                // item errors (the whole batch was rejected).
                                 bool bulundu = hatalar.TryGetValue(sku, out aciklama);
                                 // The order matters. A "KAMPANYADA" prefix wins first, then any
                                 // "kilit". The lock texts built above all contain "kilit", so
@@ -195,10 +197,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                         : aciklama.IndexOf("kilit", StringComparison.OrdinalIgnoreCase) >= 0
                                             ? "Fiyat kilidi"
                                             : "Hata")
-                                    : "Güncellendi";
+                                    : basarisiz ? "Hata" : "Güncellendi";
                                 dizi.Add(new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.KeyValuePair<string, string>>(
                                     sku, new System.Collections.Generic.KeyValuePair<string, string>(sonucDeger,
-                                    bulundu ? aciklama : "Hepsiburada işlemi tamamladı, güncelleme uygulandı.")));
+                                    bulundu ? aciklama
+                                    : basarisiz ? "Hepsiburada işlemi başarısız oldu, güncelleme uygulanmadı."
+                                    : "Hepsiburada işlemi tamamladı, güncelleme uygulandı.")));
                             }
 
                             Services.HepsiburadaEsitlemeDb.PartiSonucuYaz(magaza, uploadId, dizi);
