@@ -135,7 +135,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // plan stops.
                     if (kn < 0) { plan.Neden = "ürün adı reddedildi: " + TrimForLog(mesaj, 120); return plan; }
                     // Kelimeler virgülle ayrılmış gelir; her biri addan ayrı ayrı çıkarılır.
-                    string[] yasakli = mesaj.Substring(kn + "Kelime(ler):".Length).Split(new char[] { ',' });
+                    string[] yasakli = mesaj.Substring(kn + "Kelime(ler):".Length).Trim().TrimEnd('.').Split(new char[] { ',' });
                     foreach (string yh in yasakli)
                     {
                         string y = yh.Trim();
