@@ -443,10 +443,10 @@ VALUES (@m, @s, @a, @sf, @lf);", yazConn, tx))
             string zi = val.ToString();
             if (string.IsNullOrWhiteSpace(zi)) return 0m;
             decimal sonuc;
-            // NumberStyles.Any allows thousands separators, so the invariant parse accepts "1,5"
-            // as 15. The current-culture try runs only for text the invariant culture rejects, and
+            // NumberStyles.Float allows no thousands separators, so the invariant parse rejects
+            // "1,5". The current-culture try runs only for text the invariant culture rejects, and
             // anything unreadable becomes 0.
-            if (decimal.TryParse(zi, NumberStyles.Any, CultureInfo.InvariantCulture, out sonuc)) return sonuc;
+            if (decimal.TryParse(zi, NumberStyles.Float, CultureInfo.InvariantCulture, out sonuc)) return sonuc;
             if (decimal.TryParse(zi, NumberStyles.Any, CultureInfo.CurrentCulture, out sonuc)) return sonuc;
             return 0m;
         }
