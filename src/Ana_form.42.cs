@@ -210,7 +210,7 @@ FROM hb_envanter WHERE magaza = @m AND son_goruldu >= @t;", conn))
                         if (durum.YetkiHatasi != null) break;
 
                         HbKapatSilLog("[HB][KAPAT-SİL] Tur " + tur + " bitti; Hepsiburada'nın listeyi güncellemesi için " + HbKapatSilBeklemeSn + " sn bekleniyor...");
-                        await Task.Delay(TyAzamiStok, ct).ConfigureAwait(false);
+                        await Task.Delay(HbKapatSilBeklemeSn * 1000, ct).ConfigureAwait(false);
                         // Round 1 always re-reads the whole inventory. Later rounds query listings
                         // one by one only when at most HbKapatSilTekTekAzami undeleted listings
                         // remain.
@@ -266,7 +266,7 @@ FROM hb_envanter WHERE magaza = @m AND son_goruldu >= @t;", conn))
                         var r = await Oc.IstekAsync(http, hiz, HttpMethod.Post, kok + "/sku/" + Uri.EscapeDataString(a.HbSku) + "/deactivate", ct).ConfigureAwait(false);
                         Interlocked.Increment(ref durum.KapatIstek);
                         if (HbKapatSilYetkiKontrol(r, durum, cts)) return;
-                        if (r.Key >= CsFarkPaketBoyutu && r.Key < 300) { a.Satista = false; a.SonHata = null; }
+                        if (r.Key >= 200 && r.Key < 300) { a.Satista = false; a.SonHata = null; }
                         else if (a.Satista) a.SonHata = "Satışa kapatılamadı — " + Oc.HataOzeti(r);
                         var n = Interlocked.Increment(ref biten);
                         // Progress is logged every 250 completed requests, e.g. 250/1000,
@@ -291,7 +291,7 @@ FROM hb_envanter WHERE magaza = @m AND son_goruldu >= @t;", conn))
                         if (HbKapatSilYetkiKontrol(r, durum, cts)) return;
                         // Remembered so a later check can flag a 2xx delete whose listing is still
                         // visible.
-                        a.SonSilme2xx = r.Key >= CsFarkPaketBoyutu && r.Key < 300;
+                        a.SonSilme2xx = r.Key >= 200 && r.Key < 300;
                         a.SonHata = a.SonSilme2xx
                             ? (a.Virgul ? "Silme isteği kabul edildi; SKU'da virgül olduğu için API ile doğrulanamadı — panelden kontrol edin." : null)
                             : "Silinemedi — " + Oc.HataOzeti(r);
