@@ -512,9 +512,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     "Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(merchantId.Trim() + ":" + servisAnahtari.Trim())));
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("pazarapi_dev");
-                for (int oncebekle = 0; oncebekle < skular.Count; oncebekle += HbKapatSilBeklemeSn)
+                for (int oncebekle = 0; oncebekle < skular.Count; oncebekle += 20)
                 {
-                    var pil = skular.Skip(oncebekle).Take(HbKapatSilBeklemeSn).ToList();
+                    var pil = skular.Skip(oncebekle).Take(20).ToList();
                     string url = "https://listing-external.hepsiburada.com/listings/merchantid/"
                         + merchantId.Trim() + "?offset=0&limit=50&merchantSkuList="
                         + string.Join(",", pil.Select(Uri.EscapeDataString));
