@@ -192,7 +192,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                         if (listPrice < salePrice) listPrice = salePrice;
 
                         int vatRate = 20;
-                        int.TryParse(rdr["kdv_orani"]?.ToString() ?? "20", out vatRate);
+                        if (!int.TryParse(rdr["kdv_orani"]?.ToString(), out vatRate)) vatRate = 20;
 
                         var urunMarka = await GetProductBrandFromUrunTablosuAsync(conn, tedarikci, urunKodu);
                         decimal basePriceForMargin = salePrice;
