@@ -115,7 +115,7 @@ CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
         {
             // Null, blank and unparseable input all give 0, so a 0 result can't tell a real zero
             // from bad input. The invariant culture is tried first, so "12.50" gives 12.50. The
-            // current culture is used only when that parse fails.
+            // current culture is used when that parse fails, or when the value has a comma and no dot.
             if (val == null) return 0m;
 
             string str = val.ToString();
@@ -123,7 +123,8 @@ CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
                 return 0m;
 
             decimal result;
-            if (decimal.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            if (!(str.Contains(",") && !str.Contains(".")) &&
+                decimal.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
                 return result;
             if (decimal.TryParse(str, NumberStyles.Any, CultureInfo.CurrentCulture, out result))
                 return result;
