@@ -257,7 +257,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                        $"[BATCH {batchIndex + 1}] [BEKLE] {msg}\r\n"),
                             CancellationToken.None
                         );
-                        if (res.Kod >= CsFarkPaketBoyutu && res.Kod < 300)
+                        if (res.Kod >= 200 && res.Kod < 300)
                             UIThreadHelper.AppendTextSafe(this.richTextBox1,
                                 $"[BATCH {batchIndex + 1}] [OK] {batch.Count} kayıt gönderildi. {res.Govde}\r\n");
                         else
