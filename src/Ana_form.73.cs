@@ -264,8 +264,8 @@ LIMIT 1", connYeni))
                     connFiyat.Open();
                     foreach (var b in batch)
                     {
-                        // A zero price bypasses every price rule and is sent as "0,00".
-                        if (b.fiyat == 0m) { icEsyaDizi.Add((b.urunKodu, 0m.ToString("F2", CultureInfo.GetCultureInfo("tr-TR")))); continue; }
+                        // A zero price bypasses every price rule and is left out of the upload.
+                        if (b.fiyat == 0m) { continue; }
                         // The first rule that returns a value wins, in this order: category,
                         // brand, range, then fixed.
                         var r = await GetAdjustedPriceAsync(connFiyat, "Hepsiburada", compositeMagaza, tedarikci.Trim(), "kategori", b.kategoriYolu, b.fiyat)
