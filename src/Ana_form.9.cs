@@ -301,7 +301,7 @@ LIMIT 1", conn))
 
                     // Barcodes are used only when the page holds no merchantSku at all. Pages from
                     // the same run can therefore mix the two kinds of value.
-                    if (skuList.Count == 0)
+                    if (skuList.All(string.IsNullOrWhiteSpace))
                     {
                         CollectValuesIntoList(root, skuList, new string[]
                         {
@@ -366,7 +366,10 @@ LIMIT 1", conn))
                             string value = prop.Value == null ? null : prop.Value.ToString().Trim();
 
                             if (string.IsNullOrWhiteSpace(value))
+                            {
+                                target.Add(string.Empty);
                                 break;
+                            }
 
                             target.Add(value);
                             break;
