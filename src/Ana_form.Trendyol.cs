@@ -569,7 +569,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             $"BatchRequestId for batch {batchNumber} (Chunk) of {tedarikci}: {response}\n"
                         );
 
-                        // Remove the processed chunk from the batch list
+                        // Add the processed chunk to the main product list, then remove it from the batch list
+                        productList.AddRange(chunk);
                         batchProductList.RemoveRange(0, 1000);
                     }
 
