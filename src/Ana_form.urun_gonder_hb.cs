@@ -344,8 +344,8 @@ WHERE kaynak_adi = @tedarikci");
                             }
 
                             // The result starts at 0m rather than null, so a zero price skips
-                            // every margin lookup, passes the check at 313, and the item goes out
-                            // with price "0".
+                            // every margin lookup and passes the check below; a product without
+                            // variants is then skipped before its main item is built.
                             decimal? priceVal = 0m;
                             if (priceDec != 0m)
                             {
@@ -705,14 +705,14 @@ LIMIT 1";
 
                                 decimal v_fiyat_dec;
                                 // A variant price that fails to parse is silently treated as 0. It
-                                // is neither logged nor counted in PriceParseFail, and it goes out
-                                // priced "0".
+                                // is neither logged nor counted in PriceParseFail, and the variant
+                                // is dropped by the margin check below.
                                 if (!decimal.TryParse(v_fiyat, NumberStyles.Any, CultureInfo.InvariantCulture, out v_fiyat_dec))
                                 {
                                     v_fiyat_dec = 0m;
                                 }
 
-                                decimal? v_priceVal = 0m;
+                                decimal? v_priceVal = null;
                                 if (v_fiyat_dec != 0m)
                                 {
                                     using (var cnVaryantFiyat = new SQLiteConnection(mainDbConnectionString))
@@ -922,6 +922,13 @@ LIMIT 1";
                                 // This applies only when variant rows existed. A product with no
                                 // variant rows at all goes on as a single item.
                                 arg.tekNeden("Ürün varyantlı ama gönderilebilir varyant kalmadı (stok/kâr oranı/kara liste elemeleri).");
+                                continue;
+                            }
+
+                            // A product without variants and with a zero price is not sent.
+                            if (!urunVaryantVar && priceFinal == 0m)
+                            {
+                                arg.tekNeden("Ürünün fiyatı 0.");
                                 continue;
                             }
 
