@@ -170,7 +170,8 @@ VALUES (@id, @path, @vec, @dim, @ts)";
         }
 
         /// <summary>
-        /// Vektörü JSON metni olarak vector_json / updated_utc kolonlarına yazar.
+        /// Vektörü JSON metni olarak vector_json / updated_utc kolonlarına yazar; tablo
+        /// EnsureTable ile kurulmuşsa (vector_json yok) BLOB olarak vector / dim / updated_at kolonlarına yazar.
         /// </summary>
         public async Task UpsertJsonAsync(int categoryId, string fullPath, float[] vector, CancellationToken ct)
         {
@@ -190,17 +191,41 @@ VALUES (@id, @path, @vec, @dim, @ts)";
             using (var conn = new SQLiteConnection(_storeConnStr))
             {
                 await conn.OpenAsync(ct);
+                // The central vector sync keeps this table with vector_json / updated_utc; a table
+                // made by EnsureTable has vector / dim / updated_at instead.
+                bool hasJson = false;
                 using (var cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = @"INSERT OR REPLACE INTO pttavm_category_vectors
+                    cmd.CommandText = "PRAGMA table_info(pttavm_category_vectors);";
+                    using (var rdr = await cmd.ExecuteReaderAsync(ct))
+                        while (await rdr.ReadAsync(ct))
+                            if (string.Equals(Convert.ToString(rdr["name"]), "vector_json", StringComparison.OrdinalIgnoreCase)) hasJson = true;
+                }
+                using (var cmd = conn.CreateCommand())
+                {
+                    if (hasJson)
+                    {
+                        cmd.CommandText = @"INSERT OR REPLACE INTO pttavm_category_vectors
 (category_id, full_path, vector_json, updated_utc)
 VALUES (@id, @path, @vec, @ts)";
+                        cmd.Parameters.AddWithValue("@id",   categoryId);
+                        cmd.Parameters.AddWithValue("@path", fullPath ?? "");
+                        cmd.Parameters.AddWithValue("@vec",  json);
+                        // This is UTC with seven fractional digits and a Z suffix, so it cannot be
+                        // compared directly with the local updated_at text.
+                        cmd.Parameters.AddWithValue("@ts",   DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
+                        await cmd.ExecuteNonQueryAsync(ct);
+                        return;
+                    }
+                    cmd.CommandText = @"INSERT OR REPLACE INTO pttavm_category_vectors
+(category_id, full_path, vector, dim, updated_at)
+VALUES (@id, @path, @vec, @dim, @ts)";
                     cmd.Parameters.AddWithValue("@id",   categoryId);
                     cmd.Parameters.AddWithValue("@path", fullPath ?? "");
-                    cmd.Parameters.AddWithValue("@vec",  json);
-                    // This is UTC with seven fractional digits and a Z suffix, so it cannot be
-                    // compared directly with the local updated_at text.
-                    cmd.Parameters.AddWithValue("@ts",   DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
+                    cmd.Parameters.Add("@vec", System.Data.DbType.Binary).Value = Pack(vector);
+                    cmd.Parameters.AddWithValue("@dim",  vector.Length);
+                    // This is local time at second precision, matching the other updated_at values.
+                    cmd.Parameters.AddWithValue("@ts",   DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     await cmd.ExecuteNonQueryAsync(ct);
                 }
             }
