@@ -357,8 +357,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 decimal piyasaFiyati;
                                 if (piyasaFiyatiMetni.Contains('-'))
                                 {
-                                    // A minus sign makes the market price fall back to the sale
-                                    // price. That value still goes through the VAT step below.
+                                    // A minus sign makes the market price fall back to the final
+                                    // sale price, which skips the VAT step below.
                                     decimal.TryParse(productDto.Fiyat, NumberStyles.Number, CultureInfo.InvariantCulture, out piyasaFiyati);
                                 }
                                 else
@@ -404,9 +404,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     }
                                 }
                                 // For the market price, VAT is added only when KdvDahilMi is
-                                // exactly "Evet", the opposite setting from the one the sale price
-                                // uses above.
-                                if (xmlAlan.KdvDahilMi == "Evet" && decimal.TryParse(productDto.KdvOrani, NumberStyles.Number, CultureInfo.InvariantCulture, out var kdvOrani))
+                                // exactly "Hayır", the same setting the sale price uses above.
+                                if (!piyasaFiyatiMetni.Contains('-') && xmlAlan.KdvDahilMi == "Hayır" && decimal.TryParse(productDto.KdvOrani, NumberStyles.Number, CultureInfo.InvariantCulture, out var kdvOrani))
                                 {
                                     piyasaFiyati *= 1m + kdvOrani / 100m;
                                 }
