@@ -9,6 +9,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 {
     public partial class GorevKuyruguYoneticisi
     {
+        private static readonly Random tohumUreteci = new Random();
+
         /// <summary>
         /// Belirtilen uzunlukta rastgele bir string üretir.
         /// digits    => 0..9 karakterlerini karıştır
@@ -40,7 +42,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
 
             // Standart .NET 4.x random
-            Random rng = new Random();
+            Random rng;
+            lock (tohumUreteci) { rng = new Random(tohumUreteci.Next()); }
 
             // Üretilecek karakter dizisi
             char[] result = new char[length];
