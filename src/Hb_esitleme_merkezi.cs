@@ -652,7 +652,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // This guard stops a second send or fetch from starting while one is running, and
             // stops a send before any data has been fetched.
             if (_calisiyor || _tablo == null) return;
-            var magaza = cmbMagaza.SelectedItem as MagazaKaydi;
+            var magaza = _yuklenenMagaza;
             if (magaza == null) return;
 
             // Gönderilecek ürünler = filtreli gösterimde bağlı ve farklı olanlar
