@@ -226,6 +226,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     foreach (JToken p in liste)
                     {
                         JToken km = p["matchedProduct"];
+                        if (km != null && km.Type == JTokenType.Null) km = null;
                         var rec = new KayitSatiri
                         {
                             Barkod = (string)p["barcode"],
@@ -536,6 +537,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 int onaylanan = 0;
                 int hata = 0;
                 bool birSeyDegisti;
+                var denenenler = new HashSet<KayitSatiri>();
                 // Each pass walks the whole list. A pass in which nothing was scored or approved
                 // ends the loop, so items whose approval keeps failing are retried at most once
                 // more.
@@ -586,7 +588,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 }
                             }
                         }
-                        else
+                        else if (denenenler.Add(rec))
                         {
                             islenen++;
                             lblDurum.Text = "AI skorluyor... " + islenen + " (" + (rec.BizimAd ?? rec.Barkod) + ")";
@@ -713,7 +715,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         if (!yanit.IsSuccessStatusCode || jb["success"] == null || !jb["success"].Value<bool>()) return null;
                         JToken fat = jb["billed"];
                         // The balance label follows the balance reported with each billed call.
-                        if (fat != null && fat["sonraki_bakiye_tl"] != null) BakiyeGosterimi.Guncelle(fat["sonraki_bakiye_tl"].ToString());
+                        if (fat != null && fat["sonraki_bakiye_tl"] != null) BakiyeGosterimi.Guncelle((fat["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         string icerik = jb.SelectToken("ai_response.choices[0].message.content") == null ? null : jb.SelectToken("ai_response.choices[0].message.content").ToString();
                         if (string.IsNullOrWhiteSpace(icerik)) return null;
                         // The model reply must itself be a JSON object. A "skor" of 87.5 fails the
