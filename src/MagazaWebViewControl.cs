@@ -189,9 +189,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                 string[] parts = cleanResult.Split('|');
 
-                // A page with no table (such as the error page) returns 0|0, which passes this
-                // check and sets both sizes to zero.
-                if (parts.Length == 2 && int.TryParse(parts[0], out int width) && int.TryParse(parts[1], out int height))
+                // A page with no table (such as the error page) returns 0|0, which fails this
+                // check and keeps the current sizes.
+                if (parts.Length == 2 && int.TryParse(parts[0], out int width) && int.TryParse(parts[1], out int height) && width > 0 && height > 0)
                 {
                     // 1) WebView2 boyutunu eşitle
                     webView21.Left = 0;
