@@ -297,7 +297,16 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
 
             // Only the first selected product is edited, even when several rows are selected.
-            ManuelUrun urun = await Task.Run(() => Getir(ted, kodlar[0]));
+            ManuelUrun urun;
+            try
+            {
+                urun = await Task.Run(() => Getir(ted, kodlar[0]));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Ürün okunamadı: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             // A null result means the product no longer exists. The list is refreshed rather than
             // opening an empty card.
             if (urun == null)
