@@ -576,6 +576,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 var sonuc = await Task.Run(() => VeriyiOku(tedarikci));
                 _urunler = sonuc;
                 _yuklenenTedarikci = tedarikci;
+                // The old selection belongs to the previous read; it is dropped so the rebuilt
+                // list selects and loads a product from the new data.
+                _seciliUrun = null;
+                _degisti = false;
+                DuzenDugmeleri();
                 // Names read from the local database fill in only ids the service did not return;
                 // names from the service are never replaced.
                 foreach (var cift in _okunanMagazaAdlari)
