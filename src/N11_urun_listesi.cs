@@ -265,6 +265,15 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             if (dataGridView1.Columns.Contains("saleStatus")) dataGridView1.Columns["saleStatus"].HeaderText = "Satış Durumu";
             if (dataGridView1.Columns.Contains("catalogId")) dataGridView1.Columns["catalogId"].HeaderText = "Katalog ID";
 
+            // The renamed header texts become the base texts that the filter marker is added to.
+            foreach (DataGridViewColumn col in dataGridView1.Columns)
+            {
+                string key = GetColumnKey(col);
+                if (!string.IsNullOrWhiteSpace(key) && !col.HeaderText.EndsWith(" 🔍"))
+                    _originalHeaderTexts[key] = col.HeaderText;
+            }
+            UpdateHeaderFilterIcons();
+
             // Must run after DataSource is set, because the new rows start with empty checkboxes.
             ApplySelectionsToCurrentPage();
             PositionHeaderCheckBox();
@@ -641,7 +650,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         }
 
         /// <summary>
-        /// Only the first header text seen for a key is stored and it is never refreshed.
+        /// Only the first header text seen for a key is stored here; LoadCurrentPageToGrid later
+        /// replaces it with the renamed header text.
         /// </summary>
         private void EnsureOriginalHeaderTexts()
         {
