@@ -1014,7 +1014,7 @@ WHERE platform=@p AND magaza=@m;";
             if (string.IsNullOrWhiteSpace(s)) return 0m;
 
             decimal d;
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
+            if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) return d;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d)) return d;
 
             s = s.Replace(",", ".");
