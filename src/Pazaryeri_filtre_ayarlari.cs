@@ -29,6 +29,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private readonly string _platform;
         private bool _yukleniyor;
+        private bool _yenidenYukle;
         private bool _kopyalamaSuruyor;
         private volatile bool _kopyaIptal;
         private readonly Dictionary<string, string> _magazaAdlari = new Dictionary<string, string>();
@@ -133,7 +134,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             await LoadMagazalarAsync();
             await LoadTedarikcilerAsync();
             // Setting SelectedIndex in the loaders may already have started a list load. If that
-            // load is still running, this call returns at once through the _yukleniyor guard.
+            // load is still running, this call returns at once and that load runs once more.
             await ListeleriYukleAsync();
         }
 
@@ -494,9 +495,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         // değerlerini — ürün sayısıyla — listeler; kaydedilmiş izinler işaretli gelir.
         private async Task ListeleriYukleAsync()
         {
-            // A call made while a load is running returns without doing anything. It is not
-            // queued.
-            if (_yukleniyor) return;
+            // A call made while a load is running returns at once and marks one more load to run
+            // after the current one finishes.
+            if (_yukleniyor) { _yenidenYukle = true; return; }
             _yukleniyor = true;
             try
             {
@@ -566,7 +567,11 @@ GROUP BY marka ORDER BY marka;", conn))
                     }
                 }
             }
-            finally { _yukleniyor = false; }
+            finally
+            {
+                _yukleniyor = false;
+                if (_yenidenYukle) { _yenidenYukle = false; await ListeleriYukleAsync(); }
+            }
         }
 
         private void btnKatTumu_Click(object sender, EventArgs e)
