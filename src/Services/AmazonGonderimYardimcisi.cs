@@ -1220,7 +1220,7 @@ LIMIT 1;";
             string s = val.ToString();
             // Text is read with invariant culture. Anything unparsable gives 0, i.e. no markup or
             // extra amount.
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d)) return d;
+            if (decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal d)) return d;
             if (decimal.TryParse(s.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
             return 0m;
         }
