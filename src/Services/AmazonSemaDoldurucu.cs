@@ -1615,8 +1615,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             // network work, so two callers for the same type may both load the schema, and the
             // last one stored wins.
             await _kilit.WaitAsync(ct).ConfigureAwait(false);
-            // A stored null also counts as a hit. After a failed load, later calls for the same
-            // type return null from memory.
+            // Only loaded schemas are stored, so after a failed load a later call tries again.
             try { JObject cached; if (_semalar.TryGetValue(tip, out cached)) return cached; }
             finally { _kilit.Release(); }
 
@@ -1668,7 +1667,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             }
 
             await _kilit.WaitAsync(ct).ConfigureAwait(false);
-            try { _semalar[tip] = sema; }
+            try { if (sema != null) _semalar[tip] = sema; }
             finally { _kilit.Release(); }
             return sema;
         }
