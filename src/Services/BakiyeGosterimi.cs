@@ -89,7 +89,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 // A missing or unparseable "bakiye_tl" leaves the balance at 0, shown as "0,00
                 // TL".
                 if (cevap?["bakiye_tl"] != null)
-                    decimal.TryParse(cevap["bakiye_tl"].ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out bakiye);
+                    decimal.TryParse((cevap["bakiye_tl"] as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out bakiye);
 
                 string sonEk = UrunBasinaSonEk(cevap, islemKodu, varsayilanSonEk);
                 // Registering here means later Guncelle calls keep this per-product suffix.
