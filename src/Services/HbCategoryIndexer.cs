@@ -72,7 +72,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     // the catch, and the loop then exits on the next check.
                     await Task.Delay(100, ct);
                 }
-                catch
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                 }
             }
