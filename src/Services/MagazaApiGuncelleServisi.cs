@@ -224,7 +224,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                         catch (Exception ex) { d = Tuple.Create(false, ex.Message); }
                         if (!d.Item1)
                         {
-                            MessageBox.Show(f, "API doğrulanamadı; bilgiler KAYDEDİLMEDİ.\n\n" +
+                            MessageBox.Show(f.IsDisposed ? null : f, "API doğrulanamadı; bilgiler KAYDEDİLMEDİ.\n\n" +
                                 (string.IsNullOrWhiteSpace(d.Item2) ? "Pazaryeri anahtarları kabul etmedi." : d.Item2),
                                 "API Güncelle", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
@@ -236,7 +236,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                         var k = await MerkezeGuncelleAsync(platform, adi, id, yeni);
                         if (!k.Item1)
                         {
-                            MessageBox.Show(f, "API doğrulandı ancak merkeze kaydedilemedi:\n" + k.Item2 + "\n\nYeniden deneyin.",
+                            MessageBox.Show(f.IsDisposed ? null : f, "API doğrulandı ancak merkeze kaydedilemedi:\n" + k.Item2 + "\n\nYeniden deneyin.",
                                 "API Güncelle", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
                         }
@@ -254,7 +254,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                         satir.DefaultCellStyle.BackColor = Color.LightGreen;
                         // This explicit write also covers a grid that has no api_kontrol column.
                         satir.Cells["api_guncelle"].Value = "—";
-                        MessageBox.Show(f, "API bilgileri doğrulandı ve güncellendi. Mağaza yeniden AKTİF.",
+                        MessageBox.Show(f.IsDisposed ? null : f, "API bilgileri doğrulandı ve güncellendi. Mağaza yeniden AKTİF.",
                             "API Güncelle", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         f.DialogResult = DialogResult.OK;
                         f.Close();
