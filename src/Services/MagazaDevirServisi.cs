@@ -1623,6 +1623,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             private readonly Label lblBilgi;
             private readonly TextBox txtLog;
             private JObject _bilgi;
+            private string _bilgiToken;
             private readonly string _beklenenPlatform;
 
             public bool Tamamlandi { get; private set; }
@@ -1679,7 +1680,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
             private async Task SorgulaAsync()
             {
-                // Codes are trimmed and upper-cased, the same way DevralAsync reads them.
+                // Codes are trimmed and upper-cased; DevralAsync uses the code of the last successful query.
                 string token = txtToken.Text.Trim().ToUpperInvariant();
                 // A code shorter than 10 characters is rejected without a request.
                 if (token.Length < 10)
@@ -1714,7 +1715,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                         lblBilgi.Text += "\nNot: Bu kod " + pazaryeri + " mağazasına ait; devirden sonra " + pazaryeri +
                                          " Mağaza Ekle ekranında görünür.";
                     }
+                    _bilgiToken = token;
                     btnDevral.Enabled = true;
+                }
+                catch (Exception ex)
+                {
+                    lblBilgi.Text = "Sorgu başarısız: " + ex.Message;
+                    btnDevral.Enabled = false;
                 }
                 finally
                 {
@@ -1724,7 +1731,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
             private async Task DevralAsync()
             {
-                string token = txtToken.Text.Trim().ToUpperInvariant();
+                string token = _bilgiToken ?? txtToken.Text.Trim().ToUpperInvariant();
                 string pazaryeri = _bilgi?["pazaryeri"]?.ToString() ?? "?";
                 string magazaId = _bilgi?["magaza_id"]?.ToString() ?? "?";
                 bool sizdeKayitli = _bilgi?["sizde_kayitli"]?.Value<bool>() ?? false;
