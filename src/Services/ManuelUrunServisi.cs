@@ -477,7 +477,7 @@ ORDER BY u.urun_id DESC;", conn);
                 new object[] {"TSH-200", "Pamuklu Basic Tişört", "Örnek Marka", "Giyim>Erkek>Tişört", 249.90m, 299.90m, "", "20", "",
                     "1", "", "", "", "", "", "24", "Üretici garantisi", "%100 pamuk, bisiklet yaka.",
                     "https://www.ornek.com/resim/tisort-1.jpg", "",
-                    "", "", "", "", "", "", "", "", "",
+                    "", "", "", "", "", "", "", "",
                     "TSH-200-S-BYZ", "Beden", "S", "Renk", "Beyaz", 10, 249.90m, "https://www.ornek.com/resim/tisort-beyaz.jpg"},
                 new object[] {"TSH-200", "", "", "", "", "", "", "", "",
                     "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
