@@ -91,7 +91,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             var cevap = await c.CagirAsync(new JObject { ["action"] = "bakiye" }, ct);
             // A missing or unparsable balance reads as 0, so 0 does not prove an empty account.
             if (cevap["bakiye_tl"] == null) return 0m;
-            return decimal.TryParse(cevap["bakiye_tl"].ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal b) ? b : 0m;
+            string bakiyeMetni = cevap["bakiye_tl"] is JValue jv ? Convert.ToString(jv.Value, System.Globalization.CultureInfo.InvariantCulture) : cevap["bakiye_tl"].ToString();
+            return decimal.TryParse(bakiyeMetni, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal b) ? b : 0m;
         }
 
         /// <summary>Bakiyeyi fiyatlarla birlikte doner (fiyatlar: islem_kodu -> TL).</summary>
@@ -160,7 +161,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             if (ucret != null && ucret.Type != JTokenType.Null)
             {
                 JToken bakiye = ucret["sonraki_bakiye_tl"];
-                if (bakiye != null && bakiye.Type != JTokenType.Null) BakiyeGosterimi.Guncelle(bakiye.ToString());
+                if (bakiye != null && bakiye.Type != JTokenType.Null) BakiyeGosterimi.Guncelle((bakiye as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             return cevap;
         }
