@@ -414,7 +414,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 }
                 catch
                 {
-                    try { await merkez.KilitBirakAsync(ct); } catch { }
+                    try { await merkez.KilitBirakAsync(CancellationToken.None); } catch { }
                     throw;
                 }
             }
