@@ -169,7 +169,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     var baslat = await GpuBiletCagriAsync(AiSunucuTurUrl, new JObject{{"product_turn_id", turnId},{"urun_kodu", islemTipi ?? "VEKTOR"}}, ct);
                     // Any failure to start queueing gives null. The caller then proceeds without a
                     // ticket instead of failing.
-                    if (baslat == null || baslat["success"] == null || !baslat["success"].Value<bool>()) return null;
+                    if (baslat == null || baslat["success"] == null || !baslat["success"].Value<bool>()) { if (gecersizYanit > 0) await GpuBiletBirakAsync(turnId); return null; }
                     if (string.Equals((baslat["status"])?.ToString(), "running", StringComparison.OrdinalIgnoreCase)) return turnId;
 
                     while (true)
@@ -192,7 +192,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
                         // Ag akisinda dogrulanamayan/timeout olan bilet queued sansina
                         // birakilmaz; ayni idempotency anahtariyla yeniden dogrulanir.
-                        if (++gecersizYanit > 3) return null;
+                        if (++gecersizYanit > 3) { await GpuBiletBirakAsync(turnId); return null; }
                         // Leaves the polling loop so the outer loop calls the start endpoint again
                         // with the same turnId.
                         break; // baslat blogunun basina geri don
@@ -206,7 +206,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 await GpuBiletBirakAsync(turnId);
                 throw;
             }
-            catch { return null; }
+            catch { await GpuBiletBirakAsync(turnId); return null; }
         }
 
         private static async Task GpuBiletBirakAsync(string turnId)
