@@ -72,8 +72,9 @@ public sealed class TrendyolCategoryIndexer
                 // Short pause between consecutive embedding requests.
                 await Task.Delay(100, ct);
             }
-            catch
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
+                break;
             }
         }
 
