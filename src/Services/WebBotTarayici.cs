@@ -42,6 +42,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
         // Suren gezinme, sonuclandiginda tamamlanir.
         private TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs> _bekleyen;
+        // Id of the most recently started navigation; 0 until one starts after GitAsync begins.
+        private ulong _bekleyenNavId;
 
         public WebBotTarayici(WebView2 gorunum)
         {
@@ -122,7 +124,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
             // Handlers and the script are added on every call, so this method runs once per
             // instance.
-            cwv.NavigationCompleted += (s, e) => _bekleyen?.TrySetResult(e);
+            cwv.NavigationStarting += (s, e) => _bekleyenNavId = e.NavigationId;
+            cwv.NavigationCompleted += (s, e) =>
+            {
+                if (e.NavigationId == _bekleyenNavId) _bekleyen?.TrySetResult(e);
+            };
 
             // target=_blank / window.open: yeni pencere acma - ayni sekmede ac.
             cwv.NewWindowRequested += (s, e) =>
@@ -165,6 +171,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             var tcs = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>();
             // Only the latest call's task is completed by NavigationCompleted; an older call still
             // waiting is no longer referenced and ends by its own timeout.
+            _bekleyenNavId = 0;
             _bekleyen = tcs;
 
             try
@@ -190,7 +197,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 sonuc.ZamanAsimi = true;
                 sonuc.Hata = "Sayfa " + zamanAsimiSn + " sn içinde yüklenmedi.";
                 // Stopping keeps the late page from loading on. If its completion still arrives,
-                // it goes to whichever wait is pending then.
+                // it is ignored because its navigation id no longer matches.
                 try { Gorunum.CoreWebView2.Stop(); } catch { }
                 return sonuc;
             }
