@@ -39,6 +39,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
         /// already holds this lock. It guards only threads of this process.
         /// </summary>
         static readonly object _dosyaKilidi = new object();
+        /// <summary>Set by DosyaOku when the file exists but could not be read; guarded by _dosyaKilidi.</summary>
+        static bool _okumaHatasi;
         private static string AyarYolu
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xml_yayinlari.json"); }
@@ -324,12 +326,14 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
 
         /// <summary>
         /// A missing, unreadable or unparsable file gives an empty settings object. The next
-        /// DosyaGuncelle then writes that object's contents over the file.
+        /// DosyaGuncelle then writes that object's contents over the file, unless the file could
+        /// not be read, in which case DosyaGuncelle throws and writes nothing.
         /// </summary>
         public static AyarDosyasi DosyaOku()
         {
             lock (_dosyaKilidi)
             {
+                _okumaHatasi = false;
                 try
                 {
                     if (File.Exists(AyarYolu))
@@ -345,6 +349,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                         }
                     }
                 }
+                catch (IOException) { _okumaHatasi = true; }
+                catch (UnauthorizedAccessException) { _okumaHatasi = true; }
                 catch { }
                 return new AyarDosyasi();
             }
@@ -369,6 +375,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             lock (_dosyaKilidi)
             {
                 AyarDosyasi d = DosyaOku();
+                if (_okumaHatasi) throw new IOException("XML yayın ayar dosyası okunamadı.");
                 islem(d);
                 DosyaYaz(d);
             }
@@ -504,7 +511,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
             decimal d;
             // Parsing uses the invariant culture with thousands allowed, so "12,5" reads as 125. A
             // missing token gives 0.
-            return decimal.TryParse(t != null ? t.ToString() : "", NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d : 0m;
+            string s = t is JValue ? Convert.ToString(((JValue)t).Value, CultureInfo.InvariantCulture) : (t != null ? t.ToString() : "");
+            return decimal.TryParse(s ?? "", NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d : 0m;
         }
 
         private static int Tam(JToken t, int varsayilan = 0)
