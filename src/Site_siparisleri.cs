@@ -815,7 +815,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // changed after the grid was filled, and the loop stops at once. Rows handled
                     // before it stay updated, and because this returns before ShowUpdateSummary,
                     // their ids stay in updatedOrders and show up in the next summary.
-                    if (GetOrderStatusIdFromDatabase(orderId) != orderStatusDictionary[beforeUpdateStatusId]) // Veritabanından sipariş durumu ID'si
+                    if (!orderStatusDictionary.TryGetValue(beforeUpdateStatusId ?? "", out int beforeStatusId) || GetOrderStatusIdFromDatabase(orderId) != beforeStatusId) // Veritabanından sipariş durumu ID'si
                     {
                         MessageBox.Show("Sipariş durumu daha önce güncellenmiş. Lütfen sayfayı yenileyin.", "Uyarı", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
