@@ -494,7 +494,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private void SecileninCevaplariniCiz()
         {
-            pnlCevaplar.Controls.Clear();
+            pnlCevaplar.SuspendLayout();
+            CevapKartlariniBirak();
             if (_seciliCevaplar.Count == 0)
             {
                 pnlCevaplar.Controls.Add(new Label
@@ -502,12 +503,29 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     Text = "Henüz cevap yok — ilk cevabı siz yazın.",
                     ForeColor = SolukMetin, AutoSize = true, Margin = new Padding(4, 10, 0, 0)
                 });
+                pnlCevaplar.ResumeLayout();
                 return;
             }
             // Onaylı cevaplar en üstte.
             _seciliCevaplar.Sort((a, b) => b.Item5.CompareTo(a.Item5));
             foreach (var cv in _seciliCevaplar)
                 pnlCevaplar.Controls.Add(CevapKarti(cv.Item1, cv.Item2, cv.Item3, cv.Item4, cv.Item5, cv.Item6));
+            pnlCevaplar.ResumeLayout();
+        }
+
+        private void CevapKartlariniBirak()
+        {
+            var eskiler = new List<Control>();
+            var fontlar = new List<Font>();
+            foreach (Control kart in pnlCevaplar.Controls)
+            {
+                eskiler.Add(kart);
+                foreach (Control k in kart.Controls)
+                    if (!ReferenceEquals(k.Font, Font) && !fontlar.Contains(k.Font)) fontlar.Add(k.Font);
+            }
+            pnlCevaplar.Controls.Clear();
+            foreach (Control k in eskiler) k.Dispose();
+            foreach (Font f in fontlar) f.Dispose();
         }
 
         /// <summary>
