@@ -848,17 +848,20 @@ WHERE platform=@p AND magaza=@m;";
             if (string.IsNullOrWhiteSpace(s)) return 0m;
 
             decimal r;
-            // Invariant culture is tried first, so a dot is read as the decimal separator. The
-            // current culture and then comma-to-dot replacement are fallbacks, and anything
-            // unparseable becomes 0.
-            if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out r))
+            // Invariant culture is tried first without group separators, so a dot is read as the
+            // decimal separator. The current culture, comma-to-dot replacement and finally
+            // grouped invariant parsing are fallbacks, and anything unparseable becomes 0.
+            if (decimal.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out r))
                 return r;
 
-            if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, CultureInfo.CurrentCulture, out r))
+            if (decimal.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.CurrentCulture, out r))
                 return r;
 
             s = s.Replace(",", ".");
             if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out r))
+                return r;
+
+            if (decimal.TryParse(val.ToString(), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out r))
                 return r;
 
             return 0m;
