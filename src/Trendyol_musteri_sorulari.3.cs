@@ -371,7 +371,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             gorunum.RowFilter = string.Join(" AND ", parcalar);
             // Waiting rows carry their hours in _saat while all others carry 0, so the
             // longest-waiting questions come first.
-            gorunum.Sort = "_saat DESC, Tarih DESC";
+            gorunum.Sort = "_saat DESC, _olusmaHam DESC";
             dgv.DataSource = gorunum;
 
             foreach (string ad in GizliSutunlar)
