@@ -56,7 +56,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             // The message appears only when neither Trendyol nor any other source has something to
             // fetch.
-            if (hedefler.Count == 0 && digerKaynaklar.Count == 0)
+            if (hedefler.Count == 0 && digerKaynaklar.Count == 0 && (!tyHedef || _tyMagazalarOkundu))
             {
                 MessageBox.Show("Trendyol mağazası bulunamadı.", "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
