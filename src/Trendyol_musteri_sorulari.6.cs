@@ -225,6 +225,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
             catch (Exception ex)
             {
+                if (IsDisposed) return;
                 lblDurum.Text = "Gönderilemedi: " + ex.Message;
                 MessageBox.Show(this, "Gönderilemedi: " + ex.Message, "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
