@@ -138,7 +138,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             var ateslenen = await SendOneChunkPostAsync(store, supplier, operation, chunk, snapshot);
             if (ateslenen.Item2 == null) return ateslenen.Item1;
-            return await PollBatchResultAsync(store, supplier, ateslenen.Item2.BatchDbId, ateslenen.Item2.BatchRequestId, chunk, snapshot, finishEvenIfStopRequested);
+            return await PollBatchResultAsync(store, supplier, ateslenen.Item2.BatchDbId, ateslenen.Item2.BatchRequestId, ateslenen.Item2.Chunk, snapshot, finishEvenIfStopRequested);
         }
 
         // Partiyi Trendyol'a YALNIZCA gönderir ve batchRequestId döndürür; sonuç takibi yapmaz. Her hata yolunda
@@ -292,6 +292,17 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (chunk == null || chunk.Count == 0)
                 return false;
+
+            if (recreate)
+            {
+                var bosAciklamalilar = chunk.Where(x => string.IsNullOrWhiteSpace(TokenText(x.Payload["description"]))).ToList();
+                foreach (var ba in bosAciklamalilar)
+                    AppendLog("[BOŞ AÇIKLAMA AYIKLANDI] " + store.MagazaAdi + " / " + ba.Barcode
+                              + " açıklaması boş; yeniden açılamayacağı için silinmedi.");
+                chunk = chunk.Where(x => !bosAciklamalilar.Contains(x)).ToList();
+                if (chunk.Count == 0)
+                    return false;
+            }
 
             // The delete goes to /products, not the /v2/products path used for CREATE.
             string endpoint = "https://apigw.trendyol.com/integration/product/sellers/"
