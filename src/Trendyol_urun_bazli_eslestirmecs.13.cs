@@ -580,6 +580,7 @@ VALUES(@m,@t,@u,@b,@e,@v,@o,'FAILED',@f);", conn, tx))
             // Ignores clicks while a send is running, because the async handler can be re-entered
             // before the first send finishes.
             if (_gonderimCalisiyor) return;
+            _gonderimCalisiyor = true;
             // Döngü koşarken pazaryerine tek gönderim: önce koşu duraklatılır, sonra gönderilir;
             // iş bitince koşu kaldığı yerden devam eder.
             bool duraklattim = false;
@@ -589,7 +590,7 @@ VALUES(@m,@t,@u,@b,@e,@v,@o,'FAILED',@f);", conn, tx))
                 duraklattim = true;
                 // The pause may end because of a stop request. The job is resumed so it can stop
                 // by itself, and nothing is sent.
-                if (_stopRequested) { KosuyuDevamEttir(); return; } // durdurma istendiyse gönderim başlatılmaz
+                if (_stopRequested) { _gonderimCalisiyor = false; KosuyuDevamEttir(); return; } // durdurma istendiyse gönderim başlatılmaz
             }
             _gonderimCalisiyor = true;
             try
