@@ -270,6 +270,7 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
                     break;
                 }
             }
+            _stopRequested = false;
         }
 
         private async Task TekTedarikciKosusuAsync(string supplier)
@@ -384,7 +385,6 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
                 {
                     _isRunning = false;
                 }
-                _stopRequested = false;
                 SetRunningState(false);
             }
         }
@@ -405,6 +405,7 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
             {
                 Task capacityAdjuster = Task.Run(async () => await RunCapacityAdjusterAsync(semaphore, capacityStop.Token));
                 List<Task> tasks = new List<Task>();
+                OperationCanceledException gateCancel = null;
 
                 while (!_stopRequested)
                 {
@@ -467,7 +468,15 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
 
                     // A product is taken only after a gate slot is free. Every path through the
                     // worker's finally releases that slot exactly once.
-                    await semaphore.WaitAsync(GetRunCancellationToken()).ConfigureAwait(false);
+                    try
+                    {
+                        await semaphore.WaitAsync(GetRunCancellationToken()).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException exGate)
+                    {
+                        gateCancel = exGate;
+                        break;
+                    }
                     ProductRecord localProduct = product;
                     lock (sync)
                     {
@@ -598,6 +607,10 @@ ORDER BY CASE WHEN h.durum IN ('ANA_TEDAVI_ONAYLI','BATCH_SUCCESS') THEN 0 ELSE 
                 }
                 catch (OperationCanceledException)
                 {
+                }
+                if (gateCancel != null)
+                {
+                    throw gateCancel;
                 }
             }
         }
