@@ -204,9 +204,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     bool generalRequiredValue = attr.Required && evidenceSource == "required_general";
                     if (!generalRequiredValue && string.IsNullOrWhiteSpace(evidence))
                         continue;
-                    // Apart from general required values, only text, image and source-field
+                    // Apart from general required values, only text, image, source-field and web
                     // sources pass. These are compared after NormalizeText.
-                    if (!generalRequiredValue && evidenceSource != "text" && !IsImageEvidenceSource(evidenceSource) && evidenceSource != "source field" && evidenceSource != "source_field")
+                    if (!generalRequiredValue && evidenceSource != "text" && !IsImageEvidenceSource(evidenceSource) && evidenceSource != "source field" && evidenceSource != "source_field" && evidenceSource != "web")
                         continue;
                     // In the repair pass, required attributes other than origin skip the strict
                     // image guard. Origin claims are always checked.
