@@ -655,12 +655,15 @@ WHERE NOT (trendyol_magaza_urunleri.status LIKE 'approved/%'
             {
                 foreach (JToken item in rejectToken.Children())
                 {
-                    string reason = FirstNonEmpty(
-                        TokenText(item["rejectReason"]),
-                        TokenText(item["reason"]),
-                        TokenText(item["message"]),
-                        item.Type == JTokenType.String ? item.ToString() : string.Empty);
-                    string detail = TokenText(item["rejectReasonDetail"]);
+                    string reason = item.Type == JTokenType.Object
+                        ? FirstNonEmpty(
+                            TokenText(item["rejectReason"]),
+                            TokenText(item["reason"]),
+                            TokenText(item["message"]))
+                        : item.Type == JTokenType.String ? item.ToString() : string.Empty;
+                    string detail = item.Type == JTokenType.Object
+                        ? TokenText(item["rejectReasonDetail"])
+                        : string.Empty;
                     if (!string.IsNullOrWhiteSpace(reason)) parts.Add(reason.Trim());
                     if (!string.IsNullOrWhiteSpace(detail)) parts.Add(detail.Trim());
                 }
