@@ -151,13 +151,18 @@ ORDER BY varyant_barkod;", main))
         private static decimal ParseDecimal(string text)
         {
             decimal value;
-            // Invariant culture is tried first and tr-TR only if that fails. Text that parses
-            // under neither returns 0m, so a failed parse cannot be told apart from a real zero.
-            if (decimal.TryParse(text ?? string.Empty, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            // Invariant culture without group separators is tried first, then tr-TR, then
+            // invariant with group separators. Text that parses under none returns 0m, so a failed
+            // parse cannot be told apart from a real zero.
+            if (decimal.TryParse(text ?? string.Empty, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }
             if (decimal.TryParse(text ?? string.Empty, NumberStyles.Any, new CultureInfo("tr-TR"), out value))
+            {
+                return value;
+            }
+            if (decimal.TryParse(text ?? string.Empty, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }
