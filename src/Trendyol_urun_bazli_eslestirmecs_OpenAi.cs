@@ -289,7 +289,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             double best = double.MaxValue;
             foreach (TyAttributeValue value in values)
             {
-                if (value == null || value.Id <= 0 || !TryParseSingleNumericVariantRange(value.Value, out double targetMin, out double targetMax) || targetMax > targetMin || targetMin < min || targetMin > max) continue;
+                if (value == null || value.Id <= 0 || !double.TryParse((value.Value ?? string.Empty).Replace(',', '.'), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out double targetMin) || targetMin < min || targetMin > max) continue;
                 double distance = Math.Abs(targetMin - middle);
                 if (distance < best)
                 {
