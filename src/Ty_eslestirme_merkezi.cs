@@ -666,9 +666,13 @@ CREATE TABLE IF NOT EXISTS trendyol_urun_marka_secimi
                 // The supplier is recorded only after a successful read, so later writes go to the
                 // supplier on screen.
                 _yuklenenTedarikci = tedarikci;
+                // Discarding unsaved edits was already confirmed above.
+                _degisti = false;
                 // The store list is rebuilt first, because the filter reads the selected store.
                 MagazaListesiniDoldur();
                 FiltreUygula();
+                // A product that the rebuilt list did not select again belongs to the old read.
+                if (_seciliUrun != null && !_urunler.Contains(_seciliUrun)) { _seciliUrun = null; DuzenDugmeleri(); }
                 lblDurum.Text = tedarikci + ": " + sonuc.Count.ToString("N0") + " ürün okundu (" + DateTime.Now.ToString("HH:mm") + ").";
             }
             catch (Exception ex)
@@ -1096,11 +1100,11 @@ JOIN (SELECT MAX(id) mid FROM trendyol_magaza_red_gecmisi WHERE tedarikci=@t GRO
         {
             if (_secimYukleniyor || dgv.CurrentRow == null) return;
             var kod = S(dgv.CurrentRow.Cells["Ürün Kodu"].Value);
-            // Selection events repeat for the same row. The same product is never reloaded, so
-            // unsaved edits survive.
-            if (_seciliUrun != null && _seciliUrun.Kod == kod) return;
             var u = _urunler.FirstOrDefault(x => x.Kod == kod);
             if (u == null) return;
+            // Selection events repeat for the same row. The same product object is never
+            // reloaded, so unsaved edits survive; a product read again by Listele is reloaded.
+            if (ReferenceEquals(_seciliUrun, u)) return;
             // If the user refuses to discard edits, the list is rebuilt with _seciliUrun still
             // pointing at the old product, so FiltreUygula selects it again. The flag stops that
             // reselection from re-entering here.
