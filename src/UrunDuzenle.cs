@@ -555,18 +555,18 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 txtResim9.Text = dr["resim_9"]?.ToString();
                                 txtResim10.Text = dr["resim_10"]?.ToString();
 
-                                // Kaydet stores decimals with a dot, and swapping it for a comma
-                                // lets TryParse read "12.50" as 12,50 under a comma-decimal
-                                // culture. A value outside the control's 0–99999999 range throws
-                                // and jumps to the outer catch, leaving the remaining fields
-                                // unloaded.
-                                if (dr["fiyat"] != DBNull.Value && decimal.TryParse(dr["fiyat"].ToString().Replace('.', ','), out decimal fiyat))
+                                // Kaydet stores decimals with a dot. A comma is turned into a dot
+                                // and the text is read with InvariantCulture, so "12.50" and
+                                // "12,50" both read as 12.50 under any culture. A value outside
+                                // the control's 0–99999999 range throws and jumps to the outer
+                                // catch, leaving the remaining fields unloaded.
+                                if (dr["fiyat"] != DBNull.Value && decimal.TryParse(dr["fiyat"].ToString().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal fiyat))
                                     numFiyat.Value = fiyat;
 
-                                if (dr["piyasa_fiyati"] != DBNull.Value && decimal.TryParse(dr["piyasa_fiyati"].ToString().Replace('.', ','), out decimal piyasaff))
+                                if (dr["piyasa_fiyati"] != DBNull.Value && decimal.TryParse(dr["piyasa_fiyati"].ToString().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal piyasaff))
                                     numPiyasaFiyati.Value = piyasaff;
 
-                                if (dr["desi"] != DBNull.Value && decimal.TryParse(dr["desi"].ToString().Replace('.', ','), out decimal desi))
+                                if (dr["desi"] != DBNull.Value && decimal.TryParse(dr["desi"].ToString().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal desi))
                                     numDesi.Value = desi;
 
                                 numStok.Value = dr["stok"] != DBNull.Value ? Convert.ToDecimal(dr["stok"]) : 0;
