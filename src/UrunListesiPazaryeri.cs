@@ -489,6 +489,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                                 if (resp.StatusCode == (System.Net.HttpStatusCode)429 || (int)resp.StatusCode >= 500)
                                 {
+                                    if (attempt == 3)
+                                        throw new Exception($"GET {(int)resp.StatusCode} - {resp.ReasonPhrase}\n{body}");
                                     var wait = TimeSpan.FromSeconds(2 * attempt);
                                     if (resp.Headers.RetryAfter != null && resp.Headers.RetryAfter.Delta.HasValue)
                                         wait = resp.Headers.RetryAfter.Delta.Value;
@@ -1253,6 +1255,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 ff = new FieldFilter { Enabled = true };
                 _activeFilters[alan] = ff;
             }
+            ff.Enabled = true;
 
             string val = Convert.ToString(clbDegerler.Items[e.Index]) ?? string.Empty;
 
