@@ -294,8 +294,8 @@ LIMIT 1;", conn))
                 return 0;
             if (vatRate == 1)
                 return 1;
-            if (vatRate == PbN11ProductBatchSize)
-                return PbN11ProductBatchSize;
+            if (vatRate == 10)
+                return 10;
             return 20;
         }
 
@@ -554,7 +554,7 @@ LIMIT 1;", conn))
                                 if (billed != null)
                                 {
                                     string yeniBakiye = billed["sonraki_bakiye_tl"] != null
-                                        ? billed["sonraki_bakiye_tl"].ToString()
+                                        ? (billed["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture)
                                         : "0";
                                     AppendLog("[SUNUCU MALIYET] " + islemTipi + " | tl=" + (billed["tl_tutar"] != null ? billed["tl_tutar"].ToString() : "0") + " | bakiye=" + yeniBakiye);
                                     if (lblBakiye != null)
