@@ -361,10 +361,10 @@ ORDER BY versiyon DESC LIMIT 1;", conn))
                 using (var conn = new SQLiteConnection($"Data Source={_targetDbPath};Version=3;Journal Mode=WAL;"))
                 {
                     await conn.OpenAsync();
-                    // Besides an exact match, any stored code that contains this code also
-                    // matches. For example, 'AB1' also returns rows stored under 'XAB12'.
+                    // Only rows stored under exactly this code match. For example, 'AB1' does
+                    // not return rows stored under 'XAB12'.
                     using (var cmd = new SQLiteCommand(
-                        "SELECT kategori_id FROM urun_yasakli_kategoriler_v2 WHERE tedarikci = @t AND (urun_kodu = @u OR urun_kodu LIKE '%' || @u || '%')",
+                        "SELECT kategori_id FROM urun_yasakli_kategoriler_v2 WHERE tedarikci = @t AND urun_kodu = @u",
                         conn))
                     {
                         cmd.Parameters.AddWithValue("@t", tedarikci);
@@ -374,8 +374,7 @@ ORDER BY versiyon DESC LIMIT 1;", conn))
                             while (await rdr.ReadAsync())
                             {
                                 long id = Convert.ToInt64(rdr["kategori_id"]);
-                                // The same category can come from several matching codes, so
-                                // duplicates are removed here.
+                                // Any duplicate category is skipped here.
                                 if (!listesi.Contains(id)) listesi.Add(id);
                             }
                         }
