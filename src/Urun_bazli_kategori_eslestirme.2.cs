@@ -143,7 +143,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // The balance is updated before the "bulundu" check, so the displayed balance changes
             // even when the lookup misses.
             if (ucretBlok != null && ucretBlok["sonraki_bakiye_tl"] != null)
-                Opencart_Pazaryeri_Entegrasyonu.Services.BakiyeGosterimi.Guncelle(ucretBlok["sonraki_bakiye_tl"].ToString());
+                Opencart_Pazaryeri_Entegrasyonu.Services.BakiyeGosterimi.Guncelle((ucretBlok["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             if (json["bulundu"] == null || !json["bulundu"].Value<bool>()) return null;
 
@@ -394,11 +394,13 @@ WHERE kaynak_adi = @k AND urun_kodu = @u;"
         {
             using (var request = new HttpRequestMessage(HttpMethod.Post, N11MatchCacheUrl))
             {
-            // When this 20-second limit expires, SendAsync throws TaskCanceledException, which is
-            // an OperationCanceledException, instead of this method returning null.
+            // When this 20-second limit expires, the request is abandoned and this method
+            // returns null.
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
             {
                 request.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
+                try
+                {
                 using (HttpResponseMessage response = await _aiHttpClient.SendAsync(request, timeout.Token).ConfigureAwait(false))
                 {
                     // A non-success status returns null whatever the body holds.
@@ -406,6 +408,11 @@ WHERE kaynak_adi = @k AND urun_kodu = @u;"
                     if (!response.IsSuccessStatusCode) return null;
                     // Malformed JSON, or a top-level array instead of an object, yields null.
                     try { return JObject.Parse(raw); } catch { return null; }
+                }
+                }
+                catch (OperationCanceledException) when (timeout.IsCancellationRequested)
+                {
+                    return null; // zaman aşımı → normal akış
                 }
             }
             }
