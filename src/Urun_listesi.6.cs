@@ -313,13 +313,24 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     continue;
                 }
 
+                // Price and stock take the same operator syntax as the hint shows; the number stays
+                // a parameter.
+                if ((col.Equals("fiyat", StringComparison.OrdinalIgnoreCase) ||
+                     col.Equals("stok", StringComparison.OrdinalIgnoreCase)) &&
+                    TryParseNumericFilter(text, out var numOp, out var numVal))
+                {
+                    clause.Append($" AND CAST([{col}] AS REAL) {numOp} CAST({par} AS REAL)");
+                    cmd.Parameters.AddWithValue(par, numVal);
+                    continue;
+                }
+
                 bool isNumericCol =
                     col.Equals("fiyat", StringComparison.OrdinalIgnoreCase) ||
                     col.Equals("kdv_orani", StringComparison.OrdinalIgnoreCase) ||
                     col.Equals("stok", StringComparison.OrdinalIgnoreCase) ||
                     col.Equals("urun_id", StringComparison.OrdinalIgnoreCase);
 
-                // These columns are matched as text substrings, so "10" also matches 100 and 210.
+                // Otherwise these columns are matched as text substrings, so "10" also matches 100 and 210.
                 if (isNumericCol)
                     clause.Append($" AND CAST([{col}] AS TEXT) LIKE {par}");
                 else
