@@ -46,11 +46,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             // The choice is applied when the menu closes. Closing without clicking an item leaves
             // Tag null, and the current filter is kept.
-            menu.Closed += (s, e) =>
+            menu.Closed += (s, e) => BeginInvoke(new Action(() =>
             {
                 if (menu.Tag is string deger)
                     UygulaSutunFiltre("xml_durum", deger);
-            };
+            }));
 
             // Row -1 is the header cell, so the menu opens just below the column header.
             var sinir = dataGridView1.GetCellDisplayRectangle(sutunIndeksi, -1, true);
