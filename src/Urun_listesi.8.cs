@@ -104,6 +104,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             if (result == DialogResult.Yes)
             {
+                try
+                {
                 await DbYardim.ArkaPlanda(() =>
                 {
                     using (var conn = new SQLiteConnection(connectionString))
@@ -140,6 +142,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         }
                     }
                 });
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Ürünler silinirken hata oluştu: " + ex.Message, "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
 
                 // Selections point at rows that may no longer exist, so they are cleared before
                 // paging is rebuilt.
