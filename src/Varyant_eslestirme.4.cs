@@ -126,7 +126,7 @@ LIMIT 1";
             // An attribute counts as a variant attribute only when "varianter" is present and
             // true. Missing or null counts as false.
             List<JToken> variantAttributes = categoryAttributes
-                .Where(x => x != null && ((x["varianter"]?.ToObject<bool>()) ?? false))
+                .Where(x => x != null && ((x["varianter"]?.ToObject<bool?>()) ?? false))
                 .ToList();
 
             if (variantAttributes.Count == 0)
