@@ -139,7 +139,7 @@ LIMIT 1;
             // A missing or null isVariantable counts as not variantable. Only an explicit true
             // keeps the attribute.
             var variantableAttributes = attributesArr
-                .Where(a => a?["isVariantable"]?.Value<bool>() == true)
+                .Where(a => a?["isVariantable"]?.Value<bool?>() == true)
                 .ToList();
 
             if (variantableAttributes.Count == 0)
