@@ -26,6 +26,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         /// </summary>
         bool _yukleniyor;
 
+        // True while the site grid is rebound and its selection restored.
+        bool _bagliyor;
+
         // Üstteki liste her 5 sn'de yenileniyor; ürünleri de yalnızca o kaynak
         // seçiliyken, en fazla 20 sn'de bir ve son tarama değiştiyse
         string _linkKaynagi, _linkSonTarama;
@@ -93,7 +96,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             GridHazirla(gridSiteler);
             gridSiteler.Dock = DockStyle.Fill;
             gridSiteler.MultiSelect = false;
-            gridSiteler.SelectionChanged += async (s, e) => { DugmeleriAyarla(); await LinkleriYukleAsync(false); };
+            gridSiteler.SelectionChanged += async (s, e) => { DugmeleriAyarla(); if (_bagliyor) return; await LinkleriYukleAsync(false); };
             gridSiteler.CellDoubleClick += async (s, e) => { if (e.RowIndex >= 0) await DuzenleAsync(); };
 
             GridHazirla(gridLinkler);
@@ -326,18 +329,26 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     tablo.Rows.Add(o.KaynakAdi, o.Site, o.Aktif ? "Çalışıyor" : "Durduruldu",
                                    o.UrunSayisi, o.HataSayisi, o.SonTarama);
                 }
-                gridSiteler.DataSource = tablo;
-
-                if (secili != null)
+                _bagliyor = true;
+                try
                 {
-                    foreach (DataGridViewRow satir in gridSiteler.Rows)
+                    gridSiteler.DataSource = tablo;
+
+                    if (secili != null)
                     {
-                        if (Convert.ToString(satir.Cells["Tedarikçi"].Value) == secili)
+                        foreach (DataGridViewRow satir in gridSiteler.Rows)
                         {
-                            gridSiteler.CurrentCell = satir.Cells[0];
-                            break;
+                            if (Convert.ToString(satir.Cells["Tedarikçi"].Value) == secili)
+                            {
+                                gridSiteler.CurrentCell = satir.Cells[0];
+                                break;
+                            }
                         }
                     }
+                }
+                finally
+                {
+                    _bagliyor = false;
                 }
                 DugmeleriAyarla();
 
@@ -346,11 +357,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // Bu kaynağın ürünleri hiç yüklenmemişse hemen göster; zaten gösteriliyorsa
                 // ve özette yeni tarama yoksa tabloya hiç dokunma (seçimi bozmaz).
                 var su = _ozetler.FirstOrDefault(o => o.KaynakAdi == SeciliKaynak);
-                // Null means the product list was never loaded or was reset when the setup window
-                // closed. Otherwise a reload needs the same source still shown, a new scan time
+                // A differing source means the product list was never loaded, was reset when the
+                // setup window closed, or another site is now selected. Otherwise a reload needs
+                // the same source still shown, a new scan time
                 // and more than 20 seconds since the last load. For example, a load at 10:00:00
                 // followed by a new scan seen at 10:00:05 waits for the first Tick after 10:00:20.
-                if (_linkKaynagi == null)
+                if (_linkKaynagi != SeciliKaynak)
                 {
                     await LinkleriYukleAsync(false);
                 }
@@ -479,7 +491,19 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 return;
             }
-            var ayar = await Task.Run(() => WebBotVeri.AyarGetir(kaynak));
+            WebBotAyar ayar;
+            try
+            {
+                ayar = await Task.Run(() => WebBotVeri.AyarGetir(kaynak));
+            }
+            catch (Exception ex)
+            {
+                if (!IsDisposed)
+                {
+                    lblDurum.Text = "Ayarlar okunamadı: " + ex.Message;
+                }
+                return;
+            }
             // A null setting means nothing opens; the button simply does nothing.
             if (ayar == null)
             {
@@ -510,7 +534,18 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 return;
             }
             var yeni = !ozet.Aktif;
-            await Task.Run(() => WebBotVeri.AktifYap(kaynak, yeni));
+            try
+            {
+                await Task.Run(() => WebBotVeri.AktifYap(kaynak, yeni));
+            }
+            catch (Exception ex)
+            {
+                if (!IsDisposed)
+                {
+                    lblDurum.Text = kaynak + ": durum kaydedilemedi: " + ex.Message;
+                }
+                return;
+            }
             // Bot yalnızca başlatılınca uyandırılır, durdurulunca değil.
             if (yeni)
             {
