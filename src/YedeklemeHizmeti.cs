@@ -201,7 +201,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         // ESKİ YEDEKLERİ SİLEN ALGORİTMA
         // Ücretsiz alanı tıkatmamak için eski yedekleri uzaktan siliyoruz.
-        // Eşik: 7 günden eski tüm yedekleri Drive'dan siler.
+        // Eşik: en yeni yedek hariç 7 günden eski tüm yedekleri Drive'dan siler.
         public async Task EskiYedekleriTemizleAsync()
         {
             try
@@ -221,9 +221,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // Example: a backup created 7 days and 1 minute ago is deleted, and one created 6
                 // days and 23 hours ago is kept.
                 DateTimeOffset sinirTarih = DateTimeOffset.Now.AddDays(-7);
-                // Every file in the folder is checked, not only zips. A file without a created
-                // time compares false, so it is kept.
+                // Every file in the folder except the newest is checked, not only zips. A file
+                // without a created time compares false, so it is kept.
                 var silinecekDosyalar = result.Files
+                    .OrderByDescending(d => d.CreatedTimeDateTimeOffset)
+                    .Skip(1)
                     .Where(d => d.CreatedTimeDateTimeOffset < sinirTarih)
                     .ToList();
 
