@@ -160,7 +160,7 @@ ORDER BY rowid";
                                      out piyasaFiyati);
 
                     int kdvOrani = HbKapatSilBeklemeSn;
-                    int.TryParse(rdr["kdv_orani"]?.ToString(), out kdvOrani);
+                    if (!int.TryParse(rdr["kdv_orani"]?.ToString(), out kdvOrani)) kdvOrani = 20;
 
                     // The checks run in a fixed order, and a skipped product is counted only under
                     // the first check it fails.
