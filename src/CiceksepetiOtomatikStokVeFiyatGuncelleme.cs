@@ -179,7 +179,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         private static int Tam(string s) => int.TryParse(s, out int v) ? v : 0;
 
         private static decimal Ondalik(string s) =>
-            decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d) ? d
+            decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out decimal d) ? d
             : decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d) ? d : 0m;
 
         private void Log(string metin)
