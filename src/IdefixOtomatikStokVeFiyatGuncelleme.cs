@@ -1317,7 +1317,7 @@ WHERE platform=@p AND magaza=@m;";
         if (string.IsNullOrWhiteSpace(s)) return 0m;
 
         decimal d;
-        if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d)) return d;
+        if (decimal.TryParse(s, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out d)) return d;
         if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out d)) return d;
 
         s = s.Replace(",", ".");
