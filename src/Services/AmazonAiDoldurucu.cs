@@ -148,7 +148,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 // proxy sends it.
                 var bil = gov["billed"];
                 if (bil != null && bil["sonraki_bakiye_tl"] != null)
-                    BakiyeGosterimi.Guncelle(bil["sonraki_bakiye_tl"].ToString());
+                    BakiyeGosterimi.Guncelle((bil["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // The model's answer is JSON inside a string and needs a second parse.
                 var icerik = gov.SelectToken("ai_response.choices[0].message.content")?.ToString();
                 if (string.IsNullOrWhiteSpace(icerik)) return sonuc;
