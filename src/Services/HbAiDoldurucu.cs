@@ -153,7 +153,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                 }
                 var bil = gov["billed"];
                 if (bil != null && bil["sonraki_bakiye_tl"] != null)
-                    BakiyeGosterimi.Guncelle(bil["sonraki_bakiye_tl"].ToString());
+                    BakiyeGosterimi.Guncelle((bil["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 var icerik = gov.SelectToken("ai_response.choices[0].message.content")?.ToString();
                 if (string.IsNullOrWhiteSpace(icerik)) return sonuc;
                 JObject ai;
