@@ -555,7 +555,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     // The balance is updated before the content is checked, so a billed but
                     // unusable answer still updates it.
                     if (faturalanan != null && faturalanan["sonraki_bakiye_tl"] != null)
-                        BakiyeGosterimi.Guncelle(faturalanan["sonraki_bakiye_tl"].ToString());
+                        BakiyeGosterimi.Guncelle((faturalanan["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                     string icerik = ((JToken)sonuc).SelectToken("ai_response.choices[0].message.content")?.ToString();
                     if (string.IsNullOrWhiteSpace(icerik))
