@@ -270,7 +270,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     catch { throw new InvalidOperationException("Yapay zekâ sunucusundan okunamayan cevap (HTTP " + (int)yanit.StatusCode + ")."); }
                     if (!yanit.IsSuccessStatusCode || sonuc["success"]?.Type != JTokenType.Boolean || !sonuc["success"].Value<bool>())
                         throw new InvalidOperationException(sonuc["message"]?.ToString() ?? "Yapay zekâ isteği reddedildi (HTTP " + (int)yanit.StatusCode + ").");
-                    if (sonuc["billed"]?["sonraki_bakiye_tl"] != null) BakiyeGosterimi.Guncelle(sonuc["billed"]["sonraki_bakiye_tl"].ToString());
+                    if (sonuc["billed"]?["sonraki_bakiye_tl"] != null) BakiyeGosterimi.Guncelle((sonuc["billed"]["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     string icerik = sonuc.SelectToken("ai_response.choices[0].message.content")?.ToString();
                     log?.Invoke("[SORU-AI] " + islem + ": " + (icerik == null ? "boş cevap" : icerik.Length + " karakter"));
                     try { return string.IsNullOrWhiteSpace(icerik) ? new JObject() : JObject.Parse(icerik); }
