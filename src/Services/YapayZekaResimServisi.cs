@@ -121,7 +121,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     if (!yanit.IsSuccessStatusCode || kok["success"]?.Type != JTokenType.Boolean || !kok["success"].Value<bool>())
                         throw new InvalidOperationException(kok["message"]?.ToString() ?? "Resim isteği reddedildi.");
                     var bakiye = kok["billed"]?["sonraki_bakiye_tl"];
-                    if (bakiye != null) BakiyeGosterimi.Guncelle(bakiye.ToString());
+                    if (bakiye != null) BakiyeGosterimi.Guncelle((bakiye as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     return kok;
                 }
             }
