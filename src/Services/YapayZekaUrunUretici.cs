@@ -993,7 +993,7 @@ SADECE şu biçimde JSON döndür: {""marka"":""adda tespit ettiğin ürün mark
 
                     var bakiye = cevap["billed"];
                     if (bakiye != null && bakiye["sonraki_bakiye_tl"] != null)
-                        BakiyeGosterimi.Guncelle(bakiye["sonraki_bakiye_tl"].ToString());
+                        BakiyeGosterimi.Guncelle((bakiye["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                     // Returns null when the path is absent. CevapAlAsync turns that into an "empty
                     // answer" error.
