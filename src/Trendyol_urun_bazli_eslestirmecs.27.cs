@@ -419,7 +419,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 _currentPerfStats.Value.AddCharge(ParseDoubleText(SafeString(billed["tl_tutar"])));
                             }
                             if (billed != null && lblBakiye != null) {
-                                string newBalanceText = SafeString(billed["sonraki_bakiye_tl"]);
+                                string newBalanceText = SafeString((billed["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 // The per-product suffix already on the label is kept after the
                                 // new balance text.
                                 Services.BakiyeGosterimi.YazHamMetin(lblBakiye, newBalanceText, "", 2, Services.BakiyeGosterimi.SonEkGetir(lblBakiye, "  |  Ürün başına: 1 kuruş"));
