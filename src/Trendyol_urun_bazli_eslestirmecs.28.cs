@@ -144,7 +144,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             if (billed != null && billed["enabled"] != null
                                 && billed["enabled"].Value<bool>() && lblBakiye != null)
                             {
-                                string remaining = SafeString(billed["sonraki_bakiye_tl"]);
+                                string remaining = SafeString((billed["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 Services.BakiyeGosterimi.YazHamMetin(
                                     lblBakiye,
                                     remaining,
