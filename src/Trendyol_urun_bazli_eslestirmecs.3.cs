@@ -448,7 +448,7 @@ INSERT OR REPLACE INTO kategori_cek_kontrol(platform, tarih) VALUES('Trendyol', 
             // The shown balance is refreshed before the hit check, so a miss still updates it.
             JToken ucretSonuc = result["ucret"];
             if (ucretSonuc != null && ucretSonuc["sonraki_bakiye_tl"] != null)
-                Opencart_Pazaryeri_Entegrasyonu.Services.BakiyeGosterimi.Guncelle(ucretSonuc["sonraki_bakiye_tl"].ToString());
+                Opencart_Pazaryeri_Entegrasyonu.Services.BakiyeGosterimi.Guncelle((ucretSonuc["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // Returns null when "bulundu" is missing or false, when the category id is not a
             // positive integer, or when the attribute JSON does not deserialize. Missing variant
