@@ -84,7 +84,7 @@ WHERE platform = 'Pazarama'
                     // counted.
                     await Task.Delay(100, ct);
                 }
-                catch
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     // sessiz atla
                 }
