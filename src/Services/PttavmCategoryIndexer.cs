@@ -101,9 +101,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     done++;
                     await Task.Delay(100, ct); // rate limit koruması
                 }
-                catch
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
-                    // ignore vector create errors, continue
+                    // a cancelled wait ends the loop on the next check
                 }
             }
 
