@@ -742,6 +742,7 @@ LIMIT " + safeBatchSize.ToString(CultureInfo.InvariantCulture) + ";";
         private async void btnSeciliMagazalaraGonder_Click(object sender, EventArgs e)
         {
             if (_gonderimCalisiyor) return;
+            _gonderimCalisiyor = true;
 
             bool duraklattim = false;
             if (_isRunning)
@@ -751,6 +752,7 @@ LIMIT " + safeBatchSize.ToString(CultureInfo.InvariantCulture) + ";";
 
                 if (_stopRequested)
                 {
+                    _gonderimCalisiyor = false;
                     KosuyuDevamEttir();
                     return;
                 }
