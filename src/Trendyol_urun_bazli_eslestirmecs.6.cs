@@ -561,8 +561,10 @@ WHERE platform='Trendyol'
                 foreach (var store in _storeCache)
                 {
                     // If the run token is cancelled, the wait throws OperationCanceledException
-                    // and no further checks start.
-                    await semaphore.WaitAsync(GetRunCancellationToken());
+                    // and no further checks start; checks already started finish before the
+                    // semaphore is disposed.
+                    try { await semaphore.WaitAsync(GetRunCancellationToken()); }
+                    catch (OperationCanceledException) { await Task.WhenAll(tasks); throw; }
 
                     var localStore = store;
 
