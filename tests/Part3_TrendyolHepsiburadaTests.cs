@@ -245,6 +245,8 @@ public class Part3_HepsiburadaTests
     {
         string kod = P3.Kod("HB-"), ted = "P3HB";
         P3.Klasor("Hepsiburada", P3.HbMagaza, ted, kod, 5, 100m, "60001000");
+        // Fiyatı 0 olan varyantsız ürün gönderilmez.
+        P3.Sql("opencartdb.sqlite", $"INSERT INTO urun_tablosu(kaynak_adi,urun_kodu,urun_adi,aciklama,kategori_yolu,fiyat,stok,desi,kdv_orani,marka,resim_1) SELECT kaynak_adi,'{kod}-0',urun_adi,aciklama,kategori_yolu,'0',stok,desi,kdv_orani,marka,resim_1 FROM urun_tablosu WHERE urun_kodu='{kod}'");
         using (var form = new Ana_form())
         {
             var takip = new List<string>();
@@ -253,6 +255,7 @@ public class Part3_HepsiburadaTests
             var ilan = P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod];
             Assert.Equal(5, (int)ilan["availableStock"]);
             Assert.Equal(110m, (decimal)ilan["price"]);
+            Assert.Null(P3.StandIn("hepsiburada.urunler")[P3.HbId + "/" + kod + "-0"]);
 
             P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='2', fiyat='50' WHERE urun_kodu='{kod}'");
             P3.Cagir(form, "HbMagazayiEsitleAsync", "Deneme Hepsiburada", P3.HbId, P3.HbKey, CancellationToken.None, ted, true, true, null, false);

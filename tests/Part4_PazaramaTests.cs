@@ -20,14 +20,16 @@ public class Part4_PazaramaTests
     [Fact]
     public void Urun_gonderilir_stok_ve_fiyat_karsilastirmayla_ayri_ayri_guncellenir()
     {
-        string kod = P4.Kod("PZ-");
+        string kod = P4.Kod("PZ-"), kdvsiz = kod + "K";
         Klasor(kod, 5, 100m);
+        P4.Sql("opencartdb.sqlite", $"INSERT INTO urun_tablosu(kaynak_adi,urun_kodu,urun_adi,kategori_yolu,fiyat,stok,kdv_orani,marka,resim_1) VALUES('{Ted}','{kdvsiz}','Deneme Cam Bardak','Ev > Mutfak','50','3',NULL,'Ornek','https://img.example/{kdvsiz}.jpg')");
         using (var form = new Ana_form())
         {
             P4.Cagir(form, "SendPazaramaProductsForTedarikciAsync", "Deneme Pazarama", "pz-7781", Ted, Key, Secret, null, null, null);
             var u = P4.StandIn("pazarama.urunler")[Key + "/" + kod];
             Assert.Equal(110m, (decimal)u["salePrice"]);
             Assert.Equal(5, (int)u["stockCount"]);
+            Assert.Equal(20, (int)P4.StandIn("pazarama.urunler")[Key + "/" + kdvsiz]["vatRate"]);   // KDV oranı boş: varsayılan %20
 
             P4.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='3', fiyat='200' WHERE urun_kodu='{kod}'");
             var tedarikciler = new List<string> { Ted };

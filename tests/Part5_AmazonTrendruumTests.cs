@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -184,6 +185,16 @@ public class Part5_AmazonTrendruumTests
         Assert.Equal(7, listing.SelectToken("fulfillmentAvailability[0].quantity").Value<int>());
         Assert.Equal(240m, listing.SelectToken("offers[0].price.amount").Value<decimal>());
         Assert.Contains("[AMZ-FIYAT] Tamamlandı. Kabul edilen: 1", Gunluk(ana));
+
+        // Zamanlı güncelleme (mağaza listesinden sonraki adım), Türkçe kültürde: ondalık virgüllü fiyat 99,90 okunur (9990 değil).
+        Sql("UPDATE urun_tablosu SET fiyat='99,90' WHERE kaynak_adi=@p0", ted);
+        Sql("INSERT INTO guncelleme_yap (urun_kodu, guncellenecek_alan, guncellenecek_deger, tedarikci) VALUES (@p0, 'Fiyat Güncelleme', '99,90', @p1)", kod, ted);
+        var kultur = Thread.CurrentThread.CurrentCulture;
+        CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+        try { Sonuc(Cagir(new AmazonOtomatikStokVeFiyatGuncelleme(), "ProcessSingleStoreAsync", AmazonMagaza, AmazonId)); }
+        finally { CultureInfo.DefaultThreadCurrentCulture = null; Thread.CurrentThread.CurrentCulture = kultur; }
+        listing = Sonuc(api.ListingGetirAsync(kod, CancellationToken.None, "summaries,offers,fulfillmentAvailability"));
+        Assert.Equal(119.88m, listing.SelectToken("offers[0].price.amount").Value<decimal>());
         ana.Dispose();
     }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Forms;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
@@ -29,5 +30,11 @@ public class Part8_ManuelUrunTests
         Assert.Equal("199.90", P8.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
         Assert.Equal("Ofis>Masa Üstü", P8.Deger("SELECT kategori_yolu FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
         kart.Close();
+
+        // Programın kendi örnek Excel'i geri yüklenince tişörtün üç bedeni de stoklarıyla gelir.
+        ManuelUrunServisi.OrnekExcelOlustur("ornek.xlsx");
+        ManuelUrunServisi.ExceldenYukle(ted, "ornek.xlsx");
+        Assert.Equal(new[] { "S:10", "M:15", "L:8" },
+            ManuelUrunServisi.Getir(ted, "TSH-200").Varyantlar.Select(v => v.Deger1 + ":" + v.Stok));
     }
 }

@@ -108,7 +108,7 @@ public class Part8_UrunListesiTests
 INSERT INTO magaza_tedarikci_secimi (platform, magaza, tedarikci) VALUES ('Trendyol', '[Deneme Trendyol, 100201]', 'ABC Tedarik');
 INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_orani, desi, piyasa_fiyati) VALUES
  ('ABC Tedarik', 'K-100', 'Seramik Kupa', '120.00', '15', '20', '1', '150.00'),
- ('ABC Tedarik', 'L-300', 'Masa Lambası', '450.00', '7', '20', '2', '500.00'),
+ ('ABC Tedarik', 'L-300', 'Masa Lambası', '12.50', '7', '20', '1.5', '500.00'),
  ('Başka Tedarik', 'Z-1', 'Başka Kupa', '10.00', '1', '20', '1', '10.00');");
 
         var liste = new Urun_listesi();
@@ -140,5 +140,18 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
         // Fiyat Türkçe kültürde okunup geri yazılırken bozulmamalı.
         Assert.Equal(120m, decimal.Parse((string)P8.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'K-100'"), CultureInfo.InvariantCulture));
         duzenle.Close();
+
+        // Noktalı kayıtlı fiyat/desi, ondalığı nokta olan kültürde de aynı değerle yüklenmeli (1250 / 15 değil).
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+        try
+        {
+            var lamba = new UrunDuzenle { GelenUrunKodu = "L-300", GelenKaynakAdi = "ABC Tedarik" };
+            lamba.Show();
+            Assert.True(P8.Bekle(() => P8.Alan<TextBox>(lamba, "txtUrunAdi").Text == "Masa Lambası"));
+            Assert.Equal(12.50m, P8.Alan<NumericUpDown>(lamba, "numFiyat").Value);
+            Assert.Equal(1.5m, P8.Alan<NumericUpDown>(lamba, "numDesi").Value);
+            lamba.Close();
+        }
+        finally { Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR"); }
     }
 }

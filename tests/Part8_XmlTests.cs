@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -34,6 +35,13 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
         string xml = new HttpClient().GetStringAsync(yayin.Link).Result;
         Assert.Contains("<kod>K-100</kod>", xml);
         Assert.DoesNotContain("L-300", xml);
+
+        // Ayar dosyası başka bir yerde kilitliyken kaydetme hata verir ve dosyadaki yayın boşla ezilmez.
+        string ayarDosyasi = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xml_yayinlari.json");
+        string onceki = File.ReadAllText(ayarDosyasi);
+        using (new FileStream(ayarDosyasi, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => XmlYayinServisi.AyarYaz(yayin.Id, ayar));
+        Assert.Equal(onceki, File.ReadAllText(ayarDosyasi));
         XmlYayinServisi.XmlSilAsync(yayin.Id, ct).Wait();
     }
 

@@ -129,16 +129,17 @@ public class Part9_EslestirmeVeKuyrukTests
         string url = $"http://localhost:{port}/tedarik9.xml";
         dinleyici.Prefixes.Add($"http://localhost:{port}/");
         dinleyici.Start();
-        byte[] xml = Encoding.UTF8.GetBytes("<urunler><urun><kod>K-1</kod><ad>Pamuklu Tişört</ad><fiyat>150,50</fiyat><stok>7</stok><marka>Deneme</marka><kategori>Giyim</kategori>"
-            + "<varyantlar><varyant><barkod>K-1-M</barkod><vstok>3</vstok><baslik>Renk</baslik><renk>Mavi</renk></varyant></varyantlar></urun></urunler>");
+        byte[] xml = Encoding.UTF8.GetBytes("<urunler><urun><kod>K-1</kod><ad>Pamuklu Tişört</ad><fiyat>150,50</fiyat><stok>7</stok><marka>Deneme</marka><kategori>Giyim</kategori><piyasa>180</piyasa>"
+            + "<varyantlar><varyant><barkod>K-1-M</barkod><vstok>3</vstok><baslik>Renk</baslik><renk>Mavi</renk></varyant></varyantlar></urun>"
+            + "<urun><kod>K-2</kod><ad>Keten Gömlek</ad><fiyat>80</fiyat><stok>2</stok><piyasa>-</piyasa></urun></urunler>");
         new Thread(() =>
         {
             try { while (true) { var c = dinleyici.GetContext(); c.Response.ContentLength64 = xml.Length; c.Response.OutputStream.Write(xml, 0, xml.Length); c.Response.Close(); } }
             catch (Exception) { }
         }) { IsBackground = true }.Start();
         string k = Klasor($"INSERT INTO guncelleme_listesi(kaynak_adi,kaynak_linki) VALUES('Tedarik9','{url}')",
-            "INSERT INTO xml_alan_eslestirme(kaynak_adi,urun_dugum,urun_kodu,urun_adi,fiyat,stok,marka,kategori_1,varyant_dugum,varyant_barkod,varyant_stok,varyant_basligi_1,varyant_degeri_1,kdv_dahil_mi,kdv_orani_elle)"
-            + " VALUES('Tedarik9','urun','kod','ad','fiyat','stok','marka','kategori','varyant','barkod','vstok','baslik','renk','Evet','20')");
+            "INSERT INTO xml_alan_eslestirme(kaynak_adi,urun_dugum,urun_kodu,urun_adi,fiyat,piyasa_fiyati,stok,marka,kategori_1,varyant_dugum,varyant_barkod,varyant_stok,varyant_basligi_1,varyant_degeri_1,kdv_dahil_mi,kdv_orani_elle)"
+            + " VALUES('Tedarik9','urun','kod','ad','fiyat','piyasa','stok','marka','kategori','varyant','barkod','vstok','baslik','renk','Evet','20')");
         Sorgu("gorevler.sqlite", "INSERT INTO TaskQueue(TaskType,Payload,Status) VALUES('XmlGuncelleme','','Sıraya Alındı')");
         using (var form = new Form())
         {
@@ -152,7 +153,9 @@ public class Part9_EslestirmeVeKuyrukTests
             kuyruk.GorevIslemeyiDurdur();
         }
         dinleyici.Stop();
-        Assert.Equal("Pamuklu Tişört|7|Giyim", Sorgu("opencartdb.sqlite", "SELECT urun_adi||'|'||stok||'|'||kategori_yolu FROM urun_tablosu WHERE kaynak_adi='Tedarik9' AND urun_kodu='K-1'"));
+        Assert.Equal("Pamuklu Tişört|7|Giyim|180.00", Sorgu("opencartdb.sqlite", "SELECT urun_adi||'|'||stok||'|'||kategori_yolu||'|'||piyasa_fiyati FROM urun_tablosu WHERE kaynak_adi='Tedarik9' AND urun_kodu='K-1'"));
+        // KDV dahil fiyatlarda piyasa fiyatına KDV yeniden eklenmez; "-" satış fiyatına döner.
+        Assert.Equal("80.00", Sorgu("opencartdb.sqlite", "SELECT piyasa_fiyati FROM urun_tablosu WHERE kaynak_adi='Tedarik9' AND urun_kodu='K-2'"));
         Assert.Equal("Renk|Mavi|3", Sorgu("opencartdb.sqlite", "SELECT varyant_basligi_1||'|'||varyant_degeri_1||'|'||varyant_stok FROM urun_varyantlari WHERE varyant_barkod='K-1-M'"));
         Assert.Equal(0L, Sorgu("opencartdb.sqlite", "SELECT COUNT(*) FROM guncelleme_listesi"));
     }
