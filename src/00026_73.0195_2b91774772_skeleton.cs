@@ -489,7 +489,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                             dimensionalWeight = dimensionalWeightValue,
                                             description = aciklama,
                                             currencyType = "TRY",
-                                            vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out int kdvInt) ? kdvInt : HbKapatSilBeklemeSn,
+                                            vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out int kdvInt) ? kdvInt : 20,
                                             cargoCompanyId = cargoCompanyId,
                                             images = variantImageObjects.ToArray(),
                                             attributes = finalAttributes.ToArray()
@@ -514,7 +514,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     dimensionalWeight = dimensionalWeightValue,
                                     description = aciklama,
                                     currencyType = "TRY",
-                                    vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out int kdvIntSingle) ? kdvIntSingle : HbKapatSilBeklemeSn,
+                                    vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out int kdvIntSingle) ? kdvIntSingle : 20,
                                     cargoCompanyId = cargoCompanyId,
                                     images = productImageObjects,
                                     attributes = await GetAttributesAsync(connection, eslesmeId)
@@ -543,13 +543,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         string apiUrl = $"https://apigw.trendyol.com/integration/product/sellers/{magazaId}/products";
                         string jsonPayload = Newtonsoft.Json.JsonConvert.SerializeObject(new { items = StripPriceAndStock(chunk) }, Newtonsoft.Json.Formatting.Indented);
 
-                        // Only a 403 on the PUT triggers the POST retry after IdxPaketAraligiMs.
+                        // Only a 403 on the PUT triggers the POST retry after 3000 ms.
                         // Any other failure goes straight to the error branch below.
                         var chunkRes = await TryPutJsonToTrendyolAsync(apiUrl, jsonPayload, apiKey, apiSecretKey);
                         if (!chunkRes.IsSuccess && chunkRes.StatusCode == 403)
                         {
                             // PUT 403 verdiyse, POST dene
-                            await global::System.Threading.Tasks.Task.Delay(IdxPaketAraligiMs);
+                            await global::System.Threading.Tasks.Task.Delay(3000);
                             chunkRes = await TrySendJsonToTrendyolAsync(apiUrl, jsonPayload, apiKey, apiSecretKey);
                         }
 
@@ -574,7 +574,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         {
                             // After PUT and POST have both returned 403, the offending items are
                             // extracted and removed, and the rest are resent in groups of
-                            // CsFarkPaketBoyutu. Item i goes to group i / CsFarkPaketBoyutu, so
+                            // 200. Item i goes to group i / 200, so
                             // with a size of 100, 950 items form ten groups and the last holds 50.
                             // A group that gets 403 again is cleaned once more and resent once. A
                             // failure after that is not logged.
@@ -593,7 +593,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 // Kalan parçaları küçük paketlerle gönder
                                 var smallerChunks = chunk
                                     .Select((it, idx) => new { it, idx })
-                                    .GroupBy(x => x.idx / CsFarkPaketBoyutu)
+                                    .GroupBy(x => x.idx / 200)
                                     .Select(g => g.Select(x => x.it).ToList())
                                     .ToList();
 
@@ -646,7 +646,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             {
                                 UIThreadHelper.AppendTextSafe(
                                     richTextBox1,
-                                    $"[ERR][TY] Chunk hata: {chunkRes.StatusCode} body:{chunkRes.Body?.Substring(0, global::System.Math.Min(CsFarkPaketBoyutu, chunkRes.Body.Length))}\n"
+                                    $"[ERR][TY] Chunk hata: {chunkRes.StatusCode} body:{chunkRes.Body?.Substring(0, global::System.Math.Min(200, chunkRes.Body.Length))}\n"
                                 );
                             }
                         }
@@ -671,7 +671,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         var finalRes = await TryPutJsonToTrendyolAsync(apiUrl, jsonPayload, apiKey, apiSecretKey);
                         if (!finalRes.IsSuccess && finalRes.StatusCode == 403)
                         {
-                            await global::System.Threading.Tasks.Task.Delay(IdxPaketAraligiMs);
+                            await global::System.Threading.Tasks.Task.Delay(3000);
                             finalRes = await TrySendJsonToTrendyolAsync(apiUrl, jsonPayload, apiKey, apiSecretKey);
                         }
 
@@ -702,7 +702,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                                 var finalChunks = batchProductList
                                     .Select((it, idx) => new { it, idx })
-                                    .GroupBy(x => x.idx / CsFarkPaketBoyutu)
+                                    .GroupBy(x => x.idx / 200)
                                     .Select(g => g.Select(x => x.it).ToList())
                                     .ToList();
 
@@ -752,7 +752,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             {
                                 UIThreadHelper.AppendTextSafe(
                                     richTextBox1,
-                                    $"[ERR][TY] Final batch hata: {finalRes.StatusCode} body:{finalRes.Body?.Substring(0, global::System.Math.Min(CsFarkPaketBoyutu, finalRes.Body.Length))}\n"
+                                    $"[ERR][TY] Final batch hata: {finalRes.StatusCode} body:{finalRes.Body?.Substring(0, global::System.Math.Min(200, finalRes.Body.Length))}\n"
                                 );
                             }
                         }

@@ -212,7 +212,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 catch { /* sayım yalnız bilgi amaçlı; kesilirse son değer görünür kalır */ }
             };
             this.Shown += async (s4, e4) => await scSayilariGuncelle();
-            var scSayilarTimer = new System.Windows.Forms.Timer { Interval = N11LimitBeklemeMs };
+            var scSayilarTimer = new System.Windows.Forms.Timer { Interval = 600000 };
             scSayilarTimer.Tick += async (s5, e5) => await scSayilariGuncelle();
             scSayilarTimer.Start();
 

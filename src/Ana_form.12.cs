@@ -234,10 +234,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             return; // API'si pasif olan mağazanın geri kalanını atla
                         }
 
-                        // The response body is cut to at most TopluKodParcasi characters for the
+                        // The response body is cut to at most 400 characters for the
                         // log.
                         string logLine =
-                            $"[PZ-STOK] {magazaAdi}/{tedarikci} → HTTP {resTuple.Item2} Body: {(string.IsNullOrEmpty(resTuple.Item3) ? "" : resTuple.Item3.Substring(0, Math.Min(TopluKodParcasi, resTuple.Item3.Length)))}\n";
+                            $"[PZ-STOK] {magazaAdi}/{tedarikci} → HTTP {resTuple.Item2} Body: {(string.IsNullOrEmpty(resTuple.Item3) ? "" : resTuple.Item3.Substring(0, Math.Min(400, resTuple.Item3.Length)))}\n";
                         UIThreadHelper.AppendTextSafe(richTextBox1, logLine);
 
                         // paket aralığı
@@ -672,7 +672,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         }
 
                         string logLine =
-                            $"[PZ-FIYAT] {magazaAdi}/{tedarikci} → HTTP {resTuple.Item2} Body: {(string.IsNullOrEmpty(resTuple.Item3) ? "" : resTuple.Item3.Substring(0, Math.Min(TopluKodParcasi, resTuple.Item3.Length)))}\n";
+                            $"[PZ-FIYAT] {magazaAdi}/{tedarikci} → HTTP {resTuple.Item2} Body: {(string.IsNullOrEmpty(resTuple.Item3) ? "" : resTuple.Item3.Substring(0, Math.Min(400, resTuple.Item3.Length)))}\n";
                         UIThreadHelper.AppendTextSafe(richTextBox1, logLine);
 
                         // Only chunks the API accepted count toward gonderilen, so the summary
@@ -777,10 +777,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         // already in the past, since all of these leave waitMs at 0.
                         if (waitMs <= 0)
                         {
-                            // The backoff doubles per attempt from a base of CsPaketAraligiMs,
+                            // The backoff doubles per attempt from a base of 2000 ms,
                             // capped at 60000 ms. With a base of 1000 the waits for attempts 0 to
                             // 5 are 1000, 2000, 4000, 8000, 16000 and 32000 ms.
-                            waitMs = CsPaketAraligiMs * (int)Math.Pow(2, attempt);
+                            waitMs = 2000 * (int)Math.Pow(2, attempt);
                             if (waitMs > 60000) waitMs = 60000;
                         }
 

@@ -362,8 +362,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     }
 
                     // The pause runs after every chunk, including failed ones, so requests are
-                    // always spaced by CsPaketAraligiMs.
-                    await Task.Delay(CsPaketAraligiMs);
+                    // always spaced by 2000 ms.
+                    await Task.Delay(2000);
                 }
 
                 // The returned JSON lists every entry prepared across all batches, whether or not

@@ -310,7 +310,7 @@ WHERE platform='Hepsiburada' AND magaza=@magaza AND tedarikci=@tedarikci AND uru
 
         private async System.Threading.Tasks.Task<T> ExecuteWithRetryAsync<T>(System.Net.Http.HttpClient http, System.Func<System.Threading.Tasks.Task<T>> operation, string context, string sku, int maxRetries = 5)
         {
-            int[] delays = new int[] { 5000, 15000, 60000, Amazon429TavanMs };
+            int[] delays = new int[] { 5000, 15000, 60000, 300000 };
             // Only thrown exceptions are retried. A response that comes back with an error status
             // is returned as is, and the caller decides what to do with it.
             for (int attempt = 1; attempt <= maxRetries; attempt++)
@@ -323,7 +323,7 @@ WHERE platform='Hepsiburada' AND magaza=@magaza AND tedarikci=@tedarikci AND uru
                 {
                     if (attempt >= maxRetries) throw;
                     // The wait depends on which attempt failed: 1 → 5000 ms, 2 → 15000 ms, 3 →
-                    // 60000 ms, 4 and later → Amazon429TavanMs. With the default maxRetries of 5
+                    // 60000 ms, 4 and later → 300000 ms. With the default maxRetries of 5
                     // there are at most four waits, and the fifth failure is rethrown.
                     int delayMs = delays[Math.Min(attempt - 1, delays.Length - 1)];
                     UIThreadHelper.AppendTextSafe(richTextBox1, $"⚠️ {context} hatası ({sku}) - {attempt}. deneme başarısız. {delayMs / 1000} sn bekleniyor...\r\n");

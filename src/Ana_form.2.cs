@@ -282,7 +282,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 int finalQuantity = productStock;
                                 if (finalQuantity > TyAzamiStok) finalQuantity = TyAzamiStok;
 
-                                int vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out var kdvOrani) ? kdvOrani : HbKapatSilBeklemeSn;
+                                int vatRate = int.TryParse(reader["kdv_orani"]?.ToString(), out var kdvOrani) ? kdvOrani : 20;
 
                                 var variantDetails = await GetVariantDetailsAsync(conn, tedarikci, urunKodu);
                                 // Only variants that have a varyant_eslestirme row for this store
@@ -543,11 +543,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 return "";
                             }
 
-                            // A 403 gets exactly one resend after IdxPaketAraligiMs before the
+                            // A 403 gets exactly one resend after 3000 ms before the
                             // per-item isolation below starts.
                             if (!respChunk.IsSuccess && respChunk.StatusCode == 403)
                             {
-                                await Task.Delay(IdxPaketAraligiMs);
+                                await Task.Delay(3000);
                                 respChunk = await TrySendJsonToTrendyolAsync(productValidation, jsonContent, apiKey, apiSecretKey);
                             }
 
@@ -575,7 +575,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                                     // Kalan ürünler küçük paketler hâlinde yeniden gönderilir
                                     var iki = chunk.Select((it, idx) => new { it, idx })
-                                                  .GroupBy(x => x.idx / CsFarkPaketBoyutu)
+                                                  .GroupBy(x => x.idx / 200)
                                                   .Select(g => g.Select(x => x.it).ToList()).ToList();
                                     foreach (var alt in iki)
                                     {
@@ -594,7 +594,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 }
                                 else
                                 {
-                                    UIThreadHelper.AppendTextSafe(rtbTyLog, $"[ERR][TY] Chunk hata: {respChunk.StatusCode} body:{(respChunk.Body==null?"":respChunk.Body.Substring(0, Math.Min(HbKapatSilTekTekAzami, respChunk.Body.Length)))}\n");
+                                    UIThreadHelper.AppendTextSafe(rtbTyLog, $"[ERR][TY] Chunk hata: {respChunk.StatusCode} body:{(respChunk.Body==null?"":respChunk.Body.Substring(0, Math.Min(2000, respChunk.Body.Length)))}\n");
                                 }
                             }
                             // The chunk is dropped from the buffer whatever the outcome. Items
@@ -626,7 +626,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                             if (!respChunk.IsSuccess && respChunk.StatusCode == 403)
                             {
-                                await Task.Delay(IdxPaketAraligiMs);
+                                await Task.Delay(3000);
                                 respChunk = await TrySendJsonToTrendyolAsync(productValidation, jsonContent, apiKey, apiSecretKey);
                             }
 
@@ -652,7 +652,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                                     // Kalan ürünler küçük paketler hâlinde yeniden gönderilir
                                     var iki = batchProductList.Select((it, idx) => new { it, idx })
-                                                  .GroupBy(x => x.idx / CsFarkPaketBoyutu)
+                                                  .GroupBy(x => x.idx / 200)
                                                   .Select(g => g.Select(x => x.it).ToList()).ToList();
                                     foreach (var alt in iki)
                                     {
@@ -667,7 +667,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 }
                                 else
                                 {
-                                    UIThreadHelper.AppendTextSafe(rtbTyLog, $"[ERR][TY] Final batch hata: {respChunk.StatusCode} body:{(respChunk.Body==null?"":respChunk.Body.Substring(0, Math.Min(HbKapatSilTekTekAzami, respChunk.Body.Length)))}\n");
+                                    UIThreadHelper.AppendTextSafe(rtbTyLog, $"[ERR][TY] Final batch hata: {respChunk.StatusCode} body:{(respChunk.Body==null?"":respChunk.Body.Substring(0, Math.Min(2000, respChunk.Body.Length)))}\n");
                                 }
                             }
                             // Only remainder items reach productList. Items sent in full 1000-item

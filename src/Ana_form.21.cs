@@ -507,7 +507,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                 bufferedCount += batchProducts.Count;
 
                 // Ardışık toplu gönderimlerde 429 oranını azaltmak için paketler arasında bekleme yapar.
-                var chunks = SplitList(batchProducts, CsFarkPaketBoyutu);
+                var chunks = SplitList(batchProducts, 200);
                 // Each chunk gets a fresh token first and a 15-second pause afterwards, including
                 // after the last chunk and after failed ones. A token failure here ends the whole
                 // call without the summary.
@@ -700,7 +700,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                             // interval of 2000 ms the waits would be 2000 then 4000 ms. Because
                             // attempt must be below 2, there are at most two resends after a 429,
                             // and only one if a 401 retry used the first attempt.
-                            int waitMs = CsPaketAraligiMs * (int)Math.Pow(2, attempt);
+                            int waitMs = 2000 * (int)Math.Pow(2, attempt);
                             if (waitMs > 15000) waitMs = 15000;
                             await Task.Delay(waitMs);
                             attempt++;
@@ -726,7 +726,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                                 if (!string.IsNullOrWhiteSpace(bad) && !errorProductCodes.Contains(bad)) errorProductCodes.Add(bad);
                             }
                         }
-                        UIThreadHelper.AppendTextSafe(rtbPzLog, "[ERR][PZ] " + magazaAdi + "/" + tedarikci + " → HTTP " + lastStatus + " | Pazarama yanıtı: " + detail + (errorProductCodes.Count > 0 ? " | Sorunlu ürün kodları: " + string.Join(", ", errorProductCodes.Take(HbKapatSilBeklemeSn)) : "") + "\n");
+                        UIThreadHelper.AppendTextSafe(rtbPzLog, "[ERR][PZ] " + magazaAdi + "/" + tedarikci + " → HTTP " + lastStatus + " | Pazarama yanıtı: " + detail + (errorProductCodes.Count > 0 ? " | Sorunlu ürün kodları: " + string.Join(", ", errorProductCodes.Take(20)) : "") + "\n");
                     }
 
                     // Batch'ler arasında Pazarama'ya nefes

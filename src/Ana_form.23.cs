@@ -159,7 +159,7 @@ ORDER BY rowid";
                                 CultureInfo.InvariantCulture,
                                 out piyasaFiyati);
 
-                            int kdvOrani = HbKapatSilBeklemeSn;
+                            int kdvOrani = 20;
                             if (!int.TryParse(rdr["kdv_orani"]?.ToString(), out kdvOrani)) kdvOrani = 20;
 
                             if (stok <= 0)

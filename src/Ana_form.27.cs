@@ -110,9 +110,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     foreach (var (kod, varyant) in kodlar)
                     {
                         taranan++;
-                        // Progress is logged every TySayfaSiniri scanned codes, whether or not a
+                        // Progress is logged every 5000 scanned codes, whether or not a
                         // request was sent.
-                        if (taranan % TySayfaSiniri == 0)
+                        if (taranan % 5000 == 0)
                             UIThreadHelper.AppendTextSafe(richTextBox1, $"[AMZ-SIL] Tarama: {taranan:N0}/{kodlar.Count:N0} kod | silme isteği atılan: {silinen + hatali}\n");
 
                         string sku;

@@ -105,7 +105,7 @@ SELECT urun_kodu, stok, fiyat, kategori_yolu
 FROM urun_tablosu
 WHERE kaynak_adi = @kaynak
 ORDER BY rowid
-LIMIT " + CsFarkPaketBoyutu + " OFFSET " + offset;
+LIMIT " + 200 + " OFFSET " + offset;
 
                         using (var cmd = new System.Data.SQLite.SQLiteCommand(query, rConn))
                         {
@@ -231,14 +231,14 @@ LIMIT " + CsFarkPaketBoyutu + " OFFSET " + offset;
                                 }
 
                                 // A page shorter than the page size means the table is exhausted.
-                                if (rowCount < CsFarkPaketBoyutu)
+                                if (rowCount < 200)
                                     hasMore = false;
                             }
                         }
                     }
                     // The offset moves by the full page size even when rows in the page were
                     // skipped.
-                    offset += CsFarkPaketBoyutu;
+                    offset += 200;
 
                     // --- 2. Gönderilecek mesajları bağlantı kapandıktan SONRA hazırla ---
                     foreach (var t in isler)

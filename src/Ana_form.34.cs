@@ -243,9 +243,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     d.Http.DefaultRequestHeaders.UserAgent.ParseAdd("YOUR_USER_AGENT");
                 }
                 // The post-increment lets the first request go at once. Every later one waits
-                // TopluKodParcasi first, and the wait ends early on cancellation.
+                // 400 ms first, and the wait ends early on cancellation.
                 if (d.Sorulan++ > 0)
-                    await Task.Delay(TopluKodParcasi, ct).ConfigureAwait(false);
+                    await Task.Delay(400, ct).ConfigureAwait(false);
                 // Progress is reported on the 1st, 11th, 21st and later requests.
                 if (ilerleme != null && d.Sorulan % 10 == 1)
                     ilerleme.Report("Ortak barkodlar Hepsiburada'ya soruluyor: " + d.Sorulan + " / " + sorulacak);

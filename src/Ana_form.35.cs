@@ -25,13 +25,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public partial class Ana_form : Form
     {
         /// <summary>
-        /// This is used as the page cap when reading a list: 2000 pages of 100 allow at most
-        /// 200,000 products per list.
+        /// The most undeleted listings that close-delete still checks one by one; above this many,
+        /// a round re-reads the whole inventory or the run stops.
         /// </summary>
         private const int HbKapatSilTekTekAzami = 2000;
 
         /// <summary>
-        /// This is used as the pause in milliseconds between page requests.
+        /// The most codes put in one bulk query or bulk send.
         /// </summary>
         private const int TopluKodParcasi = 400;
 
@@ -254,7 +254,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             using (var client = CreateHbClient(merchantId, servisAnahtari))
             {
-                for (int sayfa = 0; sayfa < HbKapatSilTekTekAzami; sayfa++)
+                for (int sayfa = 0; sayfa < 2000; sayfa++)
                 {
                     string url = hbBaseUrl.TrimEnd('/')
                         + "/product/api/products/products-by-merchant-and-status"
@@ -327,7 +327,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // arrive as pages of 100, 100 and 50, and reading stops on the third page.
                     // With exactly 200 products, a third empty page (or a 404) ends the read.
                     if (sayfadaki.Count < 100) return Tuple.Create(urunler, ilkSayfa, tam);
-                    await Task.Delay(TopluKodParcasi).ConfigureAwait(false);
+                    await Task.Delay(400).ConfigureAwait(false);
                     // This is cleared so a later failure message cannot show the previous page's
                     // body.
                     govde = null;

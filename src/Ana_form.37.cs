@@ -219,7 +219,7 @@ VALUES (@m, @s, @a, @sf, @lf);", yazConn, tx))
                             continue;
                         }
                         N11KLog("[N11][KARŞILAŞTIRMA][HATA] " + magazaAdi + " → " + paketEtiketi + " gönderilemedi. HTTP " + gonderim.StatusCode
-                            + (string.IsNullOrWhiteSpace(gonderim.ResponseContent) ? "" : " | " + HbKisalt(gonderim.ResponseContent, TopluKodParcasi)));
+                            + (string.IsNullOrWhiteSpace(gonderim.ResponseContent) ? "" : " | " + HbKisalt(gonderim.ResponseContent, 400)));
                         // Any other send failure skips only this packet. Returning true lets the
                         // remaining packets go out.
                         return true;

@@ -495,7 +495,7 @@ LIMIT @n;", conn))
                                 await Task.Delay(5000 * deneme).ConfigureAwait(false);
                             else
                             {
-                                IdxKLog($"{etiket}[HATA] {magazaAdi} → paket {no} gönderilemedi: {HbKisalt(msj, TopluKodParcasi)}");
+                                IdxKLog($"{etiket}[HATA] {magazaAdi} → paket {no} gönderilemedi: {HbKisalt(msj, 400)}");
                                 break;
                             }
                         }

@@ -126,7 +126,7 @@ FROM ty_ilan WHERE magaza = @m ORDER BY sira;", conn))
                     if (tokenKipi || onYuklenen == null || !onYuklenen.TryGetValue(sayfa, out c) || c == null || c.Govde == null)
                         c = await TyKapiliGetAsync(http, sellerId, b, etiket, ct).ConfigureAwait(false);
                     // İlk istek 400 dönerse sıralama olmadan baştan okunur.
-                    if (c.Kod == TopluKodParcasi && siraliOku && tur == 1)
+                    if (c.Kod == 400 && siraliOku && tur == 1)
                     {
                         // tur is reset so the failed ordered attempt does not count against the
                         // request limit. Because siraliOku is now false, this fallback can happen
@@ -153,7 +153,7 @@ FROM ty_ilan WHERE magaza = @m ORDER BY sira;", conn))
                     }
                     JObject jo;
                     try { jo = TyJsonOku(c.Govde); }
-                    catch { sonuc.Eksik = true; sonuc.Hata = "yanıt okunamadı: " + TyKisalt(c.Govde, CsFarkPaketBoyutu); break; }
+                    catch { sonuc.Eksik = true; sonuc.Hata = "yanıt okunamadı: " + TyKisalt(c.Govde, 200); break; }
                     int? toplam = TyTamsayi(jo["totalElements"]);
                     int? toplamSayfa = TyTamsayi(jo["totalPages"]);
                     if (toplam.HasValue) sonuc.ToplamIcerik = toplam.Value;
@@ -538,7 +538,7 @@ ORDER BY i.sira, h.sira;", conn))
                                     {
                                         Barkod = TyYalinMetin(rdr, 10) ?? "",
                                         Tedarikci = TyYalinMetin(rdr, 11),
-                                        UrunKodu = TyYalinMetin(rdr, TrendruumGorselSiniri),
+                                        UrunKodu = TyYalinMetin(rdr, 12),
                                         HedefStok = Convert.ToInt32(rdr.GetValue(13), CultureInfo.InvariantCulture),
                                         HedefFiyat = TyYalinOndalikOku(rdr, 14),
                                         HedefListe = TyYalinOndalikOku(rdr, 15),

@@ -275,7 +275,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                 // The pause also runs after the last batch. Cancelling it ends the loop like a
                 // cancelled post.
-                try { await Task.Delay(TopluKodParcasi, ct).ConfigureAwait(false); }
+                try { await Task.Delay(400, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }
 
                 indeks += 1000;

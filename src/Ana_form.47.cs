@@ -91,7 +91,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // Only the very first request may switch off ordered reading. Resetting tur lets
                 // the retried first page count as round 1 again, and since siraliOku is now false
                 // this branch cannot run twice.
-                if (cv.Kod == TopluKodParcasi && siraliOku && tur == 1)
+                if (cv.Kod == 400 && siraliOku && tur == 1)
                 {
                     // Sıralı okuma kabul edilmedi — düz okumaya dön.
                     siraliOku = false;

@@ -225,7 +225,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             Dictionary<string, TrendyolEsitlemeDb.EnvanterSatiri> sonuc =
                 new Dictionary<string, TrendyolEsitlemeDb.EnvanterSatiri>(StringComparer.OrdinalIgnoreCase);
             string kok = string.Format(TyEnvanterUcu, Uri.EscapeDataString(sellerId.Trim()));
-            // Once a batch query answers with TopluKodParcasi, batch queries are dropped for all
+            // Once a batch query answers with HTTP 400, batch queries are dropped for all
             // later chunks and every barcode is read singly.
             bool grupSorgusuCalisiyor = true;
             int bas = 0;
@@ -246,7 +246,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         try { TyIcerikDegerleriniEkle(TyJsonOku(cevap.Govde), sonuc); }
                         catch { return null; }
                     }
-                    else if (cevap.Kod == TopluKodParcasi)
+                    else if (cevap.Kod == 400)
                     {
                         grupSorgusuCalisiyor = false;
                     }
@@ -268,7 +268,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     {
                         // These codes mean the barcode has no product; it stays absent from the
                         // result instead of failing the read.
-                        if (cevap.Kod == TopluKodParcasi || cevap.Kod == 404) continue;   // ürün gerçekten yok
+                        if (cevap.Kod == 400 || cevap.Kod == 404) continue;   // ürün gerçekten yok
                         return null;
                     }
                     try { TyIcerikDegerleriniEkle(TyJsonOku(cevap.Govde), sonuc); } catch { return null; }

@@ -94,7 +94,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             {
                                 cevap.BatchId = null;
                                 cevap.DegerleDogrula = true;
-                                cevap.Hata = "Trendyol isteği kabul etti ama takip numarası dönmedi (" + TyKisalt(icerik, CsFarkPaketBoyutu) + "). Sonuç Trendyol'daki değer okunarak doğrulanacak.";
+                                cevap.Hata = "Trendyol isteği kabul etti ama takip numarası dönmedi (" + TyKisalt(icerik, 200) + "). Sonuç Trendyol'daki değer okunarak doğrulanacak.";
                             }
                             else
                             {
@@ -109,12 +109,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             cevap.DegerleDogrula = true;
                             cevap.Hata = (oncekiBelirsiz
                                 ? "İlk deneme Trendyol'a ulaşmış (tekrarı \"aynı istek\" diye reddedildi); takip numarası alınamadı."
-                                : "Aynı güncelleme son 15 dakika içinde zaten gönderilmiş (Trendyol: " + TyKisalt(icerik, CsFarkPaketBoyutu) + ").")
+                                : "Aynı güncelleme son 15 dakika içinde zaten gönderilmiş (Trendyol: " + TyKisalt(icerik, 200) + ").")
                                 + " Sonuç Trendyol'daki değer okunarak doğrulanacak.";
                             return cevap;
                         }
 
-                        cevap.Hata = "HTTP " + kod + ": " + TyKisalt(icerik, TopluKodParcasi);
+                        cevap.Hata = "HTTP " + kod + ": " + TyKisalt(icerik, 400);
 
                         if (kod == 401 || kod == 403)
                         {
@@ -576,7 +576,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             _tyEkGunluk.Value = gunluk;
             string magaza = FormatMagazaForDb(m.Adi, m.SellerId);
             // Up to 8 rounds, with the waits rising between rounds.
-            var beklemeSn = new[] { 15, 30, HbKapatSilOturmaSn, CsIlanSayfaBoyutu, 90, 120, 180, 180 };
+            var beklemeSn = new[] { 15, 30, 45, 60, 90, 120, 180, 180 };
             for (int tur = 0; tur < beklemeSn.Length; tur++)
             {
                 int kalan = TrendyolEsitlemeDb.CalistirmaBekleyenSayisi(magaza, calistirma);

@@ -462,9 +462,9 @@ LIMIT " + batchSize + " OFFSET " + offset;
                 // Idefix "batchRequestId" dönüyor.
                 while (hizliListe.Count > 0)
                 {
-                    // Each package holds at most CsFarkPaketBoyutu items. The queue is emptied at
+                    // Each package holds at most 200 items. The queue is emptied at
                     // the end of every page.
-                    int take = Math.Min(CsFarkPaketBoyutu, hizliListe.Count);
+                    int take = Math.Min(200, hizliListe.Count);
                     var hizliPayload = new JArray();
                     for (int ik = 0; ik < take; ik++) hizliPayload.Add(hizliListe[ik]);
                     // Items leave the queue before the POST, so a package that fails is dropped
@@ -505,8 +505,8 @@ LIMIT " + batchSize + " OFFSET " + offset;
                 // Chunks share the fast-listing package size, and the last chunk holds the
                 // remainder. For example, 250 products with a size of 100 give chunks of 100, 100
                 // and 50.
-                for (int s = 0; s < batchProducts.Count; s += CsFarkPaketBoyutu)
-                    chunks.Add(batchProducts.GetRange(s, Math.Min(CsFarkPaketBoyutu, batchProducts.Count - s)));
+                for (int s = 0; s < batchProducts.Count; s += 200)
+                    chunks.Add(batchProducts.GetRange(s, Math.Min(200, batchProducts.Count - s)));
 
                 for (int ci = 0; ci < chunks.Count; ci++)
                 {
@@ -557,7 +557,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                             // The wait doubles per attempt and is capped at 15000 ms. With an
                             // interval of 2000 ms, the waits are 2000 and then 4000. The third
                             // attempt never waits, because it breaks on attempt >= 2 first.
-                            var waitMs = CsPaketAraligiMs * (int)Math.Pow(2, attempt);
+                            var waitMs = 2000 * (int)Math.Pow(2, attempt);
                             if (waitMs > 15000) waitMs = 15000;
                             await Task.Delay(waitMs);
                         }

@@ -217,8 +217,8 @@ private static string CiceksepetiAciklamaHazirla(string aciklama, string urunAdi
             if (hazir.Length < 30)
                 hazir += " Ürün detayları için lütfen görselleri inceleyiniz.";
 
-            if (hazir.Length > TyAzamiStok)
-                hazir = hazir.Substring(0, TyAzamiStok);
+            if (hazir.Length > 20000)
+                hazir = hazir.Substring(0, 20000);
 
             return hazir;
         }

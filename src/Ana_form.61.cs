@@ -227,7 +227,7 @@ LIMIT 100 OFFSET " + offset.ToString();
                         {
                             richTextBox1.AppendTextSafe($"[CS-STOK][ERR] {ex.Message}\n");
                         }
-                        await Task.Delay(IdxPaketAraligiMs);
+                        await Task.Delay(3000);
                     }
                 }
                 richTextBox1.AppendTextSafe($"[CS-STOK] Tamamlandı. Toplam gönderilen kayıt: {toplam}\n");
@@ -412,7 +412,7 @@ LIMIT 100 OFFSET " + offset.ToString();
                     {
                         richTextBox1.AppendTextSafe($"[CS-FIYAT][ERR] {ex.Message}\n");
                     }
-                    await Task.Delay(IdxPaketAraligiMs);
+                    await Task.Delay(3000);
                 }
             }
             richTextBox1.AppendTextSafe($"[CS-FIYAT] Tamamlandı. Toplam gönderilen kayıt: {toplam}\n");

@@ -70,9 +70,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 // the machine's culture is.
                                 val6.Value = value2.ToString(CultureInfo.InvariantCulture);
                                 sQLiteCommand2.ExecuteNonQuery();
-                                // The work is committed in batches of HbKapatSilTekTekAzami rows.
+                                // The work is committed in batches of 2000 rows.
                                 // The next qualifying row then opens a new transaction.
-                                if (num % HbKapatSilTekTekAzami == 0)
+                                if (num % 2000 == 0)
                                 {
                                     // The command is detached and the field cleared before Commit.
                                     // If Commit throws, the finally block will not dispose the
@@ -203,7 +203,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             // rather than failing the load. When that happens, the row seen first
                             // is the one kept.
                             sQLiteCommand2.ExecuteNonQuery();
-                            if (num % HbKapatSilTekTekAzami == 0)
+                            if (num % 2000 == 0)
                             {
                                 sQLiteCommand2.Transaction = null;
                                 SQLiteTransaction sQLiteTransaction2 = sQLiteTransaction;

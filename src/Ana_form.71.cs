@@ -256,7 +256,7 @@ WHERE urun_kodu  = @urun
                 }
 
                 // The pause runs after every batch, including failed batches and the last one.
-                await Task.Delay(TyAzamiStok);
+                await Task.Delay(20000);
                 batchIndex++;
             }
 

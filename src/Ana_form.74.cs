@@ -44,7 +44,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                                 // The wait grows with each attempt (base × attempt). A Retry-After
                                 // delta from the server replaces it when present.
-                                int snCoklu = HbKapatSilBeklemeSn * deneme;
+                                int snCoklu = 20 * deneme;
                                 if (resp.Headers.RetryAfter != null && resp.Headers.RetryAfter.Delta.HasValue)
                                     snCoklu = (int)resp.Headers.RetryAfter.Delta.Value.TotalSeconds;
                                 // The wait is clamped to 5–300 seconds. For example, a Retry-After
@@ -64,9 +64,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // above, so any other OperationCanceledException is reported as a timeout.
                     lzu.EsitlemeLog(log, "[HB][ENVANTER][" + magazaAdi + "] Bağlantı hatası: " + sonHata + (deneme < 4 ? " — tekrar denenecek (" + deneme + "/4)." : ""));
                     if (deneme == 4) break;
-                    // This wait is in milliseconds (TySayfaSiniri × attempt), unlike the
+                    // This wait is in milliseconds (5000 × attempt), unlike the
                     // seconds-based wait for busy replies.
-                    await Task.Delay(TySayfaSiniri * deneme, iptal).ConfigureAwait(false);
+                    await Task.Delay(5000 * deneme, iptal).ConfigureAwait(false);
                 }
                 return Tuple.Create(false, (string)null, "Liste alınamadı (" + (sonHata ?? "bilinmiyor") + ").");
             }

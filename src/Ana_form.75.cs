@@ -225,7 +225,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // Auth errors are detected from the exception text and returned without
                     // retrying.
                     if (sonHata.Contains("401") || sonHata.Contains("403"))
-                        return (false, "yetki hatasi: " + KisaMetin(sonHata, CsFarkPaketBoyutu));
+                        return (false, "yetki hatasi: " + KisaMetin(sonHata, 200));
 
                     // Waits happen only after attempts 0 and 1, so there is no delay after the
                     // last attempt.
@@ -233,20 +233,20 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     {
                         // The base wait doubles per attempt (1×, then 2×) and never exceeds
                         // Amazon429TavanMs.
-                        int bekleme = HbKapatSilTekTekAzami * (int)Math.Pow(2, deneme);
+                        int bekleme = 2000 * (int)Math.Pow(2, deneme);
                         if (bekleme > Amazon429TavanMs)
                             bekleme = Amazon429TavanMs;
                         await Task.Delay(bekleme);
                     }
                     else if (deneme < 2)
                     {
-                        await Task.Delay(CsPaketAraligiMs);
+                        await Task.Delay(2000);
                     }
                 }
             }
 
             // Reached only when all three attempts threw.
-            return (false, "hata: " + KisaMetin(sonHata ?? "bilinmeyen", CsFarkPaketBoyutu));
+            return (false, "hata: " + KisaMetin(sonHata ?? "bilinmeyen", 200));
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     TyLog("[TY] Elle başlatılmış stok ve fiyat güncellemesi sürüyor (" + string.Join(", ", _tyElleCalisanlar.Keys) + "); bitince Tam güncelleme başlayacak.");
                     // Polls until the manual runs finish. Nothing here bounds the wait.
                     while (!_tyElleCalisanlar.IsEmpty)
-                        await System.Threading.Tasks.Task.Delay(HbKapatSilTekTekAzami);
+                        await System.Threading.Tasks.Task.Delay(2000);
                 }
             }
             if (_tyTamGuncellemeCalisiyor)

@@ -161,7 +161,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                     // The pause runs after a successful batch, after a request exception, and also
                     // after the last batch.
-                    await Task.Delay(HbKapatSilTekTekAzami);
+                    await Task.Delay(2000);
                 }
 
                 UIThreadHelper.AppendTextSafe(richTextBox1,

@@ -560,7 +560,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
         }
         /// <summary>
-        /// Polls at most 30 times with HbKapatSilTekTekAzami between attempts. It returns as soon
+        /// Polls at most 30 times with 2000 ms between attempts. It returns as soon
         /// as the task finishes or a rate limit appears. After the 30th attempt it reports
         /// IsCompleted = false, which the caller logs as not finished in time.
         /// </summary>
@@ -580,7 +580,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     return result;
                 }
 
-                await Task.Delay(HbKapatSilTekTekAzami);
+                await Task.Delay(2000);
             }
 
             return new N11TaskProcessResult

@@ -383,7 +383,7 @@ ORDER BY i.sira;", karsi))
                     Convert.ToBase64String(Encoding.UTF8.GetBytes((merchantId ?? "").Trim() + ":" + (servisAnahtari ?? "").Trim())));
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("normerex_dev");
-                for (int sayfa = 0; sayfa < HbKapatSilTekTekAzami; sayfa++)
+                for (int sayfa = 0; sayfa < 2000; sayfa++)
                 {
                     iptal.ThrowIfCancellationRequested();
                     string url = "https://mpop.hepsiburada.com/product/api/products/all-products-of-merchant/"

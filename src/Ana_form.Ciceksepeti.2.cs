@@ -219,7 +219,7 @@ LIMIT " + batchSize + " OFFSET " + offset;
                                 images = await AmazonGonderimYardimcisi.GorselleriUygunlaAsync(
                                     images,
                                     500,
-                                    HbKapatSilTekTekAzami,
+                                    2000,
                                     false,
                                     null);
 

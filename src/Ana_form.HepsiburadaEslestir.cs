@@ -109,7 +109,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         return;
 
                     UIThreadHelper.AppendTextSafe(richTextBox1, etiket + " Hepsiburada'nın sonuçları toplanıyor...\r\n");
-                    int[] beklemeSn = { 30, CsIlanSayfaBoyutu, 120, 180, 300, 300, 600, 600, 900 };
+                    int[] beklemeSn = { 30, 60, 120, 180, 300, 300, 600, 600, 900 };
                     foreach (int b in beklemeSn)
                     {
                         // A missing "Sonuç bekleniyor" key counts as nothing pending. Each round

@@ -314,7 +314,7 @@ LIMIT @n;", oku))
                     {
                         PzKLog($"{etiket}[HATA] {magazaAdi} → paket {paketNo}/" +
                                $"{Math.Max(toplamPaket, paketNo)} kabul edilmedi. HTTP {sonuc.Status} | " +
-                               $"{HbKisalt(sonuc.Body ?? "", TopluKodParcasi)}");
+                               $"{HbKisalt(sonuc.Body ?? "", 400)}");
                     }
                     // The wait also follows failed and last packets. It happens while the seller
                     // lock is held, so other sends for the same ApiKey wait too.

@@ -159,7 +159,7 @@ ORDER BY rowid";
                                      System.Globalization.CultureInfo.InvariantCulture,
                                      out piyasaFiyati);
 
-                    int kdvOrani = HbKapatSilBeklemeSn;
+                    int kdvOrani = 20;
                     if (!int.TryParse(rdr["kdv_orani"]?.ToString(), out kdvOrani)) kdvOrani = 20;
 
                     // The checks run in a fixed order, and a skipped product is counted only under

@@ -85,7 +85,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     }
                                     // Any other non-success status keeps a shortened copy of the
                                     // body for the final log line and then retries.
-                                    sonHata = "HTTP " + yetkiKod + " " + HbKisalt(gelen ?? "", CsFarkPaketBoyutu);
+                                    sonHata = "HTTP " + yetkiKod + " " + HbKisalt(gelen ?? "", 200);
                                 }
                             }
                             catch (Exception ex)
@@ -169,8 +169,8 @@ VALUES (@m, @s, @g, @a, @sf, @lf);";
                         {
                             break;
                         }
-                        // A progress line is written every HbKapatSilBeklemeSn pages.
-                        if ((sayfa + 1) % HbKapatSilBeklemeSn == 0)
+                        // A progress line is written every 20 pages.
+                        if ((sayfa + 1) % 20 == 0)
                         {
                             N11KLog("[N11][KARŞILAŞTIRMA] " + magazaAdi + " → " + okunan + " ilan okundu" + (toplam > 0 ? " / " + toplam : "") + "...");
                         }
