@@ -457,8 +457,8 @@ WHERE magaza_id=@m AND tedarikci=@t AND urun_kodu=@u AND barkod=@b
             if (value.IndexOf("supplier.level.limit.exceeded", StringComparison.OrdinalIgnoreCase) >= 0
                 || value.IndexOf("ürün yükleme limitiniz dolmuştur", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                // The pause length reuses the ProductTechnicalLineBufferLimit constant as minutes.
-                sureDakika = ProductTechnicalLineBufferLimit;
+                // The pause is 60 minutes.
+                sureDakika = 60;
                 return "Mağazanın Trendyol ürün yükleme limiti dolmuş. Aktif satış yapmadığınız ürünleri silerek yer açabilirsiniz; yer açılınca gönderim kendiliğinden devam eder.";
             }
             if (value.IndexOf("Marketplace bu mağaza için açık değildir", StringComparison.OrdinalIgnoreCase) >= 0)

@@ -294,7 +294,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 return lowest != null && lowest.Id == selected.Id;
             }
 
-            string text = NormalizeText(CleanAiText(evidence, AiProductTurnMaximumQueueWaitSeconds));
+            string text = NormalizeText(CleanAiText(evidence, 600));
             if (string.IsNullOrWhiteSpace(text)) return false;
 
             // The text must hold a count with a unit (for example "3 adet" or "2'li") or a label

@@ -43,7 +43,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             if (sourceTokens.Length == 0) return false;
 
             string normalized = " " + NormalizeCategoryEvidenceText(
-                CleanAiText(product.UrunAdi, ProductFetchBatchSize) + " " +
+                CleanAiText(product.UrunAdi, 500) + " " +
                 CleanAiText(product.Aciklama, SourceCategoryEvidenceDescriptionLength)) + " ";
             // With no title or description text there is no evidence at all, so the category is
             // not trusted.
@@ -64,7 +64,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
         private static string[] TokenizeSourceCategoryPath(string sourceCategory)
         {
-            string normalized = NormalizeCategoryEvidenceText(CleanAiText(sourceCategory, AiProductTurnMaximumQueueWaitSeconds));
+            string normalized = NormalizeCategoryEvidenceText(CleanAiText(sourceCategory, 600));
             if (normalized.Length == 0) return new string[0];
             // Only distinct tokens of at least 4 characters that are not stop words count; a path
             // made only of short or stop words yields no tokens.

@@ -113,7 +113,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 				match = Regex.Match(sourceText, "(?<n>\\d{1,3})\\s*\\+\\s*ay", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 			}
 			int months;
-			if (match.Success && int.TryParse(match.Groups["n"].Value, out months) && months >= 0 && months <= SourceCategoryEvidenceDescriptionLength)
+			if (match.Success && int.TryParse(match.Groups["n"].Value, out months) && months >= 0 && months <= 300)
 			{
 				return months;
 			}
@@ -336,7 +336,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 			}
 			// Accepts phrases such as "made in X", "origin: X" or "Xda uretilmistir", with up to
 			// five words after the opening word.
-			return Regex.IsMatch(NormalizeText(CleanAiText(evidence, ProductFetchBatchSize)), "(^|[^a-z0-9])(?:(?:made|manufactured|produced)\\s+in\\s+[a-z]{2,}(?:\\s+[a-z]{2,}){0,4}|(?:country\\s+of\\s+origin|origin|mensei|uretim\\s+(?:yeri|ulkesi))\\s*[:\\-]\\s*[a-z]{2,}(?:\\s+[a-z]{2,}){0,4}|[a-z]{2,}(?:'|’)?(?:da|de)\\s+uretil(?:mistir|mis|mektedir|di)?)([^a-z0-9]|$)", RegexOptions.CultureInvariant);
+			return Regex.IsMatch(NormalizeText(CleanAiText(evidence, 500)), "(^|[^a-z0-9])(?:(?:made|manufactured|produced)\\s+in\\s+[a-z]{2,}(?:\\s+[a-z]{2,}){0,4}|(?:country\\s+of\\s+origin|origin|mensei|uretim\\s+(?:yeri|ulkesi))\\s*[:\\-]\\s*[a-z]{2,}(?:\\s+[a-z]{2,}){0,4}|[a-z]{2,}(?:'|’)?(?:da|de)\\s+uretil(?:mistir|mis|mektedir|di)?)([^a-z0-9]|$)", RegexOptions.CultureInvariant);
 		}
 
 		private static bool IsSafeImageEvidenceForAttribute(string attributeName, string evidenceSource, string evidence, string extractedValue)

@@ -100,13 +100,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 ["productName"] = CleanAiText(product.UrunAdi, SourceCategoryEvidenceDescriptionLength),
                 ["sourceCategory"] = CleanAiText(product.KategoriYolu, SourceCategoryEvidenceDescriptionLength),
-                ["trendyolCategory"] = category == null ? string.Empty : CleanAiText(category.FullPath, ProductFetchBatchSize),
+                ["trendyolCategory"] = category == null ? string.Empty : CleanAiText(category.FullPath, 500),
                 ["description"] = CleanAiText(product.Aciklama, 4000),
-                ["sourceColor"] = CleanAiText(product.Renk, SelectedStoreProductProcessBatchSize),
-                ["sourceSize"] = CleanAiText(product.Beden, SelectedStoreProductProcessBatchSize),
-                ["sourceWidth"] = CleanAiText(product.En, SelectedStoreProductProcessBatchSize),
-                ["sourceLength"] = CleanAiText(product.Boy, SelectedStoreProductProcessBatchSize),
-                ["sourceHeight"] = CleanAiText(product.Yukseklik, SelectedStoreProductProcessBatchSize),
+                ["sourceColor"] = CleanAiText(product.Renk, 100),
+                ["sourceSize"] = CleanAiText(product.Beden, 100),
+                ["sourceWidth"] = CleanAiText(product.En, 100),
+                ["sourceLength"] = CleanAiText(product.Boy, 100),
+                ["sourceHeight"] = CleanAiText(product.Yukseklik, 100),
                 ["verifiedWebEvidence"] = CleanAiText(product.WebEvidence, 5000),
                 ["previousRejectReason"] = healingReason ?? string.Empty,
                 ["attributes"] = attributePromptItems
@@ -184,7 +184,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // The normal pass drops anything below 60. In the repair pass a required
                     // attribute has no floor here. Optional attributes still need 75 in both
                     // passes; for example, an optional value at 70 is always dropped.
-                    if (!requiredRepair && aiConfidence < ProductTechnicalLineBufferLimit)
+                    if (!requiredRepair && aiConfidence < 60)
                         continue;
 
                     // Optional attributes need higher confidence than required ones.

@@ -221,7 +221,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 return;
             }
-            AppendLog("[VARYANT YAKLAŞIK SEÇİM ALTERNATİFLERİ] " + product.UrunKodu + " / alan=" + attr.AttributeName + " / kaynak=" + TruncateDetailedLogText(sourceValue, SelectedStoreProductProcessBatchSize) + " / seçenek_sayısı=" + options.Count.ToString(CultureInfo.InvariantCulture) + " / tüm_seçenekler=" + TruncateDetailedLogText(string.Join(" | ", options), 2000));
+            AppendLog("[VARYANT YAKLAŞIK SEÇİM ALTERNATİFLERİ] " + product.UrunKodu + " / alan=" + attr.AttributeName + " / kaynak=" + TruncateDetailedLogText(sourceValue, 100) + " / seçenek_sayısı=" + options.Count.ToString(CultureInfo.InvariantCulture) + " / tüm_seçenekler=" + TruncateDetailedLogText(string.Join(" | ", options), 2000));
         }
 
         private void LogUnresolvedVariantColumnDiagnostics(ProductRecord product, VariantSourceColumn column, Dictionary<string, List<AttributeSelection>> valueMap)

@@ -531,8 +531,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             var text = (value ?? string.Empty).Trim();
             var attributeKey = NormalizeText(attr == null ? string.Empty : attr.AttributeName);
             var maxLength = attributeKey.Contains("renk") || attributeKey.Contains("color")
-                ? AttributeValueTopUpMinimumMax
-                : SelectedStoreProductProcessBatchSize;
+                ? 50
+                : 100;
             return text.Length <= maxLength ? text : text.Substring(0, maxLength);
         }
 
@@ -620,9 +620,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         AppendLog("[ÜRÜN AI BİLET RETRY] " + productCode + " | zaman_aşımı | deneme=" + attempt + "/" + 3);
                     }
                     // Back-off grows linearly in milliseconds: the first wait is
-                    // ProductFetchBatchSize and the second is twice that. The wait stops early if
+                    // 500 ms and the second is twice that. The wait stops early if
                     // the run is cancelled.
-                    await Task.Delay(attempt * ProductFetchBatchSize, cancellationToken);
+                    await Task.Delay(attempt * 500, cancellationToken);
                 }
                 throw new Exception("Ürün AI sırası alınamadı.");
             }

@@ -245,13 +245,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             // The requested count is clamped to the range 1 to 5.
             take = Math.Max(1, Math.Min(5, take));
-            if (options.Count > SelectedStoreProductProcessBatchSize)
+            if (options.Count > 100)
             {
                 var finalists = new JArray();
                 var numbered = options.Children<JObject>().Select((x, i) => new { Item = x, Index = i }).ToList();
                 // Each chunk contributes at most two finalists, and only ids that exist in that
                 // chunk are kept. Anything the model invents is dropped here.
-                foreach (var chunk in numbered.GroupBy(x => x.Index / CategoryDecisionMinimumConfidence).Select(g => new JArray(g.Select(x => x.Item))))
+                foreach (var chunk in numbered.GroupBy(x => x.Index / 80).Select(g => new JArray(g.Select(x => x.Item))))
                 {
                     var ranked = await AiPickBestCategoryOptionsAsync(product, depth, healingReason, chunk, 2, GetRunCancellationToken());
                     foreach (int id in ranked)
@@ -269,7 +269,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // traversal reads that as no ranked branch.
                     return new List<int>();
                 }
-                if (finalists.Count > SelectedStoreProductProcessBatchSize)
+                if (finalists.Count > 100)
                 {
                     // If the finalists still exceed the batch size, the same chunked round runs
                     // again on them alone.
@@ -292,12 +292,12 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 // Confidence, so callers must audit it.
                 return candidates[0];
             }
-            if (candidates.Count > SelectedStoreProductProcessBatchSize)
+            if (candidates.Count > 100)
             {
                 var finalists = new List<CategoryCandidate>();
-                for (int offset = 0; offset < candidates.Count; offset += CategoryDecisionMinimumConfidence)
+                for (int offset = 0; offset < candidates.Count; offset += 80)
                 {
-                    var chunk = candidates.Skip(offset).Take(CategoryDecisionMinimumConfidence).ToList();
+                    var chunk = candidates.Skip(offset).Take(80).ToList();
                     CategoryCandidate winner = await AskFinalCategoryAsync(product, chunk, healingReason);
                     // Chunk winners are deduplicated by CategoryId before the next round.
                     if (winner != null && finalists.All(x => x.CategoryId != winner.CategoryId))

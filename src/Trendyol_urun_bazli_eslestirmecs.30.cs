@@ -44,7 +44,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             if (product == null || proposed == null || proposed.Confidence < 90) { return false; }
             string leaf = NormalizeCategoryEvidenceText(GetCategoryListName(proposed.FullPath));
-            string title = NormalizeCategoryEvidenceText(CleanAiText(product.UrunAdi, ProductFetchBatchSize));
+            string title = NormalizeCategoryEvidenceText(CleanAiText(product.UrunAdi, 500));
             string description = NormalizeCategoryEvidenceText(CleanAiText(product.Aciklama, 4000));
             if (leaf.Length < 3 || title.Length == 0 || description.Length == 0) { return false; }
             string[] leafTokens = leaf.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -92,13 +92,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 CategoryCandidate candidate = candidates[i];
                 byOption[optionId] = candidate;
                 if (candidate.CategoryId == proposed.CategoryId) { proposedOptionId = optionId; }
-                options.Add(new JObject { ["optionId"] = optionId, ["vectorRank"] = candidate.VectorRank, ["semanticScore"] = Math.Round(candidate.ProductScore, 4), ["sourceCategorySupport"] = Math.Round(candidate.SourceCategoryScore, 4), ["categoryPath"] = CleanAiText(candidate.FullPath, ProductFetchBatchSize) });
+                options.Add(new JObject { ["optionId"] = optionId, ["vectorRank"] = candidate.VectorRank, ["semanticScore"] = Math.Round(candidate.ProductScore, 4), ["sourceCategorySupport"] = Math.Round(candidate.SourceCategoryScore, 4), ["categoryPath"] = CleanAiText(candidate.FullPath, 500) });
             }
 
             JObject input = new JObject
             {
                 ["proposedOptionId"] = proposedOptionId,
-                ["proposedCategoryName"] = CleanAiText(proposed.FullPath, ProductFetchBatchSize),
+                ["proposedCategoryName"] = CleanAiText(proposed.FullPath, 500),
                 ["productName"] = CleanAiText(product.UrunAdi, ProductTechnicalLineMaxLength),
                 ["sourceCategory"] = CleanAiText(product.KategoriYolu, ProductTechnicalLineMaxLength),
                 ["description"] = CleanAiText(product.Aciklama, 2600),
@@ -114,7 +114,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 ["model"] = AiChatModel,
                 ["temperature"] = 0,
-                ["max_tokens"] = AiProductTurnMaximumQueueWaitSeconds,
+                ["max_tokens"] = 600,
                 ["response_format"] = new JObject { ["type"] = "json_object" },
                 ["messages"] = new JArray
                 {

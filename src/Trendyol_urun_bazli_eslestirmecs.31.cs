@@ -403,7 +403,7 @@ ON CONFLICT(category_id) DO UPDATE SET raw_json=excluded.raw_json,updated_utc=ex
         {
             int page = 0;
             // The approved and unapproved routes use different page sizes.
-            int size = approved ? SelectedStoreProductProcessBatchSize : TrendyolSendBatchSize;
+            int size = approved ? 100 : 1000;
             string route = approved ? "approved" : "unapproved";
             string nextPageToken = string.Empty;
             bool tokenMode = false;

@@ -245,7 +245,7 @@ ORDER BY kaynak_adi;", conn))
             // The finally clears it even when the wait ends by stop.
             _kosuDuraklatildi = true;
             // The loop ends on resume or on stop, so a paused run can still be stopped.
-            try { while (_kosuDuraklat && !_stopRequested) await System.Threading.Tasks.Task.Delay(ProductFetchBatchSize); }
+            try { while (_kosuDuraklat && !_stopRequested) await System.Threading.Tasks.Task.Delay(500); }
             finally { _kosuDuraklatildi = false; }
             if (!_stopRequested) AppendLog("[DEVAM] Gönderim bitti — koşu kaldığı yerden devam ediyor.");
         }

@@ -294,7 +294,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             }
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("Ürün adı: " + CleanAiText(product == null ? string.Empty : product.UrunAdi, ProductFetchBatchSize));
+            sb.AppendLine("Ürün adı: " + CleanAiText(product == null ? string.Empty : product.UrunAdi, 500));
 
             if (IsSourceCategoryTrustworthyForProduct(product))
             {

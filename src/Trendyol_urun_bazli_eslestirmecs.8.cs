@@ -328,8 +328,8 @@ LIMIT " + Math.Max(1, limit).ToString(CultureInfo.InvariantCulture) + ";";
             {
                 AppendProductTechnicalLog(
                     sqlProduct,
-                    "[ÜRÜN DB ADAYI] SQL filtresini geçti ve işleme kuyruğuna alınacak | kaynak_kategori=" + TruncateDetailedLogText(sqlProduct.KategoriYolu, ProductFetchBatchSize)
-                    + " | ana_stok=" + TruncateDetailedLogText(sqlProduct.Stok, SelectedStoreProductProcessBatchSize));
+                    "[ÜRÜN DB ADAYI] SQL filtresini geçti ve işleme kuyruğuna alınacak | kaynak_kategori=" + TruncateDetailedLogText(sqlProduct.KategoriYolu, 500)
+                    + " | ana_stok=" + TruncateDetailedLogText(sqlProduct.Stok, 100));
             }
             return result;
         }
@@ -487,7 +487,7 @@ ORDER BY IFNULL(u.kategori_yolu,''), u.urun_id;";
                                     AppendProductTechnicalLog(
                                         product,
                                         "[ÜRÜN SQL DIŞLANDI] neden=STOK | " + stockReason
-                                        + " | ana_stok=" + TruncateDetailedLogText(product.Stok, SelectedStoreProductProcessBatchSize));
+                                        + " | ana_stok=" + TruncateDetailedLogText(product.Stok, 100));
                                 }
                                 continue;
                             }

@@ -76,7 +76,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             {
                 ["model"] = AiChatModel,
                 ["temperature"] = 0,
-                ["max_tokens"] = TrendyolSendBatchSize,
+                ["max_tokens"] = 1000,
                 ["response_format"] = new JObject { ["type"] = "json_object" },
                 ["messages"] = new JArray
                 {

@@ -385,7 +385,7 @@ WHERE kaynak_adi = @kaynak
 
                         // The bound must not exceed the ten image columns selected above, because
                         // reading a column that was not selected throws.
-                        for (int i = 1; i <= PbN11ProductBatchSize; i++)
+                        for (int i = 1; i <= 10; i++)
                         {
                             string col = "varyant_resim_" + i;
                             string val = rdr[col] != DBNull.Value ? rdr[col].ToString() : "";
@@ -432,7 +432,7 @@ LIMIT 1;", conn))
                 {
                     if (await rdr.ReadAsync().ConfigureAwait(false))
                     {
-                        for (int i = 1; i <= PbN11ProductBatchSize; i++)
+                        for (int i = 1; i <= 10; i++)
                         {
                             string col = "resim_" + i;
                             string val = rdr[col] != DBNull.Value ? rdr[col].ToString() : "";

@@ -594,7 +594,7 @@ WHERE kaynak_adi = @kaynak
                             Price = rdr["varyant_fiyat"] != DBNull.Value && decimal.TryParse(rdr["varyant_fiyat"].ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal p) ? p : 0m
                         };
 
-                        for (int i = 1; i <= PbN11ProductBatchSize; i++)
+                        for (int i = 1; i <= 10; i++)
                         {
                             string col = "varyant_resim_" + i;
                             string img = rdr[col] != DBNull.Value ? rdr[col].ToString() : "";
@@ -639,7 +639,7 @@ LIMIT 1;", conn))
                 {
                     if (await rdr.ReadAsync().ConfigureAwait(false))
                     {
-                        for (int i = 1; i <= PbN11ProductBatchSize; i++)
+                        for (int i = 1; i <= 10; i++)
                         {
                             string col = "resim_" + i;
                             string img = rdr[col] != DBNull.Value ? rdr[col].ToString() : "";

@@ -276,10 +276,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
             string appKey = stores[0].AppKey;
             string appSecret = stores[0].AppSecret;
-            string cleanKeyword = LimitText(CleanText(keyword), UiLogMaxBatchLines);
+            string cleanKeyword = LimitText(CleanText(keyword), 80);
 
-            // Titles shorter than PbN11ProductBatchSize return 0 without any request.
-            if (cleanKeyword.Length < PbN11ProductBatchSize)
+            // Titles shorter than 10 return 0 without any request.
+            if (cleanKeyword.Length < 10)
             {
                 AppendLog("[KATALOG ATLANDI] Urun adi 10 karakterden kisa: " + cleanKeyword);
                 return 0;
@@ -520,9 +520,9 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             }
 
                             count++;
-                            // Progress is logged every PbN11ProductBatchSize matched items and
+                            // Progress is logged every 10 matched items and
                             // once at the end.
-                            if (count % PbN11ProductBatchSize == 0 || count == rawRejects.Count)
+                            if (count % 10 == 0 || count == rawRejects.Count)
                             {
                                 AppendLog($"[HASTANE-KAYIT] Eşleştirme yapılıyor... ({count}/{rawRejects.Count})");
                             }

@@ -766,7 +766,7 @@ LIMIT 1;";
                             else
                             {
                                 semaphore.Release();
-                                await Task.Delay(UiLogFlushIntervalMs).ConfigureAwait(false);
+                                await Task.Delay(250).ConfigureAwait(false);
                                 continue;
                             }
 
@@ -786,7 +786,7 @@ LIMIT 1;";
                             {
                                 // The loop ends only when an empty batch has marked the source as
                                 // finished, the queue is empty and no product codes are still in
-                                // flight. Until then it keeps polling at UiLogFlushIntervalMs.
+                                // flight. Until then it keeps polling at 250 ms.
                                 kaynakBitti = (kaynakTamamlandi && islemdekiUrunler.Count == 0 && urunKuyrugu.Count == 0);
                             }
 
@@ -796,7 +796,7 @@ LIMIT 1;";
                                 break;
                             }
 
-                            await Task.Delay(UiLogFlushIntervalMs).ConfigureAwait(false);
+                            await Task.Delay(250).ConfigureAwait(false);
                         }
                         else
                         {

@@ -660,7 +660,7 @@ CREATE TABLE IF NOT EXISTS n11_katalog_baglama
 
         /// <summary>
         /// Polls the status endpoint until the turn is running. It throws on a stop, on a status
-        /// other than queued or running, after PbN11ProductBatchSize (10) consecutive poll
+        /// other than queued or running, after 10 consecutive poll
         /// failures, or after 600 seconds of total waiting.
         /// </summary>
         private async Task WaitForN11AiProductTurnRunningAsync(string productTurnId, string productCode)
@@ -754,7 +754,7 @@ CREATE TABLE IF NOT EXISTS n11_katalog_baglama
                         AppendLog("[ÜRÜN AI SIRA SORGU RETRY] " + productCode + " / hata=" + AiMetniKisalt(ex.Message, 300) + " / ardışık=" + consecutiveErrors.ToString());
                 }
 
-                if (consecutiveErrors >= PbN11ProductBatchSize)
+                if (consecutiveErrors >= 10)
                     throw new Exception("Ürün AI sıra durumuna uzun süre ulaşılamadı; GPU isteği başlatılmadı.");
 
                 double elapsed = (DateTime.UtcNow - waitingStartedAt).TotalSeconds;

@@ -112,7 +112,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 { "verifiedWebEvidence", CleanAiText(product.WebEvidence, 5000) },
                 { "sourceColor", CleanAiText(product.Renk, 100) },
                 { "sourceSize", CleanAiText(product.Beden, 100) },
-                { "selectedCategory", CleanAiText(category.FullPath, ProductFetchBatchSize) },
+                { "selectedCategory", CleanAiText(category.FullPath, 500) },
                 { "selectedAttributes", selectedAttrsForAi }
             };
 

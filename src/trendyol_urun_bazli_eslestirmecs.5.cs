@@ -30,8 +30,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public partial class Trendyol_urun_bazli_eslestirmecs : Form
     {
         /// <summary>
-        /// This value also caps the log grid rows and the product name and source category length
-        /// in the source snapshot. Changing it changes those limits too.
+        /// The most unmatched products loaded from the database in one fetch.
         /// </summary>
         private const int ProductFetchBatchSize = 500;
         // 27B+THINKING kategori kararı (reasoning dahil) gerçek ölçümlerime göre ~490 sn sürüyor.
@@ -223,13 +222,13 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 "[ÜRÜN KAYNAK ÖZETİ] urun_id=" + product.UrunId +
                 " | kaynak=" + TruncateDetailedLogText(product.KaynakAdi, 200) +
                 " | kod=" + TruncateDetailedLogText(product.UrunKodu, 200) +
-                " | ad=" + TruncateDetailedLogText(product.UrunAdi, ProductFetchBatchSize) +
-                " | kaynak_kategori=" + TruncateDetailedLogText(product.KategoriYolu, ProductFetchBatchSize) +
+                " | ad=" + TruncateDetailedLogText(product.UrunAdi, 500) +
+                " | kaynak_kategori=" + TruncateDetailedLogText(product.KategoriYolu, 500) +
                 " | marka=" + TruncateDetailedLogText(product.Marka, 250) +
                 " | renk=" + TruncateDetailedLogText(product.Renk, 200) +
                 " | beden=" + TruncateDetailedLogText(product.Beden, 200) +
                 " | görsel_sayısı=" + (product.Images == null ? 0 : product.Images.Count).ToString() +
-                " | açıklama_özeti=" + TruncateDetailedLogText(CleanAiText(product.Aciklama, Variant27BJobMaximumRunningSeconds), Variant27BJobMaximumRunningSeconds));
+                " | açıklama_özeti=" + TruncateDetailedLogText(CleanAiText(product.Aciklama, 900), 900));
         }
 
         private void BufferProductTechnicalLine(string technicalLine)
@@ -334,8 +333,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 govde = govde.Substring(kapanis + 1).TrimStart();
             }
 
-            // The grid keeps at most ProductFetchBatchSize (500) rows, removing the oldest first.
-            if (grdLog.Rows.Count >= ProductFetchBatchSize)
+            // The grid keeps at most 500 rows, removing the oldest first.
+            if (grdLog.Rows.Count >= 500)
                 grdLog.Rows.RemoveAt(0);
 
             int row = grdLog.Rows.Add(zaman.ToString("HH:mm:ss"), durum, govde);
