@@ -111,7 +111,7 @@ CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
         // Trendruum'a ürün başına gönderilen en fazla görsel sayısı.
         private const int TrendruumGorselSiniri = 12;
 
-        internal static decimal fbv(object val)
+        internal static decimal TrrOndalikOku(object val)
         {
             // Null, blank and unparseable input all give 0, so a 0 result can't tell a real zero
             // from bad input. The invariant culture is tried first, so "12.50" gives 12.50. The
@@ -133,7 +133,7 @@ CREATE INDEX IF NOT EXISTS ix_trr_hedef_sira ON trr_hedef (magaza, sira);";
         }
 
         // Türkçe case-insensitive barkod normalize.
-        internal static string fbw(string sku)
+        internal static string TrrBarkodNormalize(string sku)
         {
             // Null or blank input is returned unchanged. Otherwise the value is trimmed and
             // upper-cased with tr-TR rules, where i maps to İ, so " abc-i " becomes "ABC-İ".

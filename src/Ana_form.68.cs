@@ -98,7 +98,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         {
             await DiskDurumunuYenileAsync().ConfigureAwait(true);
         }
-        private static JObject UrunJsonuOlustur(string stockCode, int adet, decimal satis, JArray ozellikler, ref xh veri)
+        private static JObject UrunJsonuOlustur(string stockCode, int adet, decimal satis, JArray ozellikler, ref CsUrunBilgisi veri)
         {
             return new JObject
             {
@@ -117,7 +117,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
         }
 
         // UrunJsonuOlustur'un okuduğu ürün bilgileri (Çiçeksepeti ürün gövdesindeki alanlar).
-        private sealed class xh
+        private sealed class CsUrunBilgisi
         {
             public string urunAdi;
             public string mainProductCode;

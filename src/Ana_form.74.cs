@@ -12,7 +12,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public partial class Ana_form : Form
     {
         // Hepsiburada ENVANTER (listing) — mağazanın pazaryeri listesini sayfa sayfa çeker.
-        private sealed partial class aaq
+        private sealed partial class HbEnvanterCekici
         {
             // (ok, gövde, hata) — başarısız / sonu olmadan bitti → ok=false
             internal async Task<Tuple<bool, string, string>> SayfaCek(int off)
@@ -50,7 +50,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                 // The wait is clamped to 5–300 seconds. For example, a Retry-After
                                 // of 600 becomes 300 and one of 2 becomes 5.
                                 snCoklu = Math.Max(5, Math.Min(snCoklu, 300));
-                                lzu.EsitlemeLog(log, "[HB][ENVANTER][" + magazaAdi + "] Hepsiburada HTTP " + hb + " döndü; " + snCoklu + " sn sonra tekrar denenecek (" + deneme + "/4).");
+                                form.EsitlemeLog(log, "[HB][ENVANTER][" + magazaAdi + "] Hepsiburada HTTP " + hb + " döndü; " + snCoklu + " sn sonra tekrar denenecek (" + deneme + "/4).");
                                 await Task.Delay(snCoklu * 1000, iptal).ConfigureAwait(false);
                                 continue;
                             }
@@ -62,7 +62,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                     // Only exceptions reach this point. A cancellation from iptal was rethrown
                     // above, so any other OperationCanceledException is reported as a timeout.
-                    lzu.EsitlemeLog(log, "[HB][ENVANTER][" + magazaAdi + "] Bağlantı hatası: " + sonHata + (deneme < 4 ? " — tekrar denenecek (" + deneme + "/4)." : ""));
+                    form.EsitlemeLog(log, "[HB][ENVANTER][" + magazaAdi + "] Bağlantı hatası: " + sonHata + (deneme < 4 ? " — tekrar denenecek (" + deneme + "/4)." : ""));
                     if (deneme == 4) break;
                     // This wait is in milliseconds (5000 × attempt), unlike the
                     // seconds-based wait for busy replies.

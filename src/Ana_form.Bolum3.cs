@@ -315,10 +315,10 @@ ORDER BY i.sira;", karsi))
             }
         }
 
-        // aaq.SayfaCek'in kullandığı çekim bağlamı.
-        private sealed partial class aaq
+        // HbEnvanterCekici.SayfaCek'in kullandığı çekim bağlamı.
+        private sealed partial class HbEnvanterCekici
         {
-            internal Ana_form lzu;
+            internal Ana_form form;
             internal HttpClient http;
             internal string magazaAdi, merchantId;
             internal RichTextBox log;
@@ -344,7 +344,7 @@ ORDER BY i.sira;", karsi))
                     Convert.ToBase64String(Encoding.UTF8.GetBytes((merchantId ?? "").Trim() + ":" + (servisAnahtari ?? "").Trim())));
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("normerex_dev");
-                var cekici = new aaq { lzu = this, http = http, magazaAdi = magazaAdi, merchantId = (merchantId ?? "").Trim(), log = log, iptal = iptal };
+                var cekici = new HbEnvanterCekici { form = this, http = http, magazaAdi = magazaAdi, merchantId = (merchantId ?? "").Trim(), log = log, iptal = iptal };
                 for (int off = 0; ; )
                 {
                     var sayfa = await cekici.SayfaCek(off).ConfigureAwait(false);
