@@ -12,7 +12,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
     public partial class Ana_form : Form
     {
 
-        // ---------- Amazon Feed (API yol haritası §3.8-3.9) ----------
+        // ---------- Amazon Feed ----------
 
 
         /// <summary>
