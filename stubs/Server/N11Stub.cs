@@ -1,7 +1,7 @@
 // Stands in for N11's seller API on api.n11.com: the REST product tasks (product-create,
 // price-stock-update, task-details/page-query), the product listing (ms/product-query), the order
 // packages (rest/delivery/v1/shipmentPackages) and the SOAP ProductService's DeleteProductById.
-// Callers: src/Ana_form.Api.N11.cs, Ana_form.24.cs, Ana_form.Trendyol_Fiyat_Start.cs,
+// Callers: src/Ana_form.Api.N11.cs, Ana_form.N11Yardimcilari.cs, Ana_form.N11StokFiyat.cs,
 // Ana_formN11KarsilastirmaModulu.cs, N11_stok_ve_fiyat_guncelleme.cs, N11_urun_listesi.cs,
 // N11SiparisCek.cs. The appkey/appsecret headers (SOAP: auth element) must be a store's keys
 // (stores "magazalar.n11"). Products are kept in "n11.urunler", key "<appkey>/<stockCode>"; tasks in

@@ -1,5 +1,5 @@
 // Stands in for the vendor back end's question-and-answer forum (soru_cevap.php, src/Soru_cevap.cs and
-// the counts in ANA_FORM1.cs): JSON {action, ...} with the member's Bearer token. Roles come from the
+// the counts in Ana_form.Baslangic.cs): JSON {action, ...} with the member's Bearer token. Roles come from the
 // member's "rol" (0 member, 1 moderator, 2 manager); members may post 5 questions and 10 answers a day.
 using System.Text.Json.Nodes;
 

@@ -1,6 +1,6 @@
-// Left out of the build (README: "Files left out of the build"). First-commit members of Ana_form_7.cs, kept
+// Left out of the build (README: "Files left out of the build"). First-commit members of Ana_form.HbKargoSuresiMenusu.cs, kept
 // unchanged: the three methods call Hepsiburada_Stok_API_İşlemleri and Hepsiburada_Kargo_Gun_API_Islemleri, which
-// no file holds; the three fields repeat richTextBox1, toolStripMenuItem13 (Ana_form.Designer.cs) and client (Ana_form.4.cs).
+// no file holds; the three fields repeat richTextBox1, toolStripMenuItem13 (Ana_form.Designer.cs) and client (Ana_form.TrendyolJsonGonder.cs).
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

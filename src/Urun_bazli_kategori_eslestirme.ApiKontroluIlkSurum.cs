@@ -1,6 +1,6 @@
 // Left out of the build (README: "Files left out of the build"). A first-commit member of
-// Urun_bazli_kategori_eslestirme.16.cs, kept unchanged: it sets ApiDurumu and ApiDurumColor on N11StoreInfo and reads
-// ApiKey, ApiSecret and result.Success, which no class holds; its caller uses CheckAllApis (Urun_bazli_kategori_eslestirme.23.cs).
+// Urun_bazli_kategori_eslestirme.N11MagazaListesi.cs, kept unchanged: it sets ApiDurumu and ApiDurumColor on N11StoreInfo and reads
+// ApiKey, ApiSecret and result.Success, which no class holds; its caller uses CheckAllApis (Urun_bazli_kategori_eslestirme.ApiKontrolu.cs).
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
