@@ -1,4 +1,4 @@
-// Plain stand-in for the product-text and image AI (part 8): the chat proxy of ai.resim-servisi.example
+// Plain stand-in for the product-text and image AI: the chat proxy of ai.resim-servisi.example
 // (POST /v1/proxy, OpenAI-style body in "ai_payload") answers in the shape the callers parse, {success,
 // ai_response.choices[0].message.content}, with content derived from the prompt (no model runs);
 // Cevap also serves the product-text operations on ai.normerex.example (AiEslestirmeStub's default). And the image jobs of

@@ -17,14 +17,14 @@ using Xunit;
 // Amazon (SP-API stand-in), Trendruum and the all-marketplace menu. The subscription check always
 // refuses, so jobs behind it start from their first step with the stand-in's stores
 // "Deneme Amazon" (A1DENEME2SELLER) and "Deneme Trendruum" (tr-5120) of uye@example.com.
-[Collection("Part1_Pencereler")]
-public class Part5_AmazonTrendruumTests
+[Collection("Pencereler")]
+public class AmazonTrendruumTests
 {
     const string AmazonMagaza = "Deneme Amazon", AmazonId = "A1DENEME2SELLER";
     const string RuumMagaza = "Deneme Trendruum", RuumId = "tr-5120", RuumKey = "ruumClient3Jk", RuumSecret = "ruumSecret7Df";
     readonly string _ek = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-    public Part5_AmazonTrendruumTests()
+    public AmazonTrendruumTests()
     {
         Environment.CurrentDirectory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "p5_" + _ek)).FullName;
         VeritabaniSemasi.Olustur();
@@ -72,7 +72,7 @@ public class Part5_AmazonTrendruumTests
 
     static T Acik<T>() where T : Form
     {
-        Part1_GirisTests.Bekle(() => Application.OpenForms.OfType<T>().Any());
+        GirisTests.Bekle(() => Application.OpenForms.OfType<T>().Any());
         return Application.OpenForms.OfType<T>().Last();
     }
 
@@ -105,18 +105,18 @@ public class Part5_AmazonTrendruumTests
         oge("Ayarlar").PerformClick();
         var ayar = Acik<Amazon_ayarlar>();
         var magazalar = (ComboBox)Alan(ayar, "comboBox1");
-        Part1_GirisTests.Bekle(() => magazalar.Items.Cast<KeyValuePair<string, string>>().Any(m => m.Value == AmazonId));
+        GirisTests.Bekle(() => magazalar.Items.Cast<KeyValuePair<string, string>>().Any(m => m.Value == AmazonId));
         magazalar.SelectedItem = magazalar.Items.Cast<KeyValuePair<string, string>>().First(m => m.Value == AmazonId);
         var tedarikciler = (ComboBox)Alan(ayar, "comboBox2");
-        Part1_GirisTests.Bekle(() => tedarikciler.Items.Contains(ted));
+        GirisTests.Bekle(() => tedarikciler.Items.Contains(ted));
         tedarikciler.SelectedItem = ted;
         ((CheckBox)Alan(ayar, "checkBox1")).Checked = true;
         ((Button)Alan(ayar, "button1")).PerformClick();
-        Part1_GirisTests.Bekle(() => Task.Run(() => AmazonYerelDb.YeniKartAcmaGetirAsync(AmazonId)).Result);
+        GirisTests.Bekle(() => Task.Run(() => AmazonYerelDb.YeniKartAcmaGetirAsync(AmazonId)).Result);
 
         oge("★ Süreç Paneli").PerformClick();
         var panel = Acik<Amazon_surec_paneli>();
-        Part1_GirisTests.Bekle(() => ((CheckedListBox)Alan(panel, "clbMagazalar")).Items.Count > 0);
+        GirisTests.Bekle(() => ((CheckedListBox)Alan(panel, "clbMagazalar")).Items.Count > 0);
         Assert.Contains(AmazonMagaza, ((CheckedListBox)Alan(panel, "clbMagazalar")).Items[0].ToString());
 
         // Ürün bazlı eşleştirme: inceleme, manuel eşleştirme ve özellik düzenleme buradan açılır.
@@ -145,16 +145,16 @@ public class Part5_AmazonTrendruumTests
         ((Button)Alan(ub, "btnOzellik")).PerformClick();
         var ozellik = Acik<Amazon_urun_ozellik_duzenle>();
         var liste = (ListBox)Alan(ozellik, "lstUrunler");
-        Part1_GirisTests.Bekle(() => liste.Items.Cast<object>().Any(x => x.ToString().Contains(_ek)));
+        GirisTests.Bekle(() => liste.Items.Cast<object>().Any(x => x.ToString().Contains(_ek)));
         liste.SelectedItem = liste.Items.Cast<object>().First(x => x.ToString().Contains(_ek));
         var grd = (DataGridView)Alan(ozellik, "grdAlanlar");
         var durum = (Label)Alan(ozellik, "lblDurum");
-        Part1_GirisTests.Bekle(() => durum.Text.StartsWith("Kırmızı satırlar eksik"));
+        GirisTests.Bekle(() => durum.Text.StartsWith("Kırmızı satırlar eksik"));
         grd.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Tag == "bullet_point").Cells["colDeger"].Value = "Çift cidarlı";
         ((Button)Alan(ozellik, "btnGonder")).PerformClick();
         // Kart açılınca listing tipi kaydedilir ve taslak listeden düşer.
-        Part1_GirisTests.Bekle(() => Sonuc(AmazonYerelDb.ListingTipiGetirAsync(AmazonId, sku)) == "BOTTLE");
-        Part1_GirisTests.Bekle(() => !liste.Items.Cast<object>().Any(x => x.ToString().Contains(_ek)));
+        GirisTests.Bekle(() => Sonuc(AmazonYerelDb.ListingTipiGetirAsync(AmazonId, sku)) == "BOTTLE");
+        GirisTests.Bekle(() => !liste.Items.Cast<object>().Any(x => x.ToString().Contains(_ek)));
         foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.StartsWith("Amazon_")).ToList()) f.Dispose();
         ana.Dispose();
     }
@@ -240,7 +240,7 @@ public class Part5_AmazonTrendruumTests
         using (MesajlariYanitla(DialogResult.Yes))
         {
             tum.PerformClick();
-            Part1_GirisTests.Bekle(() => Gunluk(ana).Contains("TAM STOK + FİYAT GÜNCELLEME BİTTİ"), 300);
+            GirisTests.Bekle(() => Gunluk(ana).Contains("TAM STOK + FİYAT GÜNCELLEME BİTTİ"), 300);
         }
         string gunluk = Gunluk(ana);
         foreach (string ad in new[] { "Amazon", "Trendruum" })

@@ -3,23 +3,23 @@ using System.Reflection;
 using System.Windows.Forms;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
-using static Part1_GirisTests;
+using static GirisTests;
 
-[Collection("Part1_Pencereler")]
-public class Part1_AnaPencereTests
+[Collection("Pencereler")]
+public class AnaPencereTests
 {
     [Fact]
     public void Ana_pencereden_log_penceresi_bekleme_penceresi_ve_kullanim_kilavuzu_acilir()
     {
         // The program's own folder is the working folder (its schema, image/loading.gif); the sign-in
         // is awaited off the UI thread: there .Result would block the await that resumes on it.
-        Part6_UrunBazliEslestirmeTests.Hazirla(Part6_UrunBazliEslestirmeTests.Klasor);
-        Part1_Ui.Calistir(() =>
+        UrunBazliEslestirmeTests.Hazirla(UrunBazliEslestirmeTests.Klasor);
+        UiIsParcacigi.Calistir(() =>
         {
             var ana = new Ana_form();
             ana.Show();
             T Alan<T>(string ad) => (T)typeof(Ana_form).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ana);
-            var onay = Part10_SoruSiparisTests.Onayla();
+            var onay = SoruSiparisTests.Onayla();
             try
             {
                 Alan<ToolStripMenuItem>("toolStripMenuItem6").PerformClick();

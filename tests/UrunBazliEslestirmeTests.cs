@@ -20,8 +20,8 @@ using Xunit;
 /// programın klasöründe (Application.StartupPath) aradığı için veri oradadır; tedarikçi ve ürün kodları
 /// her koşuda yenidir.
 /// </summary>
-[Collection("Part6_7_Eslestirme")]
-public class Part6_UrunBazliEslestirmeTests
+[Collection("Eslestirme")]
+public class UrunBazliEslestirmeTests
 {
     internal static readonly string Klasor = Application.StartupPath;
     internal static readonly string Kosu = DateTime.Now.ToString("MMddHHmmss");

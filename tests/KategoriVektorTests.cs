@@ -8,7 +8,7 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part2_KategoriVektorTests
+public class KategoriVektorTests
 {
     static Func<CancellationToken, Task<Dictionary<string, string>>> Yapraklar(string baglanti) => async ct =>
     {
@@ -21,9 +21,9 @@ public class Part2_KategoriVektorTests
     [Fact]
     public async Task KategoriAgaciVektorlenirMerkezleEsitlenirVeUrunAdinaKategoriOnerilir()
     {
-        Part2_Yardim.GirisYap();
+        VeriKlasoruYardim.GirisYap();
         string platform = "P2Deneme" + DateTime.Now.Ticks;   // a central vector set of its own
-        string db = Path.Combine(Part2_Yardim.VeriKlasoru(), "opencartdb.sqlite"), baglanti = "Data Source=" + db;
+        string db = Path.Combine(VeriKlasoruYardim.VeriKlasoru(), "opencartdb.sqlite"), baglanti = "Data Source=" + db;
         using (var c = new SQLiteConnection(baglanti))
         {
             c.Open();
@@ -40,7 +40,7 @@ public class Part2_KategoriVektorTests
         Assert.Equal("Ayakkabı > Erkek Spor Ayakkabı", oneri[0].FullPath);
 
         // another computer of the member: the set comes from the back end instead of being produced again
-        string db2 = Path.Combine(Part2_Yardim.VeriKlasoru(), "opencartdb.sqlite");
+        string db2 = Path.Combine(VeriKlasoruYardim.VeriKlasoru(), "opencartdb.sqlite");
         var indirme = await new MerkeziVektorEsitleyici(platform, db2, "trendyol_category_vectors", null).EsitleAsync(Yapraklar("Data Source=" + db2), CancellationToken.None);
         Assert.Equal(3, indirme.Indirilen);
         Assert.Equal(0, indirme.Uretilen);

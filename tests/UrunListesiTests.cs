@@ -14,10 +14,10 @@ using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
 /// <summary>
-/// Part 8 ortak düzeni: geçici veri klasörü (kod opencartdb.sqlite'ı çalışma klasöründe arar),
+/// Ortak düzen: geçici veri klasörü (kod opencartdb.sqlite'ı çalışma klasöründe arar),
 /// stand-in sunucuya giriş, Türkçe kültür ve açılan mesaj kutularını kapatıp metnini saklayan sayaç.
 /// </summary>
-public static class P8
+public static class OrtakDuzen
 {
     public static readonly List<string> Mesajlar = new List<string>();
     static System.Windows.Forms.Timer _kapatici;
@@ -98,13 +98,13 @@ public static class P8
 }
 
 [Collection("Calisma klasoru")]
-public class Part8_UrunListesiTests
+public class UrunListesiTests
 {
     [Fact]
     public void UrunListesiMagazaTedarikciyeGoreListelerFiltrelerVeDuzenlenenUrunuKaydeder()
     {
-        P8.Hazirla();
-        P8.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
+        OrtakDuzen.Hazirla();
+        OrtakDuzen.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
 INSERT INTO magaza_tedarikci_secimi (platform, magaza, tedarikci) VALUES ('Trendyol', '[Deneme Trendyol, 100201]', 'ABC Tedarik');
 INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_orani, desi, piyasa_fiyati) VALUES
  ('ABC Tedarik', 'K-100', 'Seramik Kupa', '120.00', '15', '20', '1', '150.00'),
@@ -113,32 +113,32 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
 
         var liste = new Urun_listesi();
         liste.Show();
-        var pazaryeri = P8.Alan<ComboBox>(liste, "comboBox1");
-        var magaza = P8.Alan<ComboBox>(liste, "comboBox2");
-        var tedarikci = P8.Alan<ComboBox>(liste, "comboBox3");
-        var tablo = P8.Alan<DataGridView>(liste, "dataGridView1");
+        var pazaryeri = OrtakDuzen.Alan<ComboBox>(liste, "comboBox1");
+        var magaza = OrtakDuzen.Alan<ComboBox>(liste, "comboBox2");
+        var tedarikci = OrtakDuzen.Alan<ComboBox>(liste, "comboBox3");
+        var tablo = OrtakDuzen.Alan<DataGridView>(liste, "dataGridView1");
 
         pazaryeri.SelectedItem = "Trendyol";
-        Assert.True(P8.Bekle(() => magaza.Items.Count > 0), "mağazalar stand-in'den gelmedi");
+        Assert.True(OrtakDuzen.Bekle(() => magaza.Items.Count > 0), "mağazalar stand-in'den gelmedi");
         magaza.SelectedIndex = 0;
-        Assert.True(P8.Bekle(() => tedarikci.Items.Count > 0));
+        Assert.True(OrtakDuzen.Bekle(() => tedarikci.Items.Count > 0));
         tedarikci.SelectedItem = "ABC Tedarik";
-        Assert.True(P8.Bekle(() => tablo.Rows.Count == 2), "yalnız seçilen tedarikçinin iki ürünü listelenmeli");
+        Assert.True(OrtakDuzen.Bekle(() => tablo.Rows.Count == 2), "yalnız seçilen tedarikçinin iki ürünü listelenmeli");
 
-        P8.Cagir(liste, "ApplyHeaderFilterAsync", "urun_adi", "Kupa");
-        Assert.True(P8.Bekle(() => tablo.Rows.Count == 1));
+        OrtakDuzen.Cagir(liste, "ApplyHeaderFilterAsync", "urun_adi", "Kupa");
+        Assert.True(OrtakDuzen.Bekle(() => tablo.Rows.Count == 1));
         Assert.Equal("K-100", tablo.Rows[0].Cells["urun_kodu"].Value);
         liste.Close();
 
         var duzenle = new UrunDuzenle { GelenUrunKodu = "K-100", GelenKaynakAdi = "ABC Tedarik" };
         duzenle.Show();
-        var ad = P8.Alan<TextBox>(duzenle, "txtUrunAdi");
-        Assert.True(P8.Bekle(() => ad.Text == "Seramik Kupa"));
+        var ad = OrtakDuzen.Alan<TextBox>(duzenle, "txtUrunAdi");
+        Assert.True(OrtakDuzen.Bekle(() => ad.Text == "Seramik Kupa"));
         ad.Text = "Seramik Kupa 400 ml";
-        P8.Cagir(duzenle, "btnKaydet_Click", null, EventArgs.Empty);
-        Assert.True(P8.Bekle(() => (string)P8.Deger("SELECT urun_adi FROM urun_tablosu WHERE urun_kodu = 'K-100'") == "Seramik Kupa 400 ml"));
+        OrtakDuzen.Cagir(duzenle, "btnKaydet_Click", null, EventArgs.Empty);
+        Assert.True(OrtakDuzen.Bekle(() => (string)OrtakDuzen.Deger("SELECT urun_adi FROM urun_tablosu WHERE urun_kodu = 'K-100'") == "Seramik Kupa 400 ml"));
         // Fiyat Türkçe kültürde okunup geri yazılırken bozulmamalı.
-        Assert.Equal(120m, decimal.Parse((string)P8.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'K-100'"), CultureInfo.InvariantCulture));
+        Assert.Equal(120m, decimal.Parse((string)OrtakDuzen.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'K-100'"), CultureInfo.InvariantCulture));
         duzenle.Close();
 
         // Noktalı kayıtlı fiyat/desi, ondalığı nokta olan kültürde de aynı değerle yüklenmeli (1250 / 15 değil).
@@ -147,9 +147,9 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
         {
             var lamba = new UrunDuzenle { GelenUrunKodu = "L-300", GelenKaynakAdi = "ABC Tedarik" };
             lamba.Show();
-            Assert.True(P8.Bekle(() => P8.Alan<TextBox>(lamba, "txtUrunAdi").Text == "Masa Lambası"));
-            Assert.Equal(12.50m, P8.Alan<NumericUpDown>(lamba, "numFiyat").Value);
-            Assert.Equal(1.5m, P8.Alan<NumericUpDown>(lamba, "numDesi").Value);
+            Assert.True(OrtakDuzen.Bekle(() => OrtakDuzen.Alan<TextBox>(lamba, "txtUrunAdi").Text == "Masa Lambası"));
+            Assert.Equal(12.50m, OrtakDuzen.Alan<NumericUpDown>(lamba, "numFiyat").Value);
+            Assert.Equal(1.5m, OrtakDuzen.Alan<NumericUpDown>(lamba, "numDesi").Value);
             lamba.Close();
         }
         finally { Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR"); }

@@ -5,12 +5,12 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part2_DovizKuruTests
+public class DovizKuruTests
 {
     [Fact]
     public async Task MerkezBankasiKurlariOkunurVeDovizliFiyatlarCevrilir()
     {
-        Part2_Yardim.VeriKlasoru();
+        VeriKlasoruYardim.VeriKlasoru();
         var kurlar = await DovizKuruServisi.GetirAsync(zorla: true);
         Assert.Equal(41.2753m, kurlar.Kurlar["USD"].BirimKur);
         Assert.True(kurlar.BugunAlindi);

@@ -5,8 +5,8 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Opencart_Pazaryeri_Entegrasyonu;
 
-/// <summary>Part 2 tests: sign-in at the stand-in back end and a fresh data folder as the working folder.</summary>
-static class Part2_Yardim
+/// <summary>Tests of stores, rates, SOAP and single products: sign-in at the stand-in back end and a fresh data folder as the working folder.</summary>
+static class VeriKlasoruYardim
 {
     public static readonly HttpClient Http = new HttpClient();
 

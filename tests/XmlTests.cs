@@ -9,13 +9,13 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part8_XmlTests
+public class XmlTests
 {
     [Fact]
     public void XmlYayiniElleSecilenUrunuSecimListesineVeYayinLinkineKoyar()
     {
-        P8.Hazirla();
-        P8.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
+        OrtakDuzen.Hazirla();
+        OrtakDuzen.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
 INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_orani, piyasa_fiyati) VALUES
  ('ABC Tedarik', 'K-100', 'Seramik Kupa', '120.00', '15', '20', '150.00'),
  ('ABC Tedarik', 'L-300', 'Masa Lambası', '450.00', '7', '20', '500.00');");
@@ -48,13 +48,13 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
     [Fact]
     public void XmlKurulumTalebiYoneticidenGelenKurulumlaYereldeUygulanir()
     {
-        P8.Hazirla();
+        OrtakDuzen.Hazirla();
         string link = "https://tedarikci.example/" + Guid.NewGuid().ToString("N") + ".xml";
-        P8.Sql("INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('Tedarikçi X', '" + link + "', 'Aktif');");
+        OrtakDuzen.Sql("INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('Tedarikçi X', '" + link + "', 'Aktif');");
         Assert.Null(XmlKurulumServisi.TalepOlusturAsync("Tedarikçi X", link, "fiyat", "evet", "", "").Result);
 
         string uye = GlobalSettings.Token;
-        GlobalSettings.Token = P8.Giris("yonetici@example.com", "Yonetici123!");
+        GlobalSettings.Token = OrtakDuzen.Giris("yonetici@example.com", "Yonetici123!");
         try
         {
             Assert.True(XmlKurulumServisi.YoneticiMiAsync().Result);
@@ -68,8 +68,8 @@ INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, fiyat, stok, kdv_oran
         var sonuc = XmlKurulumServisi.KurulumlariAlVeUygulaAsync().Result.Single();
         Assert.Equal("Tedarikçi X", sonuc.KaynakAdi);
         Assert.True(sonuc.LinkDegisti);
-        Assert.Equal("urun", P8.Deger("SELECT urun_dugum FROM xml_alan_eslestirme WHERE kaynak_adi = 'Tedarikçi X'"));
-        Assert.Equal(link + "?v=2", P8.Deger("SELECT kaynak_linki FROM urun_kaynaklari WHERE kaynak_adi = 'Tedarikçi X'"));
+        Assert.Equal("urun", OrtakDuzen.Deger("SELECT urun_dugum FROM xml_alan_eslestirme WHERE kaynak_adi = 'Tedarikçi X'"));
+        Assert.Equal(link + "?v=2", OrtakDuzen.Deger("SELECT kaynak_linki FROM urun_kaynaklari WHERE kaynak_adi = 'Tedarikçi X'"));
         Assert.Equal("yuklendi", XmlKurulumServisi.TaleplerimAsync().Result.Single(t => t.KaynakLinki == link).Durum);
     }
 }

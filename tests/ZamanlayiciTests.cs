@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
-public class Part1_ZamanlayiciTests
+public class ZamanlayiciTests
 {
     [Fact]
     public void Zamanlayici_surumu_kontrol_eder_kayan_yaziyi_yeniler_xml_gorevlerini_bir_kez_kuyruga_alir()
@@ -29,7 +29,7 @@ public class Part1_ZamanlayiciTests
         for (int i = 0; i < 2; i++)
         {
             var kontrol = islemler.IslemleriKontrolEtAsync(CancellationToken.None);
-            Part1_GirisTests.Bekle(() => kontrol.IsCompleted);
+            GirisTests.Bekle(() => kontrol.IsCompleted);
             kontrol.Wait();
         }
 

@@ -4,7 +4,7 @@ using Opencart_Pazaryeri_Entegrasyonu.ArasCargoIntegrationService;
 using Opencart_Pazaryeri_Entegrasyonu.PttavmService;
 using Xunit;
 
-public class Part2_SoapTests
+public class SoapTests
 {
     [Fact]
     public void ArasVePttavmCagrisiStandIneUlasirVeCevabiOkunur()

@@ -7,12 +7,12 @@ using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part2_TekUrunTests
+public class TekUrunTests
 {
     [Fact]
     public async Task TekUrunStokFiyatCalismasiPazaryerineGideniToplarVeSonucuBildirir()
     {
-        Part2_Yardim.VeriKlasoru();
+        VeriKlasoruYardim.VeriKlasoru();
         string kod = "P2U" + DateTime.Now.Ticks, magaza = "[pttdeneme, Deneme PttAVM]";   // PttAVM stores go as [user, store]
         using (var c = new SQLiteConnection("Data Source=opencartdb.sqlite"))
         {

@@ -12,10 +12,10 @@ using Xunit;
 
 // The marketplace jobs read and write the data files of the current folder, so these tests run
 // one at a time, each in a data folder of its own.
-[CollectionDefinition("Part4", DisableParallelization = true)]
-public class Part4Koleksiyonu { }
+[CollectionDefinition("Pazaryeri", DisableParallelization = true)]
+public class PazaryeriKoleksiyonu { }
 
-internal static class P4
+internal static class PazaryeriYardim
 {
     /// <summary>New data folder (schema + the given rows in opencartdb.sqlite) made the current folder.</summary>
     internal static string Klasor(params string[] sql)
@@ -101,12 +101,12 @@ internal static class P4
     }
 }
 
-[Collection("Part4")]
-public class Part4_N11Tests
+[Collection("Pazaryeri")]
+public class N11Tests
 {
     const string Magaza = "[Deneme N11, n11deneme]", Ted = "P4N11", Key = "n11App5Rt7", Secret = "n11Secret2Wq9";
 
-    static string Klasor(string kod, int stok, decimal fiyat) => P4.Klasor(P4.Urun("N11", Magaza, Ted, kod, stok, fiyat).Concat(new[]
+    static string Klasor(string kod, int stok, decimal fiyat) => PazaryeriYardim.Klasor(PazaryeriYardim.Urun("N11", Magaza, Ted, kod, stok, fiyat).Concat(new[]
     {
         $"INSERT INTO kategori_eslestirme(platform,magaza,tedarikci,sizin_kategoriniz,pazaryeri_kategori_id) VALUES('N11','{Magaza}','{Ted}','Ev > Mutfak','1001')",
         $"INSERT INTO kargo_secim(platform,magaza,kargo_adi,kargo_id) VALUES('N11','{Magaza}','Standart','3')"
@@ -115,18 +115,18 @@ public class Part4_N11Tests
     [Fact]
     public void Urun_gonderilir_stok_fiyat_karsilastirmayla_guncellenir()
     {
-        string kod = P4.Kod("N11-");
+        string kod = PazaryeriYardim.Kod("N11-");
         Klasor(kod, 5, 100m);
         using (var form = new Ana_form())
         {
-            P4.Cagir(form, "SendN11ProductsForSupplierAsync", "Deneme N11", "n11deneme", Ted, Key, Secret, null, null, null);
-            var u = P4.StandIn("n11.urunler")[Key + "/" + kod];
+            PazaryeriYardim.Cagir(form, "SendN11ProductsForSupplierAsync", "Deneme N11", "n11deneme", Ted, Key, Secret, null, null, null);
+            var u = PazaryeriYardim.StandIn("n11.urunler")[Key + "/" + kod];
             Assert.Equal(110m, (decimal)u["salePrice"]);   // %10 kâr oranı
             Assert.Equal(5, (int)u["quantity"]);
 
-            P4.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='2', fiyat='200' WHERE urun_kodu='{kod}'");
-            P4.Cagir(form, "N11MagazayiKarsilastirmaliGuncelleAsync", "Deneme N11", "n11deneme", Key, Secret, new System.Collections.Generic.List<string> { Ted });
-            u = P4.StandIn("n11.urunler")[Key + "/" + kod];
+            PazaryeriYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='2', fiyat='200' WHERE urun_kodu='{kod}'");
+            PazaryeriYardim.Cagir(form, "N11MagazayiKarsilastirmaliGuncelleAsync", "Deneme N11", "n11deneme", Key, Secret, new System.Collections.Generic.List<string> { Ted });
+            u = PazaryeriYardim.StandIn("n11.urunler")[Key + "/" + kod];
             Assert.Equal(2, (int)u["quantity"]);
             Assert.Equal(220m, (decimal)u["salePrice"]);
 
@@ -135,14 +135,14 @@ public class Part4_N11Tests
             {
                 liste.Show();
                 liste.BeginLoadProducts();
-                var durum = P4.Alan<ComboBox>(liste, "comboBox1");
+                var durum = PazaryeriYardim.Alan<ComboBox>(liste, "comboBox1");
                 durum.SelectedIndex = 1;   // Satışta
-                P4.Bekle(() => durum.Enabled && P4.Alan<Label>(liste, "label1").Text.StartsWith("Toplam"));
-                var urunler = P4.Alan<System.Collections.IList>(liste, "_allProducts").Cast<object>();
+                PazaryeriYardim.Bekle(() => durum.Enabled && PazaryeriYardim.Alan<Label>(liste, "label1").Text.StartsWith("Toplam"));
+                var urunler = PazaryeriYardim.Alan<System.Collections.IList>(liste, "_allProducts").Cast<object>();
                 var satir = urunler.Single(r => (string)r.GetType().GetProperty("StockCode").GetValue(r) == kod);
                 string n11Id = (string)satir.GetType().GetProperty("N11ProductId").GetValue(satir);
-                P4.Cagir(liste, "DeleteProductByIdAsync", Key, Secret, n11Id);
-                Assert.Null(P4.StandIn("n11.urunler")[Key + "/" + kod]);
+                PazaryeriYardim.Cagir(liste, "DeleteProductByIdAsync", Key, Secret, n11Id);
+                Assert.Null(PazaryeriYardim.StandIn("n11.urunler")[Key + "/" + kod]);
             }
         }
     }
@@ -150,17 +150,17 @@ public class Part4_N11Tests
     [Fact]
     public void Zamanli_guncelleme_bekleyen_stok_ve_fiyat_kayitlarini_gonderir()
     {
-        string kod = P4.Kod("N11T-");
+        string kod = PazaryeriYardim.Kod("N11T-");
         Klasor(kod, 5, 100m);
         using (var form = new Ana_form())
-            P4.Cagir(form, "SendN11ProductsForSupplierAsync", "Deneme N11", "n11deneme", Ted, Key, Secret, null, null, null);
-        P4.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='7', fiyat='150' WHERE urun_kodu='{kod}'",
+            PazaryeriYardim.Cagir(form, "SendN11ProductsForSupplierAsync", "Deneme N11", "n11deneme", Ted, Key, Secret, null, null, null);
+        PazaryeriYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='7', fiyat='150' WHERE urun_kodu='{kod}'",
             $"INSERT INTO guncelleme_yap(urun_kodu,guncellenecek_alan,guncellenecek_deger,tedarikci) VALUES('{kod}','Stok Güncelleme','7','{Ted}')",
             $"INSERT INTO guncelleme_yap(urun_kodu,guncellenecek_alan,guncellenecek_deger,tedarikci) VALUES('{kod}','Fiyat Güncelleme','150','{Ted}')");
 
-        P4.Cagir(new N11_stok_ve_fiyat_guncelleme(), "ProcessSingleStoreAsync", "Deneme N11", "n11deneme", Key, Secret);
+        PazaryeriYardim.Cagir(new N11_stok_ve_fiyat_guncelleme(), "ProcessSingleStoreAsync", "Deneme N11", "n11deneme", Key, Secret);
 
-        var u = P4.StandIn("n11.urunler")[Key + "/" + kod];
+        var u = PazaryeriYardim.StandIn("n11.urunler")[Key + "/" + kod];
         Assert.Equal(7, (int)u["quantity"]);
         Assert.Equal(165m, (decimal)u["salePrice"]);
     }
@@ -170,7 +170,7 @@ public class Part4_N11Tests
     {
         using (var pencere = new N11Siparisler())
         {
-            string detay = P4.TekSiparisDetayi(pencere);
+            string detay = PazaryeriYardim.TekSiparisDetayi(pencere);
             Assert.Contains("205512345", detay);
             Assert.Contains("Deneme Kupa", detay);
         }
@@ -179,32 +179,32 @@ public class Part4_N11Tests
     [Fact]
     public void Marka_ayarlari_penceresi_genel_ve_magaza_tedarikci_ayarini_kaydeder()
     {
-        P4.Klasor(P4.Urun("N11", Magaza, Ted, P4.Kod("N11M-"), 1, 1m));
+        PazaryeriYardim.Klasor(PazaryeriYardim.Urun("N11", Magaza, Ted, PazaryeriYardim.Kod("N11M-"), 1, 1m));
         // Pazaryerleri menüsü › N11 › Marka Ayarları pencereyi açar.
         using (var ana = new Ana_form())
         {
-            P4.Cagir(ana, "EnsureBirlesikPazaryeriMenu");
-            P4.Alan<ToolStripMenuItem>(ana, "pzN11MenuItem").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Marka Ayarları (Mağaza Bazlı)").PerformClick();
+            PazaryeriYardim.Cagir(ana, "EnsureBirlesikPazaryeriMenu");
+            PazaryeriYardim.Alan<ToolStripMenuItem>(ana, "pzN11MenuItem").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Marka Ayarları (Mağaza Bazlı)").PerformClick();
         }
         using (var pencere = Application.OpenForms.OfType<N11_marka_ayarlari>().Single())
         {
-            P4.Bekle(() => !P4.Alan<Label>(pencere, "lblDurum").Text.EndsWith("yükleniyor..."));
-            var genel = P4.Alan<ComboBox>(pencere, "cmbGenelMod");
+            PazaryeriYardim.Bekle(() => !PazaryeriYardim.Alan<Label>(pencere, "lblDurum").Text.EndsWith("yükleniyor..."));
+            var genel = PazaryeriYardim.Alan<ComboBox>(pencere, "cmbGenelMod");
             genel.SelectedIndex = 1;   // Kendi Markamı Yazacağım
-            P4.Alan<TextBox>(pencere, "txtGenelMarka").Text = "Genel Marka";
-            P4.Alan<Button>(pencere, "btnGenelKaydet").PerformClick();
+            PazaryeriYardim.Alan<TextBox>(pencere, "txtGenelMarka").Text = "Genel Marka";
+            PazaryeriYardim.Alan<Button>(pencere, "btnGenelKaydet").PerformClick();
             Assert.Equal("Genel Marka", N11MarkaAyarDeposu.GenelOku().Item2);
 
             // Mağaza listesi abonelik kontrolünden gelir (hep reddeder): mağaza testten verilir.
-            var magazalar = P4.Alan<ComboBox>(pencere, "cmbMagaza");
+            var magazalar = PazaryeriYardim.Alan<ComboBox>(pencere, "cmbMagaza");
             var satir = Activator.CreateInstance(typeof(N11_marka_ayarlari).GetNestedType("MagazaSatiri", BindingFlags.NonPublic), true);
             satir.GetType().GetField("MagazaAdi").SetValue(satir, "Deneme N11");
             satir.GetType().GetField("MagazaId").SetValue(satir, "n11deneme");
             magazalar.Items.Add(satir);
             magazalar.SelectedIndex = 0;
-            P4.Alan<ComboBox>(pencere, "cmbTedarikci").SelectedItem = Ted;
-            P4.Alan<ComboBox>(pencere, "cmbMod").SelectedIndex = 2;   // Diğer Olarak Gitsin
-            P4.Alan<Button>(pencere, "btnKaydet").PerformClick();
+            PazaryeriYardim.Alan<ComboBox>(pencere, "cmbTedarikci").SelectedItem = Ted;
+            PazaryeriYardim.Alan<ComboBox>(pencere, "cmbMod").SelectedIndex = 2;   // Diğer Olarak Gitsin
+            PazaryeriYardim.Alan<Button>(pencere, "btnKaydet").PerformClick();
             Assert.Equal("Diğer Olarak Gitsin", N11MarkaAyarDeposu.OkuTam("n11deneme", Ted).Item1);
         }
     }

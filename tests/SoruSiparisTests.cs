@@ -13,8 +13,8 @@ using Opencart_Pazaryeri_Entegrasyonu;
 using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
-/// <summary>Part 10: customer questions, store settings and keys, the forum and site orders (MySQL on MariaDB).</summary>
-public class Part10_SoruSiparisTests
+/// <summary>Customer questions, store settings and keys, the forum and site orders (MySQL on MariaDB).</summary>
+public class SoruSiparisTests
 {
     static readonly string Ek = DateTime.Now.ToString("HHmmssfff");
 
@@ -28,7 +28,7 @@ public class Part10_SoruSiparisTests
         return r;
     }
 
-    static void Bekle(Func<bool> kosul, int saniye = 60) => Part1_GirisTests.Bekle(kosul, saniye);
+    static void Bekle(Func<bool> kosul, int saniye = 60) => GirisTests.Bekle(kosul, saniye);
 
     /// <summary>Every message box that opens meanwhile is answered with its first (Yes / OK) button.</summary>
     internal static System.Windows.Forms.Timer Onayla()
@@ -49,7 +49,7 @@ public class Part10_SoruSiparisTests
         Directory.CreateDirectory(k);
         VeritabaniSemasi.Olustur(k);
         Directory.SetCurrentDirectory(k);
-        Part2_Yardim.GirisYap();
+        VeriKlasoruYardim.GirisYap();
         // As the customer-questions window does when it opens (its settings and template windows open from it).
         TrendyolSorularDb.TablolariHazirla();
         return k;
@@ -69,9 +69,9 @@ public class Part10_SoruSiparisTests
 
     /// <summary>The customers' side of the stand-in: a question (or a Trendyol seller account) is put in.</summary>
     static void Ekle(string koleksiyon, string anahtar, JObject belge) =>
-        Part2_Yardim.Http.PostAsync(StandIn + "ekle/" + koleksiyon + "/" + anahtar, new System.Net.Http.StringContent(belge.ToString())).Result.EnsureSuccessStatusCode();
+        VeriKlasoruYardim.Http.PostAsync(StandIn + "ekle/" + koleksiyon + "/" + anahtar, new System.Net.Http.StringContent(belge.ToString())).Result.EnsureSuccessStatusCode();
 
-    static JObject Koleksiyon(string ad) => JObject.Parse(Part2_Yardim.Http.GetStringAsync(StandIn + ad).Result);
+    static JObject Koleksiyon(string ad) => JObject.Parse(VeriKlasoruYardim.Http.GetStringAsync(StandIn + ad).Result);
 
     static string Id() => (800000 + new Random().Next(100000)).ToString();
 
@@ -243,7 +243,7 @@ public class Part10_SoruSiparisTests
     public void Soru_cevap_forumu_listeler_ve_cevap_gonderir()
     {
         Klasor();
-        Part2_Yardim.Post("https://www.entegrasyon-sunucu.example/opencart_pazaryeri_entegrasyonu/soru_cevap.php", new JObject { ["action"] = "takma_ad_kaydet", ["takma_ad"] = "Deneme10" });
+        VeriKlasoruYardim.Post("https://www.entegrasyon-sunucu.example/opencart_pazaryeri_entegrasyonu/soru_cevap.php", new JObject { ["action"] = "takma_ad_kaydet", ["takma_ad"] = "Deneme10" });
         string metin = "Bende de 20 dakikada bir çalışıyor (" + Ek + ").";
         using (var onay = Onayla())
         using (var f = new Soru_cevap())

@@ -6,30 +6,30 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part8_YapayZekaTests
+public class YapayZekaTests
 {
     [Fact]
     public void YapayZekaUrunuUretilirMetinMarkasizDuzenlenirResimUretilipOnaylanir()
     {
-        P8.Hazirla();
-        P8.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
+        OrtakDuzen.Hazirla();
+        OrtakDuzen.Sql(@"INSERT INTO urun_kaynaklari (kaynak_adi, kaynak_linki, aktif_pasif) VALUES ('ABC Tedarik', 'https://abc.example/x.xml', 'Aktif');
 INSERT INTO urun_tablosu (kaynak_adi, urun_kodu, urun_adi, marka, kategori_yolu, fiyat, stok, kdv_orani, barkod, aciklama) VALUES
  ('ABC Tedarik', 'K-100', 'Kupaci Seramik Kupa 350 ml', 'Kupaci', 'Ev > Mutfak', '120.00', '15', '20', '8690000000011', 'Seramik kupa');");
 
         // Yapay zekâ ürünleri penceresi kaynak ürünü listeler; üretim penceresi ad, açıklama ve barkodu üretip kaydeder.
         var liste = new Yapay_zeka_urunleri();
         liste.Show();
-        var tablo = P8.Alan<DataGridView>(liste, "grid");
-        Assert.True(P8.Bekle(() => tablo.Rows.Count == 1));
+        var tablo = OrtakDuzen.Alan<DataGridView>(liste, "grid");
+        Assert.True(OrtakDuzen.Bekle(() => tablo.Rows.Count == 1));
         var kaynak = ManuelUrunServisi.Getir("ABC Tedarik", "K-100");
         var uret = new Yapay_zeka_urun_uret("ABC Tedarik", "", kaynak) { Owner = liste };
         uret.Show();
-        var yeniAd = P8.Alan<TextBox>(uret, "txtYeniAd");
-        Assert.True(P8.Bekle(() => yeniAd.Text.Length > 0 && P8.Alan<TextBox>(uret, "txtYeniBarkod").Text.Length == 13));
+        var yeniAd = OrtakDuzen.Alan<TextBox>(uret, "txtYeniAd");
+        Assert.True(OrtakDuzen.Bekle(() => yeniAd.Text.Length > 0 && OrtakDuzen.Alan<TextBox>(uret, "txtYeniBarkod").Text.Length == 13));
         Assert.DoesNotContain("Kupaci", yeniAd.Text);
-        P8.Alan<Button>(uret, "btnKaydet").PerformClick();
-        Assert.True(P8.Bekle(() => P8.Deger("SELECT urun_adi FROM urun_tablosu WHERE kaynak_adi = 'ABC Tedarik - Yapay Zeka'") != null));
-        Assert.True(P8.Bekle(() => tablo.Rows.Count == 0), "üretilen ürün 'Üretilmeyenler' listesinden düşmeli");
+        OrtakDuzen.Alan<Button>(uret, "btnKaydet").PerformClick();
+        Assert.True(OrtakDuzen.Bekle(() => OrtakDuzen.Deger("SELECT urun_adi FROM urun_tablosu WHERE kaynak_adi = 'ABC Tedarik - Yapay Zeka'") != null));
+        Assert.True(OrtakDuzen.Bekle(() => tablo.Rows.Count == 0), "üretilen ürün 'Üretilmeyenler' listesinden düşmeli");
         uret.Close();
         liste.Close();
 

@@ -11,12 +11,12 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part2_MagazaTests
+public class MagazaTests
 {
     const string Merkez = "https://www.privafen.com/opencart_pazaryeri_entegrasyonu/";
 
     static JToken Magaza(string id) =>
-        Part2_Yardim.Post(Merkez + "fetch_trendyol_magaza.php", new JObject())["magazalar"].FirstOrDefault(m => (string)m["magaza_id"] == id);
+        VeriKlasoruYardim.Post(Merkez + "fetch_trendyol_magaza.php", new JObject())["magazalar"].FirstOrDefault(m => (string)m["magaza_id"] == id);
 
     static long Say(string db, string sql)
     {
@@ -26,9 +26,9 @@ public class Part2_MagazaTests
     [Fact]
     public async Task ApiAnahtariGuncellenirTedarikciBagiOkunurMagazaSilinir()
     {
-        Part2_Yardim.GirisYap();
+        VeriKlasoruYardim.GirisYap();
         string id = "p2-" + DateTime.Now.Ticks, ad = "P2 Deneme";
-        Part2_Yardim.Post(Merkez + "add_trendyol_magaza.php", new JObject { ["magaza_id"] = id, ["magaza_adi"] = ad, ["api_key"] = "eski", ["api_secret_key"] = "gizli" });
+        VeriKlasoruYardim.Post(Merkez + "add_trendyol_magaza.php", new JObject { ["magaza_id"] = id, ["magaza_adi"] = ad, ["api_key"] = "eski", ["api_secret_key"] = "gizli" });
 
         // API key update: what the dialog saves once the marketplace accepted the keys
         var kaydet = typeof(MagazaApiGuncelleServisi).GetMethod("MerkezeGuncelleAsync", BindingFlags.NonPublic | BindingFlags.Static);
@@ -37,7 +37,7 @@ public class Part2_MagazaTests
         Assert.Equal("yeni", (string)Magaza(id)["api_key"]);
 
         // store–supplier link: matched by id even after a rename, supplier without regard to case
-        string klasor = Part2_Yardim.VeriKlasoru(), db = Path.Combine(klasor, "opencartdb.sqlite");
+        string klasor = VeriKlasoruYardim.VeriKlasoru(), db = Path.Combine(klasor, "opencartdb.sqlite");
         using (var c = new SQLiteConnection("Data Source=" + db))
         {
             c.Open();
@@ -66,7 +66,7 @@ public class Part2_MagazaTests
     [Fact]
     public void Magaza_tedarikci_secimi_yazilan_satirlari_kaydeder()
     {
-        string db = Path.Combine(Part2_Yardim.VeriKlasoru(), "opencartdb.sqlite");
+        string db = Path.Combine(VeriKlasoruYardim.VeriKlasoru(), "opencartdb.sqlite");
         using (var c = new SQLiteConnection("Data Source=" + db))
         {
             c.Open();
@@ -93,13 +93,13 @@ public class Part2_MagazaTests
             Yaz("[Deneme Pazarama, 7]", Keys.Tab);
             Yaz("ELLE", Keys.Tab);
             Yaz("5", Keys.Enter);
-            Part6_UrunBazliEslestirmeTests.Onayla();
+            UrunBazliEslestirmeTests.Onayla();
             Alan<Button>("btnKaydet").PerformClick();
             Assert.Equal(2, g.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
             Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi WHERE platform = 'Trendyol' AND kritik_stok_magaza_tedarikci = '3'"));
             // The first row deleted and saved.
             g.Rows.RemoveAt(0);
-            Part6_UrunBazliEslestirmeTests.Onayla();
+            UrunBazliEslestirmeTests.Onayla();
             Alan<Button>("btnKaydet").PerformClick();
         }
         Assert.Equal(1, Say(db, "SELECT COUNT(*) FROM magaza_tedarikci_secimi"));

@@ -14,10 +14,10 @@ using Xunit;
 
 /// <summary>
 /// Mono's WindowsFormsSynchronizationContext posts every await continuation of a WinForms handler to
-/// one static control, i.e. to one thread; the part-1 tests' windows all live on this one UI thread
+/// one static control, i.e. to one thread; the sign-in and main-window tests' windows all live on this one UI thread
 /// (a message loop) and that control is made on it.
 /// </summary>
-internal static class Part1_Ui
+internal static class UiIsParcacigi
 {
     private static readonly Control _kontrol = Baslat();
 
@@ -50,8 +50,8 @@ internal static class Part1_Ui
     }
 }
 
-[Collection("Part1_Pencereler")]
-public class Part1_GirisTests
+[Collection("Pencereler")]
+public class GirisTests
 {
     internal const string Duyurular = "https://www.privafen.com/opencart_pazaryeri_entegrasyonu/duyurular.php";
 
@@ -69,7 +69,7 @@ public class Part1_GirisTests
     internal static T Bul<T>(Control kap, string ad) where T : Control => (T)kap.Controls.Find(ad, true).Single();
 
     [Fact]
-    public void Giris_bos_alani_ve_yanlis_sifreyi_reddeder_standIn_uyesi_ana_pencereyi_acar() => Part1_Ui.Calistir(() =>
+    public void Giris_bos_alani_ve_yanlis_sifreyi_reddeder_standIn_uyesi_ana_pencereyi_acar() => UiIsParcacigi.Calistir(() =>
     {
         VeritabaniSemasi.Olustur();
         var giris = new Uye_giris();

@@ -8,7 +8,7 @@ using Google.Apis.Drive.v3;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
-public class Part1_YedeklemeTests
+public class YedeklemeTests
 {
     [Fact]
     public async Task Yedekleme_veritabanini_zipleyip_Drivea_yukler_yedi_gunden_eski_yedegi_siler()

@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
 
-/// <summary>Part 3 helpers: a data folder with one supplier product set up for a store, reflection calls, the stand-in's records.</summary>
-internal static class P3
+/// <summary>Trendyol and Hepsiburada helpers: a data folder with one supplier product set up for a store, reflection calls, the stand-in's records.</summary>
+internal static class TyHbYardim
 {
     internal const string TyId = "100201", TyKey = "tyKey7Qm2x", TySecret = "tySecret9Lp4w", TyMagaza = "[Deneme Trendyol, 100201]";
     internal const string HbId = "5f1c2a7e-0b3d-4c55-9e21-7a6b8c9d0e11", HbKey = "hbServis3Kd8", HbMagaza = "[Deneme Hepsiburada, " + HbId + "]";
@@ -102,27 +102,27 @@ internal static class P3
     }
 }
 
-[Collection("Part3")]
-public class Part3_TrendyolTests
+[Collection("TrendyolHepsiburada")]
+public class TrendyolTests
 {
     [Fact]
     public void Urun_gonderimi_urunu_trendyola_ulastirir_ve_parti_sonucu_okunur()
     {
-        string kod = P3.Kod("TY-"), ted = "P3TY";
-        P3.Klasor("Trendyol", P3.TyMagaza, ted, kod, 5, 100m);
+        string kod = TyHbYardim.Kod("TY-"), ted = "P3TY";
+        TyHbYardim.Klasor("Trendyol", TyHbYardim.TyMagaza, ted, kod, 5, 100m);
         using (var form = new Ana_form())
         {
             var partiler = new List<string>();
-            P3.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", P3.TyId, ted, P3.TyKey, P3.TySecret, null, partiler, null, null, null, null);
-            var u = P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod];
+            TyHbYardim.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", TyHbYardim.TyId, ted, TyHbYardim.TyKey, TyHbYardim.TySecret, null, partiler, null, null, null, null);
+            var u = TyHbYardim.StandIn("trendyol.urunler")[TyHbYardim.TyId + "/" + kod];
             Assert.Equal(5, (int)u["quantity"]);
             Assert.Equal(110m, (decimal)u["salePrice"]);
             Assert.Single(partiler);
-            Assert.Equal(1L, P3.Sorgu("trendyol_kontrol.sqlite", "SELECT COUNT(*) FROM urun_gonder_kontrol WHERE batchRequestId='" + partiler[0] + "'"));
+            Assert.Equal(1L, TyHbYardim.Sorgu("trendyol_kontrol.sqlite", "SELECT COUNT(*) FROM urun_gonder_kontrol WHERE batchRequestId='" + partiler[0] + "'"));
 
-            using (var http = (System.Net.Http.HttpClient)P3.Cagir(form, "TyHttpIstemcisi", P3.TyId, P3.TyKey, P3.TySecret))
+            using (var http = (System.Net.Http.HttpClient)TyHbYardim.Cagir(form, "TyHttpIstemcisi", TyHbYardim.TyId, TyHbYardim.TyKey, TyHbYardim.TySecret))
             {
-                var kalemler = (System.Collections.IEnumerable)P3.Cagir(form, "TyTopluPartiSonucuBekleAsync", http, P3.TyId, partiler[0], "[TY]", CancellationToken.None);
+                var kalemler = (System.Collections.IEnumerable)TyHbYardim.Cagir(form, "TyTopluPartiSonucuBekleAsync", http, TyHbYardim.TyId, partiler[0], "[TY]", CancellationToken.None);
                 var kalem = kalemler.Cast<object>().Single();
                 Assert.Equal(kod, kalem.GetType().GetField("Kod").GetValue(kalem));
                 Assert.Equal("SUCCESS", kalem.GetType().GetField("Durum").GetValue(kalem));
@@ -133,36 +133,36 @@ public class Part3_TrendyolTests
     [Fact]
     public void Stok_fiyat_elle_ve_zamanli_guncellenir_arsivle_sil_urunu_kaldirir()
     {
-        string kod = P3.Kod("TYS-"), ted = "P3TYS";
-        P3.Klasor("Trendyol", P3.TyMagaza, ted, kod, 5, 100m);
+        string kod = TyHbYardim.Kod("TYS-"), ted = "P3TYS";
+        TyHbYardim.Klasor("Trendyol", TyHbYardim.TyMagaza, ted, kod, 5, 100m);
         using (var form = new Ana_form())
         {
-            P3.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", P3.TyId, ted, P3.TyKey, P3.TySecret, null, null, null, null, null, null);
+            TyHbYardim.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", TyHbYardim.TyId, ted, TyHbYardim.TyKey, TyHbYardim.TySecret, null, null, null, null, null, null);
 
             // Elle (karşılaştırmalı): yalnız farklı olan stok ve fiyat gönderilir.
-            P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='3', fiyat='200', piyasa_fiyati='200' WHERE urun_kodu='{kod}'");
+            TyHbYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='3', fiyat='200', piyasa_fiyati='200' WHERE urun_kodu='{kod}'");
             // (The manual menu's later wait for Trendyol's verdict reads the store keys behind the subscription check.)
             Opencart_Pazaryeri_Entegrasyonu.Services.TrendyolEsitlemeDb.TablolariHazirla();
-            P3.Cagir(form, "TyMagazayiEsitleYalinAsync", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "Deneme Trendyol", P3.TyId, P3.TyKey, P3.TySecret, false, CancellationToken.None, ted);
-            var u = P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod];
+            TyHbYardim.Cagir(form, "TyMagazayiEsitleYalinAsync", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "Deneme Trendyol", TyHbYardim.TyId, TyHbYardim.TyKey, TyHbYardim.TySecret, false, CancellationToken.None, ted);
+            var u = TyHbYardim.StandIn("trendyol.urunler")[TyHbYardim.TyId + "/" + kod];
             Assert.Equal(3, (int)u["quantity"]);
             Assert.Equal(220m, (decimal)u["salePrice"]);
 
             // Zamanlı: bekleyen güncelleme kaydı mağazaya gönderilir.
-            P3.Sql("opencartdb.sqlite", $"INSERT INTO guncelleme_yap(urun_kodu,guncellenecek_alan,guncellenecek_deger,tedarikci) VALUES('{kod}','Stok Güncelleme','7','{ted}')");
+            TyHbYardim.Sql("opencartdb.sqlite", $"INSERT INTO guncelleme_yap(urun_kodu,guncellenecek_alan,guncellenecek_deger,tedarikci) VALUES('{kod}','Stok Güncelleme','7','{ted}')");
             var zamanli = Activator.CreateInstance(typeof(Ana_form).Assembly.GetType("Opencart_Pazaryeri_Entegrasyonu.Trendyol_stok_ve_fiyat_guncelleme"), true);
             zamanli.GetType().GetProperty("OutputRichTextBox").SetValue(zamanli, new RichTextBox());
-            P3.Cagir(zamanli, "ProcessSingleStoreAsync", "Deneme Trendyol", P3.TyId, P3.TyKey, P3.TySecret);
-            Assert.Equal(7, (int)P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]["quantity"]);
+            TyHbYardim.Cagir(zamanli, "ProcessSingleStoreAsync", "Deneme Trendyol", TyHbYardim.TyId, TyHbYardim.TyKey, TyHbYardim.TySecret);
+            Assert.Equal(7, (int)TyHbYardim.StandIn("trendyol.urunler")[TyHbYardim.TyId + "/" + kod]["quantity"]);
 
             // Tam güncelleme (timer2): the store menu (built after the subscription check; here the test's store) is sent supplier by supplier.
-            P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='9' WHERE urun_kodu='{kod}'");
-            var menu = P3.Cagir(form, "MagazaOgeleriniKurAsync", new JArray(new JObject { ["magaza_adi"] = "Deneme Trendyol", ["magaza_id"] = P3.TyId, ["api_key"] = P3.TyKey, ["api_secret_key"] = P3.TySecret }));
-            P3.Cagir(form, "ProcessAllStoresAndSuppliersUpdatesAsync", menu);
-            Assert.Equal(9, (int)P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]["quantity"]);
+            TyHbYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='9' WHERE urun_kodu='{kod}'");
+            var menu = TyHbYardim.Cagir(form, "MagazaOgeleriniKurAsync", new JArray(new JObject { ["magaza_adi"] = "Deneme Trendyol", ["magaza_id"] = TyHbYardim.TyId, ["api_key"] = TyHbYardim.TyKey, ["api_secret_key"] = TyHbYardim.TySecret }));
+            TyHbYardim.Cagir(form, "ProcessAllStoresAndSuppliersUpdatesAsync", menu);
+            Assert.Equal(9, (int)TyHbYardim.StandIn("trendyol.urunler")[TyHbYardim.TyId + "/" + kod]["quantity"]);
 
-            P3.Cagir(form, "TrendyolArsivleVeSilAsync", "Deneme Trendyol", P3.TyId, ted, P3.TyKey, P3.TySecret);
-            Assert.Null(P3.StandIn("trendyol.urunler")[P3.TyId + "/" + kod]);
+            TyHbYardim.Cagir(form, "TrendyolArsivleVeSilAsync", "Deneme Trendyol", TyHbYardim.TyId, ted, TyHbYardim.TyKey, TyHbYardim.TySecret);
+            Assert.Null(TyHbYardim.StandIn("trendyol.urunler")[TyHbYardim.TyId + "/" + kod]);
         }
     }
 
@@ -170,15 +170,15 @@ public class Part3_TrendyolTests
     public void Arsivle_sil_penceresi_abonelik_denetiminin_reddettigi_magazayi_sunmaz()
     {
         // The member's plain store list holds this store, and it has a supplier here: only the check keeps it out.
-        P3.Klasor("Trendyol", P3.TyMagaza, "P3TYA", P3.Kod("TYA-"), 5, 100m);
+        TyHbYardim.Klasor("Trendyol", TyHbYardim.TyMagaza, "P3TYA", TyHbYardim.Kod("TYA-"), 5, 100m);
         Assert.Null(Task.Run(() => Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!")).Result);
         using (var form = new Ana_form())
         {
-            P3.Cagir(form, "pictureBox16_Click", form, EventArgs.Empty);
-            using (var pencere = P3.Alan<Trendyol_Arsivle_Sil>(form, "Trendyol_Arsivle_Sil"))
+            TyHbYardim.Cagir(form, "pictureBox16_Click", form, EventArgs.Empty);
+            using (var pencere = TyHbYardim.Alan<Trendyol_Arsivle_Sil>(form, "Trendyol_Arsivle_Sil"))
             {
-                P3.Cagir(pencere, "ListeleAsync");
-                Assert.Empty(P3.Alan<ListBox>(pencere, "listBox1").Items);
+                TyHbYardim.Cagir(pencere, "ListeleAsync");
+                Assert.Empty(TyHbYardim.Alan<ListBox>(pencere, "listBox1").Items);
             }
         }
     }
@@ -186,37 +186,37 @@ public class Part3_TrendyolTests
     [Fact]
     public void Esitleme_sonuclari_penceresi_ve_envanterdeki_eksik_urun_listelenir()
     {
-        string kod = P3.Kod("TYE-"), ted = "P3TYE";
-        P3.Klasor("Trendyol", P3.TyMagaza, ted, kod, 5, 100m);
+        string kod = TyHbYardim.Kod("TYE-"), ted = "P3TYE";
+        TyHbYardim.Klasor("Trendyol", TyHbYardim.TyMagaza, ted, kod, 5, 100m);
         using (var form = new Ana_form())
         {
-            P3.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", P3.TyId, ted, P3.TyKey, P3.TySecret, null, null, null, null, null, null);
-            P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='4' WHERE urun_kodu='{kod}'",
+            TyHbYardim.Cagir(form, "BuildJsonForTedarikciAsync", "Deneme Trendyol", TyHbYardim.TyId, ted, TyHbYardim.TyKey, TyHbYardim.TySecret, null, null, null, null, null, null);
+            TyHbYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='4' WHERE urun_kodu='{kod}'",
                 $"INSERT INTO urun_tablosu(kaynak_adi,urun_kodu,urun_adi,stok,fiyat,kategori_yolu,marka,resim_1) SELECT kaynak_adi,'{kod}-E',urun_adi,stok,fiyat,kategori_yolu,marka,resim_1 FROM urun_tablosu WHERE urun_kodu='{kod}'");
 
             // Eşitleme (sadece kontrol): farkı sonuç tablosuna yazar, sonuç penceresi gösterir.
             Opencart_Pazaryeri_Entegrasyonu.Services.TrendyolEsitlemeDb.TablolariHazirla();
-            P3.Cagir(form, "TyMagazayiEsitleYalinAsync", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "Deneme Trendyol", P3.TyId, P3.TyKey, P3.TySecret, true, CancellationToken.None, ted);
+            TyHbYardim.Cagir(form, "TyMagazayiEsitleYalinAsync", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "Deneme Trendyol", TyHbYardim.TyId, TyHbYardim.TyKey, TyHbYardim.TySecret, true, CancellationToken.None, ted);
             using (var pencere = new Ty_esitleme_sonuclari(form))
             {
                 pencere.Show();
-                P3.Bekle(() => P3.Alan<ComboBox>(pencere, "cmbZaman").Items.Count > 0 && P3.Alan<ComboBox>(pencere, "cmbMagaza").Items.Count > 0);
-                P3.Alan<ComboBox>(pencere, "cmbZaman").SelectedIndex = 1;   // bugün
-                P3.Alan<TextBox>(pencere, "txtAra").Text = kod;
-                P3.Cagir(pencere, "YenileAsync");
-                var satirlar = P3.Alan<DataGridView>(pencere, "dgv").Rows.Cast<DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToList();
+                TyHbYardim.Bekle(() => TyHbYardim.Alan<ComboBox>(pencere, "cmbZaman").Items.Count > 0 && TyHbYardim.Alan<ComboBox>(pencere, "cmbMagaza").Items.Count > 0);
+                TyHbYardim.Alan<ComboBox>(pencere, "cmbZaman").SelectedIndex = 1;   // bugün
+                TyHbYardim.Alan<TextBox>(pencere, "txtAra").Text = kod;
+                TyHbYardim.Cagir(pencere, "YenileAsync");
+                var satirlar = TyHbYardim.Alan<DataGridView>(pencere, "dgv").Rows.Cast<DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToList();
                 Assert.Contains(satirlar, x => x.Contains("|" + kod + "|") && x.Contains("|5|4|"));
             }
 
             // Envanter merkezi: mağazada olmayan ürün eksikler panelinde listelenir.
-            var m = new Ana_form.TyMagazaKaydi { Adi = "Deneme Trendyol", SellerId = P3.TyId };
-            foreach (var (alan, deger) in new[] { ("ApiKey", P3.TyKey), ("ApiSecret", P3.TySecret) })
+            var m = new Ana_form.TyMagazaKaydi { Adi = "Deneme Trendyol", SellerId = TyHbYardim.TyId };
+            foreach (var (alan, deger) in new[] { ("ApiKey", TyHbYardim.TyKey), ("ApiSecret", TyHbYardim.TySecret) })
                 typeof(Ana_form.TyMagazaKaydi).GetField(alan, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(m, deger);
-            var veri = (Ana_form.TyEnvanterEkranVerisi)P3.Cagir(form, "TyEnvanterEkraniIcinOkuAsync", m, new RichTextBox(), null, CancellationToken.None);
+            var veri = (Ana_form.TyEnvanterEkranVerisi)TyHbYardim.Cagir(form, "TyEnvanterEkraniIcinOkuAsync", m, new RichTextBox(), null, CancellationToken.None);
             using (var panel = new Eksik_urun_paneli())
             {
                 panel.Yukle(new List<string> { ted }, veri.Eksikler, null);
-                var kodlar = P3.Alan<DataGridView>(panel, "dgv").Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value?.ToString()).ToList();
+                var kodlar = TyHbYardim.Alan<DataGridView>(panel, "dgv").Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value?.ToString()).ToList();
                 Assert.Equal(new[] { kod + "-E" }, kodlar);
             }
         }
@@ -228,73 +228,73 @@ public class Part3_TrendyolTests
         Assert.Null(Task.Run(() => Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!")).Result);
         using (var pencere = new TrendyolSiparisler())
         {
-            var liste = P3.Siparisler(pencere, new DateTime(2025, 6, 5), new DateTime(2025, 6, 15));
-            P3.Cagir(pencere, "SiparisleriGetirAsync");
+            var liste = TyHbYardim.Siparisler(pencere, new DateTime(2025, 6, 5), new DateTime(2025, 6, 15));
+            TyHbYardim.Cagir(pencere, "SiparisleriGetirAsync");
             Assert.Contains("TY-9001", Assert.Single(liste.Items.Cast<object>()).ToString());
             liste.SelectedIndex = 0;
-            Assert.Contains("Deneme Kupa", P3.Alan<TextBox>(pencere, "txtDetay").Text);
+            Assert.Contains("Deneme Kupa", TyHbYardim.Alan<TextBox>(pencere, "txtDetay").Text);
         }
     }
 }
 
-[Collection("Part3")]
-public class Part3_HepsiburadaTests
+[Collection("TrendyolHepsiburada")]
+public class HepsiburadaTests
 {
     [Fact]
     public void Urun_gonderimi_listelenir_stok_fiyat_termin_guncellenir_kapat_sil_kaldirir()
     {
-        string kod = P3.Kod("HB-"), ted = "P3HB";
-        P3.Klasor("Hepsiburada", P3.HbMagaza, ted, kod, 5, 100m, "60001000");
+        string kod = TyHbYardim.Kod("HB-"), ted = "P3HB";
+        TyHbYardim.Klasor("Hepsiburada", TyHbYardim.HbMagaza, ted, kod, 5, 100m, "60001000");
         // Fiyatı 0 olan varyantsız ürün gönderilmez.
-        P3.Sql("opencartdb.sqlite", $"INSERT INTO urun_tablosu(kaynak_adi,urun_kodu,urun_adi,aciklama,kategori_yolu,fiyat,stok,desi,kdv_orani,marka,resim_1) SELECT kaynak_adi,'{kod}-0',urun_adi,aciklama,kategori_yolu,'0',stok,desi,kdv_orani,marka,resim_1 FROM urun_tablosu WHERE urun_kodu='{kod}'");
+        TyHbYardim.Sql("opencartdb.sqlite", $"INSERT INTO urun_tablosu(kaynak_adi,urun_kodu,urun_adi,aciklama,kategori_yolu,fiyat,stok,desi,kdv_orani,marka,resim_1) SELECT kaynak_adi,'{kod}-0',urun_adi,aciklama,kategori_yolu,'0',stok,desi,kdv_orani,marka,resim_1 FROM urun_tablosu WHERE urun_kodu='{kod}'");
         using (var form = new Ana_form())
         {
             var takip = new List<string>();
-            P3.Cagir(form, "HepsiburadaUrunGonder", P3.HbId, P3.HbKey, "Deneme Hepsiburada", ted, null, takip, null, false, null, null, null);
+            TyHbYardim.Cagir(form, "HepsiburadaUrunGonder", TyHbYardim.HbId, TyHbYardim.HbKey, "Deneme Hepsiburada", ted, null, takip, null, false, null, null, null);
             Assert.Single(takip);
-            var ilan = P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod];
+            var ilan = TyHbYardim.StandIn("hepsiburada.ilanlar")[TyHbYardim.HbId + "/" + kod];
             Assert.Equal(5, (int)ilan["availableStock"]);
             Assert.Equal(110m, (decimal)ilan["price"]);
-            Assert.Null(P3.StandIn("hepsiburada.urunler")[P3.HbId + "/" + kod + "-0"]);
+            Assert.Null(TyHbYardim.StandIn("hepsiburada.urunler")[TyHbYardim.HbId + "/" + kod + "-0"]);
 
-            P3.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='2', fiyat='50' WHERE urun_kodu='{kod}'");
-            P3.Cagir(form, "HbMagazayiEsitleAsync", "Deneme Hepsiburada", P3.HbId, P3.HbKey, CancellationToken.None, ted, true, true, null, false);
-            ilan = P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod];
+            TyHbYardim.Sql("opencartdb.sqlite", $"UPDATE urun_tablosu SET stok='2', fiyat='50' WHERE urun_kodu='{kod}'");
+            TyHbYardim.Cagir(form, "HbMagazayiEsitleAsync", "Deneme Hepsiburada", TyHbYardim.HbId, TyHbYardim.HbKey, CancellationToken.None, ted, true, true, null, false);
+            ilan = TyHbYardim.StandIn("hepsiburada.ilanlar")[TyHbYardim.HbId + "/" + kod];
             Assert.Equal(2, (int)ilan["availableStock"]);
             Assert.Equal(55m, (decimal)ilan["price"]);
             using (var sonuclar = new Hb_gonderim_sonuclari(form))
             {
                 sonuclar.Show();
-                P3.Alan<ComboBox>(sonuclar, "cmbZaman").SelectedIndex = 1;   // bugün
-                P3.Alan<TextBox>(sonuclar, "txtAra").Text = kod;
-                P3.Cagir(sonuclar, "Yenile");
-                Assert.NotEqual(0, P3.Alan<DataGridView>(sonuclar, "dgv").Rows.Count);
+                TyHbYardim.Alan<ComboBox>(sonuclar, "cmbZaman").SelectedIndex = 1;   // bugün
+                TyHbYardim.Alan<TextBox>(sonuclar, "txtAra").Text = kod;
+                TyHbYardim.Cagir(sonuclar, "Yenile");
+                Assert.NotEqual(0, TyHbYardim.Alan<DataGridView>(sonuclar, "dgv").Rows.Count);
             }
 
-            var termin = (Ana_form.HbTerminSonucu)P3.Cagir(form, "HbTerminGonderAsync", "Deneme Hepsiburada", P3.HbId, P3.HbKey,
+            var termin = (Ana_form.HbTerminSonucu)TyHbYardim.Cagir(form, "HbTerminGonderAsync", "Deneme Hepsiburada", TyHbYardim.HbId, TyHbYardim.HbKey,
                 new List<KeyValuePair<string, int>> { new KeyValuePair<string, int>((string)ilan["hepsiburadaSku"], 0) }, null, null, CancellationToken.None);
             Assert.True(termin.Sonuclar.Single().Basarili);
-            Assert.Equal(0, (int)P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod]["dispatchTime"]);
+            Assert.Equal(0, (int)TyHbYardim.StandIn("hepsiburada.ilanlar")[TyHbYardim.HbId + "/" + kod]["dispatchTime"]);
 
             // Satışa kapat / sil: onaydan sonraki adımlar (plan, kapatma ve silme turları).
-            var plan = P3.Cagir(form, "HbKapatSilHazirlaAsync", P3.HbId, P3.HbKey, "Deneme Hepsiburada", ted);
-            P3.Cagir(form, "HbKapatSilCalistirAsync", plan);
-            Assert.Null(P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod]);
+            var plan = TyHbYardim.Cagir(form, "HbKapatSilHazirlaAsync", TyHbYardim.HbId, TyHbYardim.HbKey, "Deneme Hepsiburada", ted);
+            TyHbYardim.Cagir(form, "HbKapatSilCalistirAsync", plan);
+            Assert.Null(TyHbYardim.StandIn("hepsiburada.ilanlar")[TyHbYardim.HbId + "/" + kod]);
         }
     }
 
     [Fact]
     public void Eksik_bilgili_urun_yapay_zeka_duzeltmesiyle_yeniden_gonderilir()
     {
-        string kod = P3.Kod("HBY-"), ted = "P3HBY";
-        P3.Klasor("Hepsiburada", P3.HbMagaza, ted, kod, 5, 100m, "60001001");
+        string kod = TyHbYardim.Kod("HBY-"), ted = "P3HBY";
+        TyHbYardim.Klasor("Hepsiburada", TyHbYardim.HbMagaza, ted, kod, 5, 100m, "60001001");
         using (var form = new Ana_form())
         {
-            P3.Cagir(form, "HepsiburadaUrunGonder", P3.HbId, P3.HbKey, "Deneme Hepsiburada", ted, null, null, null, false, null, null, null);
-            Assert.Equal("MISSING_INFO", (string)P3.StandIn("hepsiburada.urunler")[P3.HbId + "/" + kod]["productStatus"]);
+            TyHbYardim.Cagir(form, "HepsiburadaUrunGonder", TyHbYardim.HbId, TyHbYardim.HbKey, "Deneme Hepsiburada", ted, null, null, null, false, null, null, null);
+            Assert.Equal("MISSING_INFO", (string)TyHbYardim.StandIn("hepsiburada.urunler")[TyHbYardim.HbId + "/" + kod]["productStatus"]);
             Assert.Null(Task.Run(() => Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!")).Result);
-            P3.Cagir(form, "HbYzDuzeltMagazaAsync", P3.HbId, P3.HbKey, "Deneme Hepsiburada");
-            Assert.NotNull(P3.StandIn("hepsiburada.ilanlar")[P3.HbId + "/" + kod]);
+            TyHbYardim.Cagir(form, "HbYzDuzeltMagazaAsync", TyHbYardim.HbId, TyHbYardim.HbKey, "Deneme Hepsiburada");
+            Assert.NotNull(TyHbYardim.StandIn("hepsiburada.ilanlar")[TyHbYardim.HbId + "/" + kod]);
         }
     }
 
@@ -304,11 +304,11 @@ public class Part3_HepsiburadaTests
         Assert.Null(Task.Run(() => Uye_giris.GirisYapAsync("uye@example.com", "Deneme123!")).Result);
         using (var pencere = new HepsiburadaSiparisler())
         {
-            var liste = P3.Siparisler(pencere, new DateTime(2025, 6, 10), new DateTime(2025, 6, 10));
-            P3.Cagir(pencere, "SiparisleriGetirAsync");
+            var liste = TyHbYardim.Siparisler(pencere, new DateTime(2025, 6, 10), new DateTime(2025, 6, 10));
+            TyHbYardim.Cagir(pencere, "SiparisleriGetirAsync");
             Assert.Contains("HB-4001", Assert.Single(liste.Items.Cast<object>()).ToString());
             liste.SelectedIndex = 0;
-            string detay = P3.Alan<TextBox>(pencere, "txtDetay").Text;
+            string detay = TyHbYardim.Alan<TextBox>(pencere, "txtDetay").Text;
             Assert.Contains("Yeni Sipariş", detay);
             Assert.Contains("İzmir / Bornova", detay);
         }

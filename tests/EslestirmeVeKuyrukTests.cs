@@ -16,8 +16,8 @@ using Xunit;
 /// görev kuyruğunun XML güncelleme görevi. Kod göreli yollar kullandığından her test kendi veri
 /// klasörünü çalışma klasörü yapar.
 /// </summary>
-[Collection("Part9")]
-public class Part9_EslestirmeVeKuyrukTests
+[Collection("EslestirmeVeKuyruk")]
+public class EslestirmeVeKuyrukTests
 {
     const string Magaza = "[Deneme Trendyol, 100201]";
 

@@ -7,15 +7,15 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Opencart_Pazaryeri_Entegrasyonu;
 using Xunit;
-using static Part6_UrunBazliEslestirmeTests;
+using static UrunBazliEslestirmeTests;
 
 /// <summary>
 /// Ürün bazlı kategori eşleştirme (N11), N11 eşleştirme merkezi ve ürün gönderim kartı. Mağazalar ve
 /// anahtarları abonelik kontrolünden gelir (stand-in hep reddeder); işler kontrolden sonraki adımdan,
 /// testin verdiği mağazayla yürür. Kategoriler, özellikler ve katalog N11 stand-in'inden gelir.
 /// </summary>
-[Collection("Part6_7_Eslestirme")]
-public class Part7_UrunBazliKategoriTests
+[Collection("Eslestirme")]
+public class UrunBazliKategoriTests
 {
     const string N11Hedef = "urun_bazli_kategori_eslestirme.sqlite";
 

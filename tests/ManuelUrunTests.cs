@@ -5,30 +5,30 @@ using Opencart_Pazaryeri_Entegrasyonu.Services;
 using Xunit;
 
 [Collection("Calisma klasoru")]
-public class Part8_ManuelUrunTests
+public class ManuelUrunTests
 {
     [Fact]
     public void ElleEklenenUrunKartKaydedinceManuelTedarikcininListesindeGorunur()
     {
-        P8.Hazirla();
+        OrtakDuzen.Hazirla();
         const string ted = "Mağaza Ürünlerim";
         Assert.Null(ManuelUrunServisi.TedarikciOlustur(ted));
         Assert.Contains(ted, ManuelUrunServisi.ManuelTedarikciler());
 
         var kart = new Manuel_urun_karti(ted, null);
         kart.Show();
-        P8.Alan<TextBox>(kart, "txtKod").Text = "MAN-001";
-        P8.Alan<TextBox>(kart, "txtAd").Text = "El Yapımı Ahşap Kalemlik";
-        P8.Alan<TextBox>(kart, "txtKategori").Text = "Ofis > Masa Üstü";
-        P8.Alan<TextBox>(kart, "txtFiyat").Text = "199,90";
-        P8.Alan<TextBox>(kart, "txtStok").Text = "12";
-        P8.Alan<Button>(kart, "btnKaydet").PerformClick();
-        Assert.True(P8.Bekle(() => kart.DialogResult == DialogResult.OK), string.Join(" | ", P8.Mesajlar));
+        OrtakDuzen.Alan<TextBox>(kart, "txtKod").Text = "MAN-001";
+        OrtakDuzen.Alan<TextBox>(kart, "txtAd").Text = "El Yapımı Ahşap Kalemlik";
+        OrtakDuzen.Alan<TextBox>(kart, "txtKategori").Text = "Ofis > Masa Üstü";
+        OrtakDuzen.Alan<TextBox>(kart, "txtFiyat").Text = "199,90";
+        OrtakDuzen.Alan<TextBox>(kart, "txtStok").Text = "12";
+        OrtakDuzen.Alan<Button>(kart, "btnKaydet").PerformClick();
+        Assert.True(OrtakDuzen.Bekle(() => kart.DialogResult == DialogResult.OK), string.Join(" | ", OrtakDuzen.Mesajlar));
 
         var liste = ManuelUrunServisi.UrunleriListele(ted, "Kalemlik");
         Assert.Equal(1, liste.Rows.Count);
-        Assert.Equal("199.90", P8.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
-        Assert.Equal("Ofis>Masa Üstü", P8.Deger("SELECT kategori_yolu FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
+        Assert.Equal("199.90", OrtakDuzen.Deger("SELECT fiyat FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
+        Assert.Equal("Ofis>Masa Üstü", OrtakDuzen.Deger("SELECT kategori_yolu FROM urun_tablosu WHERE urun_kodu = 'MAN-001'"));
         kart.Close();
 
         // Programın kendi örnek Excel'i geri yüklenince tişörtün üç bedeni de stoklarıyla gelir.
