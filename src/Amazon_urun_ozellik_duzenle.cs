@@ -497,7 +497,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 var alanlar = new List<string>();
                 foreach (var t in (_sema["required"] as JArray) ?? new JArray())
                 {
-                    var ad = ((JToken)t)?.ToString();
+                    var ad = t?.ToString();
                     if (string.IsNullOrWhiteSpace(ad)) continue;
                     _tepeZorunlu.Add(ad);
                     if (!alanlar.Contains(ad)) alanlar.Add(ad);
@@ -525,7 +525,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     if (!string.IsNullOrWhiteSpace(sablonJson))
                         foreach (var p in JObject.Parse(sablonJson).Properties())
                         {
-                            var v = ((JToken)p.Value)?.ToString();
+                            var v = p.Value?.ToString();
                             if (string.IsNullOrWhiteSpace(v)) continue;
                             var nokta = p.Name.IndexOf('|');
                             // A template key "field|sub" targets a composite sub-field. A key with
@@ -863,7 +863,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             if (messages.Count < 3) messages.Add((m?["message"])?.ToString() ?? "");
                             foreach (var tk in (m?["attributeNames"] as JArray) ?? new JArray())
                             {
-                                var n = ((JToken)tk)?.ToString();
+                                var n = tk?.ToString();
                                 if (!string.IsNullOrWhiteSpace(n) && !istenenAlanlar.Contains(n)) istenenAlanlar.Add(n);
                             }
                         }

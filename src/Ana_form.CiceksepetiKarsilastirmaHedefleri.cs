@@ -131,8 +131,7 @@ LIMIT 1;", yeniKodConn);
                             }
                             // Codes are matched trimmed, the same way kodUret trims them.
                             yeniKodCmd.Parameters["@u"].Value = (kod ?? "").Trim();
-                            var s = yeniKodCmd.ExecuteScalar()?.ToString();
-                            return s;
+                            return yeniKodCmd.ExecuteScalar()?.ToString();
                         }
                         catch { return null; }
                     };

@@ -153,7 +153,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                         list.Add(new TyVaryant
                         {
                             Barkod = TyYalinMetin(sQLiteDataReader, 0),
-                            Stok = Convert.ToInt32(((DbDataReader)sQLiteDataReader).GetValue(1), CultureInfo.InvariantCulture),
+                            Stok = Convert.ToInt32(sQLiteDataReader.GetValue(1), CultureInfo.InvariantCulture),
                             Fiyat = TyYalinOndalikOku(sQLiteDataReader, 2) ?? 0m
                         });
                     }
@@ -771,10 +771,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 using SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader();
                 while (sQLiteDataReader.Read())
                 {
-                    string arg = (((DbDataReader)sQLiteDataReader).IsDBNull(0) ? null : Convert.ToString(((DbDataReader)sQLiteDataReader).GetValue(0), CultureInfo.InvariantCulture));
+                    string arg = (sQLiteDataReader.IsDBNull(0) ? null : Convert.ToString(sQLiteDataReader.GetValue(0), CultureInfo.InvariantCulture));
                     // A NULL stock is passed as 0, and a NULL price as null.
-                    int arg2 = (((DbDataReader)sQLiteDataReader).IsDBNull(1) ? 0 : Convert.ToInt32(((DbDataReader)sQLiteDataReader).GetValue(1), CultureInfo.InvariantCulture));
-                    string arg3 = (((DbDataReader)sQLiteDataReader).IsDBNull(2) ? null : Convert.ToString(((DbDataReader)sQLiteDataReader).GetValue(2), CultureInfo.InvariantCulture));
+                    int arg2 = (sQLiteDataReader.IsDBNull(1) ? 0 : Convert.ToInt32(sQLiteDataReader.GetValue(1), CultureInfo.InvariantCulture));
+                    string arg3 = (sQLiteDataReader.IsDBNull(2) ? null : Convert.ToString(sQLiteDataReader.GetValue(2), CultureInfo.InvariantCulture));
                     islem(arg, arg2, arg3);
                 }
             }
@@ -851,8 +851,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     return false;
                 }
                 // A found row with NULL stock or price still returns true, with 0 in that field.
-                stok = (((DbDataReader)sQLiteDataReader).IsDBNull(0) ? 0 : Convert.ToInt32(((DbDataReader)sQLiteDataReader).GetValue(0), CultureInfo.InvariantCulture));
-                fiyat = ((((DbDataReader)sQLiteDataReader).IsDBNull(1) ? 0m : Convert.ToDecimal(((DbDataReader)sQLiteDataReader).GetValue(1), CultureInfo.InvariantCulture)));
+                stok = (sQLiteDataReader.IsDBNull(0) ? 0 : Convert.ToInt32(sQLiteDataReader.GetValue(0), CultureInfo.InvariantCulture));
+                fiyat = ((sQLiteDataReader.IsDBNull(1) ? 0m : Convert.ToDecimal(sQLiteDataReader.GetValue(1), CultureInfo.InvariantCulture)));
                 return true;
             }
 

@@ -1367,10 +1367,10 @@ LIMIT 1", conn))
             if (OutputRichTextBox == null) return;
             if (OutputRichTextBox.InvokeRequired)
             {
-                OutputRichTextBox.Invoke((Delegate)(new Action(() =>
+                OutputRichTextBox.Invoke(new Action(() =>
                 {
                     OutputRichTextBox.AppendText(text);
-                })));
+                }));
             }
             else
             {

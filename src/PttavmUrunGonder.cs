@@ -3558,7 +3558,7 @@ CREATE INDEX IF NOT EXISTS ix_ptt_fark ON ptt_fark (magaza);";
         // İlanın varyant satırlarını okur
         private static List<PttIlanVaryanti> PttIlanVaryantlari(SQLiteCommand cmd, string barkod)
         {
-            ((SQLiteParameter)cmd.Parameters["@b"]).Value = barkod;
+            cmd.Parameters["@b"].Value = barkod;
             // The command must already carry @m and an @b parameter; only @b is rebound here. Null
             // columns read as empty text or zero, and rows come in sira order.
             var liste = new List<PttIlanVaryanti>();

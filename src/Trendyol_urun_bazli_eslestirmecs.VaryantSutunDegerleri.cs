@@ -214,7 +214,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
 
                 foreach (var mapping in mappings)
                 {
-                    var key = SafeString(mapping[(object)"key"]);
+                    var key = SafeString(mapping["key"]);
                     int rowIndex;
                     if (!key.StartsWith("v", StringComparison.OrdinalIgnoreCase) ||
                         !int.TryParse(key.Substring(1), out rowIndex) ||
@@ -226,10 +226,10 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     // A missing confidence counts as 0, so it fails any positive minimum. A value
                     // that cannot be read as a number throws into the catch below, which keeps the
                     // entries already added and drops the rest.
-                    var confidence = mapping[(object)"confidence"] == null
-                        ? 0 : mapping[(object)"confidence"].Value<int>();
-                    var valueId = mapping[(object)"valueId"] == null
-                        ? 0L : mapping[(object)"valueId"].Value<long>();
+                    var confidence = mapping["confidence"] == null
+                        ? 0 : mapping["confidence"].Value<int>();
+                    var valueId = mapping["valueId"] == null
+                        ? 0L : mapping["valueId"].Value<long>();
                     HashSet<long> allowed;
                     // Only an id that was in this key's own candidate list is accepted, so an
                     // invented id, or one from another value's list, is dropped even at high

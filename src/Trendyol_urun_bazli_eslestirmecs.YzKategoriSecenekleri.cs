@@ -55,7 +55,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 var arr = p["optionIds"] as JArray;
                 // Only option ids actually offered are accepted. Options without an optionId are
                 // ignored, and a non-numeric id throws and ends in the catch below.
-                var allowed = new HashSet<int>(((JToken)options).Children<JObject>().Where(x => x["optionId"] != null).Select(x => x["optionId"].Value<int>()));
+                var allowed = new HashSet<int>(options.Children<JObject>().Where(x => x["optionId"] != null).Select(x => x["optionId"].Value<int>()));
                 // Ids outside the offered set are dropped, duplicates are removed and at most take
                 // are kept, in the model's order. A missing optionIds array gives an empty list.
                 return arr == null ? new List<int>() : arr.Select(x => x.Value<int>()).Where(allowed.Contains).Distinct().Take(take).ToList();

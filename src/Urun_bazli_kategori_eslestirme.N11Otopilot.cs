@@ -381,7 +381,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 }
                 finally
                 {
-                    if (checkCmd != null) ((IDisposable)checkCmd).Dispose();
+                    if (checkCmd != null) checkCmd.Dispose();
                 }
 
                 // Mağazada ana ürün kodu veya stok koduyla kayıtlı ürünü ara.
@@ -409,7 +409,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                 }
                 finally
                 {
-                    if (checkCmd != null) ((IDisposable)checkCmd).Dispose();
+                    if (checkCmd != null) checkCmd.Dispose();
                 }
             }
             return (false, "", "");
@@ -448,7 +448,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     }
                     finally
                     {
-                        if (createCmd != null) ((IDisposable)createCmd).Dispose();
+                        if (createCmd != null) createCmd.Dispose();
                     }
 
                     // Eski sahte ve hayalet ürünleri SQLite'tan tamamen sil (Sıfırdan Okumak İçin)
@@ -460,7 +460,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                     }
                     finally
                     {
-                        if (createCmd != null) ((IDisposable)createCmd).Dispose();
+                        if (createCmd != null) createCmd.Dispose();
                     }
                     
                     bool keepFetching = true;
@@ -524,7 +524,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                             }
                             finally
                             {
-                                if (createCmd != null) ((IDisposable)createCmd).Dispose();
+                                if (createCmd != null) createCmd.Dispose();
                             }
                             tx.Commit();
                         }

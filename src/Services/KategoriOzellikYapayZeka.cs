@@ -557,7 +557,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu.Services
                     if (faturalanan != null && faturalanan["sonraki_bakiye_tl"] != null)
                         BakiyeGosterimi.Guncelle((faturalanan["sonraki_bakiye_tl"] as JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-                    string icerik = ((JToken)sonuc).SelectToken("ai_response.choices[0].message.content")?.ToString();
+                    string icerik = sonuc.SelectToken("ai_response.choices[0].message.content")?.ToString();
                     if (string.IsNullOrWhiteSpace(icerik))
                         return null;
 
