@@ -50,6 +50,7 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             public string merchantSku { get; set; }
             public string productName { get; set; }
             public string barcode { get; set; }
+            public decimal price { get; set; }
         }
 
         public class ShippingInfoProduct

@@ -77,7 +77,8 @@ namespace Opencart_Pazaryeri_Entegrasyonu
                                     merchant = merchantId,
                                     merchantSku = urunKodu,
                                     productName = urunAdi,
-                                    barcode = urunKodu
+                                    barcode = urunKodu,
+                                    price = fiyat
                                 };
 
                                 allProducts.Add(product);

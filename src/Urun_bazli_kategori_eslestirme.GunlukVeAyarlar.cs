@@ -595,7 +595,14 @@ LIMIT 1;";
                 return;
             }
 
-            // Suppliers run one after another, with the pause gate awaited before each.
+            // Suppliers run one after another, with the pause gate awaited before each. The run
+            // counts as active from the first supplier to the last, and a stop is cleared only
+            // after the last one, so it skips the suppliers that remain.
+            _isRunning = true;
+            _stopRequested = false;
+            SetRunningStateSafe(true);
+            try
+            {
             for (int i = 0; i < secilenler.Count; i++)
             {
                 await DuraklatmaKapisiAsync();
@@ -604,6 +611,13 @@ LIMIT 1;";
                 SayacGuncelleAsync();
                 await TekTedarikciKosusuAsync(secilenler[i]);
                 if (_stopRequested) { AppendLog("Durduruldu — kalan tedarikçiler atlandı."); break; }
+            }
+            }
+            finally
+            {
+                _isRunning = false;
+                _stopRequested = false;
+                SetRunningStateSafe(false);
             }
         }
 
@@ -660,11 +674,9 @@ LIMIT 1;";
                 return;
             }
 
-            // _isRunning is set only after the category checks pass. Early returns before this
-            // point still reach the finally block, which resets the running state and flushes
-            // logs.
+            // _isRunning is also set by button4_Click for the whole run. Early returns before
+            // this point still reach the finally block, which flushes logs.
             _isRunning = true;
-            _stopRequested = false;
 
             // The sales filter cache and store cache are cleared before each supplier, so nothing
             // from the previous supplier carries over.
@@ -863,12 +875,9 @@ LIMIT 1;";
             }
             finally
             {
-                // Logs are flushed before the running flags are cleared, so the last messages of
-                // the run reach the UI.
+                // Logs are flushed here; button4_Click clears the running flags after the last
+                // supplier.
                 FlushPendingLogs(true);
-                _isRunning = false;
-                _stopRequested = false;
-                SetRunningStateSafe(false);
             }
         }
     }

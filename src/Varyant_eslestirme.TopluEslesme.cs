@@ -739,11 +739,11 @@ namespace Opencart_Pazaryeri_Entegrasyonu
             // 3) Satır bazlı tarama
             foreach (DataGridViewRow row in dataGridView1.Rows)
             {
-                // Son boş satırı (IsNewRow) gizliyoruz
+                // Son boş satırı (IsNewRow) atlıyoruz
                 if (row.IsNewRow)
                 {
-                    // The new-row placeholder is hidden under every filter, including "Hepsi".
-                    row.Visible = false;
+                    // The grid refuses to hide the uncommitted new row, so it is left as it is
+                    // under every filter, including "Hepsi".
                     continue;
                 }
 

@@ -91,6 +91,9 @@ public class EslestirmeVeKuyrukTests
             Sec(Bul<ComboBox>(form, "comboBox6"), "Beden");
             Bul<Button>(form, "button1").PerformClick();
             Bekle(() => Convert.ToInt64(Sorgu("opencartdb.sqlite", "SELECT COUNT(*) FROM varyant_eslestirme")) == 2);
+            // Süzgeç, yeni satır yer tutucusu dururken de uygulanır.
+            Sec(Bul<ComboBox>(form, "comboBoxFilter"), "Eşleştirilmiş");
+            Assert.Equal(2, Bul<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow && r.Visible));
         }
         string satir = "FROM varyant_eslestirme WHERE varyant_barkod='T1-S-L' AND platform='Trendyol' AND kategori_yolu='Giyim > Tişört'";
         Assert.Equal("Siyah|L|3003|338", Sorgu("opencartdb.sqlite", "SELECT eslestirilen_varyant_1||'|'||eslestirilen_varyant_2||'|'||eslestirilen_varyant_2_id||'|'||platform_varyant_2_name_id " + satir));

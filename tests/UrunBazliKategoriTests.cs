@@ -76,9 +76,9 @@ public class UrunBazliKategoriTests
     [Fact]
     public void Urunler_N11_kategorisi_ve_ozellikleriyle_eslestirilip_kaydedilir()
     {
-        string t = "Tedarik71_" + Kosu;
+        string t = "Tedarik71_" + Kosu, t2 = "Tedarik74_" + Kosu;
         Hazirla(Klasor, new[] { Urun(t, "CB-71-" + Kosu, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"),
-            Urun(t, "TS-71-" + Kosu, "Siyah Pamuk Tişört", "Giyim > Tişört", "Siyah", "Deneme Marka"), Kaynak(t) }.Concat(N11MagazaAyari(t)).ToArray());
+            Urun(t, "TS-71-" + Kosu, "Siyah Pamuk Tişört", "Giyim > Tişört", "Siyah", "Deneme Marka"), Kaynak(t), Kaynak(t2) }.Concat(N11MagazaAyari(t)).ToArray());
         var f = N11Eslestir(t);
         // Koşunun sonunda dolmamış paket de gönderilir; N11'in task'ı sonra sorgulanmak üzere saklanır.
         Cagir(f, "FlushAllPendingPbN11BatchesAsync");
@@ -89,6 +89,26 @@ public class UrunBazliKategoriTests
         Assert.Equal("1002", Sorgu(db, "SELECT pazaryeri_kategori_id FROM urun_bazli_kategori_eslestirme WHERE tedarikci='" + t + "' AND urun_kodu='CB-71-" + Kosu + "'"));
         Assert.Equal("3001", Sorgu(db, "SELECT pazaryeri_kategori_id FROM urun_bazli_kategori_eslestirme WHERE tedarikci='" + t + "' AND urun_kodu='TS-71-" + Kosu + "'"));
         Assert.Equal("Beyaz", Sorgu(db, "SELECT d.attribute_values_name FROM urun_bazli_kategori_eslestirme_detay d JOIN urun_bazli_kategori_eslestirme h ON h.id=d.eslestirme_id WHERE h.urun_kodu='CB-71-" + Kosu + "' AND d.attribute_name='Renk'"));
+
+        // İki tedarikçi işaretli: Başlat ikisi bitene dek kapalı kalır; ilkinde basılan Durdur ikincisini atlatır.
+        foreach (bool durdur in new[] { false, true })
+            using (var g = new Urun_bazli_kategori_eslestirme())
+            {
+                g.Show();
+                var chk = (CheckedListBox)g.Controls.Find("chkTedarikciler", true).Single();
+                Bekle(() => chk.Items.Cast<object>().Any(x => x.ToString().StartsWith(t2)));
+                foreach (string s in new[] { t, t2 })
+                    chk.SetItemChecked(chk.Items.Cast<object>().ToList().FindIndex(x => x.ToString().StartsWith(s)), true);
+                var baslat = (Button)g.Controls.Find("button4", true).Single();
+                var grdLog = (DataGridView)g.Controls.Find("grdLog", true).Single();
+                Func<string, int> say = m => grdLog.Rows.Cast<DataGridViewRow>().Count(r => Convert.ToString(r.Cells[2].Value).Contains(m));
+                baslat.PerformClick();
+                if (durdur) ((Button)g.Controls.Find("button5", true).Single()).PerformClick();
+                bool acikGoruldu = false;
+                Bekle(() => { acikGoruldu |= baslat.Enabled && say("bulunamadı") < (durdur ? 1 : 2); return say("atlandı") + say("bulunamadı") == 2; }, 120);
+                Assert.False(acikGoruldu);
+                Assert.Equal(durdur ? 1 : 2, say("bulunamadı"));
+            }
     }
 
     [Fact]
