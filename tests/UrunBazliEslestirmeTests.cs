@@ -110,6 +110,8 @@ public class UrunBazliEslestirmeTests
     /// <summary>Tedarikçinin eşleşmemiş ürünlerini, abonelik kontrolünden sonraki adımdan (mağaza testten) eşleştirir.</summary>
     internal static Trendyol_urun_bazli_eslestirmecs Eslestir(string klasor, string tedarikci)
     {
+        // Kategori vektörleri süreç boyunca bellekte kalır; her veri klasörü kendi tablosunu doldursun.
+        typeof(Trendyol_urun_bazli_eslestirmecs).GetField("_qwenCategoryVectorCache", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         var form = new Trendyol_urun_bazli_eslestirmecs();
         foreach (var (alan, dosya) in new[] { ("_openCartDbPath", "opencartdb.sqlite"), ("_targetDbPath", Hedef) })
             form.GetType().GetField(alan, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Path.Combine(klasor, dosya));
@@ -154,6 +156,8 @@ public class UrunBazliEslestirmeTests
     {
         Hazirla(Klasor, Urun("Tedarik62_" + Kosu, "CB-62-" + Kosu, "Beyaz Cam Bardak 6 Adet", "Mutfak > Bardak", "Beyaz", "Paşabahçe"));
         var motor = Eslestir(Klasor, "Tedarik62_" + Kosu);
+        // Kategori listesi (vektör tablosu) eşleştirme ekranının koşusunda hazırlanır.
+        Cagir(motor, "EnsureQwenCategoryVectorsAsync");
         motor.Show();
         Bekle(() => Application.OpenForms.OfType<Trendyol_urun_bazli_eslestirmecs>().Any());
         ((Button)motor.Controls.Find("btnEslesenler", true).Single()).PerformClick();

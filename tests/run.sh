@@ -18,6 +18,8 @@ for c in $(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/*.c
   p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1); f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
   passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
   echo "$out" | grep -qE "Passed!" || [ "${f:-0}" != 0 ] || failed=$((failed + 1))
+  # A host that hangs or crashes after some results leaves the rest of the class unrun.
+  echo "$out" | grep -qE "Passed!|Failed!" && echo "$out" | grep -q "aborted" && failed=$((failed + 1))
 done
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
